@@ -1,0 +1,6 @@
+namespace DealerDiagnosticSystem
+{
+    public class FreezeFrameItem : DataItemBase
+    {
+    }
+}

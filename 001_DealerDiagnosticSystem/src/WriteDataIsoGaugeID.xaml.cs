@@ -1,0 +1,97 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using System.Threading;
+using DealerDiagnosticSystem.UI.Windows;
+
+namespace DealerDiagnosticSystem
+{
+    /// <summary>
+    /// Interaction logic for WriteDataIsoGaugeID
+    /// </summary>
+    public partial class WriteDataIsoGaugeID
+    {
+        private Models.ECU.IECU _selectedECU;
+
+        /// <summary>
+        /// Hosts the ID screen for an ECU_Gauge_Medallion_ISO gauge. Every call casts the ECU to
+        /// that type, so a different ECU fails inside the try blocks and the error is shown.
+        /// </summary>
+        public WriteDataIsoGaugeID(Models.ECU.IECU selectedECU)
+        {
+            mkLibrary.ThemeSelector.MkThemeSelector.SelectTheme(this);
+            InitializeComponent();
+            _selectedECU = selectedECU;
+            Loaded += WriteDataIsoGaugeID_Loaded;
+        }
+
+        void WriteDataIsoGaugeID_Loaded(object sender, RoutedEventArgs e)
+        {
+            // Queues the read off the UI thread so that Loaded returns at once.
+            ThreadPool.QueueUserWorkItem(state => ReadIDs());
+        }
+
+        private void ReadIDs()
+        {
+            // The reads run on the UI thread through Invoke because they set text boxes. The pool
+            // thread blocks until both reads are done.
+            Dispatcher.Invoke(new Action(() =>
+            {
+                // The reads are in separate try blocks, so one failure does not stop the other
+                // read.
+                try
+                {
+                    txtModel.Text = ((Models.ECU.ECU_Gauge_Medallion_ISO)_selectedECU).ReadModelNumber();
+                }
+                catch (Exception ex)
+                {
+                    PRIVIVANMessageBox.Show("Could not read Model Number.\n\n" + ex.Message, PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok);
+                }
+                try
+                {
+                    txtPartNumber.Text = ((Models.ECU.ECU_Gauge_Medallion_ISO)_selectedECU).ReadPartNumber();
+                }
+                catch (Exception ex)
+                {
+                    PRIVIVANMessageBox.Show("Could not read Part Number.\n\n" + ex.Message, PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok);
+                }
+            }));
+        }
+
+        private void btnPartNumberWrite_Click(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                // only allow 8 characters
+                var newPartID = txtPartNumber.Text.ToString().Trim().Substring(0, 8);
+                // The success box is shown only on a true result.
+                if (((Models.ECU.ECU_Gauge_Medallion_ISO)_selectedECU).WritePartNumber(newPartID))
+                    PRIVIVANMessageBox.Show(Properties.Resources.ValueWritten, PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok);
+            }
+            catch (Exception ex)
+            {
+                PRIVIVANMessageBox.Show(ex.Message, PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok);
+            }
+        }
+
+        private void btnIDRead_Click(object sender, RoutedEventArgs e)
+        {
+            ThreadPool.QueueUserWorkItem(state => ReadIDs());
+        }
+
+        private void btnModelWrite_Click(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                // only allow 17 characters
+                var newVIN = txtModel.Text.ToString().Trim().Substring(0, 17);
+                if (((Models.ECU.ECU_Gauge_Medallion_ISO)_selectedECU).WriteModelNumber(newVIN))
+                    PRIVIVANMessageBox.Show(Properties.Resources.ValueWritten, PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok);
+            }
+            catch (Exception ex)
+            {
+                PRIVIVANMessageBox.Show(ex.Message, PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok);
+            }
+        }
+    }
+}

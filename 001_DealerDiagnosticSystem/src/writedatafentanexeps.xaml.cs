@@ -1,0 +1,68 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Ink;
+using System.Windows.Media.Animation;
+using DealerDiagnosticSystem.Models.ECU;
+using mkLibrary.ThemeSelector;
+using DealerDiagnosticSystem.ExtensionMethods;
+using DealerDiagnosticSystem.UI.Windows;
+using PRIVIVAN.DNL2.Core;
+using DealerDiagnosticSystem.Properties;
+using System.Threading;
+
+namespace DealerDiagnosticSystem
+{
+    /// <summary>
+    /// Write Data procedure content for Fentanex EPS system.
+    /// </summary> 
+    public partial class WriteDataFentanexEPS : System.Windows.Controls.UserControl
+    {
+
+        /// <summary>
+        /// Set once in the constructor; both buttons act on this ECU.
+        /// </summary>
+        private IECU _selectedECU;
+
+
+        /// <summary>
+        /// Constructor.
+        /// </summary>
+        /// <param name="selectedECU"></param>
+        public WriteDataFentanexEPS(IECU selectedECU)
+        {
+            MkThemeSelector.SelectTheme(this);
+
+            InitializeComponent();
+
+            this._selectedECU = selectedECU;
+        }
+
+        private void btnStartBroadcast_Click(object sender, RoutedEventArgs e)
+        {
+            // The call runs on a pool thread so the UI does not block while the ECU is busy.
+            ThreadPool.QueueUserWorkItem(new WaitCallback(delegate(object state)
+            {
+                _selectedECU.StartBroadcast();
+            }));
+
+            // Shown as soon as the work is queued, so it does not confirm the broadcast actually
+            // started.
+            PRIVIVANMessageBox.Show(Properties.Resources.StartBroadcast);
+
+        }
+
+        private void btnStopBroadcast_Click(object sender, RoutedEventArgs e)
+        {
+            ThreadPool.QueueUserWorkItem(new WaitCallback(delegate(object state)
+            {
+                _selectedECU.StopBroadcast();
+            }));
+
+            // Shown as soon as the work is queued, so it does not confirm the broadcast actually
+            // stopped.
+            PRIVIVANMessageBox.Show(Properties.Resources.StopBroadcast);
+
+        }
+
+    }
+}
