@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SQLite;
 using System.Linq;
-using PRIVIVAN.Service;
 
 namespace PRIVIVAN.Data
 {
