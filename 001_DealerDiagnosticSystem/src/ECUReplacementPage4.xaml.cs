@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
 using Logging;
-using DealerDiagnosticSystem.UI.Controls;
 using DealerDiagnosticSystem.UI.Windows;
 
 namespace DealerDiagnosticSystem

@@ -6,19 +6,13 @@ using System.Windows.Ink;
 using System.Windows.Media.Animation;
 using PRIVIVAN.DNL2.Core;
 using PRIVIVAN.DNL2.Core.Protocols;
-using PRIVIVAN.DNL2.Core.Protocols.J2534v02;
 using System.Threading;
-using PRIVIVAN.DNL2.Core.Utility;
-using PRIVIVAN.DNL2.Core.Protocols.Layers;
 using System.ServiceModel;
 using NLog;
 using DealerDiagnosticSystem.Settings;
-using DealerDiagnosticSystem.DAL.Libraries;
 using System.Windows.Threading;
-using DealerDiagnosticSystem.DAL.Libraries.Logging;
 using DealerDiagnosticSystem.Models.Settings;
 using DealerDiagnosticSystem.UI.Windows;
-using DealerDiagnosticSystem.WAS;
 using DealerDiagnosticSystem.Models.ECU;
 
 namespace DealerDiagnosticSystem

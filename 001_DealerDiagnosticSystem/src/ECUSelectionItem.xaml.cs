@@ -4,10 +4,8 @@ using System.Windows.Controls;
 using System.Windows.Ink;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
-using PRIVIVAN.Xml;
 using System.Windows.Media.Imaging;
 
-using DealerDiagnosticSystem.Exceptions;
 
 namespace DealerDiagnosticSystem
 {

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using DealerDiagnosticSystem.UI.Windows;
 using DealerDiagnosticSystem.Logging;
-using Tool;
 using DealerDiagnosticSystem.Models.ECU;
 using System.Threading;
 

@@ -8,7 +8,6 @@ using DealerDiagnosticSystem.Models.ECU;
 
 using PRIVIVAN.DNL2.Core.Protocols;
 using PRIVIVAN.DNL2.Core.Protocols.Iso14229;
-using PRIVIVAN.DNL2.Core.Protocols.Utilities;
 
 using Logging;
 

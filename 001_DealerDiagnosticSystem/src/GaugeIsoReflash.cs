@@ -3,10 +3,8 @@ using System;
 using System.Threading;
 
 using PRIVIVAN.DNL2.Core.Protocols.Iso14229;
-using PRIVIVAN.DNL2.Core.Protocols.SAE.J1708;
 
 using Logging;
-using PRIVIVAN.DNL2.Core.Helpers;
 
 using DealerDiagnosticSystem.Models.ECU;
 

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using DealerDiagnosticSystem.UI.Controllers;
 using DealerDiagnosticSystem.UI.Windows;
 using DealerDiagnosticSystem.Logging;
 

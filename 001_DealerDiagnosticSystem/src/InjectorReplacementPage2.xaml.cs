@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
-using DealerDiagnosticSystem.UI.Controllers;
 using DealerDiagnosticSystem.UI.Windows;
 using DealerDiagnosticSystem.Logging;
 

@@ -16,8 +16,6 @@ using DealerDiagnosticSystem.Models.ECU;
 using DealerDiagnosticSystem.Properties;
 using DealerDiagnosticSystem.Resources;
 using DealerDiagnosticSystem.UI.Windows;
-using DealerDiagnosticSystem.Utilities.ModelChange;
-using PRIVIVANData;
 
 
 namespace DealerDiagnosticSystem {

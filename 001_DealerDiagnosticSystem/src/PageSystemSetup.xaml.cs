@@ -10,8 +10,6 @@ using DealerDiagnosticSystem.Logging;
 using PRIVIVAN.DNL2.Core.Devices;
 using PRIVIVAN.DNL2.Core.EndPoints;
 using PRIVIVAN.DNL2.Core;
-using PRIVIVAN.DNL2.Core.ListParsers;
-using PRIVIVAN.DNL2.Core.UDL;
 using DealerDiagnosticSystem.UI.Windows;
 using Xceed.Wpf.Toolkit;
 

@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Xceed.Wpf.Toolkit;
 using DealerDiagnosticSystem.Models;
-using mkLibrary.DataAccessLayer;
 using DealerDiagnosticSystem.UI.Windows;
 using DealerDiagnosticSystem.Models.ECU;
 using System.Windows.Input;

@@ -1,8 +1,6 @@
 using DealerDiagnosticSystem.Diagnostics;
 using DealerDiagnosticSystem.Models.ECU;
 using DealerDiagnosticSystem.Properties;
-using DealerDiagnosticSystem.UI.Converters;
-using DealerDiagnosticSystem.UI.Helpers;
 using DealerDiagnosticSystem.UI.Windows;
 using Logging;
 using System;

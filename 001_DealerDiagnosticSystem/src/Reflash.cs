@@ -6,7 +6,6 @@ using System.Text;
 using System.Threading;
 using DealerDiagnosticSystem.Models.ECU;
 using PRIVIVAN.DNL2.Core.Protocols.Iso15765;
-using PRIVIVAN.DNL2.Core.Protocols.Obd2;
 using Logging;
 
 namespace DealerDiagnosticSystem

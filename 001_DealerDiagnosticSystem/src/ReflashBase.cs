@@ -4,13 +4,7 @@ using System.Threading;
 using System.Security.Cryptography.X509Certificates;
 
 using PRIVIVAN;
-using DealerDiagnosticSystem.SecureLink;
-using DealerDiagnosticSystem.Collections;
-using DealerDiagnosticSystem.Agents;
 using DealerDiagnosticSystem.Models.ECU;
-using DealerDiagnosticSystem.Providers;
-using DealerDiagnosticSystem.Models.ProgramDescription;
-using DealerDiagnosticSystem.Database;
 
 using NLog;
 

@@ -9,7 +9,6 @@ using Newtonsoft.Json;
 using Logging;
 using System.Xml.Linq;
 using DealerDiagnosticSystem.UI.Windows;
-using DealerDiagnosticSystem.CANProtocol;
 using Microsoft.Reporting.WinForms;
 
 namespace DealerDiagnosticSystem

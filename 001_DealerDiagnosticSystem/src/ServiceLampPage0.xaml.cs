@@ -8,7 +8,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using DealerDiagnosticSystem.Models.ECU;
 using Logging;
-using VM.VehicleModels;
 
 namespace DealerDiagnosticSystem
 {

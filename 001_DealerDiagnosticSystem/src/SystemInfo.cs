@@ -7,10 +7,8 @@ using System.Diagnostics;
 using System.Management;
 using System.Security.Cryptography;
 using System.Reflection;
-using PRIVIVAN.Crypto;
 
 using DealerDiagnosticSystem.Logging;
-using DealerDiagnosticSystem.Exceptions;
 
 using Microsoft.Win32;
 using System.Runtime.Serialization;

@@ -11,14 +11,12 @@ using System.Windows.Controls;
 using PRIVIVAN.DNL2.Core;
 using PRIVIVAN.DNL2.Core.Devices;
 using PRIVIVAN.DNL2.Core.EndPoints;
-using PRIVIVAN.DNL2.Core.Library;
 
 using DealerDiagnosticSystem.Models.ECU;
 using DealerDiagnosticSystem.Models.Vehicle;
 using System.Threading;
 using Microsoft.Win32;
 using System.Security.Cryptography;
-using DealerDiagnosticSystem.Windows;
 using DealerDiagnosticSystem.Properties;
 
 namespace DealerDiagnosticSystem

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using DealerDiagnosticSystem.Models.ECU;
 using Logging;
-using Tool;
 
 namespace DealerDiagnosticSystem
 {

@@ -5,7 +5,6 @@ using System.Windows;
 using DealerDiagnosticSystem.Models.ECU;
 using DealerDiagnosticSystem.UI.Windows;
 using PRIVIVAN.DNL2.Core.Protocols.Iso14229;
-using DealerDiagnosticSystem.Models.Diagnostics;
 
 namespace DealerDiagnosticSystem
 {

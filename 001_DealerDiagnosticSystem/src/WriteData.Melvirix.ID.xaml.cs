@@ -7,7 +7,6 @@ using System.Windows;
 using DealerDiagnosticSystem.Models.ECU;
 using DealerDiagnosticSystem.UI.Windows;
 using PRIVIVAN.DNL2.Core.Protocols.Iso14229;
-using DealerDiagnosticSystem.Models.Diagnostics;
 using ECU_Engine_Melvirix_Snow = DealerDiagnosticSystem.Models.ECU.ECU_Engine_Melvirix_Snow;
 
 namespace DealerDiagnosticSystem

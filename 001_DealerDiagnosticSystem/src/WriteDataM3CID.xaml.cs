@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using mkLibrary.ThemeSelector;
 using System.Threading;
-using DealerDiagnosticSystem.CAT;
 using DealerDiagnosticSystem.Logging;
 using DealerDiagnosticSystem.Models;
 using DealerDiagnosticSystem.Models.ECU;

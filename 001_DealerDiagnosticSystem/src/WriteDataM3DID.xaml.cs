@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using DealerDiagnosticSystem.Models.DataContext.Entities;
 using DealerDiagnosticSystem.Models.ECU;
 using DealerDiagnosticSystem.UI.Windows;
 using System;

@@ -7,7 +7,6 @@ using DealerDiagnosticSystem.Models.ECU;
 using PRIVIVAN.DNL2.Core.Protocols;
 using System.Threading;
 using PRIVIVAN.DNL2.Core.Protocols.Iso14229;
-using PRIVIVAN.DNL2.Core.Utility;
 using System.Text;
 using NLog;
 using PRIVIVAN.DNL2.Core;
@@ -15,7 +14,6 @@ using System.ServiceModel;
 using System.Windows.Media.Effects;
 using DealerDiagnosticSystem.UI.Windows;
 using DealerDiagnosticSystem.Models.Settings;
-using DealerDiagnosticSystem.DAL.Libraries.Logging;
 
 namespace DealerDiagnosticSystem
 {

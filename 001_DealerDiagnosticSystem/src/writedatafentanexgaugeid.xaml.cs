@@ -14,12 +14,8 @@ using DealerDiagnosticSystem.ExtensionMethods;
 using DealerDiagnosticSystem.Models;
 using DealerDiagnosticSystem.UI.Windows;
 using PRIVIVAN.DNL2.Core.Protocols.Iso14229;
-using PRIVIVAN.DNL2.Core.CodeAnalysis;
 using PRIVIVAN.DNL2.Core;
 using DealerDiagnosticSystem.Properties;
-using Models;
-using PRIVIVANData.Models;
-using DealerDiagnosticSystem.Extensions;
 
 namespace DealerDiagnosticSystem
 {

@@ -5,7 +5,6 @@ using System.Windows.Ink;
 using System.Windows.Media.Animation;
 using DealerDiagnosticSystem.Models.ECU;
 using DealerDiagnosticSystem.UI.Windows;
-using PRIVIVAN.DNL2.Core.CodeAnalysis;
 using PRIVIVAN.DNL2.Core.Protocols.Iso14229;
 using Logging;
 using mkLibrary.ThemeSelector;

@@ -9,11 +9,7 @@ using PRIVIVAN.DNL2.Core.Protocols.Iso15765;
 using PRIVIVAN.DNL2.Core.Protocols.J1939;
 using PRIVIVAN.DNL2.Core.Protocols.Keyword2000;
 
-using PRIVIVAN.DNL2.Core.Exceptions;
-using PRIVIVAN.DNL2.Core.Utility;
-using PRIVIVAN.DNL2.Core.Flashing;
 
-using PRIVIVAN.DNL2.Core.Exceptions.Security;
 
 namespace DealerDiagnosticSystem.Models.ECU
 {

@@ -10,7 +10,6 @@ using Logging = DealerDiagnosticSystem.Logging.DealerDiagnosticSystemLogger;
 using PRIVIVAN.DNL2.Core.Protocols.J1939;
 using PRIVIVAN.DNL2.Core.Protocols.Keyword2000;
 using System.Diagnostics;
-using PRIVIVAN.DNL2.Core.Protocols.ISOTP;
 
 namespace DealerDiagnosticSystem.Models.ECU
 {

@@ -4,11 +4,8 @@ using System.Net.NetworkInformation;
 using System.Security.Cryptography;
 using PRIVIVAN.DNL2.Core;
 using PRIVIVAN.DNL2.Core.Protocols;
-using PRIVIVAN.DNL2.Core.Protocols.DoIP;
 using PRIVIVAN.DNL2.Core.Protocols.Iso14229;
-using PRIVIVAN.DNL2.Core.Protocols.UDS;
 using Logging = DealerDiagnosticSystem.Logging;
-using PRIVIVANData;
 
 namespace DealerDiagnosticSystem.Models.ECU
 {

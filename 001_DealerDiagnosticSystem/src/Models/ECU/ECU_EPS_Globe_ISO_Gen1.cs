@@ -6,7 +6,6 @@ using PRIVIVAN.DNL2.Core;
 using PRIVIVAN.DNL2.Core.Protocols;
 using PRIVIVAN.DNL2.Core.Protocols.Iso14229;
 using DealerDiagnosticSystem.Logging;
-using DealerDiagnosticSystem.Communication;
 
 namespace DealerDiagnosticSystem.Models.ECU
 {

@@ -1,12 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using DealerDiagnosticSystem.Database;
 using PRIVIVAN.DNL2.Core;
 using PRIVIVAN.DNL2.Core.Protocols;
 using PRIVIVAN.DNL2.Core.Protocols.Iso15765;
-using CATT.GUIManagers;
-using CATT.PowertrainECUGUI;
 using NLog;
 using System.Threading;
 

@@ -9,10 +9,8 @@ using PRIVIVAN.DNL2.Core;
 using PRIVIVAN.DNL2.Core.Protocols;
 using PRIVIVAN.DNL2.Core.Protocols.J1939;
 using PRIVIVAN.DNL2.Core.Protocols.Iso15765;
-using DealerDiagnosticSystem.Controls;
 using DealerDiagnosticSystem.Models;
 using Logging;
-using ReflashLib;
 
 namespace DealerDiagnosticSystem.Models.ECU
 {

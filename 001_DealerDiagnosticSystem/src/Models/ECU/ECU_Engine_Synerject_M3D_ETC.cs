@@ -8,11 +8,6 @@ using System.Threading;
 using PRIVIVAN.DNL2.Core;
 using PRIVIVAN.DNL2.Core.Protocols;
 using PRIVIVAN.DNL2.Core.Protocols.Iso15765;
-using DealerDiagnosticSystem.Protocols;
-using DealerDiagnosticSystem.Protocols.DTC;
-using DealerDiagnosticSystem.Models.Data;
-using DealerDiagnosticSystem.UI.Controls;
-using DealerDiagnosticSystem.ECUs.M3D;
 
 
 // ECU Specialization:  M3D ETC V5

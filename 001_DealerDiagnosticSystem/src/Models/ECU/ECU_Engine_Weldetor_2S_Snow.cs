@@ -4,17 +4,11 @@ using System.Text;
 using System.Threading;
 using System.ComponentModel;
 
-using PRIVIVAN.DNL2.Common;
 using PRIVIVAN.DNL2.Core;
-using PRIVIVAN.DNL2.Core.ClientInfo;
 using PRIVIVAN.DNL2.Core.Protocols;
 using PRIVIVAN.DNL2.Core.Protocols.Iso14229;
-using PRIVIVAN.DNL2.Core.Protocols.Iso15765_4;
 
-using DealerDiagnosticSystem.Views;
 
-using DealerDiagnosticSystem.Models.ECU.Dtc;
-using DealerDiagnosticSystem.Models.ECU.Security;
 
 namespace DealerDiagnosticSystem.Models.ECU
 {

@@ -4,10 +4,7 @@ using System.Net.NetworkInformation;
 using System.Security.Cryptography;
 using PRIVIVAN.DNL2.Core;
 using PRIVIVAN.DNL2.Core.Protocols;
-using PRIVIVAN.DNL2.Core.Protocols.DoIP;
 using PRIVIVAN.DNL2.Core.Protocols.Iso14229;
-using PRIVIVAN.DNL2.Core.Protocols.UDS;
-using PRIVIVANData;
 using DealerDiagnosticSystem.Model.ECU;
 using Logging = DealerDiagnosticSystem.Logging;
 

@@ -1,15 +1,7 @@
 using System;
 using Microsoft.Win32;
 using Visiblox.Charts;
-using Visiblox.ExternalData;
-using DealerDiagnosticSystem.UX;
 using Logging;
-using PRIVIVAN.DNL2.Core.Protocols.J1587;
-using PRIVIVAN.DNL2.Core.Protocols.BHTOOL;
-using PRIVIVAN.DNL2.Core.J1939;
-using PRIVIVAN.DNL2.Core.J1587;
-using PRIVIVAN.DNL2.Core.J1587.J1587;
-using PRIVIVAN.DNL2.Core.BHTool;
 using PRIVIVAN.DNL2.Core.Protocols.J1939;
 using PRIVIVAN.DNL2.Core.Protocols;
 

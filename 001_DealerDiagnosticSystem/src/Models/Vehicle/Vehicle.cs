@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using DealerDiagnosticSystem.Models.ECU;
-using DealerDiagnosticSystem.Models.SessionLog;
 using DealerDiagnosticSystem.Properties;
 using PRIVIVAN.DNL2.Core;
 using DealerDiagnosticSystem;

@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Collections;
 using System.Collections.ObjectModel;
 using DealerDiagnosticSystem.Models.ECU;
-using DealerDiagnosticSystem.UI.ViewModel;
 using PRIVIVANGauges;
 using mkLibrary.ThemeSelector;
 

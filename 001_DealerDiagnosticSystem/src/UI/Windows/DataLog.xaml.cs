@@ -12,15 +12,12 @@ using System.Windows.Resources;
 using System.Windows.Threading;
 using DealerDiagnosticSystem.Models;
 using DealerDiagnosticSystem.Models.ECU;
-using DealerDiagnosticSystem.UI.VMX;
 using NLog;
-using PRIVIVAN.PrivivanLib;
 using Logging;
 using Visiblox.Charts;
 using System.ComponentModel;
 using Microsoft.Win32;
 using DealerDiagnosticSystem.UI.Windows;
-using mkLibrary.Controls.UIHelpers;
 
 namespace DealerDiagnosticSystem.UI.Windows
 {

@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Collections.ObjectModel;
-using DealerDiagnosticSystem.UI.ViewModel;
 using PRIVIVANGauges;
 using mkLibrary.ThemeSelector;
 
