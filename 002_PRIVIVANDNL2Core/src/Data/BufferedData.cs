@@ -50,6 +50,11 @@ namespace PRIVIVAN.DNL2.Core.Data
             _lock = new Object();
         }
 
+        public int BytesAvailable
+        {
+            get { lock (_lock) return GetNumBytesAvailable(); }
+        }
+
         /// <summary>
         /// Unread byte count. Example: write cursor at buffer 1 offset 100 and read cursor at
         /// buffer 0 offset 900 give 1 * 1024 - 900 + 100 = 224.

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using NLog;
 using PRIVIVAN.Win32.NativeAPI;
 using PRIVIVAN.DNL2.Core;
-using PRIVIVAN.DNL2.Core.EndPoint;
+using static PRIVIVAN.DNL2.Core.EndPoints.EndPoint;
 using PRIVIVAN.DNL2.Core.EndPoints;
 
 namespace PRIVIVAN.DNL2.Core.EndPoints

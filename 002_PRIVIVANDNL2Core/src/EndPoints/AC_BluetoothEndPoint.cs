@@ -5,7 +5,7 @@ using InTheHand.Net;
 using InTheHand.Net.Bluetooth;
 using InTheHand.Net.Sockets;
 using System.Threading;
-using PRIVIVAN.DNL2.Core.EndPoint;
+using static PRIVIVAN.DNL2.Core.EndPoints.EndPoint;
 using PRIVIVAN.DNL2.Core.EndPoints;
 
 namespace PRIVIVAN.DNL2.Core.EndPoints
@@ -102,7 +102,7 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
         {
             IList<EndPointInfo> lList = new List<EndPointInfo>();
             BluetoothClient client = new BluetoothClient();
-            BluetoothDeviceInfo[] info = client.DiscoverDevices();
+            IEnumerable<BluetoothDeviceInfo> info = client.DiscoverDevices();
             foreach(BluetoothDeviceInfo bdi in info)
             {
                 lList.Add(new EndPointInfo(bdi.DeviceAddress.ToString(),bdi.DeviceName));

@@ -5,7 +5,6 @@ using System.Threading;
 using InTheHand.Net;
 using InTheHand.Net.Bluetooth;
 using InTheHand.Net.Sockets;
-using PRIVIVAN.Win32.NativeAPI;
 using NLog;
 
 namespace PRIVIVAN.DNL2.Core.EndPoints
@@ -85,7 +84,7 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
                 try
                 {
                     Log.GetComLog().Log(LogLevel.Debug, () => "BrivetiaBluetoothEndPoint send failed, disconnecting.");
-                    string address = client.RemoteEndPoint.Address.ToString();
+                    string address = ep.Address.ToString();
 
                     OnStateChanged(typeof(BrivetiaBluetoothEndPoint), new EndPoint.EndPointStateChangeArg(EndPoint.EndPointStateChangeReason.DeviceRemoval, GetEndPointInfo(address, new Dictionary<string, string>()), this));
 
@@ -119,7 +118,7 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
                 // DiscoverDevices blocks while it scans. Any failure is logged and yields an empty
                 // list rather than an exception.
                 BluetoothClient cli = new BluetoothClient();
-                BluetoothDeviceInfo[] devices = cli.DiscoverDevices();
+                IEnumerable<BluetoothDeviceInfo> devices = cli.DiscoverDevices();
 
                 foreach( BluetoothDeviceInfo device in devices )
                     endPoints.Add( new EndPointInfo( device.DeviceAddress.ToString(), device.DeviceName ) );
@@ -174,7 +173,7 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
                 try
                 {
                     Log.GetComLog().Log(LogLevel.Debug, () => "BrivetiaBluetoothEndPoint receive failed, disconnecting.");
-                    string address = client.RemoteEndPoint.Address.ToString();
+                    string address = ep.Address.ToString();
                     
                     OnStateChanged(typeof(BrivetiaBluetoothEndPoint), new EndPoint.EndPointStateChangeArg(EndPoint.EndPointStateChangeReason.DeviceRemoval, GetEndPointInfo(address, new Dictionary<string, string>()), this));
                     

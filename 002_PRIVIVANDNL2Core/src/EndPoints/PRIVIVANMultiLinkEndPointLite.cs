@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using PRIVIVAN.DNL2.Core;
-using PRIVIVAN.DNL2.Core.EndPoint;
+using static PRIVIVAN.DNL2.Core.EndPoints.EndPoint;
 using PRIVIVAN.DNL2.Core.EndPoints;
 using NLog;
 using PRIVIVAN.Win32.NativeAPI;

@@ -184,7 +184,7 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
             gch.Free();
             if (res != USBExpressAPI.SI_Result.SI_SUCCESS)
                 throw new IOException("SI_Write failed sending " + data.Length.ToString() + " bytes of data with status: " + res.ToString());
-            Log.GetComLog().Log(NLog.LogLevel.Trace, () => "EndPoint Tx: " + PRIVIVAN.Utility.ToHexString(data));
+            Log.GetComLog().Log(NLog.LogLevel.Trace, () => "EndPoint Tx: " + Utility.ToHexString(data));
         }
 
         /// <summary>
@@ -199,7 +199,7 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
             gch.Free();
             if (res != USBExpressAPI.SI_Result.SI_SUCCESS)
                 throw new IOException("SI_Write failed sending " + data.Length.ToString() + " bytes of data with status: " + res.ToString());
-            Log.GetComLog().Log(LogLevel.Trace, () => "EndPoint Tx: " + PRIVIVAN.Utility.ToHexString(data));
+            Log.GetComLog().Log(LogLevel.Trace, () => "EndPoint Tx: " + Utility.ToHexString(data));
         }
 
         public override void FlushReceiveBuffers()

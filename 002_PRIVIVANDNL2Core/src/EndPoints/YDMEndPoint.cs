@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using PRIVIVAN.Win32;
 using NLog;
 using PRIVIVAN.Win32.NativeAPI;
 

@@ -61,8 +61,8 @@ namespace PRIVIVAN.DNL2.Core.Protocols
             if (data.Packet[3] != 0x31 && data.Packet[3] != 0x21)
                 return;
 
-            // Bit 0 of the flag byte selects the bus: set means Primary.
-            this.Bus = (((data.Packet[2] & 0x1) == 1) ? BusNumber.Primary : BusNumber.Secondary);
+            // Bit 0 of the flag byte selects the bus as CANEngine sends it: set means CAN2.
+            this.Bus = (((data.Packet[2] & 0x1) == 1) ? BusNumber.CAN2 : BusNumber.CAN1);
 
             // Do we have a standard ID?
             if ((data.Payload[1] & 0x08) == 0x08)

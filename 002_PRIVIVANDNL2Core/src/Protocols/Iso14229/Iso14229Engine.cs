@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using PRIVIVAN.DNL2.Core.Reader;
 using PRIVIVAN.DNL2.Core.Protocols.Iso15765;
 using System.Threading;
 using PRIVIVAN.DNL2.Core;
-using PRIVIVAN.DNL2.Core.Protocols.J2534;
 
 namespace PRIVIVAN.DNL2.Core.Protocols.Iso14229
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Threading;
-using System.Windows.Forms;
 using PRIVIVAN.DNL2.Core.Protocols.Keyword2000;
 
 
