@@ -98,8 +98,8 @@ namespace PRIVIVAN.DNL2.Core.Data
                     lock (_lock)
                     {
                         offset = numBytes - bytesAvailable;
-                        //If true - Read is within buffer bounds 
-                        if ((_inBuffers[_inBuffersIndexR].Length - _inBuffersOffsetR) >= bytesAvailable)
+                        //If true - what can be read now is within buffer bounds 
+                        if ((_inBuffers[_inBuffersIndexR].Length - _inBuffersOffsetR) >= Math.Min(bytesAvailable, GetNumBytesAvailable()))
                         {
                             // Copies only what has arrived, so a partial chunk leaves the loop
                             // running until Write signals more.
@@ -124,8 +124,7 @@ namespace PRIVIVAN.DNL2.Core.Data
                         {
                             //How many bytes are in first buffer
                             int firstBuffAvail = _inBufferSize - _inBuffersOffsetR;
-                            // Drains the rest of the current buffer whether or not the writer has
-                            // filled it yet.
+                            // The writer has filled the current buffer, so its rest is drained.
                             Array.Copy(_inBuffers[_inBuffersIndexR], _inBuffersOffsetR, data, offset, firstBuffAvail);
                             _inBuffersOffsetR = 0;
                             _inBuffersIndexR = (_inBuffersIndexR + 1) < _inBuffers.Length ? ++_inBuffersIndexR : 0;

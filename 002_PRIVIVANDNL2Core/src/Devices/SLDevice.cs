@@ -662,11 +662,8 @@ namespace PRIVIVAN.DNL2.Core.Devices
             UInt32 value,
             int timeout)
         {
-            byte n = (byte)0x01;
-
-            // RXF0 and RXF1 use index 0; all other filters use 1.
-            if ((filter == SLDeviceFilter.RXF0) || (filter == SLDeviceFilter.RXF1))
-                n = 0x00;
+            // The filter number RXF0..RXF5 goes first.
+            byte n = (byte)filter;
 
 
             return this.SendAndWait(SLDeviceCommand.SetFilter, new byte[] { n,

@@ -116,14 +116,17 @@ namespace PRIVIVAN.DNL2.Core.Protocols
         public void Send(IPacket packet)
         {
             this.Send(packet as CANPacket);
-
-            if (PacketSent != null)
-                PacketSent(this, new PacketSentEventArgs(packet));
         }
 
+        /// <summary>
+        /// Sends the frame on this engine's bus; StandardId is 0 for an extended-ID frame.
+        /// </summary>
         public void Send(CANPacket p)
         {
-            
+            if (p.StandardId != 0)
+                this.Send(p.StandardId, p.Payload);
+            else
+                this.Send(p.ExtendedId, p.Payload);
         }
 
         /// <summary>

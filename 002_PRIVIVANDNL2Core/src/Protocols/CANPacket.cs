@@ -120,7 +120,7 @@ namespace PRIVIVAN.DNL2.Core.Protocols
         {
             byte[] buff = new byte[5 + data.Length];
             buff[0] = (byte)(standardId >> 3);
-            buff[1] = (byte)((standardId & 0xE0));
+            buff[1] = (byte)((standardId & 0x7) << 5);
             buff[2] = 0x00;
             buff[3] = 0x00;
             buff[4] = 0x08;
@@ -133,7 +133,7 @@ namespace PRIVIVAN.DNL2.Core.Protocols
         {
             byte[] buff = new byte[5 + data.Length];
             buff[0] = (byte)((extendedId & 0x1FE00000) >> 21);
-            buff[1] = (byte)((extendedId & 0x1C0000) >> 13 | 0x03);
+            buff[1] = (byte)((extendedId & 0x1C0000) >> 13 | (extendedId & 0x30000) >> 16 | 0x08);
             buff[2] = (byte)((extendedId & 0xFF00) >> 8);
             buff[3] = (byte)(extendedId & 0xFF);
             // The DLC byte is fixed at 8 whatever the data length.
@@ -150,7 +150,7 @@ namespace PRIVIVAN.DNL2.Core.Protocols
                 builder.Append(elem.ToString("X2") + " ");
 
             return (this._standardId >> 3).ToString("X2") +
-                " " + (this._standardId & 0xE0).ToString("X2") + " 00 00 " + builder.ToString();
+                " " + ((this._standardId & 0x7) << 5).ToString("X2") + " 00 00 " + builder.ToString();
         }
 
     }

@@ -135,9 +135,8 @@ namespace PRIVIVAN.DNL2.Core.Protocols.Iso14229
             CANPacket canPacket = e.Data as CANPacket;
 
             Iso14229Packet packet = null;
-            // Frames from any other ID return early. Note that this test also compares the payload
-            // length plus 5 with the target ID.
-            if (canPacket.StandardId != _targetAddress && (5 + e.Data.Payload.Length) != _targetAddress)
+            // Frames whose 11-bit or 29-bit id is not the target address return early.
+            if (canPacket.StandardId != _targetAddress && canPacket.ExtendedId != _targetAddress)
                 return;
 
             if (canPacket.StandardId == _targetAddress)

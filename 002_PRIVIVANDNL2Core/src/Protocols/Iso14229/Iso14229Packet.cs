@@ -19,11 +19,11 @@ namespace PRIVIVAN.DNL2.Core.Protocols.Iso14229
         }
 
         /// <summary>
-        /// Both default address fields end up as 0.
+        /// Defaults: 11-bit normal addressing, both addresses 0.
         /// </summary>
         static Iso14229Packet()
         {
-            _defaultSource = 0x01;
+            _defaultAddressFormat = (AddressFormat)0x01;
             _defaultSource = 0x00;
             _defaultTarget = 0x00;
         }

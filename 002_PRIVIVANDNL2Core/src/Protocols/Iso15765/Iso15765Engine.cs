@@ -417,10 +417,10 @@ namespace PRIVIVAN.DNL2.Core.Protocols.Iso15765
                                     copyCnt = i < 7 ? i : 7;
                                     
                                     base.Send(source, buffer);
-                                    // Each following frame is marked 0x20; the low nibble is not
-                                    // changed here, so every consecutive frame keeps sequence 0.
-                                    buffer[0] = 0x20;
+                                    // Each following frame is marked 0x2n, n the sequence number 1..15, 0, 1...
+                                    buffer[0] = (byte)(0x20 | ((x + 1) & 0x0F));
                                 }
+                                return;
                             }
                             else
                                 packet.Payload.CopyTo(buffer, 3);
@@ -471,8 +471,9 @@ namespace PRIVIVAN.DNL2.Core.Protocols.Iso15765
                                     copyCnt = i < 7 ? i : 7;
 
                                     base.Send(packet.Source, buffer);
-                                    buffer[0] = 0x20;
+                                    buffer[0] = (byte)(0x20 | ((x + 1) & 0x0F));
                                 }
+                                return;
                             }
                             else
                                 packet.Payload.CopyTo(buffer, 3);

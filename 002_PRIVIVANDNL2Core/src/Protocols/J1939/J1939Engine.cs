@@ -738,7 +738,7 @@ namespace PRIVIVAN.DNL2.Core.Protocols.J1939
         /// </summary>
         public byte EDP
         {
-            get { return (byte)((_pgn & 0x10000) >> 1); }
+            get { return (byte)((_pgn & 0x20000) >> 17); }
         }
 
         /// <summary>
@@ -746,7 +746,7 @@ namespace PRIVIVAN.DNL2.Core.Protocols.J1939
         /// </summary>
         public byte DP
         {
-            get { return (byte)(_pgn & 0x10000); }
+            get { return (byte)((_pgn & 0x10000) >> 16); }
         }
 
         /// <summary>

@@ -298,6 +298,7 @@ namespace PRIVIVAN.DNL2.Core.Protocols.J1939
     internal class J1939TransportSend : J1939TransportTransaction
     {
         private J1939Packet outPkt;
+        private int outPgn;
         private J1939Engine.PGNListenerDelegate delCM;
 
         public J1939TransportSend(J1939Engine protocol, J1939Packet sendPkt)
@@ -333,7 +334,8 @@ namespace PRIVIVAN.DNL2.Core.Protocols.J1939
             ctrlPkt.Payload[6] = (byte)((outPkt.PGN & 0xFF00) >> 8); // PGN Number in Intel (LSB) format (byte 1)
             ctrlPkt.Payload[7] = (byte)((outPkt.PGN & 0xFF0000) >> 16); // PGN Number in Intel (LSB) format (byte 2)
 
-            // Now change the sending PGN on the packet
+            // Now change the sending PGN on the packet; the abort still names the announced one.
+            outPgn = outPkt.PGN;
             outPkt.PGN = 0xEB00 | outPkt.PS;
             
             // Destination 0xFF means broadcast: no handshake takes place, and the timer only paces
@@ -417,7 +419,7 @@ namespace PRIVIVAN.DNL2.Core.Protocols.J1939
         private void sendAbort(byte abortReason)
         {
             J1939TransportAbortPacket abortPkt = new J1939TransportAbortPacket(protObj.ClaimedAddress, 
-                outPkt.PS, outPkt.PGN, abortReason);
+                outPkt.PS, outPgn, abortReason);
             protObj.PgnUnListen(0xEC00 | outPkt.SA, delCM);
             protObj.send(abortPkt);
             protObj.transportMgr.Transport_Completed(this);

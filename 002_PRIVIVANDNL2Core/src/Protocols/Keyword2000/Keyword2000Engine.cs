@@ -159,11 +159,11 @@ namespace PRIVIVAN.DNL2.Core.Protocols.Keyword2000
                                 this._advanceEvent.WaitOne();
                                 this._advanceEvent.Reset();
                             }
-                            else if (k.Service == Service.NegativeAcknowlege && k.Payload[1] == ((byte)this._serviceToWaitFor - 0x40))
+                            else if (k.Service == Service.NegativeAcknowlege && k.Payload[0] == ((byte)this._serviceToWaitFor - 0x40))
                             {
                                 // We received a NACK to the response of the requested service...
                                 this._waitPacketReceived = k;
-                                // A negative acknowledge is matched when Payload[1] equals the
+                                // A negative acknowledge is matched when Payload[0] equals the
                                 // original request service.
                                 this._serviceWait.Set();
 
@@ -262,7 +262,7 @@ namespace PRIVIVAN.DNL2.Core.Protocols.Keyword2000
                             // 0x78 (OperationPending) means the target is still working. Each
                             // further wait gets the full timeout, and a timeout here throws
                             // without retrying.
-                            if (this._waitPacketReceived.Payload[2] == 0x78)   // Do we need to wait for the ECM?
+                            if (this._waitPacketReceived.Payload[1] == 0x78)   // Do we need to wait for the ECM?
                             {
                                 while (true)
                                 {
@@ -270,7 +270,7 @@ namespace PRIVIVAN.DNL2.Core.Protocols.Keyword2000
                                     _advanceEvent.Set();
                                     if (_serviceWait.WaitOne(timeout))
                                     {
-                                        if (_waitPacketReceived.Service == Service.NegativeAcknowlege && this._waitPacketReceived.Payload[2] == 0x78)   // Do we need to wait for the ECM?
+                                        if (_waitPacketReceived.Service == Service.NegativeAcknowlege && this._waitPacketReceived.Payload[1] == 0x78)   // Do we need to wait for the ECM?
                                         { 
 
                                         }

@@ -175,6 +175,7 @@ namespace PRIVIVAN.DNL2.Core.Protocols.MSE
 
             _data = new Byte[length];
             Array.Copy(data, startIndex, _data, 0, length);
+            _service = data[0];
         }
 
         private static MessageFormat _defaultAddressFormat;
