@@ -549,28 +549,29 @@ namespace PRIVIVAN.DNL2.Core.Devices
                     this._clearDataBuffer = false;
                 }
 
-                while (this._endPoint != null)
+                EndPoint endPoint = this._endPoint;
+                while (endPoint != null)
                 {
                     if (this._pendingHeader == null)
                     {
-                        if (this._endPoint.BytesAvailable < 4)
+                        if (endPoint.BytesAvailable < 4)
                             return null;
 
-                        byte[] first = this._endPoint.Receive(1, 0);
+                        byte[] first = endPoint.Receive(1, 0);
                         if ((first[0] & 0xF0) != 0xF0)
                             continue;
 
                         byte[] headerBytes = new byte[4];
                         headerBytes[0] = first[0];
-                        Array.Copy(this._endPoint.Receive(3, 0), 0, headerBytes, 1, 3);
+                        Array.Copy(endPoint.Receive(3, 0), 0, headerBytes, 1, 3);
                         this._pendingHeader = new SLDeviceData.SLDeviceDataHeader(headerBytes);
                     }
 
                     // The body is followed by the two CRC bytes.
-                    if (this._endPoint.BytesAvailable < this._pendingHeader.BodyLength + 2)
+                    if (endPoint.BytesAvailable < this._pendingHeader.BodyLength + 2)
                         return null;
 
-                    byte[] body = this._endPoint.Receive(this._pendingHeader.BodyLength + 2, 0);
+                    byte[] body = endPoint.Receive(this._pendingHeader.BodyLength + 2, 0);
                     SLDeviceData.SLDeviceDataHeader header = this._pendingHeader;
                     this._pendingHeader = null;
 
@@ -596,12 +597,20 @@ namespace PRIVIVAN.DNL2.Core.Devices
         {
             lock (this._dispatchLock)
             {
-                IPacket packet;
-                while ((packet = this.Receive()) != null)
+                try
                 {
-                    Log.GetComLog().Log(LogLevel.Trace, () => "EndPoint Rx: " + Utility.ToHexString(packet.Packet));
-                    this.ReleaseBlockedSend((SLDeviceData)packet);
-                    this.OnDataReceived(this, new PacketReceivedEventArgs(packet));
+                    IPacket packet;
+                    while ((packet = this.Receive()) != null)
+                    {
+                        Log.GetComLog().Log(LogLevel.Trace, () => "EndPoint Rx: " + Utility.ToHexString(packet.Packet));
+                        this.ReleaseBlockedSend((SLDeviceData)packet);
+                        this.OnDataReceived(this, new PacketReceivedEventArgs(packet));
+                    }
+                }
+                catch (Exception ex)
+                {
+                    // Runs on a pool thread: an escaping exception would end the process.
+                    Log.GetComLog().Error("Error parsing device data: " + ex.Message);
                 }
             }
         }
