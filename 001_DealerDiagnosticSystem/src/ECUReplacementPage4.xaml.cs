@@ -6,7 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
-using Logging;
+using static DealerDiagnosticSystem.Logging;
 using DealerDiagnosticSystem.UI.Windows;
 
 namespace DealerDiagnosticSystem

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using DealerDiagnosticSystem.UI.Windows;
-using DealerDiagnosticSystem.Logging;
+using static DealerDiagnosticSystem.Logging;
 using DealerDiagnosticSystem.Models.ECU;
 using System.Threading;
 

@@ -9,7 +9,7 @@ using DealerDiagnosticSystem.Models.ECU;
 using PRIVIVAN.DNL2.Core.Protocols;
 using PRIVIVAN.DNL2.Core.Protocols.Iso14229;
 
-using Logging;
+using static DealerDiagnosticSystem.Logging;
 
 namespace DealerDiagnosticSystem
 {

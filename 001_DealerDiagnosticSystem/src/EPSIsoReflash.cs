@@ -3,7 +3,7 @@ using PRIVIVAN.DNL2.Core.Protocols.Iso14229;
 using System.Threading;
 using System.IO;
 using DealerDiagnosticSystem.Models.ECU;
-using Logging;
+using static DealerDiagnosticSystem.Logging;
 using PRIVIVAN.DNL2.Core.Protocols;
 
 namespace DealerDiagnosticSystem

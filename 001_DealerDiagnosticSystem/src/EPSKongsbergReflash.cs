@@ -3,7 +3,6 @@
 using System;
 using System.Threading;
 using DealerDiagnosticSystem.Models.ECU;
-using Logging;
 using System.IO;
 using PRIVIVAN.DNL2.Core;
 using PRIVIVAN.DNL2.Core.Protocols.Iso14229;
@@ -13,6 +12,7 @@ using DealerDiagnosticSystem;
 
 namespace DealerDiagnosticSystem
 {
+    using static DealerDiagnosticSystem.Logging;
 	public class EPSKongsbergReflash : ReflashBase
     {
 		#region private fields

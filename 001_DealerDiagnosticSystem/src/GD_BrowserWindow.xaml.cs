@@ -1,6 +1,6 @@
 using System;
 using System.Windows;
-using DealerDiagnosticSystem.Logging;
+using static DealerDiagnosticSystem.Logging;
 using mkLibrary.ThemeSelector;
 
 

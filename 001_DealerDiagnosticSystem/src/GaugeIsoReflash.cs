@@ -4,7 +4,7 @@ using System.Threading;
 
 using PRIVIVAN.DNL2.Core.Protocols.Iso14229;
 
-using Logging;
+using static DealerDiagnosticSystem.Logging;
 
 using DealerDiagnosticSystem.Models.ECU;
 

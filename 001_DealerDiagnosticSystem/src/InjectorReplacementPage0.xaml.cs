@@ -1,6 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
-using DealerDiagnosticSystem.Logging;
+using static DealerDiagnosticSystem.Logging;
 
 namespace DealerDiagnosticSystem
 {

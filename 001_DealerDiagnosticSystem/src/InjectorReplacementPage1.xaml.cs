@@ -1,7 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using DealerDiagnosticSystem.UI.Windows;
-using DealerDiagnosticSystem.Logging;
+using static DealerDiagnosticSystem.Logging;
 
 namespace DealerDiagnosticSystem
 {

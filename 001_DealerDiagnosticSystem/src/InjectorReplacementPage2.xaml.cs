@@ -5,7 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using DealerDiagnosticSystem.UI.Windows;
-using DealerDiagnosticSystem.Logging;
+using static DealerDiagnosticSystem.Logging;
 
 namespace DealerDiagnosticSystem
 {
@@ -102,7 +102,7 @@ namespace DealerDiagnosticSystem
             {
                 string s = "Error, InjectorGroupForVehicleId(" + App.TheTool.CurrentVehicleId + ") returned " + igData.Count + " records.";
                 Log.Debug(s);
-                Logging.Logging.SubmitLogDir(s);
+                Logging.SubmitLogDir(s);
                 PRIVIVANMessageBox.Show(DealerDiagnosticSystem.Properties.Resources.DataErrorNoInjectorDefinedForThisVehicle, PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok);
                 return;
             }
@@ -112,7 +112,7 @@ namespace DealerDiagnosticSystem
                 // Columns 0 to 12 are read below, so a shorter row stops the write.
                 if (row.Length < 13)
                 {
-                    Logging.Logging.SubmitLogDir("Error, InjectorGroupForVehicleId(" + App.TheTool.CurrentVehicleId + ") injectorgroup.length=" + row.Length);
+                    Logging.SubmitLogDir("Error, InjectorGroupForVehicleId(" + App.TheTool.CurrentVehicleId + ") injectorgroup.length=" + row.Length);
                     PRIVIVANMessageBox.Show(DealerDiagnosticSystem.Properties.Resources.DataErrorNoInjectorDefinedForThisVehicle, PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok);
                     return;
                 }
@@ -218,7 +218,7 @@ namespace DealerDiagnosticSystem
                 {
                     string s = "Error, part_number " + partNumber + " not in group " + injectorGroup;
                     Log.Debug(s);
-                    Logging.Logging.SubmitLogDir(s);
+                    Logging.SubmitLogDir(s);
                     PRIVIVANMessageBox.Show(DealerDiagnosticSystem.Properties.Resources.InjectorReplacementInvalid,
                         PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok);
                     return;
@@ -253,7 +253,7 @@ namespace DealerDiagnosticSystem
                     object[] row = igData[0];
                     if (row.Length < 13)
                     {
-                        Logging.Logging.SubmitLogDir("Error, InjectorGroupForVehicleId(" + App.TheTool.CurrentVehicleId + ") injectorgroup.length=" + row.Length);
+                        Logging.SubmitLogDir("Error, InjectorGroupForVehicleId(" + App.TheTool.CurrentVehicleId + ") injectorgroup.length=" + row.Length);
                         PRIVIVANMessageBox.Show(DealerDiagnosticSystem.Properties.Resources.DataErrorNoInjectorDefinedForThisVehicle, PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok);
                         return;
                     }

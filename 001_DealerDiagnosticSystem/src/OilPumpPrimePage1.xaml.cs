@@ -3,7 +3,7 @@ using System.Windows.Controls;
 
 using DealerDiagnosticSystem.Models.ECU;
 
-using Logging;
+using static DealerDiagnosticSystem.Logging;
 
 namespace DealerDiagnosticSystem
 {

@@ -13,7 +13,7 @@ using System.Windows.Input;
 using System.Windows.Media.Animation;
 using DealerDiagnosticSystem.Models.ECU;
 using DealerDiagnosticSystem.UI.Windows;
-using Logging;
+using static DealerDiagnosticSystem.Logging;
 using DealerDiagnosticSystem.Properties;
 using System.Xml.Serialization;
 

@@ -20,7 +20,7 @@ using DealerDiagnosticSystem.Models.Vehicle;
 using DealerDiagnosticSystem.UI;
 using DealerDiagnosticSystem.UI.Windows;
 using Newtonsoft.Json;
-using Log = DealerDiagnosticSystem.Logging.Log;
+using static DealerDiagnosticSystem.Logging;
 
 namespace DealerDiagnosticSystem
 {

@@ -4,7 +4,7 @@ using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using Logging;
+using static DealerDiagnosticSystem.Logging;
 using System.Windows.Navigation;
 using DealerDiagnosticSystem.UI.Windows;
 using mshtml;

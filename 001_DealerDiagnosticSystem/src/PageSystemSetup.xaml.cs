@@ -6,7 +6,6 @@ using System.Windows.Input;
 using System.Threading;
 using System.Management;
 using mkLibrary.ThemeSelector;
-using DealerDiagnosticSystem.Logging;
 using PRIVIVAN.DNL2.Core.Devices;
 using PRIVIVAN.DNL2.Core.EndPoints;
 using PRIVIVAN.DNL2.Core;
@@ -15,6 +14,7 @@ using Xceed.Wpf.Toolkit;
 
 namespace DealerDiagnosticSystem
 {
+    using static DealerDiagnosticSystem.Logging;
     /// <summary>
     /// Interaction logic for PageSystemSetup.xaml
     /// </summary>

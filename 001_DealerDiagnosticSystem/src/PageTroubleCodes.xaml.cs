@@ -2,7 +2,7 @@ using DealerDiagnosticSystem.Diagnostics;
 using DealerDiagnosticSystem.Models.ECU;
 using DealerDiagnosticSystem.Properties;
 using DealerDiagnosticSystem.UI.Windows;
-using Logging;
+using static DealerDiagnosticSystem.Logging;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -6,7 +6,7 @@ using System.Text;
 using System.Threading;
 using DealerDiagnosticSystem.Models.ECU;
 using PRIVIVAN.DNL2.Core.Protocols.Iso15765;
-using Logging;
+using static DealerDiagnosticSystem.Logging;
 
 namespace DealerDiagnosticSystem
 {

@@ -6,7 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.IO;
 using Newtonsoft.Json;
-using Logging;
+using static DealerDiagnosticSystem.Logging;
 using System.Xml.Linq;
 using DealerDiagnosticSystem.UI.Windows;
 using Microsoft.Reporting.WinForms;

@@ -4,7 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 
 using DealerDiagnosticSystem.Models.ECU;
-using Logging;
+using static DealerDiagnosticSystem.Logging;
 
 namespace DealerDiagnosticSystem
 {

@@ -8,7 +8,7 @@ using System.Management;
 using System.Security.Cryptography;
 using System.Reflection;
 
-using DealerDiagnosticSystem.Logging;
+using static DealerDiagnosticSystem.Logging;
 
 using Microsoft.Win32;
 using System.Runtime.Serialization;

@@ -3,7 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using mkLibrary.ThemeSelector;
 using System.Threading;
-using DealerDiagnosticSystem.Logging;
+using static DealerDiagnosticSystem.Logging;
 using DealerDiagnosticSystem.Models;
 using DealerDiagnosticSystem.Models.ECU;
 using DealerDiagnosticSystem.UI.Windows;

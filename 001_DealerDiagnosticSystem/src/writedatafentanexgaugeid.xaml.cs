@@ -9,7 +9,6 @@ using System.Windows.Media.Animation;
 using System.Text;
 using DealerDiagnosticSystem.Models.ECU;
 using mkLibrary.ThemeSelector;
-using Logging;
 using DealerDiagnosticSystem.ExtensionMethods;
 using DealerDiagnosticSystem.Models;
 using DealerDiagnosticSystem.UI.Windows;
@@ -19,6 +18,7 @@ using DealerDiagnosticSystem.Properties;
 
 namespace DealerDiagnosticSystem
 {
+    using static DealerDiagnosticSystem.Logging;
     /// <summary>
     /// Read Data procedure content for Fentanex Gauge system.
     /// </summary> 

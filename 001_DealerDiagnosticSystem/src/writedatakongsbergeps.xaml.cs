@@ -6,7 +6,7 @@ using System.Windows.Media.Animation;
 using DealerDiagnosticSystem.Models.ECU;
 using DealerDiagnosticSystem.UI.Windows;
 using PRIVIVAN.DNL2.Core.Protocols.Iso14229;
-using Logging;
+using static DealerDiagnosticSystem.Logging;
 using mkLibrary.ThemeSelector;
 
 namespace DealerDiagnosticSystem

@@ -4,7 +4,7 @@ using PRIVIVAN.DNL2.Core.Protocols;
 using System.IO;
 using System.Timers;
 using DealerDiagnosticSystem.Models.ECU;
-using Logging;
+using static DealerDiagnosticSystem.Logging;
 
 
 namespace DealerDiagnosticSystem.Model.ECU

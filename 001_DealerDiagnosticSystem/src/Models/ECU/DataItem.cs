@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using DealerDiagnosticSystem.Logging;
+using static DealerDiagnosticSystem.Logging;
 using System.ComponentModel;
 
 namespace DealerDiagnosticSystem.Models.ECU

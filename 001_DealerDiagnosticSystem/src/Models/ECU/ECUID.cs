@@ -6,7 +6,7 @@ using System.Reflection;
 using System.Text;
 using System.Collections.Generic;
 using System.Threading;
-using Logging = DealerDiagnosticSystem.Logging.DealerDiagnosticSystemLogger;
+using Logging = DealerDiagnosticSystem.Logging;
 using PRIVIVAN.DNL2.Core.Protocols.J1939;
 using PRIVIVAN.DNL2.Core.Protocols.Keyword2000;
 using System.Diagnostics;

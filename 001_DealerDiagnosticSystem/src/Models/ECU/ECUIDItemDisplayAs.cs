@@ -7,7 +7,6 @@ using PRIVIVAN.DNL2.Core;
 using PRIVIVAN.DNL2.Core.Protocols;
 using PRIVIVAN.DNL2.Core.Protocols.Iso14229;
 using PRIVIVAN.DNL2.Core.Protocols.Iso15765;
-using Logging;
 using System.Runtime.CompilerServices;
 using DealerDiagnosticSystem.Properties;
 using System.Threading;
@@ -15,6 +14,7 @@ using System.Threading;
 
 namespace DealerDiagnosticSystem.Models.ECU
 {
+    using static DealerDiagnosticSystem.Logging;
     /// <summary>
     /// This class holds all the handler functions for DIDs.
     /// </summary>

@@ -5,10 +5,10 @@ using System.Collections.Generic;
 using PRIVIVAN.DNL2.Core;
 using PRIVIVAN.DNL2.Core.Protocols;
 using PRIVIVAN.DNL2.Core.Protocols.Iso14229;
-using DealerDiagnosticSystem.Logging;
 
 namespace DealerDiagnosticSystem.Models.ECU
 {
+    using static DealerDiagnosticSystem.Logging;
     /// <summary>
     /// EPS Gen 1 Globe ECU
     /// </summary>

@@ -9,13 +9,12 @@ using PRIVIVAN.DNL2.Core;
 using PRIVIVAN.DNL2.Core.Protocols;
 using PRIVIVAN.DNL2.Core.Protocols.Iso14229;
 
-using Logging;
-using log = Logging.Log;
 using NLog;
 using Newtonsoft.Json.Linq;
 
 namespace DealerDiagnosticSystem.Models.ECU
 {
+    using static DealerDiagnosticSystem.Logging;
     /// <summary>
     /// Kongsberg gen5 ECU helper functions.
     /// </summary>
@@ -243,7 +242,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             }
             catch (Exception ex)
             {
-                log.ErrorException("Error in IdentityVerified() ISO Gen5.", ex);
+                Log.ErrorException("Error in IdentityVerified() ISO Gen5.", ex);
                 this._identityVerified = false;
             }
 

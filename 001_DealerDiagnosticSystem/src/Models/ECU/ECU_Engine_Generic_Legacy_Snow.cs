@@ -11,8 +11,7 @@ using System.Windows.Controls;
 using PRIVIVAN.DNL2.Core;
 using PRIVIVAN.DNL2.Core.Protocols.Keyword2000;
 using Service = PRIVIVAN.DNL2.Core.Protocols.Keyword2000.Service;
-using Logging = DealerDiagnosticSystem.Classes.Logging;
-using LoggingLevel = DealerDiagnosticSystem.Classes.LoggingLevel;
+using Logging = DealerDiagnosticSystem.Logging;
 
 namespace DealerDiagnosticSystem.Models.ECU
 {

@@ -5,10 +5,10 @@ using System.Threading;
 using PRIVIVAN.DNL2.Core;
 using PRIVIVAN.DNL2.Core.Protocols;
 using PRIVIVAN.DNL2.Core.Protocols.Iso14229;
-using Logging;
 
 namespace DealerDiagnosticSystem.Models.ECU
 {
+    using static DealerDiagnosticSystem.Logging;
     public class ECU_Engine_Melvirix_Snow : ECUBase
     {
         /// <summary>

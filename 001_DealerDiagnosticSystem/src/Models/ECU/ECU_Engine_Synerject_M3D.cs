@@ -10,10 +10,10 @@ using PRIVIVAN.DNL2.Core.Protocols;
 using PRIVIVAN.DNL2.Core.Protocols.J1939;
 using PRIVIVAN.DNL2.Core.Protocols.Iso15765;
 using DealerDiagnosticSystem.Models;
-using Logging;
 
 namespace DealerDiagnosticSystem.Models.ECU
 {
+    using static DealerDiagnosticSystem.Logging;
     /// <summary>
     /// Engine controller on ISO 15765 over CAN. The write operations (VIN, model number, PIN) each
     /// start a diagnostic session and unlock their own security level before writing.

@@ -1,4 +1,3 @@
-using DealerDiagnosticSystem.Logging;
 using PRIVIVAN.DNL2.Core;
 using PRIVIVAN.DNL2.Core.Protocols;
 using PRIVIVAN.DNL2.Core.Protocols.Iso15765;
@@ -7,6 +6,7 @@ using System.Collections.Generic;
 using System.Threading;
 namespace DealerDiagnosticSystem.Models.ECU
 {
+    using static DealerDiagnosticSystem.Logging;
     public class ECU_Gauge_Medallion_Legacy : ECUBase, IDisposable
     {
         public const int numRetries = 0;

@@ -5,7 +5,7 @@ using System.Threading;
 using PRIVIVAN.DNL2.Core;
 using PRIVIVAN.DNL2.Core.Protocols;
 using PRIVIVAN.DNL2.Core.Protocols.Iso14229;
-using Logging;
+using static DealerDiagnosticSystem.Logging;
 
 namespace DealerDiagnosticSystem.Models.ECU
 {

@@ -6,10 +6,10 @@ using System.Threading;
 using PRIVIVAN.DNL2.Core;
 using PRIVIVAN.DNL2.Core.Protocols;
 using PRIVIVAN.DNL2.Core.Protocols.Iso14229;
-using Logging;
 
 namespace DealerDiagnosticSystem.Models.ECU
 {
+    using static DealerDiagnosticSystem.Logging;
    /// <summary>
    /// Gauge controller for the Medallion Powersports cluster, driven over ISO 14229 on bus 0. It
    /// identifies itself through the local ID block, reads the odometer from three redundant EPROM

@@ -6,7 +6,7 @@ using PRIVIVAN.DNL2.Core;
 using PRIVIVAN.DNL2.Core.Protocols;
 using PRIVIVAN.DNL2.Core.Protocols.J1939;
 using PRIVIVAN.DNL2.Core.Protocols.Iso14229;
-using Logging = NLog;
+using Logging = DealerDiagnosticSystem.Logging;
 
 namespace DealerDiagnosticSystem.Models.ECU
 {

@@ -1,7 +1,7 @@
 using System;
 using Microsoft.Win32;
 using Visiblox.Charts;
-using Logging;
+using static DealerDiagnosticSystem.Logging;
 using PRIVIVAN.DNL2.Core.Protocols.J1939;
 using PRIVIVAN.DNL2.Core.Protocols;
 

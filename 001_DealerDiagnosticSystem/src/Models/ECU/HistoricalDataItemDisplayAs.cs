@@ -1,6 +1,6 @@
 using System;
 using PRIVIVAN.DNL2.Core;
-using Logging = DealerDiagnosticSystem.Classes.Logging;
+using Logging = DealerDiagnosticSystem.Logging;
 
 namespace DealerDiagnosticSystem.Models.ECU
 {
@@ -133,11 +133,11 @@ namespace DealerDiagnosticSystem.Models.ECU
         // and the second message is the one logged.
         if (value != null)
         {
-          DealerDiagnosticSystem.Classes.Logging.Log.ErrorException("Error getting data item " + value.ToString(), ex);
+          DealerDiagnosticSystem.Logging.Log.ErrorException("Error getting data item " + value.ToString(), ex);
         }
         else
         {
-          DealerDiagnosticSystem.Classes.Logging.Log.ErrorException("Error getting data item, RequestHistoricalDataItem returned null", ex);
+          DealerDiagnosticSystem.Logging.Log.ErrorException("Error getting data item, RequestHistoricalDataItem returned null", ex);
         }
       }
       // A missing reply becomes a TimeoutException only when throwException is set; otherwise the

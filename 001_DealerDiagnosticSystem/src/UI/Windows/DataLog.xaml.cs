@@ -13,7 +13,7 @@ using System.Windows.Threading;
 using DealerDiagnosticSystem.Models;
 using DealerDiagnosticSystem.Models.ECU;
 using NLog;
-using Logging;
+using static DealerDiagnosticSystem.Logging;
 using Visiblox.Charts;
 using System.ComponentModel;
 using Microsoft.Win32;
