@@ -60,7 +60,7 @@ namespace DealerDiagnosticSystem
 		private string _sessionguid="";
 		public PageECUUpdate()
 		{
-			DealerDiagnosticSystem.mkLibrary.ThemeSelector.MkThemeSelector.SelectTheme(this);
+			mkLibrary.ThemeSelector.MkThemeSelector.SelectTheme(this);
 			InitializeComponent();
 			SetProgress += new SetProgressDel(ReflashProgress);
 			_ecuUpdateReflashPage = new ECUUpdateReflashPage0(this);
