@@ -286,13 +286,11 @@ namespace PRIVIVAN.Data
             else
             {
                 //Query for the description by ECU
-                string command2 = "SELECT '" + lang + "'.Description, TroubleCodes.DescriptionTag FROM TroubleCodes INNER JOIN ECUsMapToTroubleCodes ON (TroubleCodes.Id = ECUsMapToTroubleCodes.TroubleCodesId) LEFT JOIN '" + lang + "' ON TroubleCodes.DescriptionTag = '" + lang + "'.Tag WHERE ECUsMapToTroubleCodes.ECUId = '" + ecuid.ToString() + "' AND TroubleCodes.Code = '" + EscapeSql(dtc) + "' LIMIT 1";
+                string command2 = "SELECT '" + lang + "'.Description, TroubleCodes.DescriptionTag FROM TroubleCodes INNER JOIN ECUsMapToTroubleCodes ON (TroubleCodes.Id = ECUsMapToTroubleCodes.TroubleCodesId) LEFT JOIN '" + lang + "' ON TroubleCodes.DescriptionTag = '" + lang + "'.Tag WHERE ECUsMapToTroubleCodes.ECUId = '" + ecuid.ToString() + "' AND TroubleCodes.CodeID = '" + EscapeSql(dtc) + "' LIMIT 1";
                 var data2 = Query(command2);
                 if (data2.Count == 1)
                 {
-                    // Column 0 here is the description already joined from the language table, and
-                    // it is passed on as both tag and fallback.
-                    var Tag = data2[0][0].ToString();
+                    var Tag = data2[0][1].ToString();
                     returnval = GetDescriptionByTagName(Tag, Tag);
                 }
             }
@@ -1773,9 +1771,9 @@ namespace PRIVIVAN.Data
 
                 if (dataf.Count > 0)
                 {
-                    // A localized document with document_index 1 replaces slot 0. Any other index
-                    // goes to slot 1.
-                    if (dataf[0][2].ToString().Equals("1"))
+                    // A localized document with document_index 1 replaces slot 0 (appended when no
+                    // English document exists). Any other index goes to slot 1.
+                    if (result.Count > 0 && dataf[0][2].ToString().Equals("1"))
                         result[0] = dataf[0][1].ToString();
                     else
                     {
@@ -1810,7 +1808,7 @@ namespace PRIVIVAN.Data
                 if (datarus.Count > 0)
                 {
                     // Uses the same slot rules as the French branch.
-                    if (datarus[0][2].ToString().Equals("1"))
+                    if (result.Count > 0 && datarus[0][2].ToString().Equals("1"))
                         result[0] = datarus[0][1].ToString();
                     else
                     {

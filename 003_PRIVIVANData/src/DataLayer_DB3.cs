@@ -216,9 +216,7 @@ namespace PRIVIVAN.Data
             string res = null;
 
             string language = GetLanguageTableName();
-            // The first attempt matches the vehicle-specific detail on TroubleCodes.CodeId. The
-            // fallback below matches on Code, so the same dtc string is compared against two
-            // different columns.
+            // The first attempt matches the vehicle-specific detail on TroubleCodes.CodeId.
             string sql = "SELECT TroubleCodesDetails.DescriptionTag FROM TroubleCodesDetails JOIN TroubleCodes ON (TroubleCodes.Id=TroubleCodesDetails.TroubleCodesId) WHERE TroubleCodes.CodeId='" + EscapeSql(dtc) + "' AND TroubleCodesDetails.Id IN (SELECT TroubleCodesDetailsId FROM VehiclesMapToTroubleCodesDetails WHERE VehiclesId=" + vehicleid + ") LIMIT 1";
 
             List<Object[]> rows;
@@ -230,17 +228,13 @@ namespace PRIVIVAN.Data
             }
             else
             {
-                // Fallback used when the vehicle has no detail row. It matches on
-                // TroubleCodes.Code instead of CodeId and is limited to codes mapped to the ECU.
-                // The localized description found here is itself passed as the tag to
-                // GetDescriptionByTagName. When no language row has that text as its tag, the text
-                // comes back unchanged. When the description is empty, the tag lookup uses an
-                // empty string.
-                sql = "SELECT '" + language + "'.Description, TroubleCodes.DescriptionTag FROM TroubleCodes INNER JOIN ECUsMapToTroubleCodes ON (TroubleCodes.Id = ECUsMapToTroubleCodes.TroubleCodesId) LEFT JOIN '" + language + "' ON TroubleCodes.DescriptionTag = '" + language + "'.Tag WHERE ECUsMapToTroubleCodes.ECUId = '" + ecuid.ToString() + "' AND TroubleCodes.Code = '" + EscapeSql(dtc) + "' LIMIT 1";
+                // Fallback used when the vehicle has no detail row: the code's own description
+                // tag, limited to codes mapped to the ECU.
+                sql = "SELECT '" + language + "'.Description, TroubleCodes.DescriptionTag FROM TroubleCodes INNER JOIN ECUsMapToTroubleCodes ON (TroubleCodes.Id = ECUsMapToTroubleCodes.TroubleCodesId) LEFT JOIN '" + language + "' ON TroubleCodes.DescriptionTag = '" + language + "'.Tag WHERE ECUsMapToTroubleCodes.ECUId = '" + ecuid.ToString() + "' AND TroubleCodes.CodeID = '" + EscapeSql(dtc) + "' LIMIT 1";
                 rows = Query(sql);
                 if (rows.Count == 1)
                 {
-                    string tag = rows[0][0].ToString();
+                    string tag = rows[0][1].ToString();
                     res = GetDescriptionByTagName(tag, tag);
                 }
             }
@@ -1385,9 +1379,10 @@ namespace PRIVIVAN.Data
                 rows2 = Query(sql2);
                 if (rows2.Count > 0)
                 {
-                    // A localized document with index "1" replaces slot 0. Any other index goes to
-                    // slot 1, or is appended when only one English document exists.
-                    if (rows2[0][2].ToString().Equals("1"))
+                    // A localized document with index "1" replaces slot 0 (appended when no English
+                    // document exists). Any other index goes to slot 1, or is appended when only one
+                    // English document exists.
+                    if (res.Count > 0 && rows2[0][2].ToString().Equals("1"))
                         res[0] = rows2[0][1].ToString();
                     else
                     {
@@ -1417,7 +1412,7 @@ namespace PRIVIVAN.Data
                 if (rows3.Count > 0)
                 {
                     // Russian documents follow the same slot rules as the French ones.
-                    if (rows3[0][2].ToString().Equals("1"))
+                    if (res.Count > 0 && rows3[0][2].ToString().Equals("1"))
                         res[0] = rows3[0][1].ToString();
                     else
                     {

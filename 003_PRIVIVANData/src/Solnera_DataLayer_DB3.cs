@@ -284,15 +284,12 @@ public class Solnera_DataLayer_DB3 : DataLayer
             }
             else
             {
-                // This fallback passes the joined Description, not the tag, to
-                // GetDescriptionByTagName, so the text is looked up a second time as a tag and is
-                // returned unchanged when no such tag exists.
-                query_str = "SELECT '" + langtable + "'.Description, TroubleCodes.DescriptionTag FROM TroubleCodes INNER JOIN ECUsMapToTroubleCodes ON (TroubleCodes.Id = ECUsMapToTroubleCodes.TroubleCodesId) LEFT JOIN '" + langtable + "' ON TroubleCodes.DescriptionTag = '" + langtable + "'.Tag WHERE ECUsMapToTroubleCodes.ECUId = '" + ecuid.ToString() + "' AND TroubleCodes.Code = '" + EscapeSql(dtc) + "' LIMIT 1";
+                query_str = "SELECT '" + langtable + "'.Description, TroubleCodes.DescriptionTag FROM TroubleCodes INNER JOIN ECUsMapToTroubleCodes ON (TroubleCodes.Id = ECUsMapToTroubleCodes.TroubleCodesId) LEFT JOIN '" + langtable + "' ON TroubleCodes.DescriptionTag = '" + langtable + "'.Tag WHERE ECUsMapToTroubleCodes.ECUId = '" + ecuid.ToString() + "' AND TroubleCodes.CodeID = '" + EscapeSql(dtc) + "' LIMIT 1";
                 results = Query(query_str);
 
                 if (results.Count == 1)
                 {
-                    string tag = results[0][0].ToString();
+                    string tag = results[0][1].ToString();
                     tc_descr = GetDescriptionByTagName(tag, tag);
                 }
             }
