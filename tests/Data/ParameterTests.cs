@@ -1,0 +1,83 @@
+using System.Collections;
+using Xunit;
+
+namespace Tests.Data
+{
+    public class ParameterTests
+    {
+        [Fact]
+        public void DataItemsForEcusFollowAccessLevelAndDefaultFlag()
+        {
+            using var db = new TestDatabase(TestDatabase.Sample);
+            var layer = db.Layer;
+
+            Assert.Equal(new[] { 10 }, layer.GetAllDataItemsForECUs(new ArrayList { 2, 3 }, 1));
+            Assert.Equal(new[] { 10, 11 }, layer.GetAllDataItemsForECUs(new ArrayList { 2, 3 }, 2).OrderBy(i => i));
+            Assert.Equal(new[] { 10 }, layer.GetDefaultDataItemsForECUs(new ArrayList { 2, 3 }, 2));
+            Assert.Empty(layer.GetAllDataItemsForECUs(new ArrayList(), 2));
+        }
+
+        [Fact]
+        public void DataItemRowsHaveTheShapeTheDescriptorsRead()
+        {
+            using var db = new TestDatabase(TestDatabase.Sample);
+            var layer = db.Layer;
+
+            var row = Assert.Single(layer.GetAllDataItems(2, 1));
+            Assert.Equal(22, row.Length);
+            Assert.Equal("Engine speed", row[0]);
+            Assert.Equal("10", row[1].ToString());
+            Assert.Equal(0.25, Convert.ToDouble(row[7]));
+            // Flags come back as 1, which DataItemsCollection's int.TryParse reads as true.
+            Assert.Equal("1", row[16].ToString());
+            Assert.Equal(row, layer.GetDataItem(10));
+            Assert.Null(layer.GetDataItem(12));   // AccessLevel 0
+            var items = layer.GetDataItems(new List<int> { 10, 12 });
+            Assert.Equal(2, items.Count);
+            Assert.Null(items[1]);
+        }
+
+        [Fact]
+        public void FieldsServiceLampAndIconOfADataItem()
+        {
+            using var db = new TestDatabase(TestDatabase.Sample);
+            var layer = db.Layer;
+
+            Assert.Equal("8", layer.GetFieldForDataItem("GaugeDivisions", 10));
+            Assert.Equal("8000", layer.GetFieldForDataItem("MaxValue", 10));
+            Assert.Equal("", layer.GetFieldForDataItem("Id FROM Vehicles --", 10));
+            Assert.Equal(11, layer.GetServiceLampDataItemId(3));
+            Assert.Equal("gauge.png", layer.GetECUIconFromDataItemId(11));
+        }
+
+        [Fact]
+        public void EnumsUnitsAndUnitConversion()
+        {
+            using var db = new TestDatabase(TestDatabase.Sample);
+            var layer = db.Layer;
+
+            Assert.Equal(new Dictionary<int, string> { { 0, "Off" }, { 1, "On" } }, layer.GetAllEnums(11));
+            var units = Assert.Single(layer.DataItemsMapToUnits(10));
+            Assert.Equal(new[] { "kPa", "psi" }, new[] { units[1], units[2] });
+            Assert.Equal(212m, layer.UnitConvert(100m, "c", "F"));
+            Assert.Equal(0m, layer.UnitConvert(1m, "C", "K"));
+        }
+
+        [Fact]
+        public void FreezeFrameAndHistoricalItems()
+        {
+            using var db = new TestDatabase(TestDatabase.Sample);
+            var layer = db.Layer;
+
+            var frame = Assert.Single(layer.GetAllFreezeFrameItems(2, 1));
+            Assert.Equal(19, frame.Length);
+            Assert.Equal("Engine speed", frame[0]);
+            Assert.Equal(new Dictionary<int, string> { { 1, "On" } }, layer.GetAllFreezeFrameEnums(20));
+
+            // Sorted by address, then byte offset.
+            var history = layer.GetAllHistoricalDataItems(2, 1);
+            Assert.Equal(new[] { "RPM", "HOURS" }, history.Select(r => r[2].ToString()));
+            Assert.Empty(layer.GetAllHistoricalDataItems(2, 0));
+        }
+    }
+}
