@@ -35,6 +35,9 @@ namespace Tests.Data
             var items = layer.GetDataItems(new List<int> { 10, 12 });
             Assert.Equal(2, items.Count);
             Assert.Null(items[1]);
+            // By address (the data log reader's lookup): the same row without Signed.
+            Assert.Equal(row.Take(21), Assert.Single(layer.GetDataItems(4096)));
+            Assert.Null(layer.GetDataItems(4098));   // only an AccessLevel 0 item there
         }
 
         [Fact]
