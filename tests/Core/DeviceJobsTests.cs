@@ -150,7 +150,7 @@ namespace Tests.Core
         }
 
         [Fact]
-        public void MseRequestAndInfo()
+        public void MseRequestPendingReplyAndInfo()
         {
             WithDevice(device =>
             {
@@ -159,6 +159,9 @@ namespace Tests.Core
 
                 MSEPacket reply = engine.SendAndWait(1000, 0, Mse.Service.ReadDataByLocalId, 0x01);
                 Assert.Equal(Mse.Service.ReadDataByLocalIdResponse, reply.Service);
+
+                MSEPacket routine = engine.SendAndWait(1000, 0, Mse.Service.StartRoutineByLocalId, 0x01);
+                Assert.Equal(Mse.Service.StartRoutineByLocalIdResponse, routine.Service);
 
                 MSEPacket info = engine.SendAndWait(1000, 0, (Mse.Service)0x4A);
                 Assert.Equal(new byte[] { 0x02, 0x10, 0x05 }, info.Payload.Skip(info.Payload.Length - 3));

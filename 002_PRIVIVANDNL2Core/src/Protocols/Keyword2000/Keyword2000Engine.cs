@@ -171,9 +171,10 @@ namespace PRIVIVAN.DNL2.Core.Protocols.Keyword2000
                                 this._advanceEvent.Reset();
                             }
 
-                            // Any packet received while a wait is armed clears it, matched or not.
-                            // Later packets are ignored until SendAndWait arms a new wait.
-                            this._serviceWait = null;
+                            // Any packet received while a wait is armed clears it, matched or not,
+                            // except a pending NACK (0x78): SendAndWait goes on waiting for the reply.
+                            if (k.Service != Service.NegativeAcknowlege || k.Payload[1] != 0x78)
+                                this._serviceWait = null;
                         }
                     }
                 }

@@ -180,7 +180,8 @@ namespace PRIVIVAN.DNL2.Core.Protocols.MSE
                                 _serviceWait.Set();
                                 _advanceEvent.WaitOne();
                                 _advanceEvent.Reset();
-                                _serviceWait = null;
+                                if (msePacket.Service != Service.NegativeAcknowlege || msePacket.Payload[2] != (byte)Kw2000NackException.NackReason.OperationPending)
+                                    _serviceWait = null;
                             }
                         }
                     }
