@@ -186,7 +186,7 @@ namespace Tests.Core
                 Assert.True(done.Wait(15000));
                 Assert.Equal(new[] { 0, 39, 78, 100 }, statuses.Select(e => e.PercentComplete));
                 Assert.Equal(UpdateFirmwareProgressArgs.UpdateStatus.Successful, statuses.Last().Status);
-                Assert.Contains("firmware image received: 1300 bytes", _fixture.Output);
+                Assert.True(SpinWait.SpinUntil(() => _fixture.Output.Contains("firmware image received: 1300 bytes"), 2000));
             });
         }
     }
