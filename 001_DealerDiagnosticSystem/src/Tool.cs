@@ -70,6 +70,15 @@ namespace DealerDiagnosticSystem
             Command
         }
 
+        /// <summary>
+        /// Tool access levels; the numbers are the vehicle release levels stored with them.
+        /// </summary>
+        public enum ACCESSLEVEL
+        {
+            RELEASE = 0,
+            DEALER = 3
+        }
+
         //
         // Events
         //

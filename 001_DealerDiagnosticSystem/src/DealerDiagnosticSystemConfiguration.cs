@@ -1,0 +1,64 @@
+using System;
+using System.Configuration;
+using System.IO;
+
+namespace DealerDiagnosticSystem
+{
+    /// <summary>
+    /// The program's configuration: the database connection string (app.config connectionStrings),
+    /// the user data folder, the feature lock file in it, and the device end point type and index
+    /// from the user settings.
+    /// </summary>
+    public class DealerDiagnosticSystemConfiguration
+    {
+        public const string DatabaseConnectionStringName = "DealerDiagnosticDatabase";
+
+        private string _databaseConnectionString;
+
+        /// <summary>
+        /// config: a System.Configuration.Configuration to read the connection string from; null
+        /// reads the program's own config file.
+        /// </summary>
+        public DealerDiagnosticSystemConfiguration(object config)
+        {
+            Configuration configuration = config as Configuration;
+            ConnectionStringSettings connection = configuration != null ?
+                configuration.ConnectionStrings.ConnectionStrings[DatabaseConnectionStringName] :
+                ConfigurationManager.ConnectionStrings[DatabaseConnectionStringName];
+            if (connection == null)
+                throw new ConfigurationErrorsException("The connection string \"" + DatabaseConnectionStringName + "\" is missing from the configuration file.");
+            _databaseConnectionString = connection.ConnectionString;
+        }
+
+        public string DatabaseConnectionString
+        {
+            get { return _databaseConnectionString; }
+        }
+
+        /// <summary>
+        /// %LOCALAPPDATA%\PRIVIVAN\DealerDiagnosticSystem, the folder of App.UserDataPath().
+        /// </summary>
+        public string UserDataPath
+        {
+            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PRIVIVAN", "DealerDiagnosticSystem"); }
+        }
+
+        public string FeatureLockFile
+        {
+            get { return Path.Combine(UserDataPath, "FeatureLock.dat"); }
+        }
+
+        /// <summary>
+        /// The end point type named by the DeviceType setting ("type, assembly").
+        /// </summary>
+        public Type EndPointType
+        {
+            get { return Type.GetType(Properties.Settings.Default["DeviceType"].ToString(), true); }
+        }
+
+        public int DefaultDeviceIndex
+        {
+            get { return Properties.Settings.Default.DefaultDeviceIndex; }
+        }
+    }
+}
