@@ -344,6 +344,7 @@ namespace DealerDiagnosticSystem
 
             // application initialization
             _logging = new Logging();
+            Logging.LogUploader = data => new DebugLogUploadWebServiceWorker(null, null, data);
 
             // Upgrade user settings if upgrade flag is set //
             if (DealerDiagnosticSystem.Properties.Settings.Default.CallUpgrade)
@@ -728,10 +729,8 @@ namespace DealerDiagnosticSystem
                 // we don't know products at compile time, so set the string up here...
 				_gd_productname = "CATTII";
 
-                // Opens the settings file of the executable "ALSATEC II.exe" in the same folder
-                // as this assembly, not necessarily the file of the running process. If that exe
-                // is absent, the exception goes to the catch below.
-                var configfile = ConfigurationManager.OpenExeConfiguration(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\CATT II.exe");
+                // Opens the settings file of this program's own executable.
+                var configfile = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
                 var section = configfile.GetSection(@"applicationSettings/DealerDiagnosticSystem.Properties.Settings");            
                 // Protects the settings section and the connection strings with the DPAPI
                 // provider, only if they are not already protected. Save then writes the encrypted

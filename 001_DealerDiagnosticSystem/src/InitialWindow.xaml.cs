@@ -620,6 +620,7 @@ namespace DealerDiagnosticSystem
                     PRIVIVANMessageBox.Show(Properties.Resources.DisallowedMessage, PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok, false);
                     Close();
                 }));
+                return;
             }
 
             if (errortag.Equals("7"))
@@ -640,7 +641,7 @@ namespace DealerDiagnosticSystem
                 sysInfo["softwareStart5DayCountdownDateTime"] = "";
                 SystemInfo.UpdateSystemInfo(sysInfo);
 
-                if (updateavailable)
+                if (updateavailable && !latestversionurl.Equals(""))
                 {
                     if (!latestversionurl.Equals(""))
                     {
