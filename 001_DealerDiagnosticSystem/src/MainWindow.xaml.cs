@@ -14,7 +14,6 @@ using System.Windows.Threading;
 using PRIVIVAN.DNL2.Core;
 using DealerDiagnosticSystem.Models.ECU;
 using DealerDiagnosticSystem.Properties;
-using DealerDiagnosticSystem.Resources;
 using DealerDiagnosticSystem.UI.Windows;
 
 

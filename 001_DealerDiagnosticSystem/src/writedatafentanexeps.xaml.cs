@@ -4,7 +4,6 @@ using System.Windows.Ink;
 using System.Windows.Media.Animation;
 using DealerDiagnosticSystem.Models.ECU;
 using mkLibrary.ThemeSelector;
-using DealerDiagnosticSystem.ExtensionMethods;
 using DealerDiagnosticSystem.UI.Windows;
 using PRIVIVAN.DNL2.Core;
 using DealerDiagnosticSystem.Properties;

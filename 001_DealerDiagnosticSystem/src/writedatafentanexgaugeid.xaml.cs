@@ -9,7 +9,6 @@ using System.Windows.Media.Animation;
 using System.Text;
 using DealerDiagnosticSystem.Models.ECU;
 using mkLibrary.ThemeSelector;
-using DealerDiagnosticSystem.ExtensionMethods;
 using DealerDiagnosticSystem.Models;
 using DealerDiagnosticSystem.UI.Windows;
 using PRIVIVAN.DNL2.Core.Protocols.Iso14229;
