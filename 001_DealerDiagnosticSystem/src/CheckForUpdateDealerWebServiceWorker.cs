@@ -126,10 +126,9 @@ namespace DealerDiagnosticSystem
                     }
 
 
-                    // The fifth argument gets latestversionmsg and the sixth gets eng_mode_off,
-                    // matching the delegate's eng_mode_off and force_update parameters by position
-                    // only.
-                    _onUpdateAvailableResult(_updateavailable, latestversion, latestversionurl, response, latestversionmsg, eng_mode_off);
+                    // The engineering-mode flag goes to eng_mode_off and the third item of the
+                    // reply to force_update ("1" forces the update).
+                    _onUpdateAvailableResult(_updateavailable, latestversion, latestversionurl, response, eng_mode_off, latestversionmsg);
                 }
                 catch (Exception ex)
                 {
