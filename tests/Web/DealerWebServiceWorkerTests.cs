@@ -1,0 +1,126 @@
+using System.ServiceModel;
+using DealerDiagnosticSystem;
+using DealerDiagnosticSystem.DebugLogUploadServiceReference;
+using Xunit;
+
+namespace Tests.Web
+{
+    /// <summary>
+    /// Drives the dealer web-service workers as their pages do, against the stand-in. Workers whose
+    /// DoWork touches the WPF App class (directly or through SystemInfo) can't run off Windows and
+    /// are left out: CheckForUpdate, FentanexIds, VehicleId, PartReplacement, CheckForECUUpdate,
+    /// ECUReplace, ReportUpload, CheckForInternet, DebugLogUpload.
+    /// </summary>
+    [Collection("WebServiceStandIn")]
+    public class DealerWebServiceWorkerTests
+    {
+        readonly WebServiceStandInFixture _web;
+        public DealerWebServiceWorkerTests(WebServiceStandInFixture web) { _web = web; }
+
+        [Fact]
+        public void SignIn_AcceptsAKnownUserAndRefusesAWrongPassword()
+        {
+            CheckReflashAuthorizationDealerWebServiceWorker worker = null;
+            var ok = WebServiceStandInFixture.Await<(string, string)>((done, err) =>
+                worker = new CheckReflashAuthorizationDealerWebServiceWorker("tech", "tech-pass", err, (a, s) => done((a, s))));
+            Assert.Equal("OK", ok.Item1);
+            Assert.True(Guid.TryParse(ok.Item2, out _));
+            Assert.Equal("DEALER", worker.FentanexUserType);
+            Assert.Equal("1001", worker.FentanexDealerID);
+
+            var refused = WebServiceStandInFixture.Await<(string, string)>((done, err) =>
+                new CheckReflashAuthorizationDealerWebServiceWorker("tech", "wrong", err, (a, s) => done((a, s))));
+            Assert.Equal(("ERROR", DealerDiagnosticSystem.Properties.Resources.AuthorizationFailed), refused);
+        }
+
+        [Fact]
+        public void VerifyDealerNumber_FillsTheDealerOrSaysNotFound()
+        {
+            var known = WebServiceStandInFixture.Await<(bool, Dictionary<string, string>)>((done, err) =>
+                new VerifyDealerNumberDealerWebServiceWorker(err, (c, info) => done((c, info)), new Dictionary<string, string> { ["DealerNumber"] = "1001" }));
+            Assert.True(known.Item1);
+            Assert.Equal("", known.Item2["Error"]);
+            Assert.Equal("Lakeside Motors", known.Item2["DealerName"]);
+            Assert.Equal("Central", known.Item2["Distributor"]);
+
+            var unknown = WebServiceStandInFixture.Await<(bool, Dictionary<string, string>)>((done, err) =>
+                new VerifyDealerNumberDealerWebServiceWorker(err, (c, info) => done((c, info)), new Dictionary<string, string> { ["DealerNumber"] = "9999" }));
+            Assert.Equal("Not Found", unknown.Item2["Error"]);
+            Assert.Equal("", unknown.Item2["DealerName"]);
+        }
+
+        [Fact]
+        public void RegistrationAndFeatureLock_AreLicenceChecksTheServerRefuses()
+        {
+            Dictionary<string, string> sysinfo = new[] { "CpuId", "VolumeSerial", "SoftwareRegistrationGUID", "SoftwareVersion", "DealerNumber",
+                "DealerName", "DealerAddress1", "DealerAddress2", "DealerCity", "DealerState", "DealerCountry", "DealerZip", "DealerPhone",
+                "DealerEmail", "CatTrackerName", "CatTrackerPassword" }.ToDictionary(k => k, k => k == "DealerNumber" ? "1001" : "x");
+            var registered = WebServiceStandInFixture.Await<(bool, string)>((done, err) =>
+                new RegisterDealerWebServiceWorker(err, (c, msg) => done((c, msg)), sysinfo));
+            Assert.False(registered.Item1);
+            Assert.EndsWith(":REFUSED", registered.Item2);
+
+            var featureLock = WebServiceStandInFixture.Await<(string, string)>((done, err) =>
+                new FeatureLockAuthorizationDealerWebServiceWorker("guid", "tech", "tech-pass", err, (a, fl, exp) => done((a, fl))));
+            Assert.Equal("ERROR", featureLock.Item1);
+            Assert.EndsWith(":REFUSED", featureLock.Item2);
+        }
+
+        [Fact]
+        public void BeginAndEndReflash_AreRecordedAndAnUnknownReflashFileIsRefused()
+        {
+            Dictionary<string, string> begin = new Dictionary<string, string> { ["vin"] = "1ABCD23E45F678901", ["mfgnum"] = "M1234",
+                ["vehicleid"] = "12", ["ecuid"] = "41", ["oldcalibrationid"] = "ECM00100", ["reflashfilesid"] = "2001",
+                ["registration_guid"] = "reg", ["session_guid"] = Guid.NewGuid().ToString() };
+            var started = WebServiceStandInFixture.Await<(bool, string)>((done, err) =>
+                new BeginReflashDealerWebServiceWorker(begin, err, (c, s) => done((c, s))));
+            Assert.True(started.Item1);
+            Assert.Contains(_web.Stored("reflash-begin"), f => Path.GetFileNameWithoutExtension(f) == started.Item2);
+
+            Dictionary<string, string> end = new Dictionary<string, string> { ["vin"] = begin["vin"], ["state"] = "COMPLETED",
+                ["reflashfilesid"] = "2001", ["registration_guid"] = "reg", ["session_guid"] = begin["session_guid"] };
+            var ended = WebServiceStandInFixture.Await<(bool, string)>((done, err) =>
+                new EndReflashDealerWebServiceWorker(end, err, (c, s) => done((c, s))));
+            Assert.True(ended.Item1);
+            Assert.Contains("COMPLETED", File.ReadAllText(Assert.Single(_web.Stored("reflash-end"))));
+
+            begin["reflashfilesid"] = "7777";
+            var unknown = WebServiceStandInFixture.Await<(bool, string)>((done, err) =>
+                new BeginReflashDealerWebServiceWorker(begin, err, (c, s) => done((c, s))));
+            Assert.False(unknown.Item1);
+            Assert.EndsWith(":UNKNOWN REFLASH FILE", unknown.Item2);
+        }
+
+        [Fact]
+        public void Downloader_FetchesAnEcuFileAndReportsAMissingOne()
+        {
+            string dest = Path.Combine(_web.StoreDir, "ECM00107.bin");
+            Directory.CreateDirectory(_web.StoreDir);
+            bool fetched = WebServiceStandInFixture.Await<bool>((done, err) =>
+                new Downloader(_web.BaseUrl + "ECUFiles/ECM00107.bin", dest, null, (d, e) => done(false), () => done(true)).Start());
+            Assert.True(fetched);
+            Assert.Equal(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "data", "ECUFiles", "ECM00107.bin")), File.ReadAllBytes(dest));
+
+            Exception missing = WebServiceStandInFixture.Await<Exception>((done, err) =>
+                new Downloader(_web.BaseUrl + "ECUFiles/NOSUCH01.bin", dest + ".2", null, (d, e) => done(e), () => done(null)).Start());
+            Assert.IsType<System.Net.WebException>(missing);
+            Assert.False(File.Exists(dest + ".2"));
+        }
+
+        [Fact]
+        public void WebMethods_SeeTheServerAndNotAClosedPort()
+        {
+            Assert.True(WebMethods.IsUrlAccessible(new Uri(_web.BaseUrl)));
+            Assert.False(WebMethods.IsUrlAccessible(new Uri("http://127.0.0.1:1/")));
+        }
+
+        [Fact]
+        public void LogUpload_StoresTheDataAndReturnsItsId()
+        {
+            byte[] data = { 1, 2, 3, 250 };
+            LogUploadPortTypeClient client = new LogUploadPortTypeClient(new BasicHttpBinding(), new EndpointAddress(_web.BaseUrl + "logupload"));
+            string id = client.Upload("CATT II", data);
+            Assert.Equal(data, File.ReadAllBytes(Path.Combine(_web.StoreDir, "logs", id + ".bin")));
+        }
+    }
+}
