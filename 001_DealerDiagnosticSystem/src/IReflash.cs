@@ -1,7 +1,5 @@
 using System;
 
-using DealerDiagnosticSystem.Models.ECU;
-
 namespace DealerDiagnosticSystem {
   /// <summary>
   /// the memory area(s) to be flashed
