@@ -33,7 +33,8 @@ namespace DealerDiagnosticSystem.Models.Vehicle
         public Boolean Validated { get { return _validated; } }
         public Boolean IsRalleria { get { return _ralleriaVehicle; } }
         public Boolean IsObleVia { get { return _acVehicle; } }
-        public Boolean IsLANTEVIA { get { return _lanteviaVehicle; } }
+        public Boolean IsJLG { get { return _lanteviaVehicle; } }
+        public Boolean IsYamaha { get { return _yamahaVehicle; } }
         public Boolean IsFentanex { get { return _fentanexVehicle; } }
         public Boolean IsEPSCalCurrent { get { return _EPSCalCurrent; } }
         public String VIN { get { return _vin; } }
@@ -75,6 +76,7 @@ namespace DealerDiagnosticSystem.Models.Vehicle
         private Boolean _ralleriaVehicle;
         private Boolean _acVehicle;
         private Boolean _lanteviaVehicle;
+        private Boolean _yamahaVehicle;
         private Boolean _fentanexVehicle;
 
         private List<KeyValuePair<Int32, Dictionary<String, String>>> _updates;
@@ -489,7 +491,7 @@ namespace DealerDiagnosticSystem.Models.Vehicle
             // false and the brand flags keep their previous values.
             foreach (var ecu in _ecus.Values)
             {
-                if (ecu.Application == ECUApplicationEnum.ecuEngineControlModule)
+                if (ecu.Application == ECUApplicationEnum.ecuEngine)
                 {
                     // A Fentanex PTO/Accessory ECU doesn't have a
                     // valid VIN
@@ -503,6 +505,7 @@ namespace DealerDiagnosticSystem.Models.Vehicle
                         isRalleria = _vin.CheckForRalleriaSnowVIN();
                         _acVehicle = _vin.CheckForObleViaSnowVIN();
                         _lanteviaVehicle = _vin.CheckForJLGVIN();
+                        _yamahaVehicle = _vin.CheckForYamahaSnowVIN();
                     }
                     
                 }
