@@ -526,7 +526,7 @@ namespace DealerDiagnosticSystem
                     SLDeviceData data;
                     byte[] payload;
 
-                    data = Device.SendAndWait( SLDeviceCommand.ReportID, new byte[0], 1000 );
+                    data = Device.SendAndWait( SLDeviceCommand.ReportId, new byte[0], 1000 );
                     // The first payload byte is dropped and the rest is hex-encoded. An empty
                     // payload gives a negative length, which throws and is treated like any other
                     // failed attempt.
@@ -644,7 +644,7 @@ namespace DealerDiagnosticSystem
                     // confused with earlier traffic. The flush is repeated on every retry.
                     Device.FlushReceiveBuffers();
                     Device.SendAndWait(
-                    SLDeviceCommand.EnableFilterForCANID,
+                    SLDeviceCommand.SetFilter,
                     new byte[]
                     {
                         (byte) filterNumber,
@@ -707,7 +707,7 @@ namespace DealerDiagnosticSystem
             {
                 try
                 {
-                    SLDeviceData data = Device.SendAndWait( SLDeviceCommand.LogReadPages, new byte[5]
+                    SLDeviceData data = Device.SendAndWait( SLDeviceCommand.ReadLogPages, new byte[5]
                     {
                         (byte)( ( pageNum >> 24 ) & 0xFF ),
                         (byte)( ( pageNum & 0x00FF0000 ) >> 16 ),
@@ -747,7 +747,7 @@ namespace DealerDiagnosticSystem
                     {
                         try
                         {
-                            data = Device.SendAndWait(SLDeviceCommand.LogSetMode, new byte[1] { (byte)mode }, 500);
+                            data = Device.SendAndWait(SLDeviceCommand.SetLogMode, new byte[1] { (byte)mode }, 500);
                         }
                         catch (Exception e)
                         {
@@ -773,7 +773,7 @@ namespace DealerDiagnosticSystem
             {
                 try
                 {
-                    SLDeviceData data = Device.SendAndWait(SLDeviceCommand.LogInitFs, new byte[0], 2000);
+                    SLDeviceData data = Device.SendAndWait(SLDeviceCommand.InitLogFS, new byte[0], 2000);
                     // A first payload byte of zero means the device accepted the command.
                     return (data.Payload[0] == 0);
                 }
@@ -818,7 +818,7 @@ namespace DealerDiagnosticSystem
             {
                 try
                 {
-                    SLDeviceData data = Device.SendAndWait(SLDeviceCommand.LogErasePages, new byte[1] { howMany }, 2000);
+                    SLDeviceData data = Device.SendAndWait(SLDeviceCommand.EraseLogPages, new byte[1] { howMany }, 2000);
                     return (data.Payload[0] == 0);
                 }
                 catch (Exception e)
@@ -841,8 +841,8 @@ namespace DealerDiagnosticSystem
 
             try
             {
-                // This sends the ReportID command and returns true if it answered within 2 s.
-                Device.SendAndWait( SLDeviceCommand.ReportID, new byte[0], 2000 );
+                // This sends the Reboot command and returns true if it answered within 2 s.
+                Device.SendAndWait( SLDeviceCommand.Reboot, new byte[0], 2000 );
             }
             catch( Exception )
             {
@@ -864,19 +864,19 @@ namespace DealerDiagnosticSystem
 
             if( vals[1].Equals( "ISO15765" ) )
             {
-                er = EngineType.EngineType_ISO15765;
+                er = EngineType.Iso15765;
             }
             else if( vals[1].Equals( "ISO14229" ) )
             {
-                er = EngineType.EngineType_UDS;
+                er = EngineType.Iso14229;
             }
             else if( vals[1].Equals( "J1939" ) )
             {
-                er = EngineType.EngineType_J1939;
+                er = EngineType.J1939;
             }
             else if( vals[1].Equals( "KW2000" ) )
             {
-                er = EngineType.EngineType_KWP2000;
+                er = EngineType.KW2000;
             }
             else
             {
@@ -1107,14 +1107,14 @@ namespace DealerDiagnosticSystem
                 {
                     // Failures here are only logged, so connecting to the vehicle continues with
                     // whatever CAN setting the device already had.
-                    Device.SendAndWait(SLDeviceCommand.SetCanBaudRate, new byte[] { 0x01, 0xB5, 0x01, 0x01 }, 250); // both buses to 250000
+                    Device.SendAndWait(SLDeviceCommand.ConfigCAN, new byte[] { 0x01, 0xB5, 0x01, 0x01 }, 250); // both buses to 250000
                     Logging.Log.Debug("Set CAN2 to 250k");
                 }
                 else
                 {
-                    Device.SendAndWait(SLDeviceCommand.SetCanBaudRate, new byte[] { 0x00, 0xAD, 0x02, 0x00 }, 250); // CAN1 to 500000
+                    Device.SendAndWait(SLDeviceCommand.ConfigCAN, new byte[] { 0x00, 0xAD, 0x02, 0x00 }, 250); // CAN1 to 500000
                     Logging.Log.Debug("Set CAN1 to 500k");
-                    Device.SendAndWait(SLDeviceCommand.SetCanBaudRate, new byte[] { 0x00, 0xAD, 0x02, 0x01 }, 250); // CAN2 always 500000
+                    Device.SendAndWait(SLDeviceCommand.ConfigCAN, new byte[] { 0x00, 0xAD, 0x02, 0x01 }, 250); // CAN2 always 500000
                     Logging.Log.Debug("Set CAN2 to 500k");
                 }
             }
@@ -1391,7 +1391,7 @@ namespace DealerDiagnosticSystem
             // initialize paddle can so we don't have the first ECU as a failure
             if( this._connectedVehicle != null ) // this only happens during init, while we have no communication the paddle is getting junk
             {
-                Device.SendAndWait( SLDeviceCommand.SetCanBaudRate, new byte[3] { 0x00, 0xAD, 0x02 }, 250 ); // some devices time out here...
+                Device.SendAndWait( SLDeviceCommand.ConfigCAN, new byte[3] { 0x00, 0xAD, 0x02 }, 250 ); // some devices time out here...
             }
 
             // Device is connected, now check the version
@@ -1632,7 +1632,7 @@ namespace DealerDiagnosticSystem
             if( expectedEpsId == 4 )
             {
                 // EPS is expected to be a J1939 - try that first as it will take a couple attempts
-                var trySCM = new ECU_EPS_Globe_J1939( EngineType.EngineType_J1939, 0x04, this.AccessLevel, 0x0F9, 0x013 );
+                var trySCM = new ECU_EPS_Globe_J1939( EngineType.J1939, 0x04, this.AccessLevel, 0x0F9, 0x013 );
                 trySCM.InitializeECUProtocol();
 
                 if( trySCM.IdentityVerified() == true )
@@ -1653,7 +1653,7 @@ namespace DealerDiagnosticSystem
             else
             {
                 // look for Gen 1 SCM - 03 (1536/1552)
-                var trySCM = new ECU_EPS_Globe_ISO_Gen1( EngineType.EngineType_UDS, 0x03, this.AccessLevel, 1536, 1552 );
+                var trySCM = new ECU_EPS_Globe_ISO_Gen1( EngineType.Iso14229, 0x03, this.AccessLevel, 1536, 1552 );
                 trySCM.InitializeECUProtocol();
 
                 if( trySCM.IdentityVerified() == true )
@@ -1671,7 +1671,7 @@ namespace DealerDiagnosticSystem
             }
 
             // look for Gen 2 SCM - 09 (1536/1552)
-            var trySCM2 = new ECU_EPS_Globe_ISO_Gen2( EngineType.EngineType_UDS, 0x09, this.AccessLevel, 1536, 1552 );
+            var trySCM2 = new ECU_EPS_Globe_ISO_Gen2( EngineType.Iso14229, 0x09, this.AccessLevel, 1536, 1552 );
             trySCM2.InitializeECUProtocol();
             
             if (trySCM2.IdentityVerified() == true)
@@ -1688,7 +1688,7 @@ namespace DealerDiagnosticSystem
             }
 
             // look for Gen 5 SCM - 25 (1536/1552) (new for 2012 X1016 models using the production NRE which should have the same IDs as gen 2 while in bootloader - we lose the change to detect application mode)
-            var trySCMGen5 = new ECU_EPS_Globe_ISO_Gen5( EngineType.EngineType_UDS, 0x19, this.AccessLevel, 1536, 1552 );
+            var trySCMGen5 = new ECU_EPS_Globe_ISO_Gen5( EngineType.Iso14229, 0x19, this.AccessLevel, 1536, 1552 );
             trySCMGen5.InitializeECUProtocol();
 
             if ( trySCMGen5.IdentityVerified() == true )
@@ -1705,7 +1705,7 @@ namespace DealerDiagnosticSystem
             }
 
             // look for J1939 SCM - 04 (249/19)
-            var trySCM3 = new ECU_EPS_Globe_J1939( EngineType.EngineType_J1939, 0x04, this.AccessLevel, 0x0F9, 0x013 );
+            var trySCM3 = new ECU_EPS_Globe_J1939( EngineType.J1939, 0x04, this.AccessLevel, 0x0F9, 0x013 );
             trySCM3.InitializeECUProtocol();
             
             if (trySCM3.IdentityVerified() == true)
@@ -1722,7 +1722,7 @@ namespace DealerDiagnosticSystem
             }
 
             // if none of the ones we try work, try gen 1 again
-            var trySCM5 = new ECU_EPS_Globe_ISO_Gen1( EngineType.EngineType_UDS, 0x03, this.AccessLevel, 1536, 1552 );
+            var trySCM5 = new ECU_EPS_Globe_ISO_Gen1( EngineType.Iso14229, 0x03, this.AccessLevel, 1536, 1552 );
             trySCM5.InitializeECUProtocol();
 
             if( trySCM5.IdentityVerified() == true )
@@ -1757,7 +1757,7 @@ namespace DealerDiagnosticSystem
 
             // Engines are probed in a fixed order, each disposed before the next. A null or empty
             // VIN moves on to the next engine, and an empty string means none answered.
-            var synerject = new ECU_Engine_Synerject_M3C( EngineType.EngineType_ISO15765, 0x02, this.AccessLevel, 1280, 1296 );
+            var synerject = new ECU_Engine_Synerject_M3C( EngineType.Iso15765, 0x02, this.AccessLevel, 1280, 1296 );
             synerject.InitializeECUProtocol();
             vin = synerject.LookForVIN();
             synerject.Dispose();
@@ -1773,7 +1773,7 @@ namespace DealerDiagnosticSystem
                 Logging.Log.Debug( "M3C LookForVIN returned null" );
             }
 
-            var kokusen = new ECU_Engine_Weldetor_2S_Snow( EngineType.EngineType_UDS, 0x005, this.AccessLevel, 1312, 1328 );
+            var kokusen = new ECU_Engine_Weldetor_2S_Snow( EngineType.Iso14229, 0x005, this.AccessLevel, 1312, 1328 );
             kokusen.InitializeECUProtocol();
             vin = kokusen.LookForVIN();
             kokusen.Dispose();
@@ -1789,7 +1789,7 @@ namespace DealerDiagnosticSystem
                 Logging.Log.Debug( "Weldetor LookForVIN returned null" );
             }
 
-            var melvirix = new ECU_Engine_Melvirix_Snow( EngineType.EngineType_UDS, 0x005, this.AccessLevel, 1344, 1360 );
+            var melvirix = new ECU_Engine_Melvirix_Snow( EngineType.Iso14229, 0x005, this.AccessLevel, 1344, 1360 );
             melvirix.InitializeECUProtocol();
             vin = melvirix.LookForVIN();
             melvirix.Dispose();
@@ -1843,7 +1843,7 @@ namespace DealerDiagnosticSystem
             // The default status value counts as neither failure nor success. Only statuses other
             // than the default and Succeeded are treated as failures.
             if( args.Status != default( UpdateFirmwareProgressArgs.UpdateStatus ) && 
-                args.Status != UpdateFirmwareProgressArgs.UpdateStatus.Succeeded )
+                args.Status != UpdateFirmwareProgressArgs.UpdateStatus.Successful )
             {
                 Logging.Log.Debug( "Firmware update failed." );
 
@@ -1865,7 +1865,7 @@ namespace DealerDiagnosticSystem
                     }
                 }
             }
-            else if( args.Status == UpdateFirmwareProgressArgs.UpdateStatus.Succeeded )
+            else if( args.Status == UpdateFirmwareProgressArgs.UpdateStatus.Successful )
             {
                 Logging.Log.Debug( "Firmware update successful." );
             }

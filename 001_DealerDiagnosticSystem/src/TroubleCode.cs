@@ -78,7 +78,7 @@ namespace DealerDiagnosticSystem
 
         public TroubleCode(int startOffset, byte[] code, IECU ecu)
         {
-            if (ecu.EngineType == EngineType.ISO)
+            if (ecu.EngineType == EngineType.Iso14229)
             {
                 _iso = true;
             }

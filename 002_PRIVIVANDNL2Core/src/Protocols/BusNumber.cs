@@ -8,6 +8,8 @@ namespace PRIVIVAN.DNL2.Core.Protocols
     {
         Unknown = -1,
         CAN1 = 0,
+        CAN3 = 2,
+        CAN4 = 3,
         CAN2 = 1
     }
 }

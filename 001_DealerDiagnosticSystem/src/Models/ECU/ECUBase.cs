@@ -530,10 +530,10 @@ namespace DealerDiagnosticSystem.Models.ECU
             // answers, _canbus goes back to Unknown so the next call probes both buses again.
             if (_canbus == BusNumber.Unknown)
             {
-                canbusbak = BusNumber.Primary;
+                canbusbak = BusNumber.CAN1;
                 try
                 {
-                    ((CANEngine)Protocol).bus = BusNumber.Primary;
+                    ((CANEngine)Protocol).bus = BusNumber.CAN1;
                     canp = ((CANEngine)Protocol).SendAndWait(msTimeout, numRetries, reqPkt, listenAddr);
                 }
                 catch (Exception err)
@@ -550,10 +550,10 @@ namespace DealerDiagnosticSystem.Models.ECU
                 }
                 if (canp == null)
                 {
-                    canbusbak = BusNumber.Secondary;
+                    canbusbak = BusNumber.CAN2;
                     try
                     {
-                        ((CANEngine)Protocol).bus = BusNumber.Secondary;
+                        ((CANEngine)Protocol).bus = BusNumber.CAN2;
                         canp = ((CANEngine)Protocol).SendAndWait(msTimeout, numRetries, reqPkt, listenAddr);
                     }
                     catch (Exception err)
@@ -571,22 +571,20 @@ namespace DealerDiagnosticSystem.Models.ECU
                     }
                     else
                     {
-                        _canbus = BusNumber.Secondary;
+                        _canbus = BusNumber.CAN2;
                         return canp;
                     }
                 }
                 else
                 {
-                    _canbus = BusNumber.Primary;
+                    _canbus = BusNumber.CAN1;
                     return canp;
                 }
             }
             else
             {
-                ((CANEngine)Protocol).bus = BusNumber.Unknown;
-                // Once a bus is known, this call sets the engine's bus to Unknown, not to _canbus.
-                // The Iso15765, Iso14229 and J1939 variants pass _canbus instead. Exceptions on
-                // this path are not caught and reach the caller.
+                ((CANEngine)Protocol).bus = _canbus;
+                // Exceptions on this path are not caught and reach the caller.
                 canp = ((CANEngine)Protocol).SendAndWait(msTimeout, numRetries, reqPkt, listenAddr);
             }
             return canp;
@@ -600,10 +598,10 @@ namespace DealerDiagnosticSystem.Models.ECU
             // is remembered in _canbus.
             if (_canbus == BusNumber.Unknown)
             {
-                canbusbak = BusNumber.Primary;
+                canbusbak = BusNumber.CAN1;
                 try
                 {
-                    ((CANEngine)(Iso15765Engine)Protocol).bus = BusNumber.Primary;
+                    ((CANEngine)(Iso15765Engine)Protocol).bus = BusNumber.CAN1;
                     isopkt = ((Iso15765Engine)Protocol).SendAndWait(msTimeout, numRetries, service, data);
                 }
                 catch (Exception err)
@@ -618,16 +616,16 @@ namespace DealerDiagnosticSystem.Models.ECU
                     // Secondary is not probed.
                     if (err.GetType() == typeof(PRIVIVAN.DNL2.Core.Protocols.Iso15765.NackException))
                     {
-                        _canbus = BusNumber.Primary;
+                        _canbus = BusNumber.CAN1;
                         throw err;
                     }
                 }
                 if (isopkt == null)
                 {
-                    canbusbak = BusNumber.Secondary;
+                    canbusbak = BusNumber.CAN2;
                     try
                     {
-                        ((CANEngine)(Iso15765Engine)Protocol).bus = BusNumber.Secondary;
+                        ((CANEngine)(Iso15765Engine)Protocol).bus = BusNumber.CAN2;
                         isopkt = ((Iso15765Engine)Protocol).SendAndWait(msTimeout, numRetries, service, data);
                     }
                     catch (Exception err)
@@ -641,7 +639,7 @@ namespace DealerDiagnosticSystem.Models.ECU
                         // exception goes to the caller.
                         if (err.GetType() == typeof(PRIVIVAN.DNL2.Core.Protocols.Iso15765.NackException))
                         {
-                            _canbus = BusNumber.Secondary;
+                            _canbus = BusNumber.CAN2;
                             throw err;
                         }
                     }
@@ -651,13 +649,13 @@ namespace DealerDiagnosticSystem.Models.ECU
                     }
                     else
                     {
-                        _canbus = BusNumber.Secondary;
+                        _canbus = BusNumber.CAN2;
                         return isopkt;
                     }
                 }
                 else
                 {
-                    _canbus = BusNumber.Primary;
+                    _canbus = BusNumber.CAN1;
                     return isopkt;
                 }
             }
@@ -677,10 +675,10 @@ namespace DealerDiagnosticSystem.Models.ECU
             // the bus here; every exception is logged and swallowed.
             if (_canbus == BusNumber.Unknown)
             {
-                canbusbak = BusNumber.Primary;
+                canbusbak = BusNumber.CAN1;
                 try
                 {
-                    ((CANEngine)(Iso14229Engine)Protocol).bus = BusNumber.Primary;
+                    ((CANEngine)(Iso14229Engine)Protocol).bus = BusNumber.CAN1;
                     isopkt = ((Iso14229Engine)Protocol).SendAndWait(msTimeout, numRetries, service, data);
                 }
                 catch (Exception err)
@@ -693,10 +691,10 @@ namespace DealerDiagnosticSystem.Models.ECU
                 }
                 if (isopkt == null)
                 {
-                    canbusbak = BusNumber.Secondary;
+                    canbusbak = BusNumber.CAN2;
                     try
                     {
-                        ((CANEngine)(Iso14229Engine)Protocol).bus = BusNumber.Secondary;
+                        ((CANEngine)(Iso14229Engine)Protocol).bus = BusNumber.CAN2;
                         isopkt = ((Iso14229Engine)Protocol).SendAndWait(msTimeout, numRetries, service, data);
                     }
                     catch (Exception err)
@@ -713,13 +711,13 @@ namespace DealerDiagnosticSystem.Models.ECU
                     }
                     else
                     {
-                        _canbus = BusNumber.Secondary;
+                        _canbus = BusNumber.CAN2;
                         return isopkt;
                     }
                 }
                 else
                 {
-                    _canbus = BusNumber.Primary;
+                    _canbus = BusNumber.CAN1;
                     return isopkt;
                 }
             }
@@ -739,10 +737,10 @@ namespace DealerDiagnosticSystem.Models.ECU
             // Each bus gets up to 2 attempts, and each attempt passes numRetries on to the engine.
             if (_canbus == BusNumber.Unknown)
             {
-                canbusbak = BusNumber.Secondary;
+                canbusbak = BusNumber.CAN2;
                 try
                 {
-                    ((CANEngine)(J1939Engine)Protocol).bus = BusNumber.Secondary;
+                    ((CANEngine)(J1939Engine)Protocol).bus = BusNumber.CAN2;
                     // The loop stops at the first non-null reply. An exception ends the loop for
                     // this bus, and the other bus is then tried.
                     for (Int32 cnt = 0; cnt < 2; cnt++)
@@ -759,10 +757,10 @@ namespace DealerDiagnosticSystem.Models.ECU
                 }
                 if (j1939p == null)
                 {
-                    canbusbak = BusNumber.Primary;
+                    canbusbak = BusNumber.CAN1;
                     try
                     {
-                        ((CANEngine)(J1939Engine)Protocol).bus = BusNumber.Primary;
+                        ((CANEngine)(J1939Engine)Protocol).bus = BusNumber.CAN1;
                         for (Int32 cnt = 0; cnt < 2; cnt++)
                         {
                             j1939p = ((J1939Engine)Protocol).SendAndWait(msTimeout, numRetries, reqPkt, listenPgn);
@@ -781,13 +779,13 @@ namespace DealerDiagnosticSystem.Models.ECU
                     }
                     else
                     {
-                        _canbus = BusNumber.Primary;
+                        _canbus = BusNumber.CAN1;
                         return j1939p;
                     }
                 }
                 else
                 {
-                    _canbus = BusNumber.Secondary;
+                    _canbus = BusNumber.CAN2;
                     return j1939p;
                 }
             }

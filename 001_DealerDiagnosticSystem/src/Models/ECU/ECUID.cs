@@ -194,7 +194,7 @@ namespace DealerDiagnosticSystem.Models.ECU
                                 // exception. For the unit types checked below, this marks a VIN
                                 // read as bootloader mode and stops a missing value from aborting
                                 // the fetch.
-                                if (((PRIVIVAN.DNL2.Core.Protocols.Iso15765.NackException)(ex)).Reason == PRIVIVAN.DNL2.Core.Protocols.Iso15765.NackException.NackReason.ResponsePending)
+                                if (((PRIVIVAN.DNL2.Core.Protocols.Iso15765.NackException)(ex)).Reason == PRIVIVAN.DNL2.Core.Protocols.Iso15765.NackException.NackReason.OperationPending)
                                     communicationException = true;
                             }
                             else if (ex is PRIVIVAN.DNL2.Core.Protocols.Iso14229.NackException)
@@ -567,7 +567,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             if (result == null)
             {
                 if (throwException)
-                    throw new TimeoutException("The ECUID item: " + item.ToString() + " was not available within the allotted time frame (" + timeout.ToString() + ")");
+                    throw new System.TimeoutException("The ECUID item: " + item.ToString() + " was not available within the allotted time frame (" + timeout.ToString() + ")");
 
                 return null;
             }
@@ -587,7 +587,7 @@ namespace DealerDiagnosticSystem.Models.ECU
                     App.TheTool.SendAndWaitWithRetry(numRetries, () =>
                     {
                         Iso15765Packet answer = null;
-                        answer = ecu.Iso15765SendAndWait(timeout, numRetries, Iso15765Service.ECUIDReq, new[] { item });
+                        answer = ecu.Iso15765SendAndWait(timeout, numRetries, Iso15765Service.ECUID, new[] { item });
 
                         if (answer != null)
                         {
@@ -646,11 +646,11 @@ namespace DealerDiagnosticSystem.Models.ECU
                             {
                                 // A failed session start is ignored. The identifier request that
                                 // follows still runs, and its failure is what gets reported.
-                                answer = ecu.Iso14229SendAndWait(timeout, 2, Iso14229Service.StartDiagnosticSession, new[] { (byte)0x01 });
+                                answer = ecu.Iso14229SendAndWait(timeout, 2, Iso14229Service.DiagnosticSessionControl, new[] { (byte)0x01 });
                             }catch  {
                             }
                             answer = null;
-                            answer = ecu.Iso14229SendAndWait(2000, 0, Iso14229Service.AccessCntrByLocalIdentifier, new[] { item});
+                            answer = ecu.Iso14229SendAndWait(2000, 0, Iso14229Service.ReadDataByLocalIdentifier, new[] { item});
                         
                         });
 
@@ -678,7 +678,7 @@ namespace DealerDiagnosticSystem.Models.ECU
                                 Iso14229Packet answer = null;
                                 try
                                 {
-                                    answer = ecu.Iso14229SendAndWait(timeout, 2, Iso14229Service.StartDiagnosticSession, new[] { (byte)0x01 });
+                                    answer = ecu.Iso14229SendAndWait(timeout, 2, Iso14229Service.DiagnosticSessionControl, new[] { (byte)0x01 });
                                 }catch  {
                                 }
  
@@ -757,14 +757,14 @@ namespace DealerDiagnosticSystem.Models.ECU
                 }
 
             } // J1939
-            else if (EngineType.Keyword2000 == ecu.EngineType)
+            else if (EngineType.KW2000 == ecu.EngineType)
             {
                 try
                 {
                     App.TheTool.SendAndWaitWithRetry(numRetries, () =>
                     {
                         Keyword2000Packet answer = null;
-                        answer = ecu.Keyword2000SendAndWait(timeout, numRetries, PRIVIVAN.DNL2.Core.Protocols.Keyword2000.Service.ECUIDReq, new[] { item });
+                        answer = ecu.Keyword2000SendAndWait(timeout, numRetries, PRIVIVAN.DNL2.Core.Protocols.Keyword2000.Service.ECUID, new[] { item });
 
                         if (answer != null)
                         {

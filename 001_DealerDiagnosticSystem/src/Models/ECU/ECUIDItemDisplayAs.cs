@@ -456,7 +456,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             try
             {
                 // Extended Diagnostics.
-                packet = ecuid.ECU.Iso14229SendAndWait(timeout, 2, Iso14229Service.StartDiagnosticSession, new byte[] { 0x01 });
+                packet = ecuid.ECU.Iso14229SendAndWait(timeout, 2, Iso14229Service.DiagnosticSessionControl, new byte[] { 0x01 });
                 AutoResetEvent sleepy = new AutoResetEvent(false);
                 // This waits one second after the session request before the data read.
                 sleepy.WaitOne(1000);
@@ -471,7 +471,7 @@ namespace DealerDiagnosticSystem.Models.ECU
              
             try
             {
-                packet = ecuid.ECU.Iso14229SendAndWait(timeout, numRetries, Iso14229Service.RequestLocalIDData, new byte[] { did });
+                packet = ecuid.ECU.Iso14229SendAndWait(timeout, numRetries, Iso14229Service.ReadDataByLocalIdentifier, new byte[] { did });
             }
             catch (Exception ex)
             {
@@ -501,7 +501,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             try
             {
                 // Extended Diagnostics.
-                packet = ecuid.ECU.Iso14229SendAndWait(timeout, 2, Iso14229Service.StartDiagnosticSession, new byte[] { 0x01 });
+                packet = ecuid.ECU.Iso14229SendAndWait(timeout, 2, Iso14229Service.DiagnosticSessionControl, new byte[] { 0x01 });
                 AutoResetEvent sleepy = new AutoResetEvent(false);
                 sleepy.WaitOne(1000);
             }
@@ -514,7 +514,7 @@ namespace DealerDiagnosticSystem.Models.ECU
 
             try
             {
-                packet = ecuid.ECU.Iso14229SendAndWait(timeout, numRetries, Iso14229Service.RequestLocalIDData, new byte[] { did });
+                packet = ecuid.ECU.Iso14229SendAndWait(timeout, numRetries, Iso14229Service.ReadDataByLocalIdentifier, new byte[] { did });
             }
             catch (Exception ex)
             {
@@ -543,7 +543,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             try
             {
                 // Extended Diagnostics.
-                packet = ecuid.ECU.Iso14229SendAndWait(timeout, 2, Iso14229Service.StartDiagnosticSession, new byte[] { 0x01 });
+                packet = ecuid.ECU.Iso14229SendAndWait(timeout, 2, Iso14229Service.DiagnosticSessionControl, new byte[] { 0x01 });
                 AutoResetEvent sleepy = new AutoResetEvent(false);
                 sleepy.WaitOne(1000);
             }
@@ -556,7 +556,7 @@ namespace DealerDiagnosticSystem.Models.ECU
 
             try
             {
-                packet = ecuid.ECU.Iso14229SendAndWait(timeout, numRetries, Iso14229Service.RequestLocalIDData, new byte[] { did });
+                packet = ecuid.ECU.Iso14229SendAndWait(timeout, numRetries, Iso14229Service.ReadDataByLocalIdentifier, new byte[] { did });
             }
             catch (Exception ex)
             {
@@ -592,7 +592,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             try
             {
                         // Extended Diagnostics.
-                packet = ecuid.ECU.Iso14229SendAndWait(timeout, 2, Iso14229Service.StartDiagnosticSession, new byte[] { 0x01 });
+                packet = ecuid.ECU.Iso14229SendAndWait(timeout, 2, Iso14229Service.DiagnosticSessionControl, new byte[] { 0x01 });
                 AutoResetEvent sleepy = new AutoResetEvent(false);
                 sleepy.WaitOne(1000);
             }
@@ -605,7 +605,7 @@ namespace DealerDiagnosticSystem.Models.ECU
              
             try
             {
-                packet = ecuid.ECU.Iso14229SendAndWait(timeout, numRetries, Iso14229Service.RequestLocalIDData, new byte[] { did });
+                packet = ecuid.ECU.Iso14229SendAndWait(timeout, numRetries, Iso14229Service.ReadDataByLocalIdentifier, new byte[] { did });
             }
             catch (Exception ex)
             {
@@ -642,7 +642,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             try
             {
                         // Extended Diagnostics.
-                packet = ecuid.ECU.Iso14229SendAndWait(timeout, 2, Iso14229Service.StartDiagnosticSession, new byte[] { 0x01 });
+                packet = ecuid.ECU.Iso14229SendAndWait(timeout, 2, Iso14229Service.DiagnosticSessionControl, new byte[] { 0x01 });
                 AutoResetEvent sleepy = new AutoResetEvent(false);
                 sleepy.WaitOne(1000);
             }
@@ -655,7 +655,7 @@ namespace DealerDiagnosticSystem.Models.ECU
              
             try
             {
-                packet = ecuid.ECU.Iso14229SendAndWait(timeout, numRetries, Iso14229Service.RequestLocalIDData, new byte[] { did });
+                packet = ecuid.ECU.Iso14229SendAndWait(timeout, numRetries, Iso14229Service.ReadDataByLocalIdentifier, new byte[] { did });
             }
             catch (Exception ex)
             {

@@ -39,7 +39,7 @@ namespace DealerDiagnosticSystem.Models.ECU
         public ECU_EPS_Globe_Fentanex(EngineType enginetype, int ecuDBIdentifier, int accessLevel, int srcaddr, int destaddr)
         {
             _ecuid = new ECUID(this);
-            _canbus = BusNumber.Undefined;
+            _canbus = BusNumber.Unknown;
 
             SourceAddress = srcaddr;
             DestinationAddress = destaddr;
@@ -81,10 +81,10 @@ namespace DealerDiagnosticSystem.Models.ECU
 
                 // The engine is bound to bus two. The gauge ECU uses bus three.
                 Protocol = App.TheTool.Device.GetProtocolEngine<Iso14229Engine>(new Iso14229Engine.EngineStartup(
-                    SourceAddress, DestinationAddress, AddressFormat.Normal, BusNumber.Two));
+                    SourceAddress, DestinationAddress, AddressFormat.Normal11bit, BusNumber.CAN3));
 
                 // This is a static call, so what it configures is not held by this instance.
-                Iso14229Packet.ConfigureDefault(AddressFormat.Normal, SourceAddress, DestinationAddress);
+                Iso14229Packet.ConfigureDefault(AddressFormat.Normal11bit, SourceAddress, DestinationAddress);
                 _Reflash = new DealerDiagnosticSystem.Model.ECU.FentanexEPSReflash(this);
                 
             }
@@ -283,7 +283,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             try
             {
                 // Sub-function 0x02 reports DTCs whose status matches mask 0x89.
-                resp = Iso14229SendAndWait(1000, 0, Iso14229Service.ReadDtcInformation,
+                resp = Iso14229SendAndWait(1000, 0, Iso14229Service.ReadDTCInformation,
                     new byte[] { 0x02, 0x89});
             }
             catch (Exception ex)

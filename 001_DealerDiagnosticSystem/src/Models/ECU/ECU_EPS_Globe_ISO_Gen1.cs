@@ -100,10 +100,10 @@ namespace DealerDiagnosticSystem.Models.ECU
 
 
                 // Get the protocolengine, this will be assigned a protocol engine
-                this.Protocol = App.TheTool.Device.GetProtocolEngine<Iso14229Engine>(new Iso14229Engine.EngineStartup(this.SourceAddress, this.DestinationAddress, AddressFormat.Standard, BusNumber.Bus0));
+                this.Protocol = App.TheTool.Device.GetProtocolEngine<Iso14229Engine>(new Iso14229Engine.EngineStartup(this.SourceAddress, this.DestinationAddress, AddressFormat.Normal11bit, BusNumber.CAN1));
 
                 // Configure a default packet for this session
-                Iso14229Packet.ConfigureDefault(AddressFormat.Standard, this.SourceAddress, this.DestinationAddress);
+                Iso14229Packet.ConfigureDefault(AddressFormat.Normal11bit, this.SourceAddress, this.DestinationAddress);
 
                 // Gen1 uses EPSIsoReflash, not the Gen2 reflash class; it is only created after
                 // the engine and default packet are set up.
@@ -361,11 +361,11 @@ namespace DealerDiagnosticSystem.Models.ECU
             }
 
             // Check for nak
-            if (resp != null && resp.Service == Iso14229Service.NegativeResponse)
+            if (resp != null && resp.Service == Iso14229Service.NegativeAcknowlege)
             {
                 // Mask DTC access invalid
                 // response received.  Pass back the error.
-                if (resp.Service == Iso14229Service.NegativeResponse && resp.Payload[1] != (byte)0x78)
+                if (resp.Service == Iso14229Service.NegativeAcknowlege && resp.Payload[1] != (byte)0x78)
                 {
                     // The logged code comes from Packet[1], while the test above reads Payload[1].
                     string emessage = $"ReadDtcInformation was NAKed with code {resp.Packet[1].ToString("X2")}";
@@ -400,11 +400,11 @@ namespace DealerDiagnosticSystem.Models.ECU
             }
 
             // Check for nak
-            if (resp != null && resp.Service == Iso14229Service.NegativeResponse)
+            if (resp != null && resp.Service == Iso14229Service.NegativeAcknowlege)
             {
                 // Mask DTC access invalid
                 // response received.  Pass back the error.
-                if (resp.Service == Iso14229Service.NegativeResponse && resp.Payload[1] != (byte)0x78)
+                if (resp.Service == Iso14229Service.NegativeAcknowlege && resp.Payload[1] != (byte)0x78)
                 {
                     string emessage = $"ReadDtcInformation was NAKed with code {resp.Packet[1].ToString("X2")}";
                     Log.Error("Error in Iso14229Packet ClearDiagnosticInformation " + emessage);

@@ -59,7 +59,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             _ecuid = new ECUID(this);
 
             // The all-ones bus value means no bus has been chosen yet; the engine later picks one
-            // with BusNumber.Automatic.
+            // with BusNumber.Unknown.
             _canbus = unchecked((BusNumber)(-1)); // start out with no bus number
 
             SourceAddress = srcaddr;
@@ -107,10 +107,10 @@ namespace DealerDiagnosticSystem.Models.ECU
 
                 Protocol = ((IComLink)App.TheTool.Device).GetProtocolEngine<Iso14229Engine>(
                     new Iso14229Engine.EngineStartup(SourceAddress, DestinationAddress,
-                        AddressFormat.Extended, BusNumber.Automatic));
+                        AddressFormat.Extended29bit, BusNumber.Unknown));
 
                 // Must use the same extended addressing as the engine startup above.
-                Iso14229Packet.ConfigureDefault(AddressFormat.Extended, SourceAddress, DestinationAddress);
+                Iso14229Packet.ConfigureDefault(AddressFormat.Extended29bit, SourceAddress, DestinationAddress);
 
                 _Reflash = new EPSIsoGen5Reflash(this);
             }
@@ -142,7 +142,7 @@ namespace DealerDiagnosticSystem.Models.ECU
                     // The two echoed identifier bytes are skipped below, so text parsing starts at
                     // offset 2.
                     resp = Iso14229SendAndWait(2000, 2,
-                        Iso14229Service.ReadDataByCommonIdentifier, new byte[] { 0xF1, 0xEF });
+                        Iso14229Service.ReadDataByIdentifier, new byte[] { 0xF1, 0xEF });
                 });
             }
             catch (Exception ex)
@@ -315,7 +315,7 @@ namespace DealerDiagnosticSystem.Models.ECU
                 App.TheTool.SendAndWaitWithRetry(2, delegate
                 {
                     resp = Iso14229SendAndWait(1000, 0,
-                        Iso14229Service.ReadDtcInformation, new Byte[] { 0x02, 0x89 });
+                        Iso14229Service.ReadDTCInformation, new Byte[] { 0x02, 0x89 });
                 });
             }
             catch(Exception ex)
@@ -324,9 +324,9 @@ namespace DealerDiagnosticSystem.Models.ECU
             }
 
             // 0x78 means response pending and is not treated as a refusal.
-            if ((resp != null)&&(resp.Service == Iso14229Service.NegativeResponse))
+            if ((resp != null)&&(resp.Service == Iso14229Service.NegativeAcknowlege))
             {
-                if ((resp.Service == Iso14229Service.NegativeResponse) 
+                if ((resp.Service == Iso14229Service.NegativeAcknowlege) 
                     && (resp.Payload[1] != 0x78))
                 {
                     String strErr = "ReadDtcInformation was NAKed with code " + resp.Packet[1].ToString("X2");
@@ -356,9 +356,9 @@ namespace DealerDiagnosticSystem.Models.ECU
                 Log.DebugException("Error in Clear14229Codes(). ", ex);
             }
 
-            if ((resp != null) && (resp.Service == Iso14229Service.NegativeResponse))
+            if ((resp != null) && (resp.Service == Iso14229Service.NegativeAcknowlege))
             {
-                if ((resp.Service == Iso14229Service.NegativeResponse) 
+                if ((resp.Service == Iso14229Service.NegativeAcknowlege) 
                     && (resp.Payload[1] != 0x78))
                 {
                     String strErr = "ReadDtcInformation was NAKed with code " + resp.Packet[1].ToString("X2");

@@ -75,7 +75,7 @@ namespace DealerDiagnosticSystem.Models.ECU
                 );
                 // Grab a reference to existing protocol if there is one, so multiple ecu models of the same type do not create redundant srcaddr claim packets, and
                 // can coexist on the same bus without each fighting for the srcaddr. 
-                Protocol = App.TheTool.Device.GetProtocolEngine<J1939Engine>(new J1939Engine.EngineStartup(SourceAddress, BusNumber.Bus1));
+                Protocol = App.TheTool.Device.GetProtocolEngine<J1939Engine>(new J1939Engine.EngineStartup(SourceAddress, BusNumber.CAN2));
                 (Protocol as J1939Engine).ClaimAddress(0xF9, new byte[] { 0, 0, 0, 0, 0, 0, 0, 0 });
                 _Reflash = new EPSJ1939Reflash(this);
             }

@@ -67,7 +67,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             _ecuid = new ECUID(this);
 
             // The all-ones bus value marks that no bus has been chosen yet; the protocol engine
-            // later picks one with BusNumber.Automatic.
+            // later picks one with BusNumber.Unknown.
             _canbus = unchecked((BusNumber)(-1)); // start out with no bus number
 
             SourceAddress = srcaddr;
@@ -121,9 +121,9 @@ namespace DealerDiagnosticSystem.Models.ECU
                 // requests and the engine would frame addresses differently.
                 Protocol = ((IComLink)App.TheTool.Device).GetProtocolEngine<Iso14229Engine>(
                     new Iso14229Engine.EngineStartup(SourceAddress, DestinationAddress,
-                        AddressFormat.Extended, BusNumber.Automatic));
+                        AddressFormat.Extended29bit, BusNumber.Unknown));
 
-                Iso14229Packet.ConfigureDefault(AddressFormat.Extended, SourceAddress, DestinationAddress);
+                Iso14229Packet.ConfigureDefault(AddressFormat.Extended29bit, SourceAddress, DestinationAddress);
 
                 // The reflash helper is created only after the protocol engine exists, since
                 // reflashing talks through it.
@@ -161,7 +161,7 @@ namespace DealerDiagnosticSystem.Models.ECU
                     // The first two payload bytes echo the requested identifier, so text parsing
                     // below starts at offset 2.
                     resp = Iso14229SendAndWait(2000, 2,
-                        Iso14229Service.ReadDataByCommonIdentifier, new byte[] { 0xF1, 0xEF });
+                        Iso14229Service.ReadDataByIdentifier, new byte[] { 0xF1, 0xEF });
                 });
             }
             catch (Exception ex)
@@ -352,7 +352,7 @@ namespace DealerDiagnosticSystem.Models.ECU
                     // Subfunction 0x02 reports codes by status mask; 0x89 selects which status
                     // bits count.
                     resp = Iso14229SendAndWait(1000, 0,
-                        Iso14229Service.ReadDtcInformation, new Byte[] { 0x02, 0x89 });
+                        Iso14229Service.ReadDTCInformation, new Byte[] { 0x02, 0x89 });
                 });
             }
             catch(Exception ex)
@@ -362,9 +362,9 @@ namespace DealerDiagnosticSystem.Models.ECU
 
             // A 0x78 code means the ECU is still working on the request, so it is not treated as a
             // refusal.
-            if ((resp != null)&&(resp.Service == Iso14229Service.NegativeResponse))
+            if ((resp != null)&&(resp.Service == Iso14229Service.NegativeAcknowlege))
             {
-                if ((resp.Service == Iso14229Service.NegativeResponse) 
+                if ((resp.Service == Iso14229Service.NegativeAcknowlege) 
                     && (resp.Payload[1] != 0x78))
                 {
                     // The logged code comes from Packet[1] while the check uses Payload[1]; both
@@ -396,9 +396,9 @@ namespace DealerDiagnosticSystem.Models.ECU
                 Log.DebugException("Error in Clear14229Codes(). ", ex);
             }
 
-            if ((resp != null) && (resp.Service == Iso14229Service.NegativeResponse))
+            if ((resp != null) && (resp.Service == Iso14229Service.NegativeAcknowlege))
             {
-                if ((resp.Service == Iso14229Service.NegativeResponse) 
+                if ((resp.Service == Iso14229Service.NegativeAcknowlege) 
                     && (resp.Payload[1] != 0x78))
                 {
                     String strErr = "ReadDtcInformation was NAKed with code " + resp.Packet[1].ToString("X2");
@@ -491,7 +491,7 @@ namespace DealerDiagnosticSystem.Models.ECU
                     bool canProcessCode = true;
 
                     resp = Iso14229SendAndWait(2000, 0,
-                        Iso14229Service.ReadDtcInformation, new Byte[] { 0x04,
+                        Iso14229Service.ReadDTCInformation, new Byte[] { 0x04,
                             code2,
                             code1,
                             code0,

@@ -106,7 +106,7 @@ namespace DealerDiagnosticSystem.Models.ECU
         public ECU_Engine_Fentanex_M3D(EngineType enginetype, int ecuDBIdentifier, int accessLevel, int srcaddr, int destaddr)
         {
             _ecuid = new ECUID(this);
-            _canbus = BusNumber.Undetermined;
+            _canbus = BusNumber.Unknown;
 
             SourceAddress = srcaddr;
             DestinationAddress = destaddr;
@@ -144,8 +144,8 @@ namespace DealerDiagnosticSystem.Models.ECU
                 _activityTimer = new System.Threading.Timer(OnActivityTimer, null, ECU_ACTIVITY_CHECK_FREQ, ECU_ACTIVITY_CHECK_FREQ);
               
                 Protocol = App.TheTool.Device.GetProtocolEngine<Iso15765Engine>(new Iso15765Engine.EngineStartup(
-                SourceAddress, DestinationAddress, AddressFormat.Normal, BusNumber.Zero));
-                Iso15765Packet.ConfigureDefault(AddressFormat.Normal,
+                SourceAddress, DestinationAddress, AddressFormat.Normal11bit, BusNumber.CAN1));
+                Iso15765Packet.ConfigureDefault(AddressFormat.Normal11bit,
                     SourceAddress, DestinationAddress);
                 _Reflash = new FentanexM3DReflash(this);
             }
@@ -213,7 +213,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             // The ECUID is rebuilt here, so the ID list read through ECUIDs reflects the newly
             // detected unit.
             _ecuid = new ECUID(this);
-            string s = _ecuid.GetECUIDValueByDescription("SAMNameofECUSWDescription");
+            string s = _ecuid.GetECUIDValueByDescription("SAMNameofECUSWDescription", 1);
             return s;
         }
 
@@ -230,7 +230,7 @@ namespace DealerDiagnosticSystem.Models.ECU
                 // Every write goes through the same sequence: this opening WriteDataByIdentifier
                 // request, then security access, then the actual write. Its reply is not checked,
                 // and failures only surface through exceptions.
-                Iso15765SendAndWait(timeout, numRetries, PRIVIVAN.DNL2.Core.Protocols.Iso15765.Iso15765Service.WriteDataByIdentifier, new byte[] { 0x90 });
+                Iso15765SendAndWait(timeout, numRetries, PRIVIVAN.DNL2.Core.Protocols.Iso15765.Iso15765Service.WriteDataById, new byte[] { 0x90 });
                 FentanexM3DSecurity.SecurityAccessLevel portalSecurityAccessLevel = FentanexM3DSecurity.SecurityAccessLevel.Customer1;
                 FentanexM3DSecurity sec = new FentanexM3DSecurity(this, false);
                 // The level is fixed just above, so this test is always true and security access
@@ -264,7 +264,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             bool result = false;
             try
             {
-                Iso15765SendAndWait(timeout, numRetries, PRIVIVAN.DNL2.Core.Protocols.Iso15765.Iso15765Service.WriteDataByIdentifier, new byte[] { 0x90 });
+                Iso15765SendAndWait(timeout, numRetries, PRIVIVAN.DNL2.Core.Protocols.Iso15765.Iso15765Service.WriteDataById, new byte[] { 0x90 });
                 FentanexM3DSecurity.SecurityAccessLevel portalSecurityAccessLevel = FentanexM3DSecurity.SecurityAccessLevel.Customer1;
                 FentanexM3DSecurity sec = new FentanexM3DSecurity(this, false);
                 if (portalSecurityAccessLevel != FentanexM3DSecurity.SecurityAccessLevel.SecurityAccessNone)
@@ -288,7 +288,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             bool result = false;
             try
             {
-                Iso15765SendAndWait(timeout, numRetries, PRIVIVAN.DNL2.Core.Protocols.Iso15765.Iso15765Service.WriteDataByIdentifier, new byte[] { 0x90 });
+                Iso15765SendAndWait(timeout, numRetries, PRIVIVAN.DNL2.Core.Protocols.Iso15765.Iso15765Service.WriteDataById, new byte[] { 0x90 });
                 FentanexM3DSecurity.SecurityAccessLevel portalSecurityAccessLevel = FentanexM3DSecurity.SecurityAccessLevel.Customer1;
                 FentanexM3DSecurity sec2 = new FentanexM3DSecurity(this, false);
                 if (portalSecurityAccessLevel != FentanexM3DSecurity.SecurityAccessLevel.SecurityAccessNone)
@@ -317,7 +317,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             bool result = false;
             try
             {
-                Iso15765SendAndWait(timeout, numRetries, PRIVIVAN.DNL2.Core.Protocols.Iso15765.Iso15765Service.WriteDataByIdentifier, new byte[] { 0x90 });
+                Iso15765SendAndWait(timeout, numRetries, PRIVIVAN.DNL2.Core.Protocols.Iso15765.Iso15765Service.WriteDataById, new byte[] { 0x90 });
                 // The model number write requests Customer2 access, while the other writes request
                 // Customer1.
                 FentanexM3DSecurity.SecurityAccessLevel portalSecurityAccessLevel = FentanexM3DSecurity.SecurityAccessLevel.Customer2;
@@ -369,7 +369,7 @@ namespace DealerDiagnosticSystem.Models.ECU
 
             try
             {
-                PRIVIVAN.DNL2.Core.Protocols.Iso15765.Iso15765Packet packet = Iso15765SendAndWait(timeout, numRetries, PRIVIVAN.DNL2.Core.Protocols.Iso15765.Iso15765Service.WriteDataByIdentifier, new byte[] { 0x90 });
+                PRIVIVAN.DNL2.Core.Protocols.Iso15765.Iso15765Packet packet = Iso15765SendAndWait(timeout, numRetries, PRIVIVAN.DNL2.Core.Protocols.Iso15765.Iso15765Service.WriteDataById, new byte[] { 0x90 });
                 FentanexM3DSecurity.SecurityAccessLevel portalSecurityAccessLevel = FentanexM3DSecurity.SecurityAccessLevel.Customer1;
                 FentanexM3DSecurity sec = new FentanexM3DSecurity(this, false);
                 if (portalSecurityAccessLevel != FentanexM3DSecurity.SecurityAccessLevel.SecurityAccessNone)
@@ -400,9 +400,9 @@ namespace DealerDiagnosticSystem.Models.ECU
                     // A negative reply whose code byte is 0x78 falls through and counts as
                     // success. Any other negative code throws, and the outer catch turns that into
                     // false.
-                    if (packet.Service == Iso15765Service.NegativeAcknowledge)
+                    if (packet.Service == Iso15765Service.NegativeAcknowlege)
                     {
-                        if ((packet.Service == Iso15765Service.NegativeAcknowledge) && (packet.Payload[1] != 0x78))
+                        if ((packet.Service == Iso15765Service.NegativeAcknowlege) && (packet.Payload[1] != 0x78))
                         {
                             string s = "ResetAdaptiveIso15765 was NAKed with code " + packet.Packet[1].ToString("X2");
                             Logging.Log.Error("Error in ResetAdaptiveIso15765 " + s);
@@ -426,7 +426,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             bool result = false;
             try
             {
-                PRIVIVAN.DNL2.Core.Protocols.Iso15765.Iso15765Packet packet = Iso15765SendAndWait(timeout, numRetries, PRIVIVAN.DNL2.Core.Protocols.Iso15765.Iso15765Service.WriteDataByIdentifier, new byte[] { 0x90 });
+                PRIVIVAN.DNL2.Core.Protocols.Iso15765.Iso15765Packet packet = Iso15765SendAndWait(timeout, numRetries, PRIVIVAN.DNL2.Core.Protocols.Iso15765.Iso15765Service.WriteDataById, new byte[] { 0x90 });
                 FentanexM3DSecurity.SecurityAccessLevel portalSecurityAccessLevel = FentanexM3DSecurity.SecurityAccessLevel.Customer1;
                 FentanexM3DSecurity sec = new FentanexM3DSecurity(this, false);
                 if (portalSecurityAccessLevel != FentanexM3DSecurity.SecurityAccessLevel.SecurityAccessNone)
@@ -507,7 +507,7 @@ namespace DealerDiagnosticSystem.Models.ECU
                     try
                     {
                         // Only the low byte of item.Address is sent as the identifier.
-                        packet = Iso15765SendAndWait(timeout, numRetries, PRIVIVAN.DNL2.Core.Protocols.Iso15765.Iso15765Service.ReadDataByIdentifier, new byte[] { (byte)item.Address });
+                        packet = Iso15765SendAndWait(timeout, numRetries, PRIVIVAN.DNL2.Core.Protocols.Iso15765.Iso15765Service.ReadDataById, new byte[] { (byte)item.Address });
                     }
                     catch (Exception ex)
                     {
@@ -552,7 +552,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             if (packet != null)
             {
                 // A negative reply with code 0x78 is returned to the caller instead of throwing.
-                if ((packet.Service == Iso15765Service.NegativeAcknowledge) && (packet.Payload[1] != 0x78))
+                if ((packet.Service == Iso15765Service.NegativeAcknowlege) && (packet.Payload[1] != 0x78))
                 {
                     string s = "ResetTPSIso15765 was NAKed with code " + packet.Packet[1].ToString("X2");
                     Logging.Log.Error("Error in ResetTPSIso15765 " + s);
@@ -651,7 +651,7 @@ namespace DealerDiagnosticSystem.Models.ECU
         }
         public override string ReadVIN()
         {
-            PRIVIVAN.DNL2.Core.Protocols.Iso15765.Iso15765Packet response = Iso15765SendAndWait(2000, numRetries, Iso15765Service.ReadDataByPacketIdentifier, new byte[] { 0x96 });
+            PRIVIVAN.DNL2.Core.Protocols.Iso15765.Iso15765Packet response = Iso15765SendAndWait(2000, numRetries, Iso15765Service.ReadDataByLocalId, new byte[] { 0x96 });
             if (response == null)
             {
                 throw new PRIVIVAN.DNL2.Core.Protocols.Iso15765.TimeoutException(response);
@@ -666,7 +666,7 @@ namespace DealerDiagnosticSystem.Models.ECU
 
         public string ReadVariantCode()
         {
-            PRIVIVAN.DNL2.Core.Protocols.Iso15765.Iso15765Packet response = Iso15765SendAndWait(2000, numRetries, Iso15765Service.ReadDataByPacketIdentifier, new byte[] { 0x9E });
+            PRIVIVAN.DNL2.Core.Protocols.Iso15765.Iso15765Packet response = Iso15765SendAndWait(2000, numRetries, Iso15765Service.ReadDataByLocalId, new byte[] { 0x9E });
             if (response == null)
             {
                 throw new PRIVIVAN.DNL2.Core.Protocols.Iso15765.TimeoutException(response);
@@ -685,7 +685,7 @@ namespace DealerDiagnosticSystem.Models.ECU
         //***********************************************************************
         public string ReadEngineSN()
         {
-            PRIVIVAN.DNL2.Core.Protocols.Iso15765.Iso15765Packet response = Iso15765SendAndWait(2000, numRetries, Iso15765Service.ReadDataByPacketIdentifier, new byte[] { 0x90 });
+            PRIVIVAN.DNL2.Core.Protocols.Iso15765.Iso15765Packet response = Iso15765SendAndWait(2000, numRetries, Iso15765Service.ReadDataByLocalId, new byte[] { 0x90 });
             if (response == null)
             {
                 throw new PRIVIVAN.DNL2.Core.Protocols.Iso15765.TimeoutException(response);
@@ -709,7 +709,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             {
                 // The group number is sent high byte first. Only its low 16 bits are used, because
                 // the shift and mask drop everything above them.
-                response = Iso15765SendAndWait(timeout, numRetries, PRIVIVAN.DNL2.Core.Protocols.Iso15765.Iso15765Service.ReportDiagnosticInformation, new byte[] { Status, (byte)(groupOfDiagInfo >> 8), (byte)(groupOfDiagInfo & 0xFF) });
+                response = Iso15765SendAndWait(timeout, numRetries, PRIVIVAN.DNL2.Core.Protocols.Iso15765.Iso15765Service.ReadDiagnosticTroubleCodesByStatus, new byte[] { Status, (byte)(groupOfDiagInfo >> 8), (byte)(groupOfDiagInfo & 0xFF) });
             }
             catch (Exception ex)
             {
@@ -717,7 +717,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             }
             if (response != null)
             {
-                if ((response.Service == Iso15765Service.NegativeAcknowledge) && (response.Payload[1] != 0x78))
+                if ((response.Service == Iso15765Service.NegativeAcknowlege) && (response.Payload[1] != 0x78))
                 {
                     string s = "ReadDTCsByStatus was NAKed with code " + response.Packet[1].ToString("X2");
                     Logging.Log.Error("Error in Iso15765Packet ReadDtcsByStatus " + s);
@@ -737,7 +737,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             PRIVIVAN.DNL2.Core.Protocols.Iso15765.Iso15765Packet packet = null;
             try
             {
-                packet = Iso15765SendAndWait(timeout, numRetries, PRIVIVAN.DNL2.Core.Protocols.Iso15765.Iso15765Service.StartRoutineByLocalIdentier, new byte[] { (byte)param1, (byte)param2, (byte)param3 });
+                packet = Iso15765SendAndWait(timeout, numRetries, PRIVIVAN.DNL2.Core.Protocols.Iso15765.Iso15765Service.StartRoutineByLocalId, new byte[] { (byte)param1, (byte)param2, (byte)param3 });
             }
             catch (Exception ex)
             {
@@ -746,7 +746,7 @@ namespace DealerDiagnosticSystem.Models.ECU
 
             if (packet != null)
             {
-                if ((packet.Service == Iso15765Service.NegativeAcknowledge) && (packet.Payload[1] != 0x78))
+                if ((packet.Service == Iso15765Service.NegativeAcknowlege) && (packet.Payload[1] != 0x78))
                 {
                     string s = "RunOutputStateTestIso15765 was NAKed with code " + packet.Packet[1].ToString("X2");
                     Logging.Log.Error("Error in RunOutputStateTestIso15765 " + s);
@@ -774,7 +774,7 @@ namespace DealerDiagnosticSystem.Models.ECU
                 data[0] = 0x92;
                 Array.Copy(pinbytes, 0, data, 1, pinbytes.Length);
 
-                packet = Iso15765SendAndWait(timeout, numRetries, Iso15765Service.WriteDataByPacketIdentifier, data);
+                packet = Iso15765SendAndWait(timeout, numRetries, Iso15765Service.WriteDataByLocalId, data);
             }
             catch (Exception ex)
             {
@@ -783,7 +783,7 @@ namespace DealerDiagnosticSystem.Models.ECU
 
             if (packet != null)
             {
-                if ((packet.Service == Iso15765Service.NegativeAcknowledge) && (packet.Payload[1] != 0x78))
+                if ((packet.Service == Iso15765Service.NegativeAcknowlege) && (packet.Payload[1] != 0x78))
                 {
                     string s = "WritePinIso15765 was NAKed with code " + packet.Packet[1].ToString("X2");
                     Logging.Log.Error("Error in WritePinIso15765 " + s);
@@ -813,13 +813,13 @@ namespace DealerDiagnosticSystem.Models.ECU
 
                 // This first write gets a 1000 ms timeout instead of the default 250 ms. Its reply
                 // is overwritten by the second write, so only the second reply decides the result.
-                packet = Iso15765SendAndWait(1000, numRetries, Iso15765Service.WriteDataByPacketIdentifier, data);
+                packet = Iso15765SendAndWait(1000, numRetries, Iso15765Service.WriteDataByLocalId, data);
 
                 //Now write true VIN to VIN location
                 data = new byte[vinbyte.Length + 1];
                 data[0] = 0x96;
                 Array.Copy(vinbyte, 0, data, 1, vinbyte.Length);
-                packet = Iso15765SendAndWait(timeout, numRetries, Iso15765Service.WriteDataByPacketIdentifier, data);
+                packet = Iso15765SendAndWait(timeout, numRetries, Iso15765Service.WriteDataByLocalId, data);
             }
             catch (Exception ex)
             {
@@ -832,9 +832,9 @@ namespace DealerDiagnosticSystem.Models.ECU
             {
                 ECUState = ECUStateEnum.ecustateNotConnected;
             }
-            else if (packet.Service == Iso15765Service.NegativeAcknowledge)
+            else if (packet.Service == Iso15765Service.NegativeAcknowlege)
             {
-                if ((packet.Service == Iso15765Service.NegativeAcknowledge) && (packet.Payload[1] != 0x78))
+                if ((packet.Service == Iso15765Service.NegativeAcknowlege) && (packet.Payload[1] != 0x78))
                 {
                     string s = "WriteVinIso15765 was NAKed with code " + packet.Packet[1].ToString("X2");
                     Logging.Log.Error("Error in WriteVinIso15765 " + s);
@@ -867,7 +867,7 @@ namespace DealerDiagnosticSystem.Models.ECU
                 data[0] = 0xA0;
                 data[1] = (byte)vcValue;
 
-                packet = Iso15765SendAndWait(timeout, numRetries, Iso15765Service.WriteDataByPacketIdentifier, data);
+                packet = Iso15765SendAndWait(timeout, numRetries, Iso15765Service.WriteDataByLocalId, data);
 
             }
             catch (Exception ex)
@@ -879,9 +879,9 @@ namespace DealerDiagnosticSystem.Models.ECU
             {
                 ECUState = ECUStateEnum.ecustateNotConnected;
             }
-            else if (packet.Service == Iso15765Service.NegativeAcknowledge)
+            else if (packet.Service == Iso15765Service.NegativeAcknowlege)
             {
-                if ((packet.Service == Iso15765Service.NegativeAcknowledge) && (packet.Payload[1] != 0x78))
+                if ((packet.Service == Iso15765Service.NegativeAcknowlege) && (packet.Payload[1] != 0x78))
                 {
                     string s = "WriteVariantCodeIso15765 was NAKed with code " + packet.Packet[1].ToString("X2");
                     Logging.Log.Error("Error in WriteVariantCodeIso15765 " + s);
@@ -912,7 +912,7 @@ namespace DealerDiagnosticSystem.Models.ECU
                 data[0] = 0x93;
                 Array.Copy(model, 0, data, 1, model.Length);
 
-                packet = Iso15765SendAndWait(timeout, numRetries, Iso15765Service.WriteDataByPacketIdentifier, data);
+                packet = Iso15765SendAndWait(timeout, numRetries, Iso15765Service.WriteDataByLocalId, data);
 
             }
             catch (Exception ex)
@@ -924,9 +924,9 @@ namespace DealerDiagnosticSystem.Models.ECU
             {
                 ECUState = ECUStateEnum.ecustateNotConnected;
             }
-            else if (packet.Service == Iso15765Service.NegativeAcknowledge)
+            else if (packet.Service == Iso15765Service.NegativeAcknowlege)
             {
-                if ((packet.Service == Iso15765Service.NegativeAcknowledge) && (packet.Payload[1] != 0x78))
+                if ((packet.Service == Iso15765Service.NegativeAcknowlege) && (packet.Payload[1] != 0x78))
                 {
                     string s = "WriteModelNumberIso15765 was NAKed with code " + packet.Packet[1].ToString("X2");
                     Logging.Log.Error("Error in WriteModelNumberIso15765 " + s);
@@ -957,7 +957,7 @@ namespace DealerDiagnosticSystem.Models.ECU
                 data[0] = 0x90;
                 Array.Copy(esn, 0, data, 1, esn.Length);
 
-                packet = Iso15765SendAndWait(timeout, numRetries, Iso15765Service.WriteDataByPacketIdentifier, data);
+                packet = Iso15765SendAndWait(timeout, numRetries, Iso15765Service.WriteDataByLocalId, data);
             }
             catch (Exception ex)
             {
@@ -968,9 +968,9 @@ namespace DealerDiagnosticSystem.Models.ECU
             {
                 ECUState = ECUStateEnum.ecustateNotConnected;
             }
-            else if (packet.Service == Iso15765Service.NegativeAcknowledge)
+            else if (packet.Service == Iso15765Service.NegativeAcknowlege)
             {
-                if ((packet.Service == Iso15765Service.NegativeAcknowledge) && (packet.Payload[1] != 0x78))
+                if ((packet.Service == Iso15765Service.NegativeAcknowlege) && (packet.Payload[1] != 0x78))
                 {
                     string s = "WriteEngineSnIso15765 was NAKed with code " + packet.Packet[1].ToString("X2");
                     Logging.Log.Error("Error in WriteEngineSnIso15765 " + s);
@@ -1007,7 +1007,7 @@ namespace DealerDiagnosticSystem.Models.ECU
 
             if (packet != null)
             {
-                if ((packet.Service == Iso15765Service.NegativeAcknowledge) && (packet.Payload[1] != 0x78))
+                if ((packet.Service == Iso15765Service.NegativeAcknowlege) && (packet.Payload[1] != 0x78))
                 {
                     string s = "ClearDiagnosticInformation was NAKed with code " + packet.Packet[1].ToString("X2");
                     Logging.Log.Error("Error in Iso15765Packet ClearDiagnosticInformation " + s);
@@ -1102,7 +1102,7 @@ namespace DealerDiagnosticSystem.Models.ECU
                 // The stored start field counts from 1 and is converted to a 0-based index here; 0
                 // or a negative value maps to 0. A stored value of 5 becomes index 4.
                 startIndex = startIndex > 0 ? startIndex - 1 : 0;
-                var rc = new ECUIDItemDisplayAs().Text(_ecuid, vinRow[1].ToString(), startIndex, length);
+                var rc = new ECUIDItemDisplayAs().Text(_ecuid, vinRow[1].ToString(), startIndex, length, 2, 300);
                 return rc;
             }
             catch (Exception ex)

@@ -98,9 +98,9 @@ namespace DealerDiagnosticSystem.Models.ECU
 
         // For legacy at this point, do not support ethernet comm
         Protocol = App.TheTool.Device.GetProtocolEngine<Keyword2000Engine>(
-          new Keyword2000Engine.EngineStartup(SourceAddress, DestinationAddress, MessageFormat.CAN_NA));
+          new Keyword2000Engine.EngineStartup(SourceAddress, DestinationAddress, MessageFormat.NoAddressInformation));
 
-        Keyword2000Packet.ConfigureDefault(MessageFormat.CAN_NA,
+        Keyword2000Packet.ConfigureDefault(MessageFormat.NoAddressInformation,
                                            SourceAddress, DestinationAddress);
         GetKeyword2000IdBlock(false);
       }
@@ -130,7 +130,7 @@ namespace DealerDiagnosticSystem.Models.ECU
         App.TheTool.SendAndWaitWithRetry(numRetries, () =>
         {
           // Identification request for id block 0x9A, with a 2000 ms timeout.
-          resp = Keyword2000SendAndWait(2000, 2, Service.ReadEcuIdentification,
+          resp = Keyword2000SendAndWait(2000, 2, Service.ECUID,
                                       new byte[] { 0x9A });
         });
       }
@@ -200,7 +200,7 @@ namespace DealerDiagnosticSystem.Models.ECU
       bool ret = false;
       try
       {
-        Keyword2000Packet resp = Keyword2000SendAndWait(1000, 0, Service.InputOutputControlByLocalIdentifier,
+        Keyword2000Packet resp = Keyword2000SendAndWait(1000, 0, Service.IoControlByLocalId,
                                                              new byte[] { (byte)param1, (byte)param2, (byte)param3, (byte)param4, 0x00 });
         // Success is decided only by the first payload byte being zero. A null reply throws, is
         // logged, and returns false.
@@ -301,9 +301,9 @@ namespace DealerDiagnosticSystem.Models.ECU
       
       // NAK code 0x78 means the ECU is still busy with the request. It is treated as a live
       // connection rather than as an error.
-      if (resp != null && resp.Service == Service.NAK)
+      if (resp != null && resp.Service == Service.NegativeAcknowlege)
       {
-        if (resp.Service != Service.NAK || resp.Payload[1] != 0x78)
+        if (resp.Service != Service.NegativeAcknowlege || resp.Payload[1] != 0x78)
         {
           // The logged code comes from Packet[1], while the check above uses Payload[1], so the
           // two can be different bytes.
@@ -338,11 +338,11 @@ namespace DealerDiagnosticSystem.Models.ECU
       }
       if (resp != null)
       {
-        if (resp.Service == Service.NAK) // if we got a NAK in response to our request for DTC's
+        if (resp.Service == Service.NegativeAcknowlege) // if we got a NAK in response to our request for DTC's
         {
           // Any NAK other than 0x78 aborts with an exception. A 0x78 NAK is returned to the caller
           // as is.
-          if (resp.Service != Service.NAK || resp.Payload[1] != 0x78)
+          if (resp.Service != Service.NegativeAcknowlege || resp.Payload[1] != 0x78)
           {
             string msg = "ReadDtcInformation was NAKed with code " + resp.Packet[1].ToString("X2");
             Logging.Log.Error("Error in Keyword2000Packet ClearDiagnosticInformation " + msg);
@@ -399,14 +399,14 @@ namespace DealerDiagnosticSystem.Models.ECU
                     resp = cachedLocalId.packet;
                   }
                   else {
-                    resp = Keyword2000SendAndWait(timeout, 0, Service.ReadDataByLocalIdentifier,
+                    resp = Keyword2000SendAndWait(timeout, 0, Service.ReadDataByLocalId,
                               new byte[] { (byte)item.Address });
                     if (resp != null)
                       readByLocalIdCache[item.Address] = new CachedLocalIdItem(resp, Environment.TickCount);
                   }
                 }
                 else {
-                  resp = Keyword2000SendAndWait(timeout, 0, Service.ReadDataByLocalIdentifier,
+                  resp = Keyword2000SendAndWait(timeout, 0, Service.ReadDataByLocalId,
                         new byte[] { (byte)item.Address });
                   if (resp != null)
                     readByLocalIdCache[item.Address] = new CachedLocalIdItem(resp, Environment.TickCount);
@@ -462,7 +462,7 @@ namespace DealerDiagnosticSystem.Models.ECU
               }
               else
               {
-                resp = Keyword2000SendAndWait(timeout, 0, Service.ReadDataByLocalIdentifier,
+                resp = Keyword2000SendAndWait(timeout, 0, Service.ReadDataByLocalId,
                           new byte[] { (byte)item.Address });
                 if (resp != null)
                   readByLocalIdCache[item.Address] = new CachedLocalIdItem(resp, Environment.TickCount);
@@ -470,7 +470,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             }
             else
             {
-              resp = Keyword2000SendAndWait(timeout, 0, Service.ReadDataByLocalIdentifier,
+              resp = Keyword2000SendAndWait(timeout, 0, Service.ReadDataByLocalId,
                     new byte[] { (byte)item.Address });
               if (resp != null)
                 readByLocalIdCache[item.Address] = new CachedLocalIdItem(resp, Environment.TickCount);

@@ -80,9 +80,9 @@ namespace DealerDiagnosticSystem.Models.ECU
                 _activityTimer = new System.Threading.Timer(OnActivityTimer, null, ECU_ACTIVITY_CHECK_FREQ, ECU_ACTIVITY_CHECK_FREQ);
 
                 Protocol = App.TheTool.Device.GetProtocolEngine<Iso14229Engine>(new Iso14229Engine.EngineStartup(SourceAddress,
-                    DestinationAddress, AddressFormat.Mode1, BusNumber.Bus1));
+                    DestinationAddress, AddressFormat.Normal11bit, BusNumber.CAN2));
 
-                Iso14229Packet.ConfigureDefault(AddressFormat.Mode1, SourceAddress, DestinationAddress);
+                Iso14229Packet.ConfigureDefault(AddressFormat.Normal11bit, SourceAddress, DestinationAddress);
 
                 // The reflash handler is created only after the protocol engine exists.
                 _Reflash = new MelvirixReflash(this);
@@ -226,11 +226,11 @@ namespace DealerDiagnosticSystem.Models.ECU
 
             // A null response returns null, which the public wrapper turns into false. Transport
             // exceptions are swallowed and logged at debug level.
-            if (resp != null && resp.Service == Iso14229Service.NegativeResponse)
+            if (resp != null && resp.Service == Iso14229Service.NegativeAcknowlege)
             {
                 // A negative response with code 0x78 (response pending in ISO 14229) is passed
                 // back to the caller instead of throwing. Any other negative response code throws.
-                if (resp.Service == Iso14229Service.NegativeResponse && resp.Payload[1] == 0x78)
+                if (resp.Service == Iso14229Service.NegativeAcknowlege && resp.Payload[1] == 0x78)
                 {
                 }
                 else
@@ -277,9 +277,9 @@ namespace DealerDiagnosticSystem.Models.ECU
                 Logging.Log.DebugException("Error in ResetAdaptiveIso14229(). ", e);
             }
 
-            if (resp != null && resp.Service == Iso14229Service.NegativeResponse)
+            if (resp != null && resp.Service == Iso14229Service.NegativeAcknowlege)
             {
-                if (resp.Service == Iso14229Service.NegativeResponse && resp.Payload[1] == 0x78)
+                if (resp.Service == Iso14229Service.NegativeAcknowlege && resp.Payload[1] == 0x78)
                 {
                 }
                 else
@@ -326,9 +326,9 @@ namespace DealerDiagnosticSystem.Models.ECU
                 Logging.Log.DebugException("Error in ResetO2_14229(). ", e);
             }
 
-            if (resp != null && resp.Service == Iso14229Service.NegativeResponse)
+            if (resp != null && resp.Service == Iso14229Service.NegativeAcknowlege)
             {
-                if (resp.Service == Iso14229Service.NegativeResponse && resp.Payload[1] == 0x78)
+                if (resp.Service == Iso14229Service.NegativeAcknowlege && resp.Payload[1] == 0x78)
                 {
                 }
                 else
@@ -566,7 +566,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             }
             else
             {
-                if (resp.Service == Iso14229Service.NegativeResponse)
+                if (resp.Service == Iso14229Service.NegativeAcknowlege)
                 {
                     string msg = "WriteVinMelvirixSnow was NAKed with code " + resp.Packet[1].ToString("X2");
                     Logging.Log.Error("Error in WriteVinMelvirixSnow " + msg);
@@ -604,7 +604,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             }
             else
             {
-                if (resp.Service == Iso14229Service.NegativeResponse)
+                if (resp.Service == Iso14229Service.NegativeAcknowlege)
                 {
                     string msg = "WritePINMelvirixSnow was NAKed with code " + resp.Packet[1].ToString("X2");
                     Logging.Log.Error("Error in WritePINMelvirixSnow " + msg);
@@ -642,7 +642,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             }
             else
             {
-                if (resp.Service == Iso14229Service.NegativeResponse)
+                if (resp.Service == Iso14229Service.NegativeAcknowlege)
                 {
                     string msg = "WriteRegPinMelvirixSnow was NAKed with code " + resp.Packet[1].ToString("X2");
                     Logging.Log.Error("Error in WritePinMelvirixSnow " + msg);
@@ -677,7 +677,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             }
             else
             {
-                if (resp.Service == Iso14229Service.NegativeResponse)
+                if (resp.Service == Iso14229Service.NegativeAcknowlege)
                 {
                     string msg = "WriteModelNumberMelvirixSnow was NAKed with code " + resp.Packet[1].ToString("X2");
                     Logging.Log.Error("Error in WriteModelNumberMelvirixSnow " + msg);
@@ -713,7 +713,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             }
             else
             {
-                if (resp.Service == Iso14229Service.NegativeResponse)
+                if (resp.Service == Iso14229Service.NegativeAcknowlege)
                 {
                     string msg = "WriteVSSCalValueMelvirixS2Snow was NAKed with code " + resp.Packet[1].ToString("X2");
                     Logging.Log.Error("Error in WriteVSSCalValueMelvirixS2Snow " + msg);
@@ -748,7 +748,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             }
             else
             {
-                if (resp.Service == Iso14229Service.NegativeResponse)
+                if (resp.Service == Iso14229Service.NegativeAcknowlege)
                 {
                     string msg = "WriteVSSCalValueMelvirixS2Snow was NAKed with code " + resp.Packet[1].ToString("X2");
                     Logging.Log.Error("Error in WriteVSSCalValueMelvirixS2Snow " + msg);
@@ -770,7 +770,7 @@ namespace DealerDiagnosticSystem.Models.ECU
                 // is 0.
                 App.TheTool.SendAndWaitWithRetry(2, () =>
                 {
-                    resp = Iso14229SendAndWait(1000, 0, Iso14229Service.ReadDtcInformation,
+                    resp = Iso14229SendAndWait(1000, 0, Iso14229Service.ReadDTCInformation,
                         0x02,
                         0x89);
                 });
@@ -780,9 +780,9 @@ namespace DealerDiagnosticSystem.Models.ECU
                 Logging.Log.DebugException("Error in Iso14229Engine ReadDtcInformation(). Exception ", e);
             }
 
-            if (resp != null && resp.Service == Iso14229Service.NegativeResponse)
+            if (resp != null && resp.Service == Iso14229Service.NegativeAcknowlege)
             {
-                if (resp.Service == Iso14229Service.NegativeResponse && resp.Payload[1] == 0x78)
+                if (resp.Service == Iso14229Service.NegativeAcknowlege && resp.Payload[1] == 0x78)
                 {
                 }
                 else
@@ -814,9 +814,9 @@ namespace DealerDiagnosticSystem.Models.ECU
                 Logging.Log.DebugException("Error in Clear14229Codes(). ", e);
             }
 
-            if (resp != null && resp.Service == Iso14229Service.NegativeResponse)
+            if (resp != null && resp.Service == Iso14229Service.NegativeAcknowlege)
             {
-                if (resp.Service == Iso14229Service.NegativeResponse && resp.Payload[1] == 0x78)
+                if (resp.Service == Iso14229Service.NegativeAcknowlege && resp.Payload[1] == 0x78)
                 {
                 }
                 else
@@ -852,9 +852,9 @@ namespace DealerDiagnosticSystem.Models.ECU
                 Logging.Log.DebugException("Error in RunOutputStateTestIso14229(). ", e);
             }
 
-            if (resp != null && resp.Service == Iso14229Service.NegativeResponse)
+            if (resp != null && resp.Service == Iso14229Service.NegativeAcknowlege)
             {
-                if (resp.Service == Iso14229Service.NegativeResponse && resp.Payload[1] == 0x78)
+                if (resp.Service == Iso14229Service.NegativeAcknowlege && resp.Payload[1] == 0x78)
                 {
                 }
                 else
@@ -892,7 +892,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             {
                 App.TheTool.SendAndWaitWithRetry(numRetries, () =>
                 {
-                    resp = Iso14229SendAndWait(2000, 0, Iso14229Service.ReadDtcInformation, 0x03);
+                    resp = Iso14229SendAndWait(2000, 0, Iso14229Service.ReadDTCInformation, 0x03);
 
                     // Records here start at offset 1, not 2 as in parseCodes. The fourth byte of
                     // each record is used as the snapshot record number.
@@ -927,7 +927,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             {
                 App.TheTool.SendAndWaitWithRetry(numRetries, () =>
                 {
-                    resp = Iso14229SendAndWait(2000, 0, Iso14229Service.ReadDtcInformation, 0x05, (byte)(recordNumber & 0xff));
+                    resp = Iso14229SendAndWait(2000, 0, Iso14229Service.ReadDTCInformation, 0x05, (byte)(recordNumber & 0xff));
                     // Payload[1] must echo the requested record number. Otherwise the response is
                     // ignored and an empty list is returned.
                     if (resp.Payload[1] == recordNumber)

@@ -51,7 +51,7 @@ namespace DealerDiagnosticSystem.Models.ECU
         public ECU_Engine_Synerject_M3C(EngineType enginetype, int ecuDBIdentifier, int accessLevel, int srcaddr, int destaddr)
         {
             _ecuid = new Models.ECU.ECUID(this);
-            _canbus = BusNumber.reservedBus;                        // Not connected yet.
+            _canbus = BusNumber.Unknown;                        // Not connected yet.
             SourceAddress = srcaddr;
             DestinationAddress = destaddr;
             EngineType = enginetype;
@@ -93,7 +93,7 @@ public override void InitializeECUProtocol()
 
                 // The bus and addresses are fixed here, before the packet defaults on the next
                 // line are set to the same mixed addressing and addresses.
-                Protocol = App.TheTool.Device.GetProtocolEngine<Iso15765Engine>(new Iso15765Engine.EngineStartup(SourceAddress, DestinationAddress, AddressFormat.Mixed, BusNumber.bus1));
+                Protocol = App.TheTool.Device.GetProtocolEngine<Iso15765Engine>(new Iso15765Engine.EngineStartup(SourceAddress, DestinationAddress, AddressFormat.Mixed, BusNumber.CAN2));
                 Iso15765Packet.ConfigureDefault(AddressFormat.Mixed, SourceAddress, DestinationAddress);
 
                 // The reflash helper is created only after Protocol is set, since it is built from
@@ -464,7 +464,7 @@ public override void InitializeECUProtocol()
                     Iso15765Packet response = null;
                     try
                     {
-                        response = (Iso15765Packet)Iso15765SendAndWait(timeout, numRetries, Iso15765Service._0x21_DataItemsLocalIdentifier, new byte[] { (byte)item.Address });
+                        response = (Iso15765Packet)Iso15765SendAndWait(timeout, numRetries, Iso15765Service.ReadDataByLocalId, new byte[] { (byte)item.Address });
                     }
                     catch (Exception ex)
                     {
@@ -507,7 +507,7 @@ public override void InitializeECUProtocol()
                     // The session switch and security access run inside the retry lambda. With
                     // zero retries each step runs once, and any exception from them leaves
                     // response null.
-                    Iso15765SendAndWait(1000, numRetries, Iso15765Service._0x10_StartDiagnosticSession, new byte[] { 0x85 });
+                    Iso15765SendAndWait(1000, numRetries, Iso15765Service.StartDiagnosticSession, new byte[] { 0x85 });
 
                     M3CSecurity secure = new M3CSecurity(this, false);
                     secure.securityAccess(M3CSecurity.SecurityAccessLevel.Customer1);
@@ -516,16 +516,16 @@ public override void InitializeECUProtocol()
                     {
                         // A failure of routine 0x01 is ignored and the sequence continues.
                         // Failures of routines 0x04 and 0x05 end the sequence.
-                        Iso15765SendAndWait(3000, numRetries, Iso15765Service._0x31_StartDiagnosticRoutine, new byte[] { 0x01 });
+                        Iso15765SendAndWait(3000, numRetries, Iso15765Service.StartRoutineByLocalId, new byte[] { 0x01 });
                     }
                     catch
                     {
                     }
 
-                    Iso15765SendAndWait(6000, numRetries, Iso15765Service._0x31_StartDiagnosticRoutine, new byte[] { 0x04 });
+                    Iso15765SendAndWait(6000, numRetries, Iso15765Service.StartRoutineByLocalId, new byte[] { 0x04 });
                     // Only the reply to routine 0x05 is kept. The status is read from its payload
                     // below.
-                    response = (Iso15765Packet)Iso15765SendAndWait(200, numRetries, Iso15765Service._0x31_StartDiagnosticRoutine, new byte[] { 0x05 });
+                    response = (Iso15765Packet)Iso15765SendAndWait(200, numRetries, Iso15765Service.StartRoutineByLocalId, new byte[] { 0x05 });
                 });
             }
             catch (NackException ex)
@@ -544,7 +544,7 @@ public override void InitializeECUProtocol()
                 // The ECU reset is sent whether the sequence succeeded, failed or was nacked. This
                 // returns the unit from the session opened above. An exception from the reset
                 // replaces any exception already in flight.
-                Iso15765SendAndWait(2000, numRetries, Iso15765Service._0x11_EcuReset, new byte[] { 0x01 });
+                Iso15765SendAndWait(2000, numRetries, Iso15765Service.ECUReset, new byte[] { 0x01 });
             }
 
             // errorMessage is empty when nothing threw but no reply arrived.
@@ -568,7 +568,7 @@ public override void InitializeECUProtocol()
                 {
                     // Routine 0x21 is the TPS reset. ResetAdaptiveIso15765 sends 0x22 through the
                     // same path.
-                    resp = (Iso15765Packet)Iso15765SendAndWait(timeout, numRetries, Iso15765Service._0x31_StartDiagnosticRoutine, new byte[] { 0x21 });
+                    resp = (Iso15765Packet)Iso15765SendAndWait(timeout, numRetries, Iso15765Service.StartRoutineByLocalId, new byte[] { 0x21 });
                 });
             }
             catch (Exception ex)
@@ -579,10 +579,10 @@ public override void InitializeECUProtocol()
             {
                 // A negative response throws with the code from byte 1 of the packet. A null
                 // response, meaning no answer, is returned as null for the caller to check.
-                if (resp.Service == Iso15765Service.NackReceived)
+                if (resp.Service == Iso15765Service.NegativeAcknowlege)
                 {
-                    if (resp.Service != Iso15765Service.NackReceived
-                        || resp.Payload[1] != (byte)NackCode.reqCorrectlyRcvd_RspPending)
+                    if (resp.Service != Iso15765Service.NegativeAcknowlege
+                        || resp.Payload[1] != (byte)NackException.NackReason.OperationPending)
                     {
                         string sErr = "ResetTPSIso15765 was NAKed with code " + resp.Packet[1].ToString("X2");
                         Logging.Log.Error("Error in ResetTPSIso15765 " + sErr);
@@ -601,7 +601,7 @@ public override void InitializeECUProtocol()
             {
                 App.TheTool.SendAndWaitWithRetry(numRetries, () =>
                 {
-                    resp = (Iso15765Packet)Iso15765SendAndWait(timeout, numRetries, Iso15765Service._0x31_StartDiagnosticRoutine, new byte[] { 0x22 });
+                    resp = (Iso15765Packet)Iso15765SendAndWait(timeout, numRetries, Iso15765Service.StartRoutineByLocalId, new byte[] { 0x22 });
                 });
             }
             catch (Exception ex)
@@ -610,10 +610,10 @@ public override void InitializeECUProtocol()
             }
             if (resp != null)
             {
-                if (resp.Service == Iso15765Service.NackReceived)
+                if (resp.Service == Iso15765Service.NegativeAcknowlege)
                 {
-                    if (resp.Service != Iso15765Service.NackReceived
-                        || resp.Payload[1] != (byte)NackCode.reqCorrectlyRcvd_RspPending)
+                    if (resp.Service != Iso15765Service.NegativeAcknowlege
+                        || resp.Payload[1] != (byte)NackException.NackReason.OperationPending)
                     {
                         string sErr = "ResetAdaptiveIso15765 was NAKed with code " + resp.Packet[1].ToString("X2");
                         Logging.Log.Error("Error in ResetAdaptiveIso15765 " + sErr);
@@ -717,7 +717,7 @@ public override List<TroubleCode> GetTroubleCodes()
                 {
                     // Only the low 16 bits of the group are sent, high byte first. For example,
                     // 0x00FF00 goes out as FF 00.
-                    resp = (Iso15765Packet)Iso15765SendAndWait(timeout, numRetries, Iso15765Service._0x18_ReadDtcsByStatus,
+                    resp = (Iso15765Packet)Iso15765SendAndWait(timeout, numRetries, Iso15765Service.ReadDiagnosticTroubleCodesByStatus,
                         new byte[] { Status, (byte)(groupOfDiagInfo >> 8), (byte)(groupOfDiagInfo & 0xff) });
                 });
             }
@@ -727,10 +727,10 @@ public override List<TroubleCode> GetTroubleCodes()
             }
             if (resp != null)
             {
-                if (resp.Service == Iso15765Service.NackReceived)
+                if (resp.Service == Iso15765Service.NegativeAcknowlege)
                 {
-                    if (resp.Service != Iso15765Service.NackReceived
-                        || resp.Payload[1] != (byte)NackCode.reqCorrectlyRcvd_RspPending)
+                    if (resp.Service != Iso15765Service.NegativeAcknowlege
+                        || resp.Payload[1] != (byte)NackException.NackReason.OperationPending)
                     {
                         string sErr = "ReadDTCsByStatus was NAKed with code " + resp.Packet[1].ToString("X2");
                         Logging.Log.Error("Error in Iso15765Packet ReadDtcsByStatus " + sErr);
@@ -749,7 +749,7 @@ public override List<TroubleCode> GetTroubleCodes()
             {
                 App.TheTool.SendAndWaitWithRetry(numRetries, () =>
                 {
-                    resp = (Iso15765Packet)Iso15765SendAndWait(timeout, numRetries, Iso15765Service._0x30_InputOutputControlByLocalIdentifier,
+                    resp = (Iso15765Packet)Iso15765SendAndWait(timeout, numRetries, Iso15765Service.IoControlByLocalId,
                         new byte[] { (byte)param1, (byte)param2, (byte)param3 });
                 });
             }
@@ -759,10 +759,10 @@ public override List<TroubleCode> GetTroubleCodes()
             }
             if (resp != null)
             {
-                if (resp.Service == Iso15765Service.NackReceived)
+                if (resp.Service == Iso15765Service.NegativeAcknowlege)
                 {
-                    if (resp.Service != Iso15765Service.NackReceived
-                        || resp.Payload[1] != (byte)NackCode.reqCorrectlyRcvd_RspPending)
+                    if (resp.Service != Iso15765Service.NegativeAcknowlege
+                        || resp.Payload[1] != (byte)NackException.NackReason.OperationPending)
                     {
                         string sErr = "RunOutputStateTestIso15765 was NAKed with code " + resp.Packet[1].ToString("X2");
                         Logging.Log.Error("Error in RunOutputStateTestIso15765 " + sErr);
@@ -793,7 +793,7 @@ public override List<TroubleCode> GetTroubleCodes()
                     Array.Copy(_pin, 0, packet, 1, _pin.Length);
 
                     resp = (Iso15765Packet)Iso15765SendAndWait(timeout, numRetries,
-                           Iso15765Service._0x3B_WriteDataByLocalIdentifier, packet);
+                           Iso15765Service.WriteDataByLocalId, packet);
                 });
             }
             catch (Exception ex)
@@ -802,10 +802,10 @@ public override List<TroubleCode> GetTroubleCodes()
             }
             if (resp != null)
             {
-                if (resp.Service == Iso15765Service.NackReceived)
+                if (resp.Service == Iso15765Service.NegativeAcknowlege)
                 {
-                    if (resp.Service != Iso15765Service.NackReceived
-                        || resp.Payload[1] != (byte)NackCode.reqCorrectlyRcvd_RspPending)
+                    if (resp.Service != Iso15765Service.NegativeAcknowlege
+                        || resp.Payload[1] != (byte)NackException.NackReason.OperationPending)
                     {
                         string sErr = "WritePinIso15765 was NAKed with code " + resp.Packet[1].ToString("X2");
                         Logging.Log.Error("Error in WritePinIso15765 " + sErr);
@@ -871,7 +871,7 @@ public override List<TroubleCode> GetTroubleCodes()
                     Array.Copy(_vin, 0, packet, 1, _vin.Length);
 
                     resp = (Iso15765Packet)Iso15765SendAndWait(timeout, numRetries,
-                           Iso15765Service._0x3B_WriteDataByLocalIdentifier, packet);
+                           Iso15765Service.WriteDataByLocalId, packet);
                 });
             }
             catch (Exception ex)
@@ -887,10 +887,10 @@ public override List<TroubleCode> GetTroubleCodes()
             }
             else
             {
-                if (resp.Service == Iso15765Service.NackReceived)
+                if (resp.Service == Iso15765Service.NegativeAcknowlege)
                 {
-                    if (resp.Service != Iso15765Service.NackReceived
-                        || resp.Payload[1] != (byte)NackCode.reqCorrectlyRcvd_RspPending)
+                    if (resp.Service != Iso15765Service.NegativeAcknowlege
+                        || resp.Payload[1] != (byte)NackException.NackReason.OperationPending)
                     {
                         string sErr = "WriteVinIso15765 was NAKed with code " + resp.Packet[1].ToString("X2");
                         Logging.Log.Error("Error in WriteVinIso15765 " + sErr);
@@ -921,7 +921,7 @@ public override List<TroubleCode> GetTroubleCodes()
                     Array.Copy(_model, 0, packet, 1, _model.Length);
 
                     resp = (Iso15765Packet)Iso15765SendAndWait(timeout, numRetries,
-                           Iso15765Service._0x3B_WriteDataByLocalIdentifier, packet);
+                           Iso15765Service.WriteDataByLocalId, packet);
                 });
             }
             catch (Exception ex)
@@ -935,10 +935,10 @@ public override List<TroubleCode> GetTroubleCodes()
             }
             else
             {
-                if (resp.Service == Iso15765Service.NackReceived)
+                if (resp.Service == Iso15765Service.NegativeAcknowlege)
                 {
-                    if (resp.Service != Iso15765Service.NackReceived
-                        || resp.Payload[1] != (byte)NackCode.reqCorrectlyRcvd_RspPending)
+                    if (resp.Service != Iso15765Service.NegativeAcknowlege
+                        || resp.Payload[1] != (byte)NackException.NackReason.OperationPending)
                     {
                         string sErr = "WriteModelNumberIso15765 was NAKed with code " + resp.Packet[1].ToString("X2");
                         Logging.Log.Error("Error in WriteModelNumberIso15765 " + sErr);
@@ -969,7 +969,7 @@ public override List<TroubleCode> GetTroubleCodes()
                        Array.Copy(_pin, 0, packet, 1, _pin.Length);
 
                        resp = (Iso15765Packet)Iso15765SendAndWait(timeout, numRetries,
-                              Iso15765Service._0x3B_WriteDataByLocalIdentifier, packet);
+                              Iso15765Service.WriteDataByLocalId, packet);
                    });
             }
             catch (Exception ex)
@@ -983,10 +983,10 @@ public override List<TroubleCode> GetTroubleCodes()
             }
             else
             {
-                if (resp.Service == Iso15765Service.NackReceived)
+                if (resp.Service == Iso15765Service.NegativeAcknowlege)
                 {
-                    if (resp.Service != Iso15765Service.NackReceived
-                        || resp.Payload[1] != (byte)NackCode.reqCorrectlyRcvd_RspPending)
+                    if (resp.Service != Iso15765Service.NegativeAcknowlege
+                        || resp.Payload[1] != (byte)NackException.NackReason.OperationPending)
                     {
                         string sErr = "WritePinIso15765 was NAKed with code " + resp.Packet[1].ToString("X2");
                         Logging.Log.Error("Error in WritePinIso15765 " + sErr);
@@ -1012,7 +1012,7 @@ public override List<TroubleCode> GetTroubleCodes()
             {
                 App.TheTool.SendAndWaitWithRetry(numRetries, () =>
                 {
-                    resp = (Iso15765Packet)Iso15765SendAndWait(timeout, numRetries, Iso15765Service._0x14_ClearDiagnosticInformation,
+                    resp = (Iso15765Packet)Iso15765SendAndWait(timeout, numRetries, Iso15765Service.ClearDiagnosticInformation,
                         new byte[] { (byte)(groupOfDiagInfo >> 8), (byte)(groupOfDiagInfo & 0x00ff) });
                 });
             }
@@ -1022,10 +1022,10 @@ public override List<TroubleCode> GetTroubleCodes()
             }
             if (resp != null)
             {
-                if (resp.Service == Iso15765Service.NackReceived)
+                if (resp.Service == Iso15765Service.NegativeAcknowlege)
                 {
-                    if (resp.Service != Iso15765Service.NackReceived
-                        || resp.Payload[1] != (byte)NackCode.reqCorrectlyRcvd_RspPending)
+                    if (resp.Service != Iso15765Service.NegativeAcknowlege
+                        || resp.Payload[1] != (byte)NackException.NackReason.OperationPending)
                     {
                         string sErr = "ClearDiagnosticInformation was NAKed with code " + resp.Packet[1].ToString("X2");
                         Logging.Log.Error("Error in Iso15765Packet ClearDiagnosticInformation " + sErr);
@@ -1076,7 +1076,7 @@ public override List<TroubleCode> GetTroubleCodes()
                 App.TheTool.SendAndWaitWithRetry(numRetries, () =>
                 {
                     // The request carries the first two raw code bytes followed by record 0x81.
-                    resp = (Iso15765Packet)Iso15765SendAndWait(2000, numRetries, Iso15765Service._0x12_ReadFreezeFrameData,
+                    resp = (Iso15765Packet)Iso15765SendAndWait(2000, numRetries, Iso15765Service.ReadFreezeFrameData,
                         new byte[] { code.RawCode[0], code.RawCode[1], 0x81 });
 
                     // The reply is parsed as a trouble code at offset 0. Its values are added only

@@ -53,7 +53,7 @@ namespace DealerDiagnosticSystem.Models.ECU
         public ECU_Engine_Synerject_M3D(EngineType enginetype, int ecuDBIdentifier, int accessLevel, int srcaddr, int destaddr)
         {
             _ecuid = new ECUID(this);               
-            _canbus = BusNumber.NONE;
+            _canbus = BusNumber.Unknown;
             this.SourceAddress = srcaddr;
             this.DestinationAddress = destaddr;
             this.EngineType = enginetype;
@@ -97,10 +97,10 @@ namespace DealerDiagnosticSystem.Models.ECU
                 // Records the current time as the last contact before the activity timer starts.
                 // This keeps the first check from seeing a stale value.
                 _activityTimer = new System.Threading.Timer(OnActivityTimer, null, ECU_ACTIVITY_CHECK_FREQ, ECU_ACTIVITY_CHECK_FREQ);
-                Protocol = App.TheTool.Device.GetProtocolEngine<Iso15765Engine>(new Iso15765Engine.EngineStartup(this.SourceAddress, this.DestinationAddress, AddressFormat.Iso11783, BusNumber.Bus_1));
+                Protocol = App.TheTool.Device.GetProtocolEngine<Iso15765Engine>(new Iso15765Engine.EngineStartup(this.SourceAddress, this.DestinationAddress, AddressFormat.Extended29bit, BusNumber.CAN2));
                 // Sets the default addressing for Iso15765Packet to this ECU's source and
                 // destination.
-                Iso15765Packet.ConfigureDefault(AddressFormat.Iso11783, SourceAddress, DestinationAddress);
+                Iso15765Packet.ConfigureDefault(AddressFormat.Extended29bit, SourceAddress, DestinationAddress);
                 _Reflash = new M3DReflash(this);
             }
             catch (Exception ex)
@@ -423,7 +423,7 @@ namespace DealerDiagnosticSystem.Models.ECU
                     Iso15765Packet resp = null;
                     try
                     {
-                        resp = Iso15765SendAndWait(timeout, 0, Iso15765Service.ReadDataByLocalIdentifier, (byte)item.Address);
+                        resp = Iso15765SendAndWait(timeout, 0, Iso15765Service.ReadDataByLocalId, (byte)item.Address);
                     }
                     catch (Exception ex)
                     {
@@ -462,7 +462,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             {
                 App.TheTool.SendAndWaitWithRetry(0, () =>
                     {
-                        resp = Iso15765SendAndWait(timeout, 0, Iso15765Service.StartRoutineByLocalIdentifier, 0x21);
+                        resp = Iso15765SendAndWait(timeout, 0, Iso15765Service.StartRoutineByLocalId, 0x21);
                     });
             }
             catch (Exception ex)
@@ -471,11 +471,11 @@ namespace DealerDiagnosticSystem.Models.ECU
             }
 
             // Response can be negative (0x7F) if we only send and expect an echo back.
-            if (resp != null && resp.Service == Iso15765Service.NegativeResponse)
+            if (resp != null && resp.Service == Iso15765Service.NegativeAcknowlege)
             {
                 // Only ResponsePending passes through, and the negative packet is then returned to
                 // the caller. Any other negative code throws, quoting byte 1 of the raw packet.
-                if (resp.Service != Iso15765Service.NegativeResponse || resp.Payload[1] != (byte)NackCode.ResponsePending)
+                if (resp.Service != Iso15765Service.NegativeAcknowlege || resp.Payload[1] != (byte)NackException.NackReason.OperationPending)
                 {
                     string err_str = "ResetTPSIso15765 was NAKed with code " + resp.Packet[1].ToString("X2");
                     Log.Error("Error in ResetTPSIso15765 " + err_str);
@@ -493,7 +493,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             {
                 App.TheTool.SendAndWaitWithRetry(0, () =>
                     {
-                        resp = Iso15765SendAndWait(timeout, 0, Iso15765Service.StartRoutineByLocalIdentifier, 0x22);
+                        resp = Iso15765SendAndWait(timeout, 0, Iso15765Service.StartRoutineByLocalId, 0x22);
                     });
             }
             catch (Exception ex)
@@ -502,9 +502,9 @@ namespace DealerDiagnosticSystem.Models.ECU
             }
 
             // Response can be negative (0x7F) if we only send and expect an echo back.
-            if (resp != null && resp.Service == Iso15765Service.NegativeResponse)
+            if (resp != null && resp.Service == Iso15765Service.NegativeAcknowlege)
             {
-                if (resp.Service != Iso15765Service.NegativeResponse || resp.Payload[1] != (byte)NackCode.ResponsePending)
+                if (resp.Service != Iso15765Service.NegativeAcknowlege || resp.Payload[1] != (byte)NackException.NackReason.OperationPending)
                 {
                     string err_str = "ResetAdaptiveIso15765 was NAKed with code " + resp.Packet[1].ToString("X2");
                     Log.Error("Error in ResetAdaptiveIso15765 " + err_str);
@@ -621,7 +621,7 @@ namespace DealerDiagnosticSystem.Models.ECU
                     {
                         // Only the low 16 bits of groupOfDiagInfo are sent, high byte first. With
                         // 0, the request bytes are status, 0x00, 0x00.
-                        resp = Iso15765SendAndWait(timeout, 0, Iso15765Service.ReadDTCByStatus, status, (byte)(groupOfDiagInfo >> 8), (byte)(groupOfDiagInfo & 0xFF));
+                        resp = Iso15765SendAndWait(timeout, 0, Iso15765Service.ReadDiagnosticTroubleCodesByStatus, status, (byte)(groupOfDiagInfo >> 8), (byte)(groupOfDiagInfo & 0xFF));
                     });
             }
             catch (Exception ex)
@@ -630,9 +630,9 @@ namespace DealerDiagnosticSystem.Models.ECU
             }
 
             // Response can be negative (0x7F) if we only send and expect an echo back.
-            if (resp != null && resp.Service == Iso15765Service.NegativeResponse)
+            if (resp != null && resp.Service == Iso15765Service.NegativeAcknowlege)
             {
-                if (resp.Service != Iso15765Service.NegativeResponse || resp.Payload[1] != (byte)NackCode.ResponsePending)
+                if (resp.Service != Iso15765Service.NegativeAcknowlege || resp.Payload[1] != (byte)NackException.NackReason.OperationPending)
                 {
                     string err_str = "ReadDTCsByStatus was NAKed with code " + resp.Packet[1].ToString("X2");
                     Log.Error("Error in Iso15765Packet ReadDtcsByStatus " + err_str);
@@ -651,7 +651,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             {
                 App.TheTool.SendAndWaitWithRetry(0, () =>
                     {
-                        resp = Iso15765SendAndWait(timeout, 0, Iso15765Service.InputOutputControlByLocalIdentifier, (byte)param1, (byte)param2, (byte)param3);
+                        resp = Iso15765SendAndWait(timeout, 0, Iso15765Service.IoControlByLocalId, (byte)param1, (byte)param2, (byte)param3);
                     });
             }
             catch (Exception ex)
@@ -660,9 +660,9 @@ namespace DealerDiagnosticSystem.Models.ECU
             }
 
             // Response can be negative (0x7F) if we only send and expect an echo back.
-            if (resp != null && resp.Service == Iso15765Service.NegativeResponse)
+            if (resp != null && resp.Service == Iso15765Service.NegativeAcknowlege)
             {
-                if (resp.Service != Iso15765Service.NegativeResponse || resp.Payload[1] != (byte)NackCode.ResponsePending)
+                if (resp.Service != Iso15765Service.NegativeAcknowlege || resp.Payload[1] != (byte)NackException.NackReason.OperationPending)
                 {
                     string err_str = "RunOutputStateTestIso15765 was NAKed with code " + resp.Packet[1].ToString("X2");
                     Log.Error("Error in RunOutputStateTestIso15765 " + err_str);
@@ -687,7 +687,7 @@ namespace DealerDiagnosticSystem.Models.ECU
                         byte[] pinData = new byte[pinBytes.Length + 1];
                         pinData[0] = 0x92;
                         Array.Copy(pinBytes, 0, pinData, 1, pinBytes.Length);
-                        resp = Iso15765SendAndWait(timeout, 0, Iso15765Service.WriteDataByLocalIdentifier, pinData);
+                        resp = Iso15765SendAndWait(timeout, 0, Iso15765Service.WriteDataByLocalId, pinData);
                     });
             }
             catch (Exception ex)
@@ -696,9 +696,9 @@ namespace DealerDiagnosticSystem.Models.ECU
             }
 
             // Response can be negative (0x7F) if we only send and expect an echo back.
-            if (resp != null && resp.Service == Iso15765Service.NegativeResponse)
+            if (resp != null && resp.Service == Iso15765Service.NegativeAcknowlege)
             {
-                if (resp.Service != Iso15765Service.NegativeResponse || resp.Payload[1] != (byte)NackCode.ResponsePending)
+                if (resp.Service != Iso15765Service.NegativeAcknowlege || resp.Payload[1] != (byte)NackException.NackReason.OperationPending)
                 {
                     string err_str = "WritePinIso15765 was NAKed with code " + resp.Packet[1].ToString("X2");
                     Log.Error("Error in WritePinIso15765 " + err_str);
@@ -761,7 +761,7 @@ namespace DealerDiagnosticSystem.Models.ECU
                         byte[] vinData = new byte[vinBytes.Length + 1];
                         vinData[0] = 0x90;
                         Array.Copy(vinBytes, 0, vinData, 1, vinBytes.Length);
-                        resp = Iso15765SendAndWait(timeout, 0, Iso15765Service.WriteDataByLocalIdentifier, vinData);
+                        resp = Iso15765SendAndWait(timeout, 0, Iso15765Service.WriteDataByLocalId, vinData);
                     });
             }
             catch (Exception ex)
@@ -776,9 +776,9 @@ namespace DealerDiagnosticSystem.Models.ECU
                 // A ResponsePending reply leaves ECUState unchanged.
                 ECUState = ECUStateEnum.ecustateNotConnected;
             }
-            else if (resp.Service == Iso15765Service.NegativeResponse)
+            else if (resp.Service == Iso15765Service.NegativeAcknowlege)
             {
-                if (resp.Service != Iso15765Service.NegativeResponse || resp.Payload[1] != (byte)NackCode.ResponsePending)
+                if (resp.Service != Iso15765Service.NegativeAcknowlege || resp.Payload[1] != (byte)NackException.NackReason.OperationPending)
                 {
                     string err_str = "WriteVinIso15765 was NAKed with code " + resp.Packet[1].ToString("X2");
                     Log.Error("Error in WriteVinIso15765 " + err_str);
@@ -807,7 +807,7 @@ namespace DealerDiagnosticSystem.Models.ECU
                         byte[] modelnumberData = new byte[modelnumberBytes.Length + 1];
                         modelnumberData[0] = 0x93;
                         Array.Copy(modelnumberBytes, 0, modelnumberData, 1, modelnumberBytes.Length);
-                        resp = Iso15765SendAndWait(timeout, 0, Iso15765Service.WriteDataByLocalIdentifier, modelnumberData);
+                        resp = Iso15765SendAndWait(timeout, 0, Iso15765Service.WriteDataByLocalId, modelnumberData);
                     });
             }
             catch (Exception ex)
@@ -822,9 +822,9 @@ namespace DealerDiagnosticSystem.Models.ECU
                 // connected.
                 ECUState = ECUStateEnum.ecustateNotConnected;
             }
-            else if (resp.Service == Iso15765Service.NegativeResponse)
+            else if (resp.Service == Iso15765Service.NegativeAcknowlege)
             {
-                if (resp.Service != Iso15765Service.NegativeResponse || resp.Payload[1] != (byte)NackCode.ResponsePending)
+                if (resp.Service != Iso15765Service.NegativeAcknowlege || resp.Payload[1] != (byte)NackException.NackReason.OperationPending)
                 {
                     string err_str = "WriteModelNumberIso15765 was NAKed with code " + resp.Packet[1].ToString("X2");
                     Log.Error("Error in WriteModelNumberIso15765 " + err_str);
@@ -851,7 +851,7 @@ namespace DealerDiagnosticSystem.Models.ECU
                         // Same layout as the PIN send, but under local identifier 0x91.
                         pinData[0] = 0x91;
                         Array.Copy(pinBytes, 0, pinData, 1, pinBytes.Length);
-                        resp = Iso15765SendAndWait(timeout, 0, Iso15765Service.WriteDataByLocalIdentifier, pinData);
+                        resp = Iso15765SendAndWait(timeout, 0, Iso15765Service.WriteDataByLocalId, pinData);
                     });
             }
             catch (Exception ex)
@@ -865,9 +865,9 @@ namespace DealerDiagnosticSystem.Models.ECU
                 // Same state rule as the other write helpers.
                 ECUState = ECUStateEnum.ecustateNotConnected;
             }
-            else if (resp.Service == Iso15765Service.NegativeResponse)
+            else if (resp.Service == Iso15765Service.NegativeAcknowlege)
             {
-                if (resp.Service != Iso15765Service.NegativeResponse || resp.Payload[1] != (byte)NackCode.ResponsePending)
+                if (resp.Service != Iso15765Service.NegativeAcknowlege || resp.Payload[1] != (byte)NackException.NackReason.OperationPending)
                 {
                     string err_str = "WritePinIso15765 was NAKed with code " + resp.Packet[1].ToString("X2");
                     Log.Error("Error in WritePinIso15765 " + err_str);
@@ -902,9 +902,9 @@ namespace DealerDiagnosticSystem.Models.ECU
             }
 
             // Response can be negative (0x7F) if we only send and expect an echo back.
-            if ((resp != null) && (resp.Service == Iso15765Service.NegativeResponse))
+            if ((resp != null) && (resp.Service == Iso15765Service.NegativeAcknowlege))
             {
-                if (resp.Service != Iso15765Service.NegativeResponse || resp.Payload[1] != (byte)NackCode.ResponsePending)
+                if (resp.Service != Iso15765Service.NegativeAcknowlege || resp.Payload[1] != (byte)NackException.NackReason.OperationPending)
                 {
                     string err_str = "ClearDiagnosticInformation was NAKed with code " + resp.Packet[1].ToString("X2");
                     Log.Error("Error in Iso15765Packet ClearDiagnosticInformation " + err_str);

@@ -31,7 +31,7 @@ public class ECU_Engine_Synerject_M3D_ETC : ECUBase, IDisposable
         // The ID helper is built before anything else because the ECUIDs property and the VIN,
         // model number and PIN lookups all go through it.
         _ecuid = new ECUID(this);
-        _canbus = BusNumber.None;
+        _canbus = BusNumber.Unknown;
         SourceAddress = srcaddr;
         DestinationAddress = destaddr;
         EngineType = enginetype;
@@ -75,12 +75,12 @@ public class ECU_Engine_Synerject_M3D_ETC : ECUBase, IDisposable
                 new Iso15765Engine.EngineStartup(
                 SourceAddress,
                 DestinationAddress,
-                AddressFormat.AddressFormatNormalAddressing11Bit,
+                AddressFormat.Normal11bit,
                 default(BusNumber)));
             // The default packet addressing must match the engine's 11-bit normal addressing and
             // the same source and destination, or packets built elsewhere would go to a different
             // address.
-            Iso15765Packet.ConfigureDefault(AddressFormat.AddressFormatNormalAddressing11Bit, SourceAddress, DestinationAddress);
+            Iso15765Packet.ConfigureDefault(AddressFormat.Normal11bit, SourceAddress, DestinationAddress);
 
             _Reflash = new M3DReflash(this);
         }
@@ -476,7 +476,7 @@ public class ECU_Engine_Synerject_M3D_ETC : ECUBase, IDisposable
             {
                 resp = Iso15765SendAndWait(timeout,
                     0,
-                    Iso15765Service.RoutineControl,
+                    Iso15765Service.StartRoutineByLocalId,
                     0x21);
             });
         }
@@ -485,9 +485,9 @@ public class ECU_Engine_Synerject_M3D_ETC : ECUBase, IDisposable
             Logging.Log.DebugException("Error in ResetTPSIso15765(). ", ex);
             System.Diagnostics.Debug.Print(ex.Message);
         }
-        if (resp != null && resp.Service == Iso15765Service.NAK)
+        if (resp != null && resp.Service == Iso15765Service.NegativeAcknowlege)
         {
-            if (resp.Service != Iso15765Service.NAK || resp.Payload[1] != 0x78)
+            if (resp.Service != Iso15765Service.NegativeAcknowlege || resp.Payload[1] != 0x78)
             {
                 string msg = "ResetTPSIso15765 was NAKed with code " + resp.Packet[1].ToString("X2");
                 Logging.Log.Error("Error in ResetTPSIso15765 " + msg);
@@ -506,7 +506,7 @@ public class ECU_Engine_Synerject_M3D_ETC : ECUBase, IDisposable
             {
                 resp = Iso15765SendAndWait(timeout,
                     0,
-                    Iso15765Service.RoutineControl,
+                    Iso15765Service.StartRoutineByLocalId,
                     0x22);
             });
         }
@@ -515,9 +515,9 @@ public class ECU_Engine_Synerject_M3D_ETC : ECUBase, IDisposable
             Logging.Log.DebugException("Error in ResetAdaptiveIso15765(). ", ex);
             System.Diagnostics.Debug.Print(ex.Message);
         }
-        if (resp != null && resp.Service == Iso15765Service.NAK)
+        if (resp != null && resp.Service == Iso15765Service.NegativeAcknowlege)
         {
-            if (resp.Service != Iso15765Service.NAK || resp.Payload[1] != 0x78)
+            if (resp.Service != Iso15765Service.NegativeAcknowlege || resp.Payload[1] != 0x78)
             {
                 string msg = "ResetAdaptiveIso15765 was NAKed with code " + resp.Packet[1].ToString("X2");
                 Logging.Log.Error("Error in ResetAdaptiveIso15765 " + msg);
@@ -645,9 +645,9 @@ public class ECU_Engine_Synerject_M3D_ETC : ECUBase, IDisposable
         {
             Logging.Log.DebugException("Error in ReadDtcsByStatus()", ex);
         }
-        if (resp != null && resp.Service == Iso15765Service.NAK)
+        if (resp != null && resp.Service == Iso15765Service.NegativeAcknowlege)
         {
-            if (resp.Service != Iso15765Service.NAK || resp.Payload[1] != 0x78)
+            if (resp.Service != Iso15765Service.NegativeAcknowlege || resp.Payload[1] != 0x78)
             {
                 string msg = "ReadDTCsByStatus was NAKed with code " + resp.Packet[1].ToString("X2");
                 Logging.Log.Error("Error in Iso15765Packet ReadDtcsByStatus " + msg);
@@ -667,7 +667,7 @@ public class ECU_Engine_Synerject_M3D_ETC : ECUBase, IDisposable
             {
                 resp = Iso15765SendAndWait(timeout,
                     0,
-                    Iso15765Service.InputOutputControlByLocalIdentifier,
+                    Iso15765Service.IoControlByLocalId,
                     (byte)param1,
                     (byte)param2,
                     (byte)param3);
@@ -678,9 +678,9 @@ public class ECU_Engine_Synerject_M3D_ETC : ECUBase, IDisposable
         {
             Logging.Log.DebugException("Error in RunOutputStateTestIso15765(). ", ex);
         }
-        if (resp != null && resp.Service == Iso15765Service.NAK)
+        if (resp != null && resp.Service == Iso15765Service.NegativeAcknowlege)
         {
-            if (resp.Service != Iso15765Service.NAK || resp.Payload[1] != 0x78)
+            if (resp.Service != Iso15765Service.NegativeAcknowlege || resp.Payload[1] != 0x78)
             {
                 string msg = "RunOutputStateTestIso15765 was NAKed with code " + resp.Packet[1].ToString("X2");
                 Logging.Log.Error("Error in RunOutputStateTestIso15765 " + msg);
@@ -719,9 +719,9 @@ public class ECU_Engine_Synerject_M3D_ETC : ECUBase, IDisposable
         {
             Logging.Log.DebugException("Error in WritePinIso15765(). ", ex);
         }
-        if (resp != null && resp.Service == Iso15765Service.NAK)
+        if (resp != null && resp.Service == Iso15765Service.NegativeAcknowlege)
         {
-            if (resp.Service != Iso15765Service.NAK || resp.Payload[1] != 0x78)
+            if (resp.Service != Iso15765Service.NegativeAcknowlege || resp.Payload[1] != 0x78)
             {
                 string msg = "WritePinIso15765 was NAKed with code " + resp.Packet[1].ToString("X2");
                 Logging.Log.Error("Error in WritePinIso15765 " + msg);
@@ -795,9 +795,9 @@ public class ECU_Engine_Synerject_M3D_ETC : ECUBase, IDisposable
         {
             this.ECUState = ECUStateEnum.ecustateNotConnected;
         }
-        else if (resp.Service == Iso15765Service.NAK)
+        else if (resp.Service == Iso15765Service.NegativeAcknowlege)
         {
-            if (resp.Service != Iso15765Service.NAK || resp.Payload[1] != 0x78)
+            if (resp.Service != Iso15765Service.NegativeAcknowlege || resp.Payload[1] != 0x78)
             {
                 string msg = "WriteVinIso15765 was NAKed with code " + resp.Packet[1].ToString("X2");
                 Logging.Log.Error("Error in WriteVinIso15765 " + msg);
@@ -841,9 +841,9 @@ public class ECU_Engine_Synerject_M3D_ETC : ECUBase, IDisposable
         {
             this.ECUState = ECUStateEnum.ecustateNotConnected;
         }
-        else if (resp.Service == Iso15765Service.NAK)
+        else if (resp.Service == Iso15765Service.NegativeAcknowlege)
         {
-            if (resp.Service != Iso15765Service.NAK || resp.Payload[1] != 0x78)
+            if (resp.Service != Iso15765Service.NegativeAcknowlege || resp.Payload[1] != 0x78)
             {
                 string msg = "WriteModelNumberIso15765 was NAKed with code " + resp.Packet[1].ToString("X2");
                 Logging.Log.Error("Error in WriteModelNumberIso15765 " + msg);
@@ -886,9 +886,9 @@ public class ECU_Engine_Synerject_M3D_ETC : ECUBase, IDisposable
         {
             this.ECUState = ECUStateEnum.ecustateNotConnected;
         }
-        else if (resp.Service == Iso15765Service.NAK)
+        else if (resp.Service == Iso15765Service.NegativeAcknowlege)
         {
-            if (resp.Service != Iso15765Service.NAK || resp.Payload[1] != 0x78)
+            if (resp.Service != Iso15765Service.NegativeAcknowlege || resp.Payload[1] != 0x78)
             {
                 string msg = "WritePinIso15765 was NAKed with code " + resp.Packet[1].ToString("X2");
                 Logging.Log.Error("Error in WritePinIso15765 " + msg);
@@ -925,9 +925,9 @@ public class ECU_Engine_Synerject_M3D_ETC : ECUBase, IDisposable
         }
         // As with the other requests, a null response is returned as is, and ClearTroubleCodes
         // treats it as success.
-        if (resp != null && resp.Service == Iso15765Service.NAK)
+        if (resp != null && resp.Service == Iso15765Service.NegativeAcknowlege)
         {
-            if (resp.Service != Iso15765Service.NAK || resp.Payload[1] != 0x78)
+            if (resp.Service != Iso15765Service.NegativeAcknowlege || resp.Payload[1] != 0x78)
             {
                 string msg = "ClearDiagnosticInformation was NAKed with code " + resp.Packet[1].ToString("X2");
                 Logging.Log.Error("Error in Iso15765Packet ClearDiagnosticInformation " + msg);
@@ -980,7 +980,7 @@ public class ECU_Engine_Synerject_M3D_ETC : ECUBase, IDisposable
             {
                 // The snapshot is requested with the code's first two raw bytes and record 0x81,
                 // with a 2000 ms timeout because snapshot replies are longer.
-                resp = Iso15765SendAndWait(2000, 0, Iso15765Service.ReadDTCSnapshotRecord, code.RawCode[0], code.RawCode[1], 0x81);
+                resp = Iso15765SendAndWait(2000, 0, Iso15765Service.ReadFreezeFrameData, code.RawCode[0], code.RawCode[1], 0x81);
 
                 // verify the raw codes match: this is the code associated with this snapshot.
                 TroubleCode snapCode;

@@ -113,9 +113,9 @@ namespace DealerDiagnosticSystem.Models.ECU
 
                 // Protocol engine and default packet addressing must both use the same source and
                 // destination addresses. Otherwise requests and responses would not match up.
-                Protocol = App.TheTool.Device.GetProtocolEngine<Iso14229Engine>((new Iso14229Engine.EngineStartup(this.SourceAddress, this.DestinationAddress, AddressFormat.FourIdentifier, BusNumber.Primary)));
+                Protocol = App.TheTool.Device.GetProtocolEngine<Iso14229Engine>((new Iso14229Engine.EngineStartup(this.SourceAddress, this.DestinationAddress, AddressFormat.Normal11bit, BusNumber.CAN1)));
 
-                Iso14229Packet.ConfigureDefault(AddressFormat.FourIdentifier, SourceAddress, DestinationAddress);
+                Iso14229Packet.ConfigureDefault(AddressFormat.Normal11bit, SourceAddress, DestinationAddress);
 
                 // The reflash helper needs Protocol to exist already, so it is created last.
                 this._Reflash = new WeldetorIsoReflash(this);
@@ -157,7 +157,7 @@ namespace DealerDiagnosticSystem.Models.ECU
                 {
                     // Reads identifier 0xF1EF with a 2000 ms wait. The response payload starts
                     // with the two echoed identifier bytes.
-                    resp = Iso14229SendAndWait(2000, 2, (byte)Iso14229Service.ReadDataByIdentifier, new byte[] { 0xf1, 0xef });
+                    resp = Iso14229SendAndWait(2000, 2, Iso14229Service.ReadDataByIdentifier, new byte[] { 0xf1, 0xef });
                 });
             }
             catch (Exception e)
@@ -348,11 +348,11 @@ namespace DealerDiagnosticSystem.Models.ECU
                     WeldetorSecurity security = new WeldetorSecurity(this);
 
                     // diagnostic session id
-                    this.Iso14229SendAndWait(1000, 0, (byte)Iso14229Service.DiagnosticSessionControl, new byte[] { 0x02 });
+                    this.Iso14229SendAndWait(1000, 0, Iso14229Service.DiagnosticSessionControl, new byte[] { 0x02 });
 
                     security.securityAccess();
                     
-                    this.Iso14229SendAndWait(1000, 0, (byte)Iso14229Service.WriteDataByIdentifier, data1);
+                    this.Iso14229SendAndWait(1000, 0, Iso14229Service.WriteDataByIdentifier, data1);
                     
                 });
             }
@@ -389,7 +389,7 @@ namespace DealerDiagnosticSystem.Models.ECU
                                 {
                                     // RoutineControl sub-function 0x03 requests results for the
                                     // same routine identifier that was started.
-                                    resp = this.Iso14229SendAndWait(1000, 0, (byte)Iso14229Service.RoutineControl, new byte[] { 0x03, 0x02, 0x00 });
+                                    resp = this.Iso14229SendAndWait(1000, 0, Iso14229Service.RoutineControl, new byte[] { 0x03, 0x02, 0x00 });
                                 });
                             }
                             catch (Exception e)
@@ -717,8 +717,8 @@ namespace DealerDiagnosticSystem.Models.ECU
             try
             {
                 // PIN reading uses the default session and no security access, unlike the writes.
-                Iso14229SendAndWait(1000, 0, (byte)Iso14229Service.DiagnosticSessionControl, new byte[] { 0x01 });
-                packet = Iso14229SendAndWait(1000, 0, (byte)Iso14229Service.ReadDataByIdentifier, new byte[] { 0x50, 0x07 });
+                Iso14229SendAndWait(1000, 0, Iso14229Service.DiagnosticSessionControl, new byte[] { 0x01 });
+                packet = Iso14229SendAndWait(1000, 0, Iso14229Service.ReadDataByIdentifier, new byte[] { 0x50, 0x07 });
 
             }
             catch (NackException nex)
@@ -852,7 +852,7 @@ namespace DealerDiagnosticSystem.Models.ECU
                 WeldetorSecurity security = new WeldetorSecurity(this);
 
                 // diagnostic session id
-                resp = Iso14229SendAndWait(1000, 0, (byte)Iso14229Service.DiagnosticSessionControl, new byte[] { 0x02 });
+                resp = Iso14229SendAndWait(1000, 0, Iso14229Service.DiagnosticSessionControl, new byte[] { 0x02 });
 
                 security.securityAccess();
 
@@ -860,7 +860,7 @@ namespace DealerDiagnosticSystem.Models.ECU
 
                 // resp holds only the write response when the sequence completes. An exception
                 // thrown inside the delegate passes out of this method uncaught.
-                resp = Iso14229SendAndWait(1000, 0, (byte)Iso14229Service.WriteDataByIdentifier, data);
+                resp = Iso14229SendAndWait(1000, 0, Iso14229Service.WriteDataByIdentifier, data);
             });
 
 
@@ -873,7 +873,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             {
                 // The response's own Service field marks a negative response. The code that was
                 // logged is taken from Packet[1].
-                if (resp.Service == Iso14229Service.NegativeResponseService)
+                if (resp.Service == Iso14229Service.NegativeAcknowlege)
                 {
                     string nak = "WriteVinWeldetor2SSnow was NAKed with code " + resp.Packet[1].ToString("X2");
                     Logging.Log.Error("Error in WriteVinWeldetor2SSnow " + nak);
@@ -910,12 +910,12 @@ namespace DealerDiagnosticSystem.Models.ECU
 
                 WeldetorSecurity security = new WeldetorSecurity(this);
 
-                resp = Iso14229SendAndWait(1000, 0, (byte)Iso14229Service.DiagnosticSessionControl, new byte[] { 0x02 });
+                resp = Iso14229SendAndWait(1000, 0, Iso14229Service.DiagnosticSessionControl, new byte[] { 0x02 });
 
                 security.securityAccess();
 
 
-                resp = Iso14229SendAndWait(1000, 0, (byte)Iso14229Service.WriteDataByIdentifier, data);
+                resp = Iso14229SendAndWait(1000, 0, Iso14229Service.WriteDataByIdentifier, data);
             });
 
             if (resp == null)
@@ -924,7 +924,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             }
             else
             {
-                if (resp.Service == Iso14229Service.NegativeResponseService)
+                if (resp.Service == Iso14229Service.NegativeAcknowlege)
                 {
                     string nak = "WritePinWeldetor2SSnow was NAKed with code " + resp.Packet[1].ToString("X2");
                     Logging.Log.Error("Error in WritePinWeldetor2SSnow " + nak);
@@ -957,12 +957,12 @@ namespace DealerDiagnosticSystem.Models.ECU
 
                 WeldetorSecurity security = new WeldetorSecurity(this);
 
-                resp = Iso14229SendAndWait(1000, 0, (byte)Iso14229Service.DiagnosticSessionControl, new byte[] { 0x02 });
+                resp = Iso14229SendAndWait(1000, 0, Iso14229Service.DiagnosticSessionControl, new byte[] { 0x02 });
 
                 security.securityAccess();
 
 
-                resp = Iso14229SendAndWait(1000, 0, (byte)Iso14229Service.WriteDataByIdentifier, data);
+                resp = Iso14229SendAndWait(1000, 0, Iso14229Service.WriteDataByIdentifier, data);
             });
 
             if (resp == null)
@@ -971,7 +971,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             }
             else
             {
-                if (resp.Service == Iso14229Service.NegativeResponseService)
+                if (resp.Service == Iso14229Service.NegativeAcknowlege)
                 {
                     string nak = "WriteRegPinWeldetor2SSnow was NAKed with code " + resp.Packet[1].ToString("X2");
                     Logging.Log.Error("Error in WritePinWeldetor2SSnow " + nak);
@@ -1005,12 +1005,12 @@ namespace DealerDiagnosticSystem.Models.ECU
 
                 WeldetorSecurity security = new WeldetorSecurity(this);
                 // diagnostic session id
-                resp = Iso14229SendAndWait(1000, 0, (byte)Iso14229Service.DiagnosticSessionControl, new byte[] { 0x02 });
+                resp = Iso14229SendAndWait(1000, 0, Iso14229Service.DiagnosticSessionControl, new byte[] { 0x02 });
 
                 security.securityAccess();
 
 
-                resp = Iso14229SendAndWait(1000, 0, (byte)Iso14229Service.WriteDataByIdentifier, data);
+                resp = Iso14229SendAndWait(1000, 0, Iso14229Service.WriteDataByIdentifier, data);
             });
 
             if (resp == null)
@@ -1019,7 +1019,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             }
             else
             {
-                if (resp.Service == Iso14229Service.NegativeResponseService)
+                if (resp.Service == Iso14229Service.NegativeAcknowlege)
                 {
                     string nak = "WriteModelNumberWeldetor2SSnow was NAKed with code " + resp.Packet[1].ToString("X2");
                     Logging.Log.Error("Error in WriteModelNumberWeldetor2SSnow " + nak);
@@ -1057,12 +1057,12 @@ namespace DealerDiagnosticSystem.Models.ECU
 
                 WeldetorSecurity security = new WeldetorSecurity(this);
 
-                resp = Iso14229SendAndWait(1000, 0, (byte)Iso14229Service.DiagnosticSessionControl, new byte[] { 0x02 });
+                resp = Iso14229SendAndWait(1000, 0, Iso14229Service.DiagnosticSessionControl, new byte[] { 0x02 });
 
                 security.securityAccess();
 
 
-                resp = Iso14229SendAndWait(1000, 0, (byte)Iso14229Service.WriteDataByIdentifier, data);
+                resp = Iso14229SendAndWait(1000, 0, Iso14229Service.WriteDataByIdentifier, data);
             });
 
             if (resp == null)
@@ -1071,7 +1071,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             }
             else
             {
-                if (resp.Service == Iso14229Service.NegativeResponseService)
+                if (resp.Service == Iso14229Service.NegativeAcknowlege)
                 {
                     string nak = "WriteInjectorOffsetWeldetor2SSnow was NAKed with code " + resp.Packet[1].ToString("X2");
                     Logging.Log.Error("Error in WriteInjectorOffsetWeldetor2SSnow " + nak);
@@ -1109,12 +1109,12 @@ namespace DealerDiagnosticSystem.Models.ECU
 
                 WeldetorSecurity security = new WeldetorSecurity(this);
 
-                resp = Iso14229SendAndWait(1000, 0, (byte)Iso14229Service.DiagnosticSessionControl, new byte[] { 0x02 });
+                resp = Iso14229SendAndWait(1000, 0, Iso14229Service.DiagnosticSessionControl, new byte[] { 0x02 });
 
                 security.securityAccess();
 
 
-                resp = Iso14229SendAndWait(1000, 0, (byte)Iso14229Service.WriteDataByIdentifier, data);
+                resp = Iso14229SendAndWait(1000, 0, Iso14229Service.WriteDataByIdentifier, data);
             });
 
             if (resp == null)
@@ -1123,7 +1123,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             }
             else
             {
-                if (resp.Service == Iso14229Service.NegativeResponseService)
+                if (resp.Service == Iso14229Service.NegativeAcknowlege)
                 {
                     string nak = "WriteOilPumpOffsetWeldetor2SSnow was NAKed with code " + resp.Packet[1].ToString("X2");
                     Logging.Log.Error("Error in WriteOilPumpOffsetWeldetor2SSnow " + nak);
@@ -1156,11 +1156,11 @@ namespace DealerDiagnosticSystem.Models.ECU
 
                 WeldetorSecurity security = new WeldetorSecurity(this);
 
-                resp = Iso14229SendAndWait(1000, 0, (byte)Iso14229Service.DiagnosticSessionControl, new byte[] { 0x02 });
+                resp = Iso14229SendAndWait(1000, 0, Iso14229Service.DiagnosticSessionControl, new byte[] { 0x02 });
 
                 security.securityAccess();
 
-                resp = Iso14229SendAndWait(1000, 0, (byte)Iso14229Service.WriteDataByIdentifier, data);
+                resp = Iso14229SendAndWait(1000, 0, Iso14229Service.WriteDataByIdentifier, data);
             });
 
             if (resp == null)
@@ -1169,7 +1169,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             }
             else
             {
-                if (resp.Service == Iso14229Service.NegativeResponseService)
+                if (resp.Service == Iso14229Service.NegativeAcknowlege)
                 {
                     string nak = "WriteVSSCalValueWeldetor2SSnow was NAKed with code " + resp.Packet[1].ToString("X2");
                     Logging.Log.Error("Error in WriteVSSCalValueWeldetor2SSnow " + nak);
@@ -1202,11 +1202,11 @@ namespace DealerDiagnosticSystem.Models.ECU
 
                 WeldetorSecurity security = new WeldetorSecurity(this);
 
-                resp = Iso14229SendAndWait(1000, 0, (byte)Iso14229Service.DiagnosticSessionControl, new byte[] { 0x02 });
+                resp = Iso14229SendAndWait(1000, 0, Iso14229Service.DiagnosticSessionControl, new byte[] { 0x02 });
 
                 security.securityAccess();
 
-                resp = Iso14229SendAndWait(1000, 0, (byte)Iso14229Service.WriteDataByIdentifier, data);
+                resp = Iso14229SendAndWait(1000, 0, Iso14229Service.WriteDataByIdentifier, data);
             });
 
             if (resp == null)
@@ -1215,7 +1215,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             }
             else
             {
-                if (resp.Service == Iso14229Service.NegativeResponseService)
+                if (resp.Service == Iso14229Service.NegativeAcknowlege)
                 {
                     string nak = "WriteInjectorOffsetPTOWeldetor2SSnow was NAKed with code " + resp.Packet[1].ToString("X2");
                     Logging.Log.Error("Error in WriteInjectorOffsetPTOWeldetor2SSnow " + nak);
@@ -1246,11 +1246,11 @@ namespace DealerDiagnosticSystem.Models.ECU
 
                 WeldetorSecurity security = new WeldetorSecurity(this);
 
-                resp = Iso14229SendAndWait(1000, 0, (byte)Iso14229Service.DiagnosticSessionControl, new byte[] { 0x02 });
+                resp = Iso14229SendAndWait(1000, 0, Iso14229Service.DiagnosticSessionControl, new byte[] { 0x02 });
 
                 security.securityAccess();
 
-                resp = Iso14229SendAndWait(1000, 0, (byte)Iso14229Service.WriteDataByIdentifier, data);
+                resp = Iso14229SendAndWait(1000, 0, Iso14229Service.WriteDataByIdentifier, data);
             });
 
             if (resp == null)
@@ -1259,7 +1259,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             }
             else
             {
-                if (resp.Service == Iso14229Service.NegativeResponseService)
+                if (resp.Service == Iso14229Service.NegativeAcknowlege)
                 {
                     string nak = "WriteEngineHourWeldetor2SSnow was NAKed with code " + resp.Packet[1].ToString("X2");
                     Logging.Log.Error("Error in WriteEngineHourWeldetor2SSnow " + nak);
@@ -1291,11 +1291,11 @@ namespace DealerDiagnosticSystem.Models.ECU
 
                 WeldetorSecurity security = new WeldetorSecurity(this);
 
-                resp = Iso14229SendAndWait(1000, 0, (byte)Iso14229Service.DiagnosticSessionControl, new byte[] { 0x02 });
+                resp = Iso14229SendAndWait(1000, 0, Iso14229Service.DiagnosticSessionControl, new byte[] { 0x02 });
 
                 security.securityAccess();
 
-                resp = Iso14229SendAndWait(1000, 0, (byte)Iso14229Service.WriteDataByIdentifier, data);
+                resp = Iso14229SendAndWait(1000, 0, Iso14229Service.WriteDataByIdentifier, data);
             });
 
             if (resp == null)
@@ -1304,7 +1304,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             }
             else
             {
-                if (resp.Service == Iso14229Service.NegativeResponseService)
+                if (resp.Service == Iso14229Service.NegativeAcknowlege)
                 {
                     string nak = "WriteFirstStartResetWeldetor2SSnow was NAKed with code " + resp.Packet[1].ToString("X2");
                     Logging.Log.Error("Error in WriteFirstStartResetWeldetor2SSnow " + nak);
@@ -1335,11 +1335,11 @@ namespace DealerDiagnosticSystem.Models.ECU
 
                 WeldetorSecurity security = new WeldetorSecurity(this);
 
-                resp = Iso14229SendAndWait(1000, 0, (byte)Iso14229Service.DiagnosticSessionControl, new byte[] { 0x02 });
+                resp = Iso14229SendAndWait(1000, 0, Iso14229Service.DiagnosticSessionControl, new byte[] { 0x02 });
 
                 security.securityAccess();
 
-                resp = Iso14229SendAndWait(1000, 0, (byte)Iso14229Service.WriteDataByIdentifier, data);
+                resp = Iso14229SendAndWait(1000, 0, Iso14229Service.WriteDataByIdentifier, data);
             });
 
             if (resp == null)
@@ -1348,7 +1348,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             }
             else
             {
-                if (resp.Service == Iso14229Service.NegativeResponseService)
+                if (resp.Service == Iso14229Service.NegativeAcknowlege)
                 {
                     string nak = "WriteMagInjPulsesWeldetor2SSnow was NAKed with code " + resp.Packet[1].ToString("X2");
                     Logging.Log.Error("Error in WriteMagInjPulsesWeldetor2SSnow " + nak);
@@ -1380,11 +1380,11 @@ namespace DealerDiagnosticSystem.Models.ECU
 
                 WeldetorSecurity security = new WeldetorSecurity(this);
 
-                resp = Iso14229SendAndWait(1000, 0, (byte)Iso14229Service.DiagnosticSessionControl, new byte[] { 0x02 });
+                resp = Iso14229SendAndWait(1000, 0, Iso14229Service.DiagnosticSessionControl, new byte[] { 0x02 });
 
                 security.securityAccess();
 
-                resp = Iso14229SendAndWait(1000, 0, (byte)Iso14229Service.WriteDataByIdentifier, data);
+                resp = Iso14229SendAndWait(1000, 0, Iso14229Service.WriteDataByIdentifier, data);
             });
 
             if (resp == null)
@@ -1393,7 +1393,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             }
             else
             {
-                if (resp.Service == Iso14229Service.NegativeResponseService)
+                if (resp.Service == Iso14229Service.NegativeAcknowlege)
                 {
                     string nak = "WritePtoInjPulsesWeldetor2SSnow was NAKed with code " + resp.Packet[1].ToString("X2");
                     Logging.Log.Error("Error in WritePtoInjPulsesWeldetor2SSnow " + nak);
@@ -1425,11 +1425,11 @@ namespace DealerDiagnosticSystem.Models.ECU
 
                 WeldetorSecurity security = new WeldetorSecurity(this);
 
-                resp = Iso14229SendAndWait(1000, 0, (byte)Iso14229Service.DiagnosticSessionControl, new byte[] { 0x02 });
+                resp = Iso14229SendAndWait(1000, 0, Iso14229Service.DiagnosticSessionControl, new byte[] { 0x02 });
 
                 security.securityAccess();
 
-                resp = Iso14229SendAndWait(1000, 0, (byte)Iso14229Service.WriteDataByIdentifier, data);
+                resp = Iso14229SendAndWait(1000, 0, Iso14229Service.WriteDataByIdentifier, data);
             });
 
             if (resp == null)
@@ -1438,7 +1438,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             }
             else
             {
-                if (resp.Service == Iso14229Service.NegativeResponseService)
+                if (resp.Service == Iso14229Service.NegativeAcknowlege)
                 {
                     string nak = "WritePopResetWeldetor2SSnow was NAKed with code " + resp.Packet[1].ToString("X2");
                     Logging.Log.Error("Error in WritePopResetWeldetor2SSnow " + nak);
@@ -1470,11 +1470,11 @@ namespace DealerDiagnosticSystem.Models.ECU
 
                 WeldetorSecurity security = new WeldetorSecurity(this);
 
-                resp = Iso14229SendAndWait(1000, 0, (byte)Iso14229Service.DiagnosticSessionControl, new byte[] { 0x02 });
+                resp = Iso14229SendAndWait(1000, 0, Iso14229Service.DiagnosticSessionControl, new byte[] { 0x02 });
 
                 security.securityAccess();
 
-                resp = Iso14229SendAndWait(1000, 0, (byte)Iso14229Service.WriteDataByIdentifier, data);
+                resp = Iso14229SendAndWait(1000, 0, Iso14229Service.WriteDataByIdentifier, data);
             });
 
             if (resp == null)
@@ -1483,7 +1483,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             }
             else
             {
-                if (resp.Service == Iso14229Service.NegativeResponseService)
+                if (resp.Service == Iso14229Service.NegativeAcknowlege)
                 {
                     string nak = "WritePtoInj1ValueWeldetor2SSnow was NAKed with code " + resp.Packet[1].ToString("X2");
                     Logging.Log.Error("Error in WritePtoInj1ValueWeldetor2SSnow " + nak);
@@ -1514,11 +1514,11 @@ namespace DealerDiagnosticSystem.Models.ECU
 
                 WeldetorSecurity security = new WeldetorSecurity(this);
 
-                resp = Iso14229SendAndWait(1000, 0, (byte)Iso14229Service.DiagnosticSessionControl, new byte[] { 0x02 });
+                resp = Iso14229SendAndWait(1000, 0, Iso14229Service.DiagnosticSessionControl, new byte[] { 0x02 });
 
                 security.securityAccess();
 
-                resp = Iso14229SendAndWait(1000, 0, (byte)Iso14229Service.WriteDataByIdentifier, data);
+                resp = Iso14229SendAndWait(1000, 0, Iso14229Service.WriteDataByIdentifier, data);
             });
 
             if (resp == null)
@@ -1527,7 +1527,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             }
             else
             {
-                if (resp.Service == Iso14229Service.NegativeResponseService)
+                if (resp.Service == Iso14229Service.NegativeAcknowlege)
                 {
                     string nak = "WritePtoInj2ValueWeldetor2SSnow was NAKed with code " + resp.Packet[1].ToString("X2");
                     Logging.Log.Error("Error in WritePtoInj2ValueWeldetor2SSnow " + nak);
@@ -1558,11 +1558,11 @@ namespace DealerDiagnosticSystem.Models.ECU
 
                 WeldetorSecurity security = new WeldetorSecurity(this);
 
-                resp = Iso14229SendAndWait(1000, 0, (byte)Iso14229Service.DiagnosticSessionControl, new byte[] { 0x02 });
+                resp = Iso14229SendAndWait(1000, 0, Iso14229Service.DiagnosticSessionControl, new byte[] { 0x02 });
 
                 security.securityAccess();
 
-                resp = Iso14229SendAndWait(1000, 0, (byte)Iso14229Service.WriteDataByIdentifier, data);
+                resp = Iso14229SendAndWait(1000, 0, Iso14229Service.WriteDataByIdentifier, data);
             });
 
             if (resp == null)
@@ -1571,7 +1571,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             }
             else
             {
-                if (resp.Service == Iso14229Service.NegativeResponseService)
+                if (resp.Service == Iso14229Service.NegativeAcknowlege)
                 {
                     string nak = "WritePtoInj3ValueWeldetor2SSnow was NAKed with code " + resp.Packet[1].ToString("X2");
                     Logging.Log.Error("Error in WritePtoInj3ValueWeldetor2SSnow " + nak);
@@ -1602,11 +1602,11 @@ namespace DealerDiagnosticSystem.Models.ECU
 
                 WeldetorSecurity security = new WeldetorSecurity(this);
 
-                resp = Iso14229SendAndWait(1000, 0, (byte)Iso14229Service.DiagnosticSessionControl, new byte[] { 0x02 });
+                resp = Iso14229SendAndWait(1000, 0, Iso14229Service.DiagnosticSessionControl, new byte[] { 0x02 });
 
                 security.securityAccess();
 
-                resp = Iso14229SendAndWait(1000, 0, (byte)Iso14229Service.WriteDataByIdentifier, data);
+                resp = Iso14229SendAndWait(1000, 0, Iso14229Service.WriteDataByIdentifier, data);
             });
 
             if (resp == null)
@@ -1615,7 +1615,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             }
             else
             {
-                if (resp.Service == Iso14229Service.NegativeResponseService)
+                if (resp.Service == Iso14229Service.NegativeAcknowlege)
                 {
                     string nak = "WritePtoInj4ValueWeldetor2SSnow was NAKed with code " + resp.Packet[1].ToString("X2");
                     Logging.Log.Error("Error in WritePtoInj4ValueWeldetor2SSnow " + nak);
@@ -1645,11 +1645,11 @@ namespace DealerDiagnosticSystem.Models.ECU
 
                 WeldetorSecurity security = new WeldetorSecurity(this);
 
-                resp = Iso14229SendAndWait(1000, 0, (byte)Iso14229Service.DiagnosticSessionControl, new byte[] { 0x02 });
+                resp = Iso14229SendAndWait(1000, 0, Iso14229Service.DiagnosticSessionControl, new byte[] { 0x02 });
 
                 security.securityAccess();
 
-                resp = Iso14229SendAndWait(1000, 0, (byte)Iso14229Service.WriteDataByIdentifier, data);
+                resp = Iso14229SendAndWait(1000, 0, Iso14229Service.WriteDataByIdentifier, data);
             });
 
             if (resp == null)
@@ -1658,7 +1658,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             }
             else
             {
-                if (resp.Service == Iso14229Service.NegativeResponseService)
+                if (resp.Service == Iso14229Service.NegativeAcknowlege)
                 {
                     string nak = "WriteMagInj1ValueWeldetor2SSnow was NAKed with code " + resp.Packet[1].ToString("X2");
                     Logging.Log.Error("Error in WriteMagInj1ValueWeldetor2SSnow " + nak);
@@ -1689,11 +1689,11 @@ namespace DealerDiagnosticSystem.Models.ECU
 
                 WeldetorSecurity security = new WeldetorSecurity(this);
 
-                resp = Iso14229SendAndWait(1000, 0, (byte)Iso14229Service.DiagnosticSessionControl, new byte[] { 0x02 });
+                resp = Iso14229SendAndWait(1000, 0, Iso14229Service.DiagnosticSessionControl, new byte[] { 0x02 });
 
                 security.securityAccess();
 
-                resp = Iso14229SendAndWait(1000, 0, (byte)Iso14229Service.WriteDataByIdentifier, data);
+                resp = Iso14229SendAndWait(1000, 0, Iso14229Service.WriteDataByIdentifier, data);
             });
 
             if (resp == null)
@@ -1702,7 +1702,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             }
             else
             {
-                if (resp.Service == Iso14229Service.NegativeResponseService)
+                if (resp.Service == Iso14229Service.NegativeAcknowlege)
                 {
                     string nak = "WriteMagInj2ValueWeldetor2SSnow was NAKed with code " + resp.Packet[1].ToString("X2");
                     Logging.Log.Error("Error in WriteMagInj2ValueWeldetor2SSnow " + nak);
@@ -1733,11 +1733,11 @@ namespace DealerDiagnosticSystem.Models.ECU
 
                 WeldetorSecurity security = new WeldetorSecurity(this);
 
-                resp = Iso14229SendAndWait(1000, 0, (byte)Iso14229Service.DiagnosticSessionControl, new byte[] { 0x02 });
+                resp = Iso14229SendAndWait(1000, 0, Iso14229Service.DiagnosticSessionControl, new byte[] { 0x02 });
 
                 security.securityAccess();
 
-                resp = Iso14229SendAndWait(1000, 0, (byte)Iso14229Service.WriteDataByIdentifier, data);
+                resp = Iso14229SendAndWait(1000, 0, Iso14229Service.WriteDataByIdentifier, data);
             });
 
             if (resp == null)
@@ -1746,7 +1746,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             }
             else
             {
-                if (resp.Service == Iso14229Service.NegativeResponseService)
+                if (resp.Service == Iso14229Service.NegativeAcknowlege)
                 {
                     string nak = "WriteMagInj3ValueWeldetor2SSnow was NAKed with code " + resp.Packet[1].ToString("X2");
                     Logging.Log.Error("Error in WriteMagInj3ValueWeldetor2SSnow " + nak);
@@ -1777,11 +1777,11 @@ namespace DealerDiagnosticSystem.Models.ECU
 
                 WeldetorSecurity security = new WeldetorSecurity(this);
 
-                resp = Iso14229SendAndWait(1000, 0, (byte)Iso14229Service.DiagnosticSessionControl, new byte[] { 0x02 });
+                resp = Iso14229SendAndWait(1000, 0, Iso14229Service.DiagnosticSessionControl, new byte[] { 0x02 });
 
                 security.securityAccess();
 
-                resp = Iso14229SendAndWait(1000, 0, (byte)Iso14229Service.WriteDataByIdentifier, data);
+                resp = Iso14229SendAndWait(1000, 0, Iso14229Service.WriteDataByIdentifier, data);
             });
 
             if (resp == null)
@@ -1790,7 +1790,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             }
             else
             {
-                if (resp.Service == Iso14229Service.NegativeResponseService)
+                if (resp.Service == Iso14229Service.NegativeAcknowlege)
                 {
                     string nak = "WriteMagInj4ValueWeldetor2SSnow was NAKed with code " + resp.Packet[1].ToString("X2");
                     Logging.Log.Error("Error in WriteMagInj4ValueWeldetor2SSnow " + nak);
@@ -1827,11 +1827,11 @@ namespace DealerDiagnosticSystem.Models.ECU
 
                     WeldetorSecurity security = new WeldetorSecurity(this);
 
-                    resp = Iso14229SendAndWait(1000, 0, (byte)Iso14229Service.DiagnosticSessionControl, new byte[] { 0x02 });
+                    resp = Iso14229SendAndWait(1000, 0, Iso14229Service.DiagnosticSessionControl, new byte[] { 0x02 });
 
                     security.securityAccess();
 
-                    resp = Iso14229SendAndWait(1000, 0, (byte)Iso14229Service.WriteDataByIdentifier, data);
+                    resp = Iso14229SendAndWait(1000, 0, Iso14229Service.WriteDataByIdentifier, data);
 
                 }
                 catch (Exception e)
@@ -1847,7 +1847,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             }
             else
             {
-                if (resp.Service == Iso14229Service.NegativeResponseService)
+                if (resp.Service == Iso14229Service.NegativeAcknowlege)
                 {
                     string nak = "WriteResetEngineBreakInHoursWeldetor2SSnow was NAKed with code " + resp.Packet[1].ToString("X2");
                     Logging.Log.Error("Error in WriteResetEngineBreakInHoursWeldetor2SSnow " + nak);
@@ -1881,11 +1881,11 @@ namespace DealerDiagnosticSystem.Models.ECU
 
                     WeldetorSecurity security = new WeldetorSecurity(this);
 
-                    resp = Iso14229SendAndWait(1000, 0, (byte)Iso14229Service.DiagnosticSessionControl, new byte[] { 0x02 });
+                    resp = Iso14229SendAndWait(1000, 0, Iso14229Service.DiagnosticSessionControl, new byte[] { 0x02 });
 
                     security.securityAccess();
 
-                    resp = Iso14229SendAndWait(1000, 0, (byte)Iso14229Service.WriteDataByIdentifier, data);
+                    resp = Iso14229SendAndWait(1000, 0, Iso14229Service.WriteDataByIdentifier, data);
 
                 }
                 catch (Exception e)
@@ -1901,7 +1901,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             }
             else
             {
-                if (resp.Service == Iso14229Service.NegativeResponseService)
+                if (resp.Service == Iso14229Service.NegativeAcknowlege)
                 {
                     string nak = "WriteDisableEngineBreakInWeldetor2SSnow was NAKed with code " + resp.Packet[1].ToString("X2");
                     Logging.Log.Error("Error in WriteDisableEngineBreakInWeldetor2SSnow " + nak);
@@ -1927,7 +1927,7 @@ namespace DealerDiagnosticSystem.Models.ECU
                 {
                     // RoutineControl sub-function 0x01 starts routine 0x0200. OilPumpPrime later
                     // polls that routine with sub-function 0x03.
-                    resp = Iso14229SendAndWait(1000, 0, (byte)Iso14229Service.RoutineControl, new byte[] { 0x01, 0x02, 0x00 });
+                    resp = Iso14229SendAndWait(1000, 0, Iso14229Service.RoutineControl, new byte[] { 0x01, 0x02, 0x00 });
                 });
             }
             catch (Exception e)
@@ -1965,7 +1965,7 @@ namespace DealerDiagnosticSystem.Models.ECU
                 {
                     // Sub-function 0x02 reports codes by status mask. Mask 0x89 has bits 0, 3 and
                     // 7 set.
-                    resp = Iso14229SendAndWait(1000, 0, (byte)Iso14229Service.ReadDtcInformation, new byte[] { 0x02, 0x89 });
+                    resp = Iso14229SendAndWait(1000, 0, Iso14229Service.ReadDTCInformation, new byte[] { 0x02, 0x89 });
                 });
             }
             catch (Exception e)
@@ -1974,9 +1974,9 @@ namespace DealerDiagnosticSystem.Models.ECU
             }
             if (resp != null)
             {
-                if (resp.Service == Iso14229Service.NegativeResponseService)
+                if (resp.Service == Iso14229Service.NegativeAcknowlege)
                 {
-                    if ((resp.Service != Iso14229Service.NegativeResponseService) || (resp.Payload[1] != 120))
+                    if ((resp.Service != Iso14229Service.NegativeAcknowlege) || (resp.Payload[1] != 120))
                     {
                         string nak = "ReadDtcInformation was NAKed with code " + resp.Packet[1].ToString("X2");
                         Logging.Log.Error("Error in Iso14229Engine ReadDtcInformation(). " + nak);
@@ -2001,7 +2001,7 @@ namespace DealerDiagnosticSystem.Models.ECU
                 {
                     // Group 0xFFFFFF selects every trouble code group. A longer 2000 ms wait is
                     // allowed for the clear.
-                    resp = Iso14229SendAndWait(2000, 0, (byte)Iso14229Service.ClearDiagnosticInformation, new byte[] { 0xff, 0xff, 0xff });
+                    resp = Iso14229SendAndWait(2000, 0, Iso14229Service.ClearDiagnosticInformation, new byte[] { 0xff, 0xff, 0xff });
                 });
             }
             catch (Exception e)
@@ -2010,9 +2010,9 @@ namespace DealerDiagnosticSystem.Models.ECU
             }
             if (resp != null)
             {
-                if (resp.Service == Iso14229Service.NegativeResponseService)
+                if (resp.Service == Iso14229Service.NegativeAcknowlege)
                 {
-                    if ((resp.Service != Iso14229Service.NegativeResponseService) || (resp.Payload[1] != 120))
+                    if ((resp.Service != Iso14229Service.NegativeAcknowlege) || (resp.Payload[1] != 120))
                     {
                         string nak = "ReadDtcInformation was NAKed with code " + resp.Packet[1].ToString("X2");
                         Logging.Log.Error("Error in Iso14229Packet ClearDiagnosticInformation " + nak);
@@ -2054,7 +2054,7 @@ namespace DealerDiagnosticSystem.Models.ECU
                         data = new byte[] { (byte)(param1 >> 8), (byte)(param1 & 0x00FF), (byte)param2, (byte)param3, (byte)(param4 >> 8), (byte)(param4 & 0x00FF) };
                     }
                     // Uses the short timeout, so a slow ECU shows as no response.
-                    resp = Iso14229SendAndWait(timeout, 0, (byte)Iso14229Service.InputOutputControlByIdentifier, data);
+                    resp = Iso14229SendAndWait(timeout, 0, Iso14229Service.InputOutputControlByIdentifier, data);
                 });
             }
             catch (Exception e)
@@ -2063,9 +2063,9 @@ namespace DealerDiagnosticSystem.Models.ECU
             }
             if (resp != null)
             {
-                if (resp.Service == Iso14229Service.NegativeResponseService)
+                if (resp.Service == Iso14229Service.NegativeAcknowlege)
                 {
-                    if ((resp.Service != Iso14229Service.NegativeResponseService) || (resp.Payload[1] != 120))
+                    if ((resp.Service != Iso14229Service.NegativeAcknowlege) || (resp.Payload[1] != 120))
                     {
                         string nak = "RunOutputStateTestIso14229 was NAKed with code " + resp.Packet[1].ToString("X2");
                         Logging.Log.Error("Error in RunOutputStateTestIso14229 " + nak);
@@ -2119,11 +2119,11 @@ namespace DealerDiagnosticSystem.Models.ECU
 
                     // Snapshot reads open the programming session first. ReadDtcInformation for
                     // stored codes does not.
-                    resp = this.Iso14229SendAndWait(2000, 0, (byte)Iso14229Service.DiagnosticSessionControl, new byte[] { 0x02 });
+                    resp = this.Iso14229SendAndWait(2000, 0, Iso14229Service.DiagnosticSessionControl, new byte[] { 0x02 });
 
                     // Sub-function 0x03 lists snapshot identifications. A null response throws
                     // inside the loop and makes this method return null.
-                    resp = this.Iso14229SendAndWait(2000, 0, (byte)Iso14229Service.ReadDtcInformation, new byte[] { 0x03 });
+                    resp = this.Iso14229SendAndWait(2000, 0, Iso14229Service.ReadDTCInformation, new byte[] { 0x03 });
 
                     {
                         // Records are read in four-byte steps from index 1. The snapshot record
@@ -2168,7 +2168,7 @@ namespace DealerDiagnosticSystem.Models.ECU
                 {
                     // Sub-function 0x05 asks for one record by number. Only the low byte of
                     // recordNumber is sent.
-                    resp = this.Iso14229SendAndWait(2000, 0, (byte)Iso14229Service.ReadDtcInformation, new byte[] { 0x05, (byte)(recordNumber & 0x00FF) });
+                    resp = this.Iso14229SendAndWait(2000, 0, Iso14229Service.ReadDTCInformation, new byte[] { 0x05, (byte)(recordNumber & 0x00FF) });
 
                     // Parses only when the echoed record number matches. Otherwise an empty list
                     // is returned.
@@ -2272,7 +2272,7 @@ namespace DealerDiagnosticSystem.Models.ECU
 
                         // Non-broadcast items are read by identifier, with the 16-bit address sent
                         // big-endian.
-                        p2 = Iso14229SendAndWait(timeout, 0, (byte)Iso14229Service.ReadDataByIdentifier, new byte[] { (byte)(item.Address >> 8), (byte)(item.Address & 0x00FF) });
+                        p2 = Iso14229SendAndWait(timeout, 0, Iso14229Service.ReadDataByIdentifier, new byte[] { (byte)(item.Address >> 8), (byte)(item.Address & 0x00FF) });
 
                     }
                     catch (Exception e)

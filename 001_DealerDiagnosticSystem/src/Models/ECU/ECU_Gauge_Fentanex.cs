@@ -45,7 +45,7 @@ namespace DealerDiagnosticSystem.Models.ECU
         public ECU_Gauge_Fentanex(EngineType enginetype, int ecuDBIdentifier, int accessLevel, int srcaddr, int destaddr)
         {
             _ecuid = new ECUID(this);
-            _canbus = BusNumber.Undefined;
+            _canbus = BusNumber.Unknown;
 
             SourceAddress = srcaddr;
             DestinationAddress = destaddr;
@@ -80,13 +80,13 @@ namespace DealerDiagnosticSystem.Models.ECU
                 _activityTimer = new System.Threading.Timer(OnActivityTimer, null, ECU_ACTIVITY_CHECK_FREQ, ECU_ACTIVITY_CHECK_FREQ);
 
                 Protocol = App.TheTool.Device.GetProtocolEngine<Iso14229Engine>(new Iso14229Engine.EngineStartup(
-                    SourceAddress, DestinationAddress, AddressFormat.Normal, BusNumber.Three));
+                    SourceAddress, DestinationAddress, AddressFormat.Normal11bit, BusNumber.CAN4));
 
-                Iso14229Packet.ConfigureDefault(AddressFormat.Normal, SourceAddress, DestinationAddress);
+                Iso14229Packet.ConfigureDefault(AddressFormat.Normal11bit, SourceAddress, DestinationAddress);
                 _Reflash = new DealerDiagnosticSystem.Model.ECU.FentanexGaugeReflash(this);
                 // Set last, so bus three is recorded only after the engine and reflash object were
                 // created without an exception.
-                _canbus = BusNumber.Three;
+                _canbus = BusNumber.CAN4;
             }
             catch (Exception ex)
             {
@@ -233,7 +233,7 @@ namespace DealerDiagnosticSystem.Models.ECU
                         // generic branch and return false.
                         if (e.GetType() == typeof(NackException))
                         {
-                            if (((NackException)e).Reason == NackException.NackReason.SecurityAccessDenied)
+                            if (((NackException)e).Reason == NackException.NackReason.SecurityAccessDenied_Required)
                             {
                                 // this should only occur once if it does occur
                                 if (unlocked)
@@ -333,7 +333,7 @@ namespace DealerDiagnosticSystem.Models.ECU
                     {
                         if (e.GetType() == typeof(NackException))
                         {
-                            if (((NackException)e).Reason == NackException.NackReason.SecurityAccessDenied)
+                            if (((NackException)e).Reason == NackException.NackReason.SecurityAccessDenied_Required)
                             {
                                 // this should only occur once if it does occur
                                 if (unlocked)
@@ -403,7 +403,7 @@ namespace DealerDiagnosticSystem.Models.ECU
                     {
                         if (e.GetType() == typeof(NackException))
                         {
-                            if (((NackException)e).Reason == NackException.NackReason.SecurityAccessDenied)
+                            if (((NackException)e).Reason == NackException.NackReason.SecurityAccessDenied_Required)
                             {
                                 // this should only occur once if it does occur
                                 if (unlocked)
@@ -474,7 +474,7 @@ namespace DealerDiagnosticSystem.Models.ECU
                     {
                         if (e.GetType() == typeof(NackException))
                         {
-                            if (((NackException)e).Reason == NackException.NackReason.SecurityAccessDenied)
+                            if (((NackException)e).Reason == NackException.NackReason.SecurityAccessDenied_Required)
                             {
                                 // this should only occur once if it does occur
                                 if (unlocked)

@@ -71,8 +71,8 @@ namespace DealerDiagnosticSystem.Models.ECU
                     ECU_ACTIVITY_CHECK_FREQ, // 1st run in this # of ms
                     ECU_ACTIVITY_CHECK_FREQ  // subsequent run every this many ms
                 );
-                Protocol = App.TheTool.Device.GetProtocolEngine<Iso14229Engine>(new Iso14229Engine.EngineStartup(SourceAddress, DestinationAddress, AddressFormat.Format2Byte, BusNumber.Bus1));
-                Iso14229Packet.ConfigureDefault(AddressFormat.Format2Byte, SourceAddress, DestinationAddress);
+                Protocol = App.TheTool.Device.GetProtocolEngine<Iso14229Engine>(new Iso14229Engine.EngineStartup(SourceAddress, DestinationAddress, AddressFormat.Normal11bit, BusNumber.CAN2));
+                Iso14229Packet.ConfigureDefault(AddressFormat.Normal11bit, SourceAddress, DestinationAddress);
                 _Reflash = new GaugeIsoReflash(this);
             }
             catch (Exception ex)
@@ -94,7 +94,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             Iso14229Packet respPkt = null;
             try
             {
-                App.TheTool.SendAndWaitWithRetry(numRetries, () => { respPkt = Iso14229SendAndWait(2000, 2, Iso14229Service.ReadDataByID, new byte[] { 0xf1, 0xef }); });
+                App.TheTool.SendAndWaitWithRetry(numRetries, () => { respPkt = Iso14229SendAndWait(2000, 2, Iso14229Service.ReadDataByIdentifier, new byte[] { 0xf1, 0xef }); });
             }
             catch (Exception ex)
             {
@@ -440,7 +440,7 @@ namespace DealerDiagnosticSystem.Models.ECU
         private void gaugeWriteEprom(uint address, byte value)
         {
             Iso14229Packet resp = null;
-            App.TheTool.SendAndWaitWithRetry(numRetries, () => { resp = Iso14229SendAndWait(1000, 0, Iso14229Service.WriteEEPROMMemory, new byte[] { (byte)(address >> 8), (byte)(address & 0xff), value, 0xff, 0xff, 0xff }); });
+            App.TheTool.SendAndWaitWithRetry(numRetries, () => { resp = Iso14229SendAndWait(1000, 0, Iso14229Service.WriteMemoryByAddress, new byte[] { (byte)(address >> 8), (byte)(address & 0xff), value, 0xff, 0xff, 0xff }); });
 
             if (resp == null)
             {
@@ -451,7 +451,7 @@ namespace DealerDiagnosticSystem.Models.ECU
         private byte gaugeReadEprom(uint address)
         {
             Iso14229Packet resp = null;
-            App.TheTool.SendAndWaitWithRetry(numRetries, () => { resp = Iso14229SendAndWait(1000, 0, Iso14229Service.ReadEEPROMMemory, new byte[] { (byte)(address >> 8), (byte)(address & 0xff), 0xff, 0xff, 0xff, 0xff }); });
+            App.TheTool.SendAndWaitWithRetry(numRetries, () => { resp = Iso14229SendAndWait(1000, 0, Iso14229Service.ReadMemoryByAddress, new byte[] { (byte)(address >> 8), (byte)(address & 0xff), 0xff, 0xff, 0xff, 0xff }); });
 
             if (resp == null)
             {

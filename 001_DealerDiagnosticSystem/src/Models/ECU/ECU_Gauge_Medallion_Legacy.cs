@@ -32,7 +32,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             _ecuid = new ECUID(this);
 
             // The bus is set to -1, a value outside the named values, and the protocol setup binds
-            // to BusNumber.Primary.
+            // to BusNumber.CAN1.
             _canbus = (BusNumber)(-1);
             SourceAddress = srcaddr;
             DestinationAddress = destaddr;
@@ -63,8 +63,8 @@ namespace DealerDiagnosticSystem.Models.ECU
         {
             try
             {
-                Protocol = ((IComLink)App.TheTool.Device).GetProtocolEngine<Iso15765Engine>((IEngineStartup)new Iso15765Engine.EngineStartup(this.SourceAddress, this.DestinationAddress, AddressFormat.Normal, BusNumber.Primary));
-                Iso15765Packet.ConfigureDefault(AddressFormat.Normal, this.SourceAddress, this.DestinationAddress);
+                Protocol = ((IComLink)App.TheTool.Device).GetProtocolEngine<Iso15765Engine>((IEngineStartup)new Iso15765Engine.EngineStartup(this.SourceAddress, this.DestinationAddress, AddressFormat.Normal11bit, BusNumber.CAN1));
+                Iso15765Packet.ConfigureDefault(AddressFormat.Normal11bit, this.SourceAddress, this.DestinationAddress);
             }
             catch (Exception ex)
             {

@@ -39,7 +39,7 @@ namespace DealerDiagnosticSystem.Models.ECU
       public ECU_Gauge_Medallion_Pixel(EngineType enginetype, int ecuDBIdentifier, int accessLevel, int srcaddr, int destaddr)
       {
          _ecuid = new ECUID(this);
-         _canbus = BusNumber.Undefined;
+         _canbus = BusNumber.Unknown;
          SourceAddress = srcaddr;
          DestinationAddress = destaddr;
 
@@ -71,8 +71,8 @@ namespace DealerDiagnosticSystem.Models.ECU
          {
             _lastHeardFrom = Environment.TickCount;
             _activityTimer = new Timer(OnActivityTimer, null, ECU_ACTIVITY_CHECK_FREQ, ECU_ACTIVITY_CHECK_FREQ);
-            Protocol = App.TheTool.Device.GetProtocolEngine<Iso14229Engine>(new Iso14229Engine.EngineStartup(SourceAddress, DestinationAddress, AddressFormat.Normal, BusNumber.Bus0));
-            Iso14229Packet.ConfigureDefault(AddressFormat.Normal, SourceAddress, DestinationAddress);
+            Protocol = App.TheTool.Device.GetProtocolEngine<Iso14229Engine>(new Iso14229Engine.EngineStartup(SourceAddress, DestinationAddress, AddressFormat.Normal11bit, BusNumber.CAN1));
+            Iso14229Packet.ConfigureDefault(AddressFormat.Normal11bit, SourceAddress, DestinationAddress);
             _Reflash = new PixelGaugeIsoReflash(this);
          }
          catch (Exception ex)

@@ -49,7 +49,7 @@ namespace DealerDiagnosticSystem.Models.ECU
       public ECU_Gauge_Medallion_Powersports(EngineType enginetype, int ecuDBIdentifier, int accessLevel, int srcaddr, int destaddr)
       {
          _ecuid = new ECUID(this);
-         _canbus = BusNumber.Undefined;
+         _canbus = BusNumber.Unknown;
          SourceAddress = srcaddr;
          DestinationAddress = destaddr;
 
@@ -87,8 +87,8 @@ namespace DealerDiagnosticSystem.Models.ECU
          {
             _lastHeardFrom = Environment.TickCount;
             _activityTimer = new Timer(OnActivityTimer, null, ECU_ACTIVITY_CHECK_FREQ, ECU_ACTIVITY_CHECK_FREQ);
-            Protocol = App.TheTool.Device.GetProtocolEngine<Iso14229Engine>(new Iso14229Engine.EngineStartup(SourceAddress, DestinationAddress, AddressFormat.Normal, BusNumber.Bus0));
-            Iso14229Packet.ConfigureDefault(AddressFormat.Normal, SourceAddress, DestinationAddress);
+            Protocol = App.TheTool.Device.GetProtocolEngine<Iso14229Engine>(new Iso14229Engine.EngineStartup(SourceAddress, DestinationAddress, AddressFormat.Normal11bit, BusNumber.CAN1));
+            Iso14229Packet.ConfigureDefault(AddressFormat.Normal11bit, SourceAddress, DestinationAddress);
             _Reflash = new PowersportsGaugeReflash(this);
          }
          catch (Exception ex)
@@ -200,7 +200,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             return false;
          else
          {
-            if (resp.Service == Iso14229Service.NegativeResponse)
+            if (resp.Service == Iso14229Service.NegativeAcknowlege)
             {
                // Packet[1] of a negative response holds the code that gets logged.
                string message = "ResetSpeedLimitPIN was NAKed with code " + resp.Packet[1].ToString("X2");
@@ -496,7 +496,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             ECUState = ECUStateEnum.ecustateNotConnected;
          else
          {
-            if (resp.Service == Iso14229Service.NegativeResponse)
+            if (resp.Service == Iso14229Service.NegativeAcknowlege)
             {
                string message = "WritePartNumberPowersportsGauge was NAKed with code " + resp.Packet[1].ToString("X2");
                Log.Error("Error in WritePartNumberPowersportsGauge " + message);
@@ -528,7 +528,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             ECUState = ECUStateEnum.ecustateNotConnected;
          else
          {
-            if (resp.Service == Iso14229Service.NegativeResponse)
+            if (resp.Service == Iso14229Service.NegativeAcknowlege)
             {
                string message = "WriteModelNumberPowersportsGauge was NAKed with code " + resp.Packet[1].ToString("X2");
                Log.Error("Error in WriteModelNumberPowersportsGauge " + message);
@@ -560,7 +560,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             ECUState = ECUStateEnum.ecustateNotConnected;
          else
          {
-            if (resp.Service == Iso14229Service.NegativeResponse)
+            if (resp.Service == Iso14229Service.NegativeAcknowlege)
             {
                string message = "WritePinPowersportsGauge was NAKed with code " + resp.Packet[1].ToString("X2");
                Log.Error("Error in WritePinPowersportsGauge " + message);

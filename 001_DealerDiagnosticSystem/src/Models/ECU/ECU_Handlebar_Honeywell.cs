@@ -37,7 +37,7 @@ namespace DealerDiagnosticSystem.Models.ECU
         public ECU_Handlebar_Honeywell(EngineType enginetype, int ecuDBIdentifier, int accessLevel, int srcaddr, int destaddr)
         {
             _ecuid = new ECUID(this);
-            _canbus = BusNumber.NoSelection;
+            _canbus = BusNumber.Unknown;
             SourceAddress = srcaddr;
             DestinationAddress = destaddr;
             EngineType = enginetype;
@@ -75,8 +75,8 @@ namespace DealerDiagnosticSystem.Models.ECU
                 _activityTimer = new Timer(OnActivityTimer, null, ECU_ACTIVITY_CHECK_FREQ, ECU_ACTIVITY_CHECK_FREQ);
 
                 //Set Module variables
-                Protocol = ((IComLink)App.TheTool.Device).GetProtocolEngine<Iso14229Engine>(new Iso14229Engine.EngineStartup(SourceAddress, DestinationAddress, AddressFormat.TwentyFour_Bit, BusNumber.Can1));
-                Iso14229Packet.ConfigureDefault(AddressFormat.TwentyFour_Bit, SourceAddress, DestinationAddress);
+                Protocol = ((IComLink)App.TheTool.Device).GetProtocolEngine<Iso14229Engine>(new Iso14229Engine.EngineStartup(SourceAddress, DestinationAddress, AddressFormat.Normal11bit, BusNumber.CAN1));
+                Iso14229Packet.ConfigureDefault(AddressFormat.Normal11bit, SourceAddress, DestinationAddress);
 
                 _Reflash = new HoneywellHandlebarReflash(this);
             }
@@ -290,11 +290,11 @@ namespace DealerDiagnosticSystem.Models.ECU
                 Logging.Log.DebugException("Error in Iso14229Engine ReadDtcInformation(). Exception ", ex);
             }
 
-            if (resp != null && resp.Service == Iso14229Service.NACK)
+            if (resp != null && resp.Service == Iso14229Service.NegativeAcknowlege)
             {
                 // Only reached for a NACK, so this reduces to "code is not 0x78"; a 0x78 negative
                 // response is passed back to the caller rather than thrown.
-                if (resp.Service != Iso14229Service.NACK || resp.Payload[1] != 0x78)
+                if (resp.Service != Iso14229Service.NegativeAcknowlege || resp.Payload[1] != 0x78)
                 {
                     // The logged code comes from Packet[1], while the 0x78 check uses Payload[1].
                     String message = "ReadDtcInformation was NAKed with code " + resp.Packet[1].ToString("X2");
@@ -335,9 +335,9 @@ namespace DealerDiagnosticSystem.Models.ECU
                 Logging.Log.DebugException("Error in RunOutputStateTestIso14229(). ", ex);
             }
 
-            if (resp != null && resp.Service == Iso14229Service.NACK)
+            if (resp != null && resp.Service == Iso14229Service.NegativeAcknowlege)
             {
-                if (resp.Service != Iso14229Service.NACK || resp.Payload[1] != 0x78)
+                if (resp.Service != Iso14229Service.NegativeAcknowlege || resp.Payload[1] != 0x78)
                 {
                     String message = "RunOutputStateTestIso14229 was NAKed with code " + resp.Packet[1].ToString("X2");
                     Logging.Log.Error("Error in RunOutputStateTestIso14229 " + message);
@@ -363,9 +363,9 @@ namespace DealerDiagnosticSystem.Models.ECU
                 Logging.Log.DebugException("Error in Clear14229Codes(). ", ex);
             }
 
-            if (resp != null && resp.Service == Iso14229Service.NACK)
+            if (resp != null && resp.Service == Iso14229Service.NegativeAcknowlege)
             {
-                if (resp.Service != Iso14229Service.NACK || resp.Payload[1] != 0x78)
+                if (resp.Service != Iso14229Service.NegativeAcknowlege || resp.Payload[1] != 0x78)
                 {
                     String message = "ReadDtcInformation was NAKed with code " + resp.Packet[1].ToString("X2");
                     Logging.Log.Error("Error in Iso14229Packet ClearDiagnosticInformation " + message);

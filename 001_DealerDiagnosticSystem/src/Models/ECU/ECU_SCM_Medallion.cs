@@ -30,7 +30,7 @@ namespace DealerDiagnosticSystem.Models.ECU
         {
             // Medallion on CAN bus 0
             _ecuid = new ECUID(this);
-            _canbus = BusNumber.None;
+            _canbus = BusNumber.Unknown;
             SourceAddress = srcaddr;
             DestinationAddress = destaddr;
             EngineType = enginetype;
@@ -63,10 +63,10 @@ namespace DealerDiagnosticSystem.Models.ECU
                 _activityTimer = new Timer(OnActivityTimer, null,
                     ECU_ACTIVITY_CHECK_FREQ, ECU_ACTIVITY_CHECK_FREQ);
 
-                Protocol = App.TheTool.Device.GetProtocolEngine<Iso14229Engine>(new Iso14229Engine.EngineStartup(SourceAddress, DestinationAddress, AddressFormat.Normal, BusNumber.Bus0));
+                Protocol = App.TheTool.Device.GetProtocolEngine<Iso14229Engine>(new Iso14229Engine.EngineStartup(SourceAddress, DestinationAddress, AddressFormat.Normal11bit, BusNumber.CAN1));
                 // The default packet addressing must match the engine just created, because later
                 // requests rely on these source and destination addresses.
-                Iso14229Packet.ConfigureDefault(AddressFormat.Normal, SourceAddress, DestinationAddress);
+                Iso14229Packet.ConfigureDefault(AddressFormat.Normal11bit, SourceAddress, DestinationAddress);
 
                 _Reflash = new SCMReflash(this as IECU);
              }
@@ -219,16 +219,16 @@ namespace DealerDiagnosticSystem.Models.ECU
                 App.TheTool.SendAndWaitWithRetry(2,
                 () =>
                 {
-                    resp = Iso14229SendAndWait(1000, 0, Iso14229Service.ReadDtcInformation, new byte[] { 0x02, 0x89 });
+                    resp = Iso14229SendAndWait(1000, 0, Iso14229Service.ReadDTCInformation, new byte[] { 0x02, 0x89 });
                 });
             }
             catch (Exception ex) { Logging.Log.DebugException("Error in Iso14229Engine ReadDtcInformation(). Exception ", ex); }
 
-            if (resp != null && resp.Service == Iso14229Service.Nak)
+            if (resp != null && resp.Service == Iso14229Service.NegativeAcknowlege)
             {
                  // A NAK whose payload byte 1 is 0x78 is not thrown. It is returned to the caller
                  // as is, and the other NAK codes raise an exception.
-                 if (resp.Service != Iso14229Service.Nak || resp.Payload[1] != 0x78)
+                 if (resp.Service != Iso14229Service.NegativeAcknowlege || resp.Payload[1] != 0x78)
                  {
                     string err = "ReadDtcInformation was NAKed with code " + resp.Packet[1].ToString("X2");
                     Logging.Log.Error("Error in Iso14229Engine ReadDtcInformation(). " + err);
@@ -271,14 +271,14 @@ namespace DealerDiagnosticSystem.Models.ECU
                             (byte)(param4 & 0xff)
                         };
                     }
-                    resp = Iso14229SendAndWait(timeout, 0, Iso14229Service.CEC_IoControlByIdentifier, payloadBytes);
+                    resp = Iso14229SendAndWait(timeout, 0, Iso14229Service.InputOutputControlByIdentifier, payloadBytes);
                 });
             }
             catch (Exception ex) { Logging.Log.DebugException("Error in RunOutputStateTestIso14229(). ", ex); }
 
-            if (resp != null && resp.Service == Iso14229Service.Nak)
+            if (resp != null && resp.Service == Iso14229Service.NegativeAcknowlege)
             {
-                if (resp.Service != Iso14229Service.Nak || resp.Payload[1] != 0x78)
+                if (resp.Service != Iso14229Service.NegativeAcknowlege || resp.Payload[1] != 0x78)
                 {
                     string err = "RunOutputStateTestIso14229 was NAKed with code " + resp.Packet[1].ToString("X2");
                     Logging.Log.Error("Error in RunOutputStateTestIso14229 " + err);
@@ -302,9 +302,9 @@ namespace DealerDiagnosticSystem.Models.ECU
             }
             catch (Exception ex) { Logging.Log.DebugException("Error in Clear14229Codes(). ", ex); }
 
-            if (resp != null && resp.Service == Iso14229Service.Nak)
+            if (resp != null && resp.Service == Iso14229Service.NegativeAcknowlege)
             {
-                if (resp.Service != Iso14229Service.Nak || resp.Payload[1] != 0x78)
+                if (resp.Service != Iso14229Service.NegativeAcknowlege || resp.Payload[1] != 0x78)
                 {
                     string err = "ReadDtcInformation was NAKed with code " + resp.Packet[1].ToString("X2");
                     Logging.Log.Error("Error in Iso14229Packet ClearDiagnosticInformation " + err);
@@ -342,7 +342,7 @@ namespace DealerDiagnosticSystem.Models.ECU
                 App.TheTool.SendAndWaitWithRetry(numRetries,
                 () =>
                 {
-                    resp = Iso14229SendAndWait(2000, 0, Iso14229Service.ReadDtcInformation, new byte[] { 0x03 });
+                    resp = Iso14229SendAndWait(2000, 0, Iso14229Service.ReadDTCInformation, new byte[] { 0x03 });
                     // Records here start at index 1, one byte earlier than in parseCodes, and the
                     // fourth byte of each record is used as the snapshot record number.
                     for (int i = 1; i < resp.Payload.Length; i += 4)
@@ -380,7 +380,7 @@ namespace DealerDiagnosticSystem.Models.ECU
                     // Only the low byte of recordNumber is sent, while the check below compares
                     // the echoed byte with the full int. A record number above 255 therefore never
                     // matches and yields an empty list.
-                    resp = Iso14229SendAndWait(2000, 0, Iso14229Service.ReadDtcInformation, new byte[] { 0x05, (byte)(recordNumber & 0xff) });
+                    resp = Iso14229SendAndWait(2000, 0, Iso14229Service.ReadDTCInformation, new byte[] { 0x05, (byte)(recordNumber & 0xff) });
 
                     if (resp.Payload[1] == recordNumber)
                     {

@@ -33,6 +33,7 @@ namespace PRIVIVAN.DNL2.Core.Protocols.Iso14229
         ClearDiagnosticInformation = 0x14,
         ReadDTCInformation = 0x19,
         InputOutputControlByIdentifier = 0x2F,
+        InputOutputControlByLocalIdentifier = 0x30,
         RoutineControl = 0x31,
         RequestDownload = 0x34,
         RequestUpload = 0x35,

@@ -29,6 +29,11 @@ namespace PRIVIVAN.DNL2.Core.Protocols.Iso15765
         ReadMemoryByAddress = 0x23,
         ECUID = 0x1a,
         WriteDataByLocalId = 0x3B,
+        ReadDataById = 0x22,
+        WriteDataById = 0x2E,
+        InputOutputControlByIdentifier = 0x2F,
+        WriteMemoryByAddress = 0x3D,
+        RequestCurrentPowertrainDiagnosticData = 0x01,
         /// <summary>
         /// 0x7F marks a negative response. It is not the 0x40 offset of any request listed here.
         /// </summary>

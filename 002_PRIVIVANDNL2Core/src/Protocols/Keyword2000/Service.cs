@@ -23,6 +23,7 @@ namespace PRIVIVAN.DNL2.Core.Protocols.Keyword2000
         ReadMemoryByAddress = 0x23,
         ECUID = 0x1a,
         WriteDataByLocalId = 0x3B,
+        IoControlByLocalId = 0x30,
         /// <summary>
         /// 0x7F is the negative response and does not follow the 0x40 offset rule.
         /// </summary>
