@@ -13,7 +13,7 @@ using System.Windows.Input;
 using System.Windows.Media.Animation;
 using DealerDiagnosticSystem.Models.ECU;
 using DealerDiagnosticSystem.UI.Windows;
-using Logging;
+using static DealerDiagnosticSystem.Logging;
 using DealerDiagnosticSystem.Properties;
 using System.Xml.Serialization;
 
@@ -60,7 +60,7 @@ namespace DealerDiagnosticSystem
 		private string _sessionguid="";
 		public PageECUUpdate()
 		{
-			DealerDiagnosticSystem.mkLibrary.ThemeSelector.MkThemeSelector.SelectTheme(this);
+			mkLibrary.ThemeSelector.MkThemeSelector.SelectTheme(this);
 			InitializeComponent();
 			SetProgress += new SetProgressDel(ReflashProgress);
 			_ecuUpdateReflashPage = new ECUUpdateReflashPage0(this);

@@ -1,14 +1,16 @@
+using System;
+
 namespace DealerDiagnosticSystem.Models.Application
 {
     /// <summary>
-    /// One CAN frame record from the device's data log: time stamp (ms), CAN id, frame byte
-    /// (DLC in the low nibble) and the eight data bytes.
+    /// One CAN frame read back from a device trip log: the log timestamp (ms), the CAN id, the
+    /// frame byte (DLC in its low nibble) and the eight data bytes.
     /// </summary>
     public class CAN_DataFrame
     {
-        public uint Timestamp;
-        public uint ID;
-        public byte FM;
-        public byte[] CD;
+        public UInt32 Timestamp;
+        public UInt32 ID;
+        public Byte FM;
+        public Byte[] CD;
     }
 }
