@@ -553,7 +553,7 @@ namespace DealerDiagnosticSystem
         private const UInt32 KEY_L3_A = 0x0CD6E905;
         private const UInt32 KEY_L3_B = 0x4D3286FD;
 
-        private UInt32 makeVal(UInt32 seed, byte level)
+        internal static UInt32 makeVal(UInt32 seed, byte level)
         {
             if (level == 1) 
                 return GetKey(seed, KEY_GENA, KEY_GENB, KEY_L1_A, KEY_L1_B);
@@ -565,7 +565,7 @@ namespace DealerDiagnosticSystem
         /// <summary>
         /// All arithmetic is unsigned 32-bit, so products and shifts wrap silently.
         /// </summary>
-        private UInt32 HashSeed(UInt32 Seed, UInt32 Key)
+        private static UInt32 HashSeed(UInt32 Seed, UInt32 Key)
         {
             Seed = Seed ^ Key;
             UInt32 val1 = ((Seed >> 16) & 0xFFFF) * 0x2849;
@@ -578,7 +578,7 @@ namespace DealerDiagnosticSystem
         /// <summary>
         /// The four rounds feed into each other, so the order of the constants changes the key.
         /// </summary>
-        private UInt32 GetKey(UInt32 Seed, uint K1, uint K2, uint K3, uint K4)
+        private static UInt32 GetKey(UInt32 Seed, uint K1, uint K2, uint K3, uint K4)
         {
             Seed = HashSeed(Seed, K1);
             Seed = HashSeed(Seed, K2);
