@@ -393,7 +393,7 @@ namespace DealerDiagnosticSystem {
             foreach (IECU ecu in App.TheTool.ECUs) {
                 if (ecu != null)
                 {
-                    if (ecu.Application == ECUApplicationEnum.ecuMain)
+                    if (ecu.Application == ECUApplicationEnum.ecuEngine)
                     {
                         imgEngineConnection.Visibility = Visibility.Visible;
                     }
@@ -1017,7 +1017,7 @@ namespace DealerDiagnosticSystem {
                 {
                     return;
                 }
-                if (ecu.Application == ECUApplicationEnum.ecuMain)
+                if (ecu.Application == ECUApplicationEnum.ecuEngine)
                 {
 
                     if (newstate == ECUStateEnum.ecustateConnected)

@@ -206,7 +206,7 @@ namespace DealerDiagnosticSystem
         private void AddDataItemDescriptorToObservedCollection(DataItemDescriptor item)
         {
             // Create a new observable DataItem...
-            DataItem observabledataitem = new DataItem(item.Id, item.NameTag, item.DefaultUnit, item);
+            DataItem observabledataitem = new DataItem(item.Id, item.NameTag, item.DefaultUnit, item, null);
 
             // Setup the data item's visible aspects...
             observabledataitem.txtName.Text = item.Name;

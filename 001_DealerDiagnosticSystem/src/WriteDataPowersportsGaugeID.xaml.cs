@@ -48,8 +48,8 @@ namespace DealerDiagnosticSystem
                 // The session request is sent once before the first read. The model and PIN reads
                 // that follow rely on that session still being active. If it fails, the catch
                 // reports it as a part-number failure.
-                _selectedECU.Iso14229SendAndWait(1000, 0, service: Iso14229Service.VehicleManufacturerSpecificdiagnosticSessionControl, payload: new byte[] { 0x01 });
-                iso14229Packet = _selectedECU.Iso14229SendAndWait(1000, 0, service: Iso14229Service.ReadDataByIdentifier, payload: new byte[] { 0x03, 0x00 });
+                _selectedECU.Iso14229SendAndWait(1000, 0, service: Iso14229Service.DiagnosticSessionControl, data: new byte[] { 0x01 });
+                iso14229Packet = _selectedECU.Iso14229SendAndWait(1000, 0, service: Iso14229Service.ReadDataByIdentifier, data: new byte[] { 0x03, 0x00 });
             }
             catch (NackException ex)
             {
@@ -84,7 +84,7 @@ namespace DealerDiagnosticSystem
             try
             {
                 // Sent without a new session request, so it depends on the session opened above.
-                iso14229Packet = _selectedECU.Iso14229SendAndWait(1000, 0, service: Iso14229Service.ReadDataByIdentifier, payload: new byte[] { 0x03, 0x02 });
+                iso14229Packet = _selectedECU.Iso14229SendAndWait(1000, 0, service: Iso14229Service.ReadDataByIdentifier, data: new byte[] { 0x03, 0x02 });
             }
             catch (NackException ex)
             {
@@ -113,7 +113,7 @@ namespace DealerDiagnosticSystem
             iso14229Packet = null;
             try
             {
-                iso14229Packet = _selectedECU.Iso14229SendAndWait(1000, 0, service: Iso14229Service.ReadDataByIdentifier, payload: new byte[] { 0x03, 0x01 });
+                iso14229Packet = _selectedECU.Iso14229SendAndWait(1000, 0, service: Iso14229Service.ReadDataByIdentifier, data: new byte[] { 0x03, 0x01 });
             }
             catch (NackException ex)
             {

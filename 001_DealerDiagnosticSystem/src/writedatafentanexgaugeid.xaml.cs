@@ -81,7 +81,7 @@ namespace DealerDiagnosticSystem
                 this.Dispatcher.Invoke(new Action(() =>
                 {
                     // Byte 1 of the negative response payload is shown in hex as the nack value.
-                    PRIVIVANMessageBox.Show("Could not read Engine Serial record.\n\n" + ex.Message + "\n\n" + "Nack value: " + ex.NackPacket.Payload[1].ToString("X2"));
+                    PRIVIVANMessageBox.Show("Could not read Engine Serial record.\n\n" + ex.Message + "\n\n" + "Nack value: " + ex.NackPacket.Payload[1].ToString("X2"), PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok);
                 }));
                 return;
             }
@@ -89,7 +89,7 @@ namespace DealerDiagnosticSystem
             {
                 this.Dispatcher.Invoke(new Action(() =>
                 {
-                    PRIVIVANMessageBox.Show("Could not read Engine Serial.\n\n" + ex.Message);
+                    PRIVIVANMessageBox.Show("Could not read Engine Serial.\n\n" + ex.Message, PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok);
                 }));
                 return;
             }
@@ -196,7 +196,7 @@ namespace DealerDiagnosticSystem
                 // there.
                 this.Dispatcher.Invoke(new Action(() =>
                 {
-                    PRIVIVANMessageBox.Show("Could not read vehicle record.\n\n" + ex.Message);
+                    PRIVIVANMessageBox.Show("Could not read vehicle record.\n\n" + ex.Message, PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok);
                 }));
 
                 return;
@@ -257,12 +257,12 @@ namespace DealerDiagnosticSystem
                 // resulting exception is shown by the catch. A false result shows nothing.
                 if ((_selectedECU as ECU_Gauge_Fentanex).ResetPIN())
                 {
-                    PRIVIVANMessageBox.Show(Properties.Resources.ValueWritten);
+                    PRIVIVANMessageBox.Show(Properties.Resources.ValueWritten, PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok);
                 }
             }
             catch (Exception ex)
             {
-                PRIVIVANMessageBox.Show(ex.Message);
+                PRIVIVANMessageBox.Show(ex.Message, PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok);
             }
         }
 
@@ -274,12 +274,12 @@ namespace DealerDiagnosticSystem
                 // resulting exception is shown by the catch. A false result shows nothing.
                 if ((_selectedECU as ECU_Gauge_Fentanex).ResetSN())
                 {
-                    PRIVIVANMessageBox.Show(Properties.Resources.ValueWritten);
+                    PRIVIVANMessageBox.Show(Properties.Resources.ValueWritten, PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok);
                 }
             }
             catch (Exception ex)
             {
-                PRIVIVANMessageBox.Show(ex.Message);
+                PRIVIVANMessageBox.Show(ex.Message, PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok);
             }
         }
 

@@ -57,21 +57,21 @@ namespace DealerDiagnosticSystem
                 // negative response arrives as a NackException instead.
                 if (response == null)
                 {
-                    PRIVIVANMessageBox.Show("No response to Torque Offset Reset request"); 
+                    PRIVIVANMessageBox.Show("No response to Torque Offset Reset request", PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok); 
                 }
                 else
                 {
-                    PRIVIVANMessageBox.Show("Torque Offset Reset succeeded.");
+                    PRIVIVANMessageBox.Show("Torque Offset Reset succeeded.", PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok);
                 }
             }
             catch (NackException nack)
             {
                 // Reason holds the negative response code reported by the unit.
-                PRIVIVANMessageBox.Show("Torque Offset Reset request NAKed with " + nack.Reason.ToString()); 
+                PRIVIVANMessageBox.Show("Torque Offset Reset request NAKed with " + nack.Reason.ToString(), PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok); 
             }
             catch (Exception ex)
             {
-                PRIVIVANMessageBox.Show("Torque Offset Reset request failed\n\n" + ex.Message); 
+                PRIVIVANMessageBox.Show("Torque Offset Reset request failed\n\n" + ex.Message, PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok); 
             }
         }
 
@@ -100,12 +100,12 @@ namespace DealerDiagnosticSystem
                 }
                 else
                 {
-                    PRIVIVANMessageBox.Show("No response to read request");
+                    PRIVIVANMessageBox.Show("No response to read request", PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok);
                 }
             }
             catch (Exception ex)
             {
-                PRIVIVANMessageBox.Show("Could not read Torque data\n\n" + ex.Message);
+                PRIVIVANMessageBox.Show("Could not read Torque data\n\n" + ex.Message, PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok);
             }
         }
     }
