@@ -175,7 +175,7 @@ namespace DealerDiagnosticSystem
                 for (int i = 0; i < 4; i++)
                 {
                     CANEngine prot = new CANEngine();
-                    prot.Initialize(ecu.Protocol.COMLink);
+                    prot.Initialize(ecu.Protocol.COMLink, null);
                     prot.Send(0x81, new byte[8]);
                     Thread.Sleep(25);
                     prot.Send(0x211, new byte[8]);
@@ -255,7 +255,7 @@ namespace DealerDiagnosticSystem
 
                 App.TheTool.SendAndWaitWithRetry(0, () =>
                 {
-                    respPkt = ecu.Iso14229SendAndWait(stdCmdTimeout, 0, Iso14229Service.StartDiagnosticSession, new byte[] { mode });
+                    respPkt = ecu.Iso14229SendAndWait(stdCmdTimeout, 0, Iso14229Service.DiagnosticSessionControl, new byte[] { mode });
                 });
             }
             catch (NackException nackEx)
