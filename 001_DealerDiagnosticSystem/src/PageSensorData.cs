@@ -2301,6 +2301,16 @@ namespace DealerDiagnosticSystem
              select i).First().IsEnabled = enabled;
         }
 
+        /// <summary>
+        /// Returns the chart behavior registered with the given name (its Tag), or null.
+        /// </summary>
+        private T GetChartBehavior<T>(string name) where T : BehaviourBase
+        {
+            return (from j in (this.dataItemChart.Behaviour as BehaviourManager).Behaviours.Cast<BehaviourBase>()
+                    where (string)j.Tag == name
+                    select j).OfType<T>().FirstOrDefault();
+        }
+
 		private void lstEcuStoredData_PreviewMouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
 
