@@ -52,10 +52,18 @@ namespace DealerDiagnosticSystem
             _collectWorker.WorkerSupportsCancellation = true;
             _collectWorker.DoWork += _collectWorker_DoWork;
             _collectWorker.RunWorkerCompleted += _collectWorker_RunWorkerCompleted;
+            txtDealerInfo.Text = DealerInfo();
+        }
+
+        /// <summary>
+        /// The dealer's number, name, address, phone and e-mail as stored at registration.
+        /// </summary>
+        public static string DealerInfo()
+        {
             try
             {
                 var systemInfo = SystemInfo.StoredSysInfo();
-                txtDealerInfo.Text = systemInfo["DealerNumber"] + " " + systemInfo["DealerName"] + "\n" +
+                return systemInfo["DealerNumber"] + " " + systemInfo["DealerName"] + "\n" +
                     systemInfo["DealerAddress1"] + " " + systemInfo["DealerAddress2"] + "\n" +
                     systemInfo["DealerCity"] + " " + systemInfo["DealerState"] + " " + systemInfo["DealerZip"] + " " + systemInfo["DealerCountry"] + "\n" +
                     systemInfo["DealerPhone"] + " " + systemInfo["DealerEmail"];
@@ -63,6 +71,7 @@ namespace DealerDiagnosticSystem
             catch (Exception ex)
             {
                 Logging.Log.DebugException("Could not read the dealer information for the report.", ex);
+                return "";
             }
         }
 
@@ -102,7 +111,16 @@ namespace DealerDiagnosticSystem
 
         private void _collectWorker_DoWork(object sender, DoWorkEventArgs e)
         {
-            Vehicle vehicle = (Vehicle)e.Argument;
+            e.Cancel = !CollectVehicleData((Vehicle)e.Argument, _collectWorker);
+        }
+
+        /// <summary>
+        /// Reads every connected ECU's ids, data items, historical data items and trouble codes into
+        /// the vehicle's report data. Runs on a worker thread; returns false when the worker was
+        /// cancelled, leaving the vehicle's report data as it was.
+        /// </summary>
+        public static bool CollectVehicleData(Vehicle vehicle, BackgroundWorker worker)
+        {
             int releaseLevel = Convert.ToInt32(SystemInfo.VehicleReleaseLevel());
             int vehicleId = App.TheTool.CurrentVehicleId;
 
@@ -148,7 +166,7 @@ namespace DealerDiagnosticSystem
                 if (ecu.SupportsHistoricalData())
                     ecu.StartUpdatingHistoricalDataItems();
             }
-            for (int waited = 0; waited < DataItemsReadTime && !_collectWorker.CancellationPending; waited += 100)
+            for (int waited = 0; waited < DataItemsReadTime && !worker.CancellationPending; waited += 100)
             {
                 Thread.Sleep(100);
             }
@@ -161,10 +179,9 @@ namespace DealerDiagnosticSystem
             {
                 kvp.Key.Active = kvp.Value;
             }
-            if (_collectWorker.CancellationPending)
+            if (worker.CancellationPending)
             {
-                e.Cancel = true;
-                return;
+                return false;
             }
 
             foreach (IECU ecu in ecus)
@@ -227,6 +244,7 @@ namespace DealerDiagnosticSystem
             vehicle.ReportTroubleCodes = reportTroubleCodes;
             vehicle.ReportDataItems = reportDataItems;
             vehicle.ReportHistoricalDataItems = reportHistoricalDataItems;
+            return true;
         }
 
         private void _collectWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
@@ -251,11 +269,27 @@ namespace DealerDiagnosticSystem
             if (!_collected || vehicle == null)
                 return;
 
+            SetReportData(vehicle, txtOdometer.Text.Trim(), txtDealerInfo.Text.Trim(), txtNotes.Text.Trim());
+
+            Grid parentGrid = (Grid)this.Parent;
+            ReportPage1 reportPage1 = _ecuUpdateReflashController != null ? new ReportPage1(_ecuUpdateReflashController) : new ReportPage1(_page);
+            parentGrid.Children.Clear();
+            parentGrid.Children.Add(reportPage1);
+        }
+
+        /// <summary>
+        /// Puts the odometer, dealer and notes, and the identify page's bulletins, into the
+        /// vehicle's report data.
+        /// </summary>
+        public static void SetReportData(Vehicle vehicle, string odometer, string dealerInfo, string notes)
+        {
             if (vehicle.ReportData == null)
                 vehicle.ReportData = new Dictionary<string, string>();
-            vehicle.ReportData["Odometer"] = txtOdometer.Text.Trim();
-            vehicle.ReportData["DealerInfo"] = txtDealerInfo.Text.Trim();
-            vehicle.ReportData["Notes"] = txtNotes.Text.Trim();
+            vehicle.ReportData["Odometer"] = odometer;
+            vehicle.ReportData["DealerInfo"] = dealerInfo;
+            vehicle.ReportData["Notes"] = notes;
+            // A new report gets its own time stamp (GetDealerVehicleReportInfo fills a blank one).
+            vehicle.ReportData["TimeStamp"] = "";
             if (App.TheMainWindow.pageIdentify != null && App.TheMainWindow.pageIdentify.Bulletins != null)
             {
                 vehicle.ReportBulletinItems = new List<ReportBulletinItem>();
@@ -268,11 +302,6 @@ namespace DealerDiagnosticSystem
             {
                 vehicle.ReportBulletinItems = new List<ReportBulletinItem>();
             }
-
-            Grid parentGrid = (Grid)this.Parent;
-            ReportPage1 reportPage1 = _ecuUpdateReflashController != null ? new ReportPage1(_ecuUpdateReflashController) : new ReportPage1(_page);
-            parentGrid.Children.Clear();
-            parentGrid.Children.Add(reportPage1);
         }
 
         /// <summary>
