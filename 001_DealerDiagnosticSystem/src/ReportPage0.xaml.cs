@@ -204,7 +204,7 @@ namespace DealerDiagnosticSystem
                     foreach (DataItemDescriptor item in ecu.DataItems)
                     {
                         items.Add(item);
-                        reportDataItems.Add(new ReportDataItem(name, item.Name, item.Value, item.DefaultUnit, item.AccessLevel));
+                        reportDataItems.Add(new ReportDataItem { ECUName = name, Name = item.Name, Value = item.Value, Unit = item.DefaultUnit, AccessLevel = item.AccessLevel });
                     }
                 }
                 ecuDataItems[name] = items;
@@ -213,7 +213,7 @@ namespace DealerDiagnosticSystem
                 {
                     foreach (HistoricalDataItem item in ecu.HistoricalDataItems)
                     {
-                        reportHistoricalDataItems.Add(new ReportDataItem(name, item.Name, item.Value, item.DefaultUnit, item.AccessLevel));
+                        reportHistoricalDataItems.Add(new ReportDataItem { ECUName = name, Name = item.Name, Value = item.Value, Unit = item.DefaultUnit, AccessLevel = item.AccessLevel });
                     }
                 }
                 ecuHistoricalDataItems[name] = new List<DataItemDescriptor>();
@@ -229,7 +229,7 @@ namespace DealerDiagnosticSystem
                         c["StatusString"] = code.StatusString;
                         c["Description"] = code.Description;
                         codes.Add(c);
-                        reportTroubleCodes.Add(new ReportTroubleCode(name, code.CodeNumber, code.StatusString, code.Description));
+                        reportTroubleCodes.Add(new ReportTroubleCode { ECUName = name, CodeNumber = code.CodeNumber, Status = code.StatusString, Description = code.Description });
                     }
                 }
                 ecuTroubleCodes[name] = codes;
@@ -295,7 +295,7 @@ namespace DealerDiagnosticSystem
                 vehicle.ReportBulletinItems = new List<ReportBulletinItem>();
                 foreach (Bulletin bulletin in App.TheMainWindow.pageIdentify.Bulletins)
                 {
-                    vehicle.ReportBulletinItems.Add(new ReportBulletinItem(bulletin.bulletinDescription, bulletin.claimNumber, bulletin.repairDate, bulletin.url));
+                    vehicle.ReportBulletinItems.Add(new ReportBulletinItem { Description = bulletin.bulletinDescription, ClaimNumber = bulletin.claimNumber, RepairDate = bulletin.repairDate });
                 }
             }
             else if (vehicle.ReportBulletinItems == null)
