@@ -298,19 +298,7 @@ namespace DealerDiagnosticSystem
         /// <param name="Hide"><c>true</c>Don't show script errors. <c>false</c>Show script errors.</param>
         public void HideScriptErrors(WebBrowser wb, bool Hide)
         {
-
-            // This reads the WPF WebBrowser's private field holding the underlying ActiveX browser
-            // by name. It returns quietly if the field is not found in the running framework, or
-            // if the ActiveX control has not been created yet.
-            FieldInfo fiComWebBrowser = typeof(WebBrowser).GetField("_axIWebBrowser2", BindingFlags.Instance | BindingFlags.NonPublic);
-            if (fiComWebBrowser == null) return;
-            object objComWebBrowser = fiComWebBrowser.GetValue(wb);
-            if (objComWebBrowser == null) return;
-            // Setting the COM "Silent" property to true stops the browser from popping up script
-            // error dialogs. It applies only to a browser whose ActiveX object already exists when
-            // this runs.
-            objComWebBrowser.GetType().InvokeMember("Silent", BindingFlags.SetProperty, null, objComWebBrowser, new object[] { Hide });
-
+            wb.HideScriptErrors(Hide);
         }
         
         private void downloadDocument(string url)
@@ -577,6 +565,29 @@ namespace DealerDiagnosticSystem
         }
         private void lstCharts_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
+        }
+    }
+
+    /// <summary>
+    /// WebBrowser.HideScriptErrors, as the pages with a browser call it.
+    /// </summary>
+    public static class WebBrowserExtensions
+    {
+        public static void HideScriptErrors(this WebBrowser wb, bool Hide)
+        {
+
+            // This reads the WPF WebBrowser's private field holding the underlying ActiveX browser
+            // by name. It returns quietly if the field is not found in the running framework, or
+            // if the ActiveX control has not been created yet.
+            FieldInfo fiComWebBrowser = typeof(WebBrowser).GetField("_axIWebBrowser2", BindingFlags.Instance | BindingFlags.NonPublic);
+            if (fiComWebBrowser == null) return;
+            object objComWebBrowser = fiComWebBrowser.GetValue(wb);
+            if (objComWebBrowser == null) return;
+            // Setting the COM "Silent" property to true stops the browser from popping up script
+            // error dialogs. It applies only to a browser whose ActiveX object already exists when
+            // this runs.
+            objComWebBrowser.GetType().InvokeMember("Silent", BindingFlags.SetProperty, null, objComWebBrowser, new object[] { Hide });
+
         }
     }
 }
