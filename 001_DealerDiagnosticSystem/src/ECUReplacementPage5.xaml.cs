@@ -9,9 +9,7 @@ using PRIVIVAN.DNL2.Core.Protocols;
 using System.Threading;
 using System.ServiceModel;
 using NLog;
-using DealerDiagnosticSystem.Settings;
 using System.Windows.Threading;
-using DealerDiagnosticSystem.Models.Settings;
 using DealerDiagnosticSystem.UI.Windows;
 using DealerDiagnosticSystem.Models.ECU;
 

@@ -13,7 +13,6 @@ using PRIVIVAN.DNL2.Core;
 using System.ServiceModel;
 using System.Windows.Media.Effects;
 using DealerDiagnosticSystem.UI.Windows;
-using DealerDiagnosticSystem.Models.Settings;
 
 namespace DealerDiagnosticSystem
 {

@@ -7,7 +7,6 @@ namespace DealerDiagnosticSystem.UI.Windows
     using DealerDiagnosticSystem.UI.Windows;
     using System.Runtime.InteropServices;
     using System.Diagnostics;
-    using DAL = Database.ServiceInterface;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
