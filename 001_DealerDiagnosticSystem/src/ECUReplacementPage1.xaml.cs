@@ -38,7 +38,7 @@ namespace DealerDiagnosticSystem
 			_ecuReplacementController = ecuReplacementController;
 
 			//if the VIN field on the home page is populated and valid, use that
-			txtMessage.Text = Resources.EnterVINContinue;
+			txtMessage.Text = Properties.Resources.EnterVINContinue;
 			// A valid VIN carried over from the identify page starts the lookup at once, without
 			// waiting for Continue.
 			if (App.TheMainWindow.pageIdentify != null)
@@ -139,7 +139,7 @@ namespace DealerDiagnosticSystem
 			if (!txtVIN.Text.IsAValidVIN())
 			{
 				//only a valid VIN if 17 char in length and has no I,O,Q
-				txtMessage.Text = Resources.VINInvalid + " " + Resources.EnterVINContinue;
+				txtMessage.Text = Properties.Resources.VINInvalid + " " + Properties.Resources.EnterVINContinue;
 			}
 			else //VIN is valid
 			{
@@ -233,14 +233,14 @@ namespace DealerDiagnosticSystem
 									// check; either failure shows the same message.
 									if (!modelnumber.IsAValidModelNumber())
 									{
-										txtMessage.Text = Resources.EnterVINModel;
-										UI.Windows.PRIVIVANMessageBox.Show(Resources.NoValidModelNumberAvailable, UI.Windows.PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok, false);
+										txtMessage.Text = Properties.Resources.EnterVINModel;
+										UI.Windows.PRIVIVANMessageBox.Show(Properties.Resources.NoValidModelNumberAvailable, UI.Windows.PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok, false);
 										proceed = false;
 									}
 									if (!App.TheDataLayer.IsAValidModelNumber(modelnumber.ToUpper()))
 									{
-										txtMessage.Text = Resources.EnterVINModel;
-										UI.Windows.PRIVIVANMessageBox.Show(Resources.NoValidModelNumberAvailable, UI.Windows.PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok, false);
+										txtMessage.Text = Properties.Resources.EnterVINModel;
+										UI.Windows.PRIVIVANMessageBox.Show(Properties.Resources.NoValidModelNumberAvailable, UI.Windows.PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok, false);
 										proceed = false;
 									}
 
@@ -284,7 +284,7 @@ namespace DealerDiagnosticSystem
 							this.Dispatcher.Invoke(new System.Action(() =>
 							{
 								Logging.Log.Debug("Cannot get model number for mfgnum=" + mfgnum);
-								UI.Windows.PRIVIVANMessageBox.Show(Resources.ModelNumberInvalid, UI.Windows.PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok, false);
+								UI.Windows.PRIVIVANMessageBox.Show(Properties.Resources.ModelNumberInvalid, UI.Windows.PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok, false);
 								_pageTests.EnablePage(true);
 							}));
 						}
@@ -376,20 +376,20 @@ namespace DealerDiagnosticSystem
 							}
 							else
 							{
-								UI.Windows.PRIVIVANMessageBox.Show(Resources.CannotContinueECUCalibrationFileNotAvailable, UI.Windows.PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok, false);
+								UI.Windows.PRIVIVANMessageBox.Show(Properties.Resources.CannotContinueECUCalibrationFileNotAvailable, UI.Windows.PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok, false);
 								abort = true;
 							}
 						}
 						else
 						{
-							UI.Windows.PRIVIVANMessageBox.Show(Resources.CannotContinueECUCalibrationFileNotAvailable, UI.Windows.PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok, false);
+							UI.Windows.PRIVIVANMessageBox.Show(Properties.Resources.CannotContinueECUCalibrationFileNotAvailable, UI.Windows.PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok, false);
 							abort = true;
 						}
 					}
 					catch (Exception exception)
 					{
 						Logging.Log.DebugException("Could not get calibration file from web service.", exception);
-						UI.Windows.PRIVIVANMessageBox.Show(Resources.ECUUpdateServiceUnavailable, UI.Windows.PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok, false);
+						UI.Windows.PRIVIVANMessageBox.Show(Properties.Resources.ECUUpdateServiceUnavailable, UI.Windows.PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok, false);
 						abort = true;
 					}
 

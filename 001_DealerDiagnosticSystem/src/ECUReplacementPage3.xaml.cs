@@ -550,7 +550,7 @@ namespace DealerDiagnosticSystem
 
                     // The decrypted temp file is loaded here, so the DecryptFile step must have
                     // succeeded first.
-                    _selectedECU.Reflash.LoadImgFile(_destpath, FlashType.Calibration);  // bytebuffer is decrypted
+                    _selectedECU.Reflash.LoadImgFile(_destpath, FlashType.CalOnly);  // bytebuffer is decrypted
                     _selectedECU.Reflash.SetFlashImage(_ecuReplacementController.CalName, "");
                     _selectedECU.Reflash.BeginFlash();	// start timeout and status reporting
                     this.Dispatcher.Invoke(new Action(() =>

@@ -136,7 +136,7 @@ namespace DealerDiagnosticSystem
                 }
                 // Any state other than Connected counts as the switch-off, not only a plain
                 // disconnect.
-                if (App.TheTool.VehicleConnectionState != VehicleConnectionStateChange.Connected)
+                if (App.TheTool.VehicleConnectionState != Tool.VehicleConnectionStateChange.Connected)
                 {
                     // the vehicle disconnected, we assume that at this point the ignition key is off
                     // so, update the user to turn the key back on and switch to watching for the reconnect
@@ -210,7 +210,7 @@ namespace DealerDiagnosticSystem
                     }));
                     break;
                 }
-                if (App.TheTool.VehicleConnectionState == VehicleConnectionStateChange.Connected)
+                if (App.TheTool.VehicleConnectionState == Tool.VehicleConnectionStateChange.Connected)
                 {
                     // Left from the first pass; break already follows the Invoke, so this path is
                     // only a second guard.

@@ -876,7 +876,7 @@ namespace DealerDiagnosticSystem
 				{
 					if (_selectedECU.ECUDBIdentifier != (int)ECUDBIdentifiers.EngineM3D && _selectedECU.ECUDBIdentifier != (int)ECUDBIdentifiers.EPS && _selectedECU.ECUDBIdentifier != (int)ECUDBIdentifiers.Gauge) //already loaded Fentanex calibrations above
 					{
-                        _selectedECU.Reflash.LoadImgFile(_destpath, FlashType.InternalFlash);
+                        _selectedECU.Reflash.LoadImgFile(_destpath, FlashType.AppAndCal);
 					}
                     if (_selectedECU.ECUDBIdentifier == (int)ECUDBIdentifiers.Gauge)
                     {

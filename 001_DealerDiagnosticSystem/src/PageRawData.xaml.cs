@@ -84,7 +84,7 @@ namespace DealerDiagnosticSystem
                 );
 
             lstECUs.Items.Clear();
-            foreach (var theECU in App.TheTool.ECUs)
+            foreach (Models.ECU.IECU theECU in App.TheTool.ECUs)
             {
                 if (theECU.Protocol != null)
                 {

@@ -607,7 +607,7 @@ namespace DealerDiagnosticSystem
 
                     // The device's reply arrives through tool_PacketReceived, which refills the
                     // labels cleared above.
-                    App.TheTool.Device.Send(SLDeviceCommand.Boot, 0, new byte[] { });
+                    App.TheTool.Device.Send(SLDeviceCommand.Reboot, 0, new byte[] { });
                 }
                 catch (Exception ex)
                 {
@@ -740,7 +740,7 @@ namespace DealerDiagnosticSystem
                 // Close down when the operation is complete
                 switch (e.Status)
                 {
-                    case UpdateFirmwareProgressArgs.UpdateStatus.Success:
+                    case UpdateFirmwareProgressArgs.UpdateStatus.Successful:
                         // This sleep runs on the UI thread, briefly freezing the window before it
                         // is re-enabled.
                         System.Threading.Thread.Sleep(250);
@@ -749,17 +749,17 @@ namespace DealerDiagnosticSystem
                         // Re-reads device details so the labels show the newly written firmware.
                         populateDeviceInfo();
                         break;
-                    case UpdateFirmwareProgressArgs.UpdateStatus.InitFl_Fail:
+                    case UpdateFirmwareProgressArgs.UpdateStatus.FailedInit:
                         this.pgUpdateModule.Visibility = Visibility.Hidden;
                         App.TheMainWindow.IsEnabled = true;
                         PRIVIVANMessageBox.Show("Failed to initialize loader.", PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok);                        
                         break;
-                    case UpdateFirmwareProgressArgs.UpdateStatus.WriteFl_Fail:
+                    case UpdateFirmwareProgressArgs.UpdateStatus.FailedWrite:
                         this.pgUpdateModule.Visibility = Visibility.Hidden;
                         App.TheMainWindow.IsEnabled = true;
                         PRIVIVANMessageBox.Show("Flash write failed.", PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok);
                         break;
-                    case UpdateFirmwareProgressArgs.UpdateStatus.Reflash_Fail:
+                    case UpdateFirmwareProgressArgs.UpdateStatus.FailedComplete:
                         this.pgUpdateModule.Visibility = Visibility.Hidden;
                         App.TheMainWindow.IsEnabled = true;
                         PRIVIVANMessageBox.Show("Could not complete reflash.", PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok);

@@ -393,9 +393,8 @@ namespace DealerDiagnosticSystem
                             {
                                 bool? result = PRIVIVANMessageBox.ShowWithCheckbox(App.TheDataLayer.GetDescriptionByTagName("OutputStateTestsWarning", ""),
                                     Properties.Resources.TestWarningAcknowledgement,
-                                    PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Cancel, 600, 500, true);
-                                // The dialog's only button is Cancel, so a true result means the
-                                // user backed out. That leads to the identify page without loading
+                                    PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Cancel, 600, 500, true) != PRIVIVANMessageBox.PRIVIVANMessageBoxResult.Ok;
+                                // Anything but Ok (ticked) means the user backed out. That leads to the identify page without loading
                                 // tests.
                                 if (result == true)
                                 {
@@ -597,7 +596,7 @@ namespace DealerDiagnosticSystem
             // the warning.
             if (_warned == false && _selectedOuputState.WarningMessage.Length > 0)
             {
-                bool? messageresult = PRIVIVANMessageBox.ShowWithCheckbox(_selectedOuputState.WarningMessage, Properties.Resources.TestWarningAcknowledgement, PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Cancel, 600, 500, true);
+                bool? messageresult = PRIVIVANMessageBox.ShowWithCheckbox(_selectedOuputState.WarningMessage, Properties.Resources.TestWarningAcknowledgement, PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Cancel, 600, 500, true) != PRIVIVANMessageBox.PRIVIVANMessageBoxResult.Ok;
                 if (messageresult == true)
                     return;
                 _warned = true;

@@ -157,7 +157,7 @@ namespace DealerDiagnosticSystem
                 }
 
                 // Check for devices being disconnected (as we should be since we want the engine off)...
-                if (App.TheTool.VehicleConnectionState != VehicleConnectionStateChange.Connected)
+                if (App.TheTool.VehicleConnectionState != Tool.VehicleConnectionStateChange.Connected)
                 {
                     // update the label to read "turn keys on"
                     this.Dispatcher.Invoke((Action)(() =>
@@ -220,7 +220,7 @@ namespace DealerDiagnosticSystem
                 }
 
                 // Check for device being reconnected (as we should be since we want the engine started)...
-                if (App.TheTool.VehicleConnectionState == VehicleConnectionStateChange.Connected)
+                if (App.TheTool.VehicleConnectionState == Tool.VehicleConnectionStateChange.Connected)
                 {
                     // We wait a bit in case the device doesn't actually
                     // respond to a broadcast as soon as it is connected...  

@@ -48,7 +48,7 @@ namespace DealerDiagnosticSystem
                 // the VIN read is skipped with its own message, but the later reads are still
                 // tried.
                 _selectedECU.Iso14229SendAndWait(1000, 0, Iso14229Service.DiagnosticSessionControl, new byte[] { 0x01 });
-                response = _selectedECU.Iso14229SendAndWait(1000, 0, Iso14229Service.ReadDataById, new byte[] { 0xF1, 0x90 });
+                response = _selectedECU.Iso14229SendAndWait(1000, 0, Iso14229Service.ReadDataByIdentifier, new byte[] { 0xF1, 0x90 });
             }
             catch (NackException ex)
             {
@@ -75,7 +75,7 @@ namespace DealerDiagnosticSystem
             response = null;
             try
             {
-                response = _selectedECU.Iso14229SendAndWait(1000, 0, Iso14229Service.ReadDataById, new byte[] { 0xF1, 0xA0 });
+                response = _selectedECU.Iso14229SendAndWait(1000, 0, Iso14229Service.ReadDataByIdentifier, new byte[] { 0xF1, 0xA0 });
             }
             catch (NackException ex)
             {
@@ -97,7 +97,7 @@ namespace DealerDiagnosticSystem
             response = null;
             try
             {
-                response = _selectedECU.Iso14229SendAndWait(1000, 0, Iso14229Service.ReadDataById, new byte[] { 0x50, 0x07 });
+                response = _selectedECU.Iso14229SendAndWait(1000, 0, Iso14229Service.ReadDataByIdentifier, new byte[] { 0x50, 0x07 });
             }
             catch (NackException ex)
             {
@@ -118,7 +118,7 @@ namespace DealerDiagnosticSystem
             response = null;
             try
             {
-                response = _selectedECU.Iso14229SendAndWait(1000, 0, Iso14229Service.ReadDataById, new byte[] { 0xF1, 0xA2 });
+                response = _selectedECU.Iso14229SendAndWait(1000, 0, Iso14229Service.ReadDataByIdentifier, new byte[] { 0xF1, 0xA2 });
             }
             catch (NackException ex)
             {
@@ -139,7 +139,7 @@ namespace DealerDiagnosticSystem
             response = null;
             try
             {
-                response = _selectedECU.Iso14229SendAndWait(1000, 0, Iso14229Service.ReadDataById, new byte[] { 0x50, 0x05 });
+                response = _selectedECU.Iso14229SendAndWait(1000, 0, Iso14229Service.ReadDataByIdentifier, new byte[] { 0x50, 0x05 });
             }
             catch (NackException ex)
             {
@@ -170,7 +170,7 @@ namespace DealerDiagnosticSystem
             response = null;
             try
             {
-                response = _selectedECU.Iso14229SendAndWait(1000, 0, Iso14229Service.ReadDataById, new byte[] { 0x01, 0x0E });
+                response = _selectedECU.Iso14229SendAndWait(1000, 0, Iso14229Service.ReadDataByIdentifier, new byte[] { 0x01, 0x0E });
             }
             catch (NackException ex)
             {

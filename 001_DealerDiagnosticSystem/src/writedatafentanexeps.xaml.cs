@@ -47,7 +47,7 @@ namespace DealerDiagnosticSystem
 
             // Shown as soon as the work is queued, so it does not confirm the broadcast actually
             // started.
-            PRIVIVANMessageBox.Show(Properties.Resources.StartBroadcast);
+            PRIVIVANMessageBox.Show(Properties.Resources.StartBroadcast, PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok);
 
         }
 
@@ -60,7 +60,7 @@ namespace DealerDiagnosticSystem
 
             // Shown as soon as the work is queued, so it does not confirm the broadcast actually
             // stopped.
-            PRIVIVANMessageBox.Show(Properties.Resources.StopBroadcast);
+            PRIVIVANMessageBox.Show(Properties.Resources.StopBroadcast, PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok);
 
         }
 

@@ -12,7 +12,8 @@ namespace PRIVIVAN.DNL2.Core
 			InProgress = 0,
 			FailedWrite,
 			FailedComplete,
-			Successful
+			Successful,
+			FailedInit
 		}
 
 		public UpdateStatus Status { get; private set; }

@@ -82,7 +82,7 @@ namespace DealerDiagnosticSystem.UI.Windows
             // ids only, filtered by the tool's access level.
             ArrayList ids = new ArrayList();
 
-            foreach (var theEcu in App.TheTool.ECUs)
+            foreach (IECU theEcu in App.TheTool.ECUs)
             {
                 ids.Add(theEcu.ECUDBIdentifier);
             }
@@ -115,7 +115,7 @@ namespace DealerDiagnosticSystem.UI.Windows
             // Ids.
             ArrayList ids = new ArrayList();
 
-            foreach (var theEcu in App.TheTool.ECUs)
+            foreach (IECU theEcu in App.TheTool.ECUs)
             {
                 ids.Add(theEcu.ECUDBIdentifier);
             }
@@ -142,7 +142,7 @@ namespace DealerDiagnosticSystem.UI.Windows
             // Same query as LoadList; the duplicate check compares against charted item Ids.
             ArrayList ids = new ArrayList();
 
-            foreach (var theEcu in App.TheTool.ECUs)
+            foreach (IECU theEcu in App.TheTool.ECUs)
             {
                 ids.Add(theEcu.ECUDBIdentifier);
             }
