@@ -130,7 +130,7 @@ namespace DealerDiagnosticSystem
                 {
                     if (_selectedECU == null)
                         return;
-                    if ((PRIVIVANMessageBox.Show(Properties.Resources.UnplugGauge, PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok, false) != PRIVIVANMessageBoxResult.Ok))
+                    if ((PRIVIVANMessageBox.Show(Properties.Resources.UnplugGauge, PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok, false) != PRIVIVANMessageBox.PRIVIVANMessageBoxResult.Ok))
                         return;
                 }
 			}

@@ -2265,7 +2265,7 @@ namespace DealerDiagnosticSystem
                     security.securityAccess(M3CSecurity.SecurityAccessLevel.Customer3);
                     // Sent after customer-level security access. Any failure is swallowed, so the
                     // user gets no feedback.
-                    engine.Iso15765SendAndWait(1000, 0, PRIVIVAN.DNL2.Core.Protocols.Iso15765.Iso15765Service.CustomerSpecified,
+                    engine.Iso15765SendAndWait(1000, 0, PRIVIVAN.DNL2.Core.Protocols.Iso15765.Iso15765Service.StartRoutineByLocalId,
                         new byte[] { 0x23 });
                 }
                 catch { }
