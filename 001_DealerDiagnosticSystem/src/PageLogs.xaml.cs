@@ -111,7 +111,7 @@ namespace DealerDiagnosticSystem
             int[] ids = _logFile.DisplayItems;
             if (ids.Length == 0)
                 ids = _logFile.DataItemIds.Take(6).ToArray();
-            AddItems(ids);
+            AddItems(ids, false);
             lstDataItems.Items.Add(new DataLoggerDataItemAdd());
 
             sldPosition.Minimum = _viewStart;
@@ -121,7 +121,7 @@ namespace DealerDiagnosticSystem
             EnableButtons();
         }
 
-        private void AddItems(IEnumerable<int> ids)
+        private void AddItems(IEnumerable<int> ids, bool keepInFile)
         {
             bool english = !Properties.Settings.Default["Units"].ToString().ToLower().Equals("metric");
             foreach (DataItemDescriptor descriptor in new DataItemsCollection(ids.ToList()))
@@ -152,7 +152,9 @@ namespace DealerDiagnosticSystem
                 series.Tag = index;
                 logChart.Series.Add(series);
             }
-            _logFile.DisplayItems = _items.Select(i => i.Id).ToArray();
+            // The file keeps the shown items for the next time it is opened.
+            if (keepInFile)
+                _logFile.DisplayItems = _items.Select(i => i.Id).ToArray();
         }
 
         /// <summary>
@@ -200,7 +202,7 @@ namespace DealerDiagnosticSystem
             dialog.LoadList(_logFile.DataItemIds, _items);
             dialog.AddDataItems += (s, args) =>
             {
-                AddItems(args.DataItemsToAdd.Select(d => d.Id));
+                AddItems(args.DataItemsToAdd.Select(d => d.Id), true);
                 dialog.Close();
             };
             ShowDialog(dialog);
