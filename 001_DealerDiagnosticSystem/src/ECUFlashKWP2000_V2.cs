@@ -57,7 +57,21 @@ namespace DealerDiagnosticSystem
         {
             MemUnknown  = 0x00,
             MemFlash    = 0x01,
-            MemEEPROM   = 0x02
+            MemEEPROM   = 0x02,
+            // names the reflash classes give their pages
+            Flash = MemFlash,
+            App = MemFlash,
+            APP = MemFlash,
+            APPLICATION = MemFlash,
+            Code = MemFlash,
+            Instructions = MemFlash,
+            Mcal = MemFlash,
+            BootLoader = MemFlash,
+            BOOTSTRAP = MemFlash,
+            Write = MemFlash,
+            EEProm = MemEEPROM,
+            Data = MemEEPROM,
+            DATA = MemEEPROM,
         }
         
         public MemoryType Type

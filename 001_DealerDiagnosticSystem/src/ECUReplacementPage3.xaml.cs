@@ -19,7 +19,7 @@ namespace DealerDiagnosticSystem
         /// Signature matches the reflash progress handler so one method can serve both the flash
         /// library's events and the direct error report from Reflash_Error.
         /// </summary>
-        private delegate void SetProgressDel(NJI.API.flashState state, float stateProgress, float overallProgress);
+        private delegate void SetProgressDel(flashState state, float stateProgress, float overallProgress);
         private ECUReplacementPage3.SetProgressDel SetProgress;
 
         private PageTests _pageTests;
@@ -588,11 +588,11 @@ namespace DealerDiagnosticSystem
             }
         }
 
-        private void Reflash_Progress(NJI.API.flashState state, float stateProgress, float overallProgress)
+        private void Reflash_Progress(flashState state, float stateProgress, float overallProgress)
         {
             // Done and Error are the two end states. Broadcasting resumes and the cycle is counted
             // only on these.
-            if (state == NJI.API.flashState.Done || state == NJI.API.flashState.Error)
+            if (state == flashState.Done || state == flashState.Error)
             {
                 // 11 April 2012
                 // This if block is needed since the ECM EMS need to stop broadcasting when reflashing TPC
@@ -628,7 +628,7 @@ namespace DealerDiagnosticSystem
                 App.Instance.SuspendCommChecks = false;
                 // A value of 100/100 fills the bar, and the Error state makes ReflashProgress send
                 // the end-reflash call with "FAILED".
-                SetProgress(NJI.API.flashState.Error, 100f, 100f);
+                SetProgress(flashState.Error, 100f, 100f);
                 UI.Windows.PRIVIVANMessageBox.Show(ex.Message + " Reflash Failed", UI.Windows.PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok, false);
             }));
         }
@@ -639,7 +639,7 @@ namespace DealerDiagnosticSystem
         /// <param name="state"></param>
         /// <param name="stateProgress"></param>
         /// <param name="overallProgress"></param>
-        private void ReflashProgress(NJI.API.flashState state, float stateProgress, float overallProgress)
+        private void ReflashProgress(flashState state, float stateProgress, float overallProgress)
         {
             // Called from Reflash_Progress and Reflash_Error on the UI thread. On Done or Error it
             // reports the final state to the web service.
@@ -654,10 +654,10 @@ namespace DealerDiagnosticSystem
                 prgReflash.Value = (int)overallProgress;
                 switch (state)
                 {
-                    case NJI.API.flashState.Done:
+                    case flashState.Done:
                         txtStep.Text = Properties.Resources.ReflashComplete;
                         break;
-                    case NJI.API.flashState.Error:
+                    case flashState.Error:
                         txtStep.Text = Properties.Resources.ReflashFailed;
                         break;
                     default:
@@ -666,7 +666,7 @@ namespace DealerDiagnosticSystem
                 }
             }));
             // end connection with authorization entry
-            if (state == NJI.API.flashState.Done || state == NJI.API.flashState.Error)
+            if (state == flashState.Done || state == flashState.Error)
             {
                 Dictionary<string, string> parms = new Dictionary<string, string>();
                 parms.Add("vin", App.TheLastCase["VIN"].ToString());	// VIN from module
@@ -674,9 +674,9 @@ namespace DealerDiagnosticSystem
                 // exactly one state value is sent.
                 if (_aborted)
                     parms.Add("state", "ABORTED");
-                else if (state == NJI.API.flashState.Done)
+                else if (state == flashState.Done)
                     parms.Add("state", "COMPLETED");
-                else if (state == NJI.API.flashState.Error)
+                else if (state == flashState.Error)
                     parms.Add("state", "FAILED");
                 parms.Add("registration_guid", SystemInfo.SoftwareRegistrationGUID()); // software registration GUID
                 parms.Add("reflashfilesid", "0"); // no longer using this, just pass it for now to keep the same parms across all webservice calls				
@@ -689,7 +689,7 @@ namespace DealerDiagnosticSystem
                 _endReflash = new EndReflashDealerWebServiceWorker(parms, new OnErrorDel(this.OnEndReflashError), new OnResultDel(this.OnEndReflashResult));
             }
             // On Done the handlers stay attached. Only Error and abort detach them.
-            if (state == NJI.API.flashState.Error && _selectedECU != null)
+            if (state == flashState.Error && _selectedECU != null)
             {
                 _selectedECU.Reflash.Error -= new ErrorHandler(Reflash_Error);
                 _selectedECU.Reflash.Progress -= new ProgressHandler(Reflash_Progress);

@@ -57,7 +57,7 @@ namespace DealerDiagnosticSystem
 
         public override bool Disposed { get { return _disposed; } set { _disposed = value; } }
 
-        public override event Models.ECU.ProgressHandler Progress;
+        public override event ProgressHandler Progress;
 
         public override event ErrorHandler Error;
 

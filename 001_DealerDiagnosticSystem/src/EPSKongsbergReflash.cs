@@ -167,19 +167,19 @@ namespace DealerDiagnosticSystem
             // start flashing
             try
             {
-                progress(flashState.Exit, 0, ovrProgress = 0);
+                progress(flashState.Entry, 0, ovrProgress = 0);
 
                 SecurityUnlock();
                 ChangeMode(0x02, true);
                 // Progress up to 10 covers unlock and session change.
-                progress(flashState.Exit, 10, ovrProgress = 5);
+                progress(flashState.Entry, 10, ovrProgress = 5);
                 if (flashType == FlashType.AppPlusBoot)
                 {
                     foreach (MemoryPage p in hexFile.Pages)
                         totalBytes += (int)p.Length;
                     // The byte total must be complete before Program runs, because Program divides
                     // by it.
-                    progress(flashState.Exit, 100, ovrProgress = 10);
+                    progress(flashState.Entry, 100, ovrProgress = 10);
                     Erase();
 
                     // UPDATE PROGRESS BAR
@@ -202,7 +202,7 @@ namespace DealerDiagnosticSystem
                     // Without AppPlusBoot nothing is erased or written. The image must still hold
                     // at least two pages, or indexing Pages[1] throws.
                     totalBytes = (int)hexFile.Pages[1].Length;
-                    progress(flashState.Exit, 100, ovrProgress = 20);
+                    progress(flashState.Entry, 100, ovrProgress = 20);
                 }
                 verify();
                 // Sub-function 0x01 requests a hard reset. The response is not checked.

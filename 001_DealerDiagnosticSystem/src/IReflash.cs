@@ -13,6 +13,14 @@ namespace DealerDiagnosticSystem {
     AppAndCal = 0,
     AppOnly = 1,
     CalOnly = 2,
+    // names the reflash classes and pages use for the same areas
+    FullFlash = AppAndCal,
+    All = AppAndCal,
+    APPandTbls = AppAndCal,
+    AppPlusBoot = AppAndCal,
+    Program = AppAndCal,
+    InternalFlash = AppAndCal,
+    Calibration = CalOnly,
   }
 
   /// <summary>
@@ -25,6 +33,13 @@ namespace DealerDiagnosticSystem {
     /// Gen5 has the value 3, so the enum value is not the generation number.
     /// </summary>
     Gen5 = 3,
+    Unknown = 0,
+    NONE = Unknown,
+    NULL_UNIT = Unknown,
+    GS400 = 4,
+    International = 5,
+    Selrozo = 6,
+    UNIT_CDC = 7,
   }
 
   /// <summary>
@@ -44,6 +59,23 @@ namespace DealerDiagnosticSystem {
     /// after Done, so the numeric order does not follow the flash order.
     /// </summary>
     Error = 255,
+    // the steps under the names the reflash classes give them; their last step is Done
+    Connecting = 8,
+    Entry = 9,
+    Init = 10,
+    Start = 11,
+    StartSession = 12,
+    Preflash = 13,
+    PreFlashStatus = 14,
+    EnteringProgram = 15,
+    initial_setup = 16,
+    Program = Write,
+    Complete = Done,
+    Finish = Done,
+    Finished = Done,
+    Stop = Done,
+    Exit = Done,
+    PostFlashStatus = Done,
   }
 
   /// <summary>

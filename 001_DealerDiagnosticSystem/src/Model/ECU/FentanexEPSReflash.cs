@@ -33,13 +33,13 @@ namespace DealerDiagnosticSystem.Model.ECU
         /// </summary>
         private int totalBytes;
         private int bytesWritten;
-        private nlFlashEERoutine.FlashType flashType;
+        private FlashType flashType;
 
 
         private bool flashInProgress;
 
-        public override event nlFlashEERoutine.ProgressHandler Progress;
-        public override event nlFlashEERoutine.ErrorHandler Error;
+        public override event ProgressHandler Progress;
+        public override event ErrorHandler Error;
 
 
 
@@ -58,7 +58,7 @@ namespace DealerDiagnosticSystem.Model.ECU
         /// <summary>
         /// AppOnly is rejected here, so DoFlash only handles Program or the bootloader-only path.
         /// </summary>
-        public override nlFlashEERoutine.FlashType Type
+        public override FlashType Type
         {
             get { return flashType; }
             set
@@ -105,7 +105,7 @@ namespace DealerDiagnosticSystem.Model.ECU
 
         #region File Hex Methods
 
-        public override void LoadImgFile(string fileName, nlFlashEERoutine.FlashType filetype)
+        public override void LoadImgFile(string fileName, FlashType filetype)
         {
             LoadImgFile(fileName);
         }
