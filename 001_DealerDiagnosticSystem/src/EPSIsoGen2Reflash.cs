@@ -127,7 +127,7 @@ namespace DealerDiagnosticSystem
                 for (int i = 0; i < 4; i++)
                 {
                     CANEngine canEngine = new CANEngine();
-                    canEngine.Initialize(ecu.Protocol.COMLink);
+                    canEngine.Initialize(ecu.Protocol.COMLink, null);
                     canEngine.Send(0x0081, new byte[8]);
 
                     Thread.Sleep(25);

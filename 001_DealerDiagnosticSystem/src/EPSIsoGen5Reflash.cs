@@ -224,7 +224,7 @@ namespace DealerDiagnosticSystem
                     // A new engine is created for each send round. Four rounds, 25 ms apart,
                     // repeat both frames so the bus stays quiet before the session change.
                     var J1939CanEngine = new CANEngine();
-                    J1939CanEngine.Initialize(ecu.Protocol.COMLink);
+                    J1939CanEngine.Initialize(ecu.Protocol.COMLink, null);
                     J1939CanEngine.Send(0x81, new byte[8]);
                     Thread.Sleep(25);
                     J1939CanEngine.Send(0x211, new byte[8]);

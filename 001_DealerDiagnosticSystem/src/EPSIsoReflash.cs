@@ -175,7 +175,7 @@ namespace DealerDiagnosticSystem
                 for (int i = 0; i < 4; i++)
                 {
                     CANEngine prot = new CANEngine();
-                    prot.Initialize(ecu.Protocol.COMLink);
+                    prot.Initialize(ecu.Protocol.COMLink, null);
                     prot.Send(0x81, new byte[8]);
                     Thread.Sleep(25);
                     prot.Send(0x211, new byte[8]);

@@ -262,7 +262,7 @@ namespace DealerDiagnosticSystem
         private void ChangeMode(byte mode)
         {
             J1939Packet sendPkt = J1939Engine.DM14((byte)ecu.SourceAddress, (byte)ecu.DestinationAddress,
-                J1939Engine.MemAccessCommand.BootLoad, 1, J1939Engine.MemAccessPtrType.Dependent, mode, 0xFE, 0xFFFF);
+                J1939Engine.MemAccessCommand.BootLoad, 1, J1939Engine.MemAccessPtrType.Spatial, mode, 0xFE, 0xFFFF);
             J1939Packet respPkt = null;
             try
             {
@@ -290,7 +290,7 @@ namespace DealerDiagnosticSystem
         {
             J1939Packet respPkt = null;
             J1939Packet sendPkt = J1939Engine.DM14((byte)ecu.SourceAddress, (byte)ecu.DestinationAddress,
-                J1939Engine.MemAccessCommand.BootLoad, 1, J1939Engine.MemAccessPtrType.Dependent, 0x10, 0xFE, 0xFFFF);
+                J1939Engine.MemAccessCommand.BootLoad, 1, J1939Engine.MemAccessPtrType.Spatial, 0x10, 0xFE, 0xFFFF);
             int start = Environment.TickCount;
 
             do
@@ -330,7 +330,7 @@ namespace DealerDiagnosticSystem
             ((J1939Engine)ecu.Protocol).PgnListen((Int32)(0xD400 | (byte)ecu.SourceAddress), val_Handler);
 
             J1939Packet sendPkt = J1939Engine.DM14((byte)ecu.SourceAddress, (byte)ecu.DestinationAddress,
-                J1939Engine.MemAccessCommand.StatusCheck, 1, J1939Engine.MemAccessPtrType.Dependent, 0x10, 0xFE, 0);
+                J1939Engine.MemAccessCommand.StatusReq, 1, J1939Engine.MemAccessPtrType.Spatial, 0x10, 0xFE, 0);
             J1939Packet respPkt = null;
             try
             {
@@ -348,7 +348,7 @@ namespace DealerDiagnosticSystem
             J1939Engine.DM15Message dm15;
             // If no reply came, respPkt is still null here.
             dm15 = J1939Engine.DM15(respPkt);
-            if (dm15.status != J1939Engine.MemAccessResponse.OperationComplete
+            if (dm15.status != J1939Engine.MemAccessResponse.OpCompleted
                 && dm15.status != J1939Engine.MemAccessResponse.Proceed)
                 throw new Exception("Unlock failed with code " + dm15.EDCP.ToString("X2"));
 
@@ -356,7 +356,7 @@ namespace DealerDiagnosticSystem
 
         /// <summary>
         /// Answers a DM18 from the ECU. The received parameter goes through makeVal and is sent
-        /// back as a DM18 with entity BIOS and length 4.
+        /// back as a DM18 with entity LongKey and length 4.
         /// </summary>
         private void val_Handler(J1939Packet pkt)
         {
@@ -366,7 +366,7 @@ namespace DealerDiagnosticSystem
             i = makeVal(i);
 
             dm18 = new J1939Engine.DM18((byte)ecu.SourceAddress, (byte)ecu.DestinationAddress,
-                J1939Engine.SecurityEntityType.BIOS, 0x04, (UInt64)i);
+                J1939Engine.SecurityEntityType.LongKey, 0x04, (UInt64)i);
             J1939Packet temp = dm18.ToPacket();
             ((J1939Engine)ecu.Protocol).Send(temp);
         }
@@ -376,7 +376,7 @@ namespace DealerDiagnosticSystem
             progress(flashState.Erase, 0, 10);
             //Do erase
             J1939Packet erasePkt = J1939Engine.DM14((byte)ecu.SourceAddress, (byte)ecu.DestinationAddress,
-                J1939Engine.MemAccessCommand.Erase, 3, J1939Engine.MemAccessPtrType.Dependent, 0x00, 0x01, 0x0000);
+                J1939Engine.MemAccessCommand.Erase, 3, J1939Engine.MemAccessPtrType.Spatial, 0x00, 0x01, 0x0000);
             J1939Packet respPkt = null;
             string msg = "";
             try
@@ -405,7 +405,7 @@ namespace DealerDiagnosticSystem
             {
                 Thread.Sleep(250);
                 erasePkt = J1939Engine.DM14((byte)ecu.SourceAddress, (byte)ecu.DestinationAddress,
-                    J1939Engine.MemAccessCommand.StatusCheck, 0, J1939Engine.MemAccessPtrType.Independent, 0x00, 0x00, 0x0000);
+                    J1939Engine.MemAccessCommand.StatusReq, 0, J1939Engine.MemAccessPtrType.Memory, 0x00, 0x00, 0x0000);
                 try
                 {
                     App.TheTool.SendAndWaitWithRetry(0, delegate()
@@ -429,7 +429,7 @@ namespace DealerDiagnosticSystem
                 throw new Exception("No response to Busy Check during Erase.");
             // Anything other than OperationComplete fails the erase, including a Busy still
             // pending after 90 s.
-            if (dm15.status != J1939Engine.MemAccessResponse.OperationComplete)
+            if (dm15.status != J1939Engine.MemAccessResponse.OpCompleted)
                 throw new Exception("Erase failed (" + dm15.status.ToString() + ") code :" + dm15.EDCP.ToString());
 
             progress(flashState.Erase, 100, 20);
@@ -520,7 +520,7 @@ namespace DealerDiagnosticSystem
                 ackCrc = ack_crc_check.AddCRC(payload);
 
                 J1939Packet writeReq = J1939Engine.DM14((byte)ecu.SourceAddress, (byte)ecu.DestinationAddress,
-                    J1939Engine.MemAccessCommand.WriteMem, len, J1939Engine.MemAccessPtrType.Independent,
+                    J1939Engine.MemAccessCommand.Write, len, J1939Engine.MemAccessPtrType.Memory,
                     (int)page.StartAddress + i, 0x00, 0x0000);
                 J1939Packet resp = null;
                 try
@@ -554,7 +554,7 @@ namespace DealerDiagnosticSystem
 
                 if (resp == null)
                     throw new Exception("Timeout during data transfer.");
-                if (J1939Engine.DM15(resp).status != J1939Engine.MemAccessResponse.OperationComplete)
+                if (J1939Engine.DM15(resp).status != J1939Engine.MemAccessResponse.OpCompleted)
                     throw new Exception("Didn't get OpComplete after data transfer!");
 
                 i += 128;
@@ -564,10 +564,10 @@ namespace DealerDiagnosticSystem
             // becomes 0xEDCBA987 and then 0xCBA987.
             ackCrc = (ackCrc ^ 0xFFFFFFFF) & 0x00FFFFFF;
             crc = (crc ^ 0xFFFFFFFF) & 0x00FFFFFF;
-            // The CRC of the sent blocks only goes to the ECU in a NoCommand DM14. It is sent
+            // The CRC of the sent blocks only goes to the ECU in an OpCompleted DM14. It is sent
             // without waiting for a reply, and the sleep below gives the ECU time to take it.
             J1939Packet ackPkt = J1939Engine.DM14((byte)ecu.SourceAddress, (byte)ecu.DestinationAddress,
-                J1939Engine.MemAccessCommand.NoCommand, 0, J1939Engine.MemAccessPtrType.Independent,
+                J1939Engine.MemAccessCommand.OpCompleted, 0, J1939Engine.MemAccessPtrType.Memory,
                 (Int32)ackCrc, 0x00, 0xFFFF);
             ((J1939Engine)ecu.Protocol).Send(ackPkt);
             Thread.Sleep(250);
@@ -585,7 +585,7 @@ namespace DealerDiagnosticSystem
             progress(flashState.Verify, 0, ovrProgress);
             //Request check
             J1939Packet crcReq = J1939Engine.DM14((byte)ecu.SourceAddress, (byte)ecu.DestinationAddress,
-                J1939Engine.MemAccessCommand.CheckSum, 1, J1939Engine.MemAccessPtrType.Independent, address,
+                J1939Engine.MemAccessCommand.EDCPGen, 1, J1939Engine.MemAccessPtrType.Memory, address,
                 0x01, 0xFFFF);
             J1939Packet resp = null;
             try
@@ -614,7 +614,7 @@ namespace DealerDiagnosticSystem
             {
                 Thread.Sleep(250);
                 crcReq = J1939Engine.DM14((byte)ecu.SourceAddress, (byte)ecu.DestinationAddress,
-                    J1939Engine.MemAccessCommand.StatusCheck, 0, J1939Engine.MemAccessPtrType.Independent, 0x00, 0x00, 0x0000);
+                    J1939Engine.MemAccessCommand.StatusReq, 0, J1939Engine.MemAccessPtrType.Memory, 0x00, 0x00, 0x0000);
                 resp = null;
                 try
                 {
@@ -633,7 +633,7 @@ namespace DealerDiagnosticSystem
             }
             if (failure)
                 throw new Exception("No response to Busy Check during Verify.");
-            if (dm15.status != J1939Engine.MemAccessResponse.OperationComplete)
+            if (dm15.status != J1939Engine.MemAccessResponse.OpCompleted)
                 throw new Exception("Verify failed (" + dm15.status.ToString() + ") code :" + dm15.EDCP.ToString());
 
             //Check that response CRC is same as our local version
