@@ -319,7 +319,7 @@ namespace DealerDiagnosticSystem
             try
             {
                 App.TheTool.SendAndWaitWithRetry(0,
-                    ()=> respPkt = ecu.Iso14229SendAndWait(stdCmdTimeout, 0, PRIVIVAN.DNL2.Core.Protocols.Iso14229.Iso14229Service.DIAGNOSTIC_SESSION_CONTROL,
+                    ()=> respPkt = ecu.Iso14229SendAndWait(stdCmdTimeout, 0, PRIVIVAN.DNL2.Core.Protocols.Iso14229.Iso14229Service.DiagnosticSessionControl,
                         new byte[] { mode }));
             }
             catch (PRIVIVAN.DNL2.Core.Protocols.Iso14229.NackException ex)
@@ -351,7 +351,7 @@ namespace DealerDiagnosticSystem
             try
             {
                 App.TheTool.SendAndWaitWithRetry(0,
-                    ()=> respPkt = ecu.Iso14229SendAndWait(stdCmdTimeout, 0, PRIVIVAN.DNL2.Core.Protocols.Iso14229.Iso14229Service.SECURITY_ACCESS,
+                    ()=> respPkt = ecu.Iso14229SendAndWait(stdCmdTimeout, 0, PRIVIVAN.DNL2.Core.Protocols.Iso14229.Iso14229Service.SecurityAccess,
                         new byte[] { 1 }));
             }
             catch (PRIVIVAN.DNL2.Core.Protocols.Iso14229.NackException ex)
@@ -379,7 +379,7 @@ namespace DealerDiagnosticSystem
             try
             {
                 App.TheTool.SendAndWaitWithRetry(0,
-                    ()=> respPkt = ecu.Iso14229SendAndWait(stdCmdTimeout, 0, PRIVIVAN.DNL2.Core.Protocols.Iso14229.Iso14229Service.SECURITY_ACCESS,
+                    ()=> respPkt = ecu.Iso14229SendAndWait(stdCmdTimeout, 0, PRIVIVAN.DNL2.Core.Protocols.Iso14229.Iso14229Service.SecurityAccess,
                         new byte[] { 2, (byte)((seed & 0xFF000000) >> 24), (byte)((seed & 0x00FF0000) >> 16), (byte)((seed & 0x0000FF00) >> 8), (byte)((seed & 0x000000FF)) }));
             }
             catch (PRIVIVAN.DNL2.Core.Protocols.Iso14229.NackException ex)
@@ -410,7 +410,7 @@ namespace DealerDiagnosticSystem
             try
             {
                 App.TheTool.SendAndWaitWithRetry(0,
-                    ()=> respPkt = ecu.Iso14229SendAndWait(stdCmdTimeout, 0, PRIVIVAN.DNL2.Core.Protocols.Iso14229.Iso14229Service.STARTSTOP_ROUTINE_BY_LID,
+                    ()=> respPkt = ecu.Iso14229SendAndWait(stdCmdTimeout, 0, PRIVIVAN.DNL2.Core.Protocols.Iso14229.Iso14229Service.RoutineControl,
                         new byte[] { 0x01, (byte)((type >> 8) & 0xFF), (byte)((type) & 0xFF) }));
             }
             catch (PRIVIVAN.DNL2.Core.Protocols.Iso14229.NackException ex)
@@ -438,7 +438,7 @@ namespace DealerDiagnosticSystem
                 errString = "";
                 try
                 {
-                    App.TheTool.SendAndWaitWithRetry(0, ()=> respPkt = ecu.Iso14229SendAndWait(stdCmdTimeout, 0, PRIVIVAN.DNL2.Core.Protocols.Iso14229.Iso14229Service.STARTSTOP_ROUTINE_BY_LID,
+                    App.TheTool.SendAndWaitWithRetry(0, ()=> respPkt = ecu.Iso14229SendAndWait(stdCmdTimeout, 0, PRIVIVAN.DNL2.Core.Protocols.Iso14229.Iso14229Service.RoutineControl,
                                 new byte[] { 0x03, (byte)((type >> 8) & 0xFF), (byte)((type) & 0xFF) }));
                 }
                 catch (PRIVIVAN.DNL2.Core.Protocols.Iso14229.NackException ex)
@@ -561,7 +561,7 @@ namespace DealerDiagnosticSystem
 
             try
             {
-                App.TheTool.SendAndWaitWithRetry(0, ()=> respPkt = ecu.Iso14229SendAndWait(stdCmdTimeout, 0, PRIVIVAN.DNL2.Core.Protocols.Iso14229.Iso14229Service.STARTSTOP_ROUTINE_BY_LID,
+                App.TheTool.SendAndWaitWithRetry(0, ()=> respPkt = ecu.Iso14229SendAndWait(stdCmdTimeout, 0, PRIVIVAN.DNL2.Core.Protocols.Iso14229.Iso14229Service.RoutineControl,
                                 new byte[] { 0x01, 0xDF, 0x80, (byte)((crc32 & 0xFF000000) >> 24), (byte)((crc32 & 0x00FF0000) >> 16), (byte)((crc32 & 0x0000FF00) >> 8), (byte)((crc32 & 0x000000FF)) }));
             }
             catch (PRIVIVAN.DNL2.Core.Protocols.Iso14229.NackException ex)
@@ -588,7 +588,7 @@ namespace DealerDiagnosticSystem
 
                 try
                 {
-                    App.TheTool.SendAndWaitWithRetry(0, ()=> respPkt = ecu.Iso14229SendAndWait(stdCmdTimeout, 0, PRIVIVAN.DNL2.Core.Protocols.Iso14229.Iso14229Service.STARTSTOP_ROUTINE_BY_LID,
+                    App.TheTool.SendAndWaitWithRetry(0, ()=> respPkt = ecu.Iso14229SendAndWait(stdCmdTimeout, 0, PRIVIVAN.DNL2.Core.Protocols.Iso14229.Iso14229Service.RoutineControl,
                                     new byte[] { 0x03, 0xDF, 0x80 }));
                 }
                 catch (PRIVIVAN.DNL2.Core.Protocols.Iso14229.NackException ex)
@@ -625,7 +625,7 @@ namespace DealerDiagnosticSystem
             try
             {
                 App.TheTool.SendAndWaitWithRetry(0,
-                    ()=> respPkt = ecu.Iso14229SendAndWait(stdCmdTimeout, 0, PRIVIVAN.DNL2.Core.Protocols.Iso14229.Iso14229Service.REQUEST_DOWNLOAD,
+                    ()=> respPkt = ecu.Iso14229SendAndWait(stdCmdTimeout, 0, PRIVIVAN.DNL2.Core.Protocols.Iso14229.Iso14229Service.RequestDownload,
                     new byte[] {0x00, 0x44, // dataFormatIdentifier 0x00, addressAndLengthFormatIdentifier 0x44 = 32bit addr/32bit len
                         (byte)((downloadStart & 0xFF000000) >> 24),(byte)((downloadStart & 0x00FF0000) >> 16),(byte)((downloadStart & 0x0000FF00) >> 8),(byte)((downloadStart & 0x000000FF)),
                         (byte)((downloadLength & 0xFF000000) >> 24), (byte)((downloadLength & 0x00FF0000) >> 16), (byte)((downloadLength & 0x0000FF00) >> 8), (byte)((downloadLength & 0x000000FF))}));
@@ -656,7 +656,7 @@ namespace DealerDiagnosticSystem
             {
                 // TransferData waits 3000 ms instead of stdCmdTimeout, since each packet writes
                 // flash.
-                App.TheTool.SendAndWaitWithRetry(0, () =>respPkt = ecu.Iso14229SendAndWait(3000, 0, PRIVIVAN.DNL2.Core.Protocols.Iso14229.Iso14229Service.TRANSFER_DATA, data));
+                App.TheTool.SendAndWaitWithRetry(0, () =>respPkt = ecu.Iso14229SendAndWait(3000, 0, PRIVIVAN.DNL2.Core.Protocols.Iso14229.Iso14229Service.TransferData, data));
             }
             catch (PRIVIVAN.DNL2.Core.Protocols.Iso14229.NackException ex)
             {
@@ -683,7 +683,7 @@ namespace DealerDiagnosticSystem
             try
             {
                 App.TheTool.SendAndWaitWithRetry(0,
-                    ()=> respPkt = ecu.Iso14229SendAndWait(stdCmdTimeout, 0, PRIVIVAN.DNL2.Core.Protocols.Iso14229.Iso14229Service.REQUEST_TRANSFER_EXIT, new byte[] { }));
+                    ()=> respPkt = ecu.Iso14229SendAndWait(stdCmdTimeout, 0, PRIVIVAN.DNL2.Core.Protocols.Iso14229.Iso14229Service.RequestTransferExit, new byte[] { }));
             }
             catch (PRIVIVAN.DNL2.Core.Protocols.Iso14229.NackException ex)
             {

@@ -206,7 +206,7 @@ namespace DealerDiagnosticSystem
                 // A NACK aborts with its code. Any other failure is only logged and then shows up
                 // as a null response.
                 App.TheTool.SendAndWaitWithRetry(0, () =>
-                    response = ecu.Iso14229SendAndWait(stdCmdTimeout, 0, Iso14229Service.StartDiag, new byte[] { mode }));
+                    response = ecu.Iso14229SendAndWait(stdCmdTimeout, 0, Iso14229Service.DiagnosticSessionControl, new byte[] { mode }));
             }
             catch (NackException ex)
             {
@@ -236,7 +236,7 @@ namespace DealerDiagnosticSystem
             try
             {
                 App.TheTool.SendAndWaitWithRetry(0, () =>
-                    response = ecu.Iso14229SendAndWait(stdCmdTimeout, 0, Iso14229Service.SecAccess, new byte[] { 0x01 }));
+                    response = ecu.Iso14229SendAndWait(stdCmdTimeout, 0, Iso14229Service.SecurityAccess, new byte[] { 0x01 }));
             }
             catch (NackException ex)
             {
@@ -269,7 +269,7 @@ namespace DealerDiagnosticSystem
             try
             {
                 App.TheTool.SendAndWaitWithRetry(0, () =>
-                    response = ecu.Iso14229SendAndWait(stdCmdTimeout, 0, Iso14229Service.SecAccess, new byte[] { 0x02, (byte)((val & 0xFF000000) >> 24), (byte)((val & 0x00FF0000) >> 16), 
+                    response = ecu.Iso14229SendAndWait(stdCmdTimeout, 0, Iso14229Service.SecurityAccess, new byte[] { 0x02, (byte)((val & 0xFF000000) >> 24), (byte)((val & 0x00FF0000) >> 16), 
                                                                                                             (byte)((val & 0x0000FF00) >> 8), (byte)((val & 0x000000FF))}));
             }
             catch (NackException ex)

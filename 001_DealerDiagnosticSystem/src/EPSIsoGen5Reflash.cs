@@ -300,7 +300,7 @@ namespace DealerDiagnosticSystem
             Iso14229Packet respPkt = null;
             try
             {
-                App.TheTool.SendAndWaitWithRetry(0, () => { respPkt = ecu.Iso14229SendAndWait(1000, 0x00, Iso14229Service.DIAGNOSTIC_SESSION_CONTROL, new byte[] { mode }); });
+                App.TheTool.SendAndWaitWithRetry(0, () => { respPkt = ecu.Iso14229SendAndWait(1000, 0x00, Iso14229Service.DiagnosticSessionControl, new byte[] { mode }); });
             }
             catch (NackException nackEx)
             {
@@ -335,7 +335,7 @@ namespace DealerDiagnosticSystem
             // 27, 01 - seed request
             try
             {
-                App.TheTool.SendAndWaitWithRetry(0, () => { respPkt = ecu.Iso14229SendAndWait(1000, 0x00, Iso14229Service.REQ_SEC_ACCESS, new byte[] { 01 }); });
+                App.TheTool.SendAndWaitWithRetry(0, () => { respPkt = ecu.Iso14229SendAndWait(1000, 0x00, Iso14229Service.SecurityAccess, new byte[] { 01 }); });
             }
             catch (NackException nackEx)
             {
@@ -373,7 +373,7 @@ namespace DealerDiagnosticSystem
             {
                 // The key goes out big-endian after sub-function 02, which mirrors how the seed
                 // was read.
-                App.TheTool.SendAndWaitWithRetry(0, () => { respPkt = ecu.Iso14229SendAndWait(1000, 0x00, Iso14229Service.REQ_SEC_ACCESS, new byte[] { 02, (byte)((val & 0xFF000000) >> 24), (byte)((val & 0x00FF0000) >> 16), (byte)((val & 0x0000FF00) >> 8), (byte)(val & 0x000000FF) }); });
+                App.TheTool.SendAndWaitWithRetry(0, () => { respPkt = ecu.Iso14229SendAndWait(1000, 0x00, Iso14229Service.SecurityAccess, new byte[] { 02, (byte)((val & 0xFF000000) >> 24), (byte)((val & 0x00FF0000) >> 16), (byte)((val & 0x0000FF00) >> 8), (byte)(val & 0x000000FF) }); });
             }
             catch (NackException nackEx)
             {
@@ -408,7 +408,7 @@ namespace DealerDiagnosticSystem
             // 31 01FF 00, CRC? 
             try
             {
-                App.TheTool.SendAndWaitWithRetry(0, () => { respPkt = ecu.Iso14229SendAndWait(1000, 0x00, Iso14229Service.ROUTINE_CONTROL, new byte[] { 0x01, 0xFF, 0x00 }); });
+                App.TheTool.SendAndWaitWithRetry(0, () => { respPkt = ecu.Iso14229SendAndWait(1000, 0x00, Iso14229Service.RoutineControl, new byte[] { 0x01, 0xFF, 0x00 }); });
             }
             catch (NackException nackEx)
             {
@@ -440,7 +440,7 @@ namespace DealerDiagnosticSystem
                 exMsg = "";
                 try
                 {
-                    App.TheTool.SendAndWaitWithRetry(0, () => { respPkt = ecu.Iso14229SendAndWait(1000, 0x00, Iso14229Service.ROUTINE_CONTROL, new byte[] { 0x03, 0xFF, 0x00 }); });
+                    App.TheTool.SendAndWaitWithRetry(0, () => { respPkt = ecu.Iso14229SendAndWait(1000, 0x00, Iso14229Service.RoutineControl, new byte[] { 0x03, 0xFF, 0x00 }); });
                 }
                 catch (NackException nackEx)
                 {
@@ -505,7 +505,7 @@ namespace DealerDiagnosticSystem
                     {
                         // Format byte 0x44 means a 4-byte address and a 4-byte length, both sent
                         // big-endian.
-                        App.TheTool.SendAndWaitWithRetry(0, () => { respPkt = ecu.Iso14229SendAndWait(1000, 0x00, Iso14229Service.REQ_DOWNLOAD, new byte[] { 0x00, 0x44, (byte)((downloadStartAbs & 0xFF000000) >> 24), (byte)((downloadStartAbs & 0x00FF0000) >> 16), (byte)((downloadStartAbs & 0x0000FF00) >> 8), (byte)(downloadStartAbs & 0x000000FF), (byte)((downloadLength & 0xFF000000) >> 24), (byte)((downloadLength & 0x00FF0000) >> 16), (byte)((downloadLength & 0x0000FF00) >> 8), (byte)(downloadLength & 0x000000FF) }); });
+                        App.TheTool.SendAndWaitWithRetry(0, () => { respPkt = ecu.Iso14229SendAndWait(1000, 0x00, Iso14229Service.RequestDownload, new byte[] { 0x00, 0x44, (byte)((downloadStartAbs & 0xFF000000) >> 24), (byte)((downloadStartAbs & 0x00FF0000) >> 16), (byte)((downloadStartAbs & 0x0000FF00) >> 8), (byte)(downloadStartAbs & 0x000000FF), (byte)((downloadLength & 0xFF000000) >> 24), (byte)((downloadLength & 0x00FF0000) >> 16), (byte)((downloadLength & 0x0000FF00) >> 8), (byte)(downloadLength & 0x000000FF) }); });
                     }
                     catch (NackException nackEx)
                     {
@@ -545,7 +545,7 @@ namespace DealerDiagnosticSystem
                         exMsg = "";
                         try
                         {
-                            App.TheTool.SendAndWaitWithRetry(0, () => { respPkt = ecu.Iso14229SendAndWait(3000, 0x02, Iso14229Service.TRANSFER_DATA, data); });
+                            App.TheTool.SendAndWaitWithRetry(0, () => { respPkt = ecu.Iso14229SendAndWait(3000, 0x02, Iso14229Service.TransferData, data); });
                         }
                         catch (NackException nackEx)
                         {
@@ -577,7 +577,7 @@ namespace DealerDiagnosticSystem
                     exMsg = "";
                     try
                     {
-                        App.TheTool.SendAndWaitWithRetry(0, () => { respPkt = ecu.Iso14229SendAndWait(1000, 0x00, Iso14229Service.REQ_TFER_EXIT, new byte[0]); });
+                        App.TheTool.SendAndWaitWithRetry(0, () => { respPkt = ecu.Iso14229SendAndWait(1000, 0x00, Iso14229Service.RequestTransferExit, new byte[0]); });
                     }
                     catch (NackException nackEx)
                     {
@@ -622,7 +622,7 @@ namespace DealerDiagnosticSystem
 
             try
             {
-                App.TheTool.SendAndWaitWithRetry(0, () => { respPkt = ecu.Iso14229SendAndWait(1000, 0x00, Iso14229Service.ROUTINE_CONTROL, new byte[] { 0x01, 0xFF, 0x80, (byte)((crc32 & 0xFF000000) >> 24), (byte)((crc32 & 0x00FF0000) >> 16), (byte)((crc32 & 0x0000FF00) >> 8), (byte)(crc32 & 0x000000FF) }); });
+                App.TheTool.SendAndWaitWithRetry(0, () => { respPkt = ecu.Iso14229SendAndWait(1000, 0x00, Iso14229Service.RoutineControl, new byte[] { 0x01, 0xFF, 0x80, (byte)((crc32 & 0xFF000000) >> 24), (byte)((crc32 & 0x00FF0000) >> 16), (byte)((crc32 & 0x0000FF00) >> 8), (byte)(crc32 & 0x000000FF) }); });
             }
             catch (NackException nackEx)
             {
@@ -651,7 +651,7 @@ namespace DealerDiagnosticSystem
                 exMsg = "";
                 try
                 {
-                    App.TheTool.SendAndWaitWithRetry(0, () => { respPkt = ecu.Iso14229SendAndWait(1000, 0x00, Iso14229Service.ROUTINE_CONTROL, new byte[] { 0x03, 0xFF, 0x80 }); });
+                    App.TheTool.SendAndWaitWithRetry(0, () => { respPkt = ecu.Iso14229SendAndWait(1000, 0x00, Iso14229Service.RoutineControl, new byte[] { 0x03, 0xFF, 0x80 }); });
                 }
                 catch (NackException nackEx)
                 {

@@ -255,7 +255,7 @@ namespace DealerDiagnosticSystem
 
                 App.TheTool.SendAndWaitWithRetry(0, () =>
                 {
-                    respPkt = ecu.Iso14229SendAndWait(stdCmdTimeout, 0, Iso14229Service.StartDiagnosticSession, new byte[] { mode });
+                    respPkt = ecu.Iso14229SendAndWait(stdCmdTimeout, 0, Iso14229Service.DiagnosticSessionControl, new byte[] { mode });
                 });
             }
             catch (NackException nackEx)

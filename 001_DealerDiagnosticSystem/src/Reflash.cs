@@ -317,7 +317,7 @@ namespace DealerDiagnosticSystem
                 App.TheTool.SendAndWaitWithRetry(0, () =>
                 {
                     response = ecu.Iso15765SendAndWait(1000, 0,
-                        Iso15765Service.DiagSessionControl, new byte[] { type });
+                        Iso15765Service.StartDiagnosticSession, new byte[] { type });
                 });
             }
             catch (NackException e)
@@ -377,7 +377,7 @@ namespace DealerDiagnosticSystem
                 App.TheTool.SendAndWaitWithRetry(0, () =>
                 {
                     response = ecu.Iso15765SendAndWait(5000, 0,
-                        Iso15765Service.RoutineControl, new byte[] { 0x01 });
+                        Iso15765Service.StartRoutineByLocalId, new byte[] { 0x01 });
                 });
             }
             catch (NackException e)
@@ -572,7 +572,7 @@ namespace DealerDiagnosticSystem
                 App.TheTool.SendAndWaitWithRetry(0, () =>
                 {
                     response = ecu.Iso15765SendAndWait(4000, 0,
-                        Iso15765Service.RoutineControl, new byte[] { 0x01 });
+                        Iso15765Service.StartRoutineByLocalId, new byte[] { 0x01 });
                 });
             }
             catch (NackException e)
@@ -601,7 +601,7 @@ namespace DealerDiagnosticSystem
                 App.TheTool.SendAndWaitWithRetry(0, () =>
                 {
                     response = ecu.Iso15765SendAndWait(4000, 0,
-                        Iso15765Service.RoutineControl, new byte[] { 0x02 });
+                        Iso15765Service.StartRoutineByLocalId, new byte[] { 0x02 });
                 });
             }
             catch (NackException e)
@@ -656,7 +656,7 @@ namespace DealerDiagnosticSystem
                     App.TheTool.SendAndWaitWithRetry(0, () =>
                     {
                         // The fourth byte, 0x00, goes between the address and the length.
-                        response = ecu.Iso15765SendAndWait(500, 0, Iso15765Service.RequestDownload,
+                        response = ecu.Iso15765SendAndWait(500, 0, Iso15765Service.RequestDownloadService,
                             new byte[] { addrH, addrM, addrL, 0x00, lenH, lenM, lenL });
                     });
 
@@ -693,7 +693,7 @@ namespace DealerDiagnosticSystem
                     {
                         App.TheTool.SendAndWaitWithRetry(0, () =>
                         {
-                            response = ecu.Iso15765SendAndWait(5000, 0, Iso15765Service.TransferData, d);
+                            response = ecu.Iso15765SendAndWait(5000, 0, Iso15765Service.TransferDataRequest, d);
                         });
                     }
                     catch (NackException e)
@@ -757,7 +757,7 @@ namespace DealerDiagnosticSystem
                 App.TheTool.SendAndWaitWithRetry(0, () =>
                 {
                     response = ecu.Iso15765SendAndWait(3000, 0,
-                        Iso15765Service.RoutineControl, new byte[] { 0x04 });
+                        Iso15765Service.StartRoutineByLocalId, new byte[] { 0x04 });
                 });
             }
             catch (NackException e)
@@ -783,7 +783,7 @@ namespace DealerDiagnosticSystem
                 App.TheTool.SendAndWaitWithRetry(0, () =>
                 {
                     response = ecu.Iso15765SendAndWait(200, 0,
-                        Iso15765Service.RoutineControl, new byte[] { 0x05 });
+                        Iso15765Service.StartRoutineByLocalId, new byte[] { 0x05 });
                 });
             }
             catch (NackException e)
