@@ -18,7 +18,7 @@ namespace DealerDiagnosticSystem
     /// The <c>SetFlashImage</c> function combines the application file and the calibration file
     /// into a single image to be used in the reflashing process if the Type is set to AppAndCal.
     /// </remarks>
-    public sealed class M3DReflash : ReflashBase
+    public class M3DReflash : ReflashBase
     {
         public override event ProgressHandler Progress;
         public override event ErrorHandler Error;
@@ -298,13 +298,21 @@ namespace DealerDiagnosticSystem
             // The overall progress advances 2, then 3, then 5, so setup contributes 10 percent in
             // total.
             progress(flashState.Setup, 20, ovrProgress += 2);
-            M3DSecurity security = new M3DSecurity(ecu, develMode);
-            security.securityAccess();
+            securityAccess();
             progress(flashState.Setup, 50, ovrProgress += 3);
             accessBootloader();
 
             writeFingerPrint();
             progress(flashState.Setup, 100, ovrProgress += 5);
+        }
+
+        /// <summary>
+        /// Unlocks the ECU for reprogramming; a variant with another key function overrides it.
+        /// </summary>
+        protected virtual void securityAccess()
+        {
+            M3DSecurity security = new M3DSecurity(ecu, develMode);
+            security.securityAccess();
         }
 
         private void startDiagnosticSession(byte type)
