@@ -18,6 +18,12 @@ namespace Tests.Core
         public string PortName { get; }
 
         public DeviceStandInFixture()
+            : this(Path.Combine(AppContext.BaseDirectory, "Core", "ecus.txt"))
+        {
+        }
+
+        /// <summary>Runs the stand-in with another ECU data file (same format as Core/ecus.txt).</summary>
+        public DeviceStandInFixture(string ecuDataFile)
         {
             string dll = typeof(DeviceStandInFixture).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
                 .First(a => a.Key == "DeviceStandIn").Value;
@@ -27,7 +33,7 @@ namespace Tests.Core
                 RedirectStandardOutput = true,
                 UseShellExecute = false,
             };
-            foreach (string arg in new[] { dll, Path.Combine(AppContext.BaseDirectory, "Core", "ecus.txt"), "--until-stdin-closes" })
+            foreach (string arg in new[] { dll, ecuDataFile, "--until-stdin-closes" })
                 start.ArgumentList.Add(arg);
             _standIn = Process.Start(start);
             PortName = _standIn.StandardOutput.ReadLine();

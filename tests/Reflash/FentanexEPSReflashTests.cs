@@ -1,0 +1,141 @@
+using System.Reflection;
+using DealerDiagnosticSystem;
+using DealerDiagnosticSystem.Model.ECU;
+using DealerDiagnosticSystem.Models.ECU;
+using PRIVIVAN.DNL2.Core.Protocols;
+using PRIVIVAN.DNL2.Core.Devices;
+using PRIVIVAN.DNL2.Core.EndPoints;
+using PRIVIVAN.DNL2.Core.Protocols.Iso14229;
+using Tests.Core;
+using Xunit;
+
+namespace Tests.Reflash
+{
+    /// <summary>
+    /// The EPS reflash of the program flashing a small image into simulated ECUs of the device stand-in:
+    /// one answers every step, the other refuses the erase.
+    /// </summary>
+    public class FentanexEPSReflashTests : IClassFixture<FentanexEPSReflashTests.EcusFixture>
+    {
+        private const int Ecu = 0x7E2, Refusing = 0x7E3;
+        private const uint Seed = 0x12345678;
+        private readonly EcusFixture _fixture;
+
+        public FentanexEPSReflashTests(EcusFixture fixture)
+        {
+            _fixture = fixture;
+        }
+
+        /// <summary>The ECUs' data file: the image is 01 02 03 04 at 0 and an erased 2 KB boot page.</summary>
+        public sealed class EcusFixture : IDisposable
+        {
+            public readonly string Image;
+            public readonly DeviceStandInFixture Device;
+
+            public EcusFixture()
+            {
+                string dir = Directory.CreateTempSubdirectory().FullName;
+                Image = Path.Combine(dir, "eps.hex");
+                File.WriteAllLines(Image, new[] { ":0400000001020304F2", ":00000001FF" });
+
+                var lines = new List<string>();
+                foreach (int id in new[] { Ecu, Refusing })
+                {
+                    void Answer(string request, string reply) => lines.Add($"isotp 0 {id:X3} {request} -> {id + 8:X3} {reply}");
+                    Answer("10 02", "50 02");
+                    Answer("27 01", "67 01 " + Hex(BigEndian(Seed)));
+                    Answer("27 02 " + Hex(BigEndian(Key(Seed))), "67 02");
+                    Answer("31 01 FF 00", id == Refusing ? "7F 31 22" : "71 01 FF 00");
+                    Answer("31 03 FF 00", "71 03 FF 00 02");
+                    Answer("34 00 44 00 00 00 00 00 00 00 04", "74 20 00 21");
+                    Answer("36 01 01 02 03 04", "76 01");
+                    Answer("34 00 44 00 10 00 00 00 00 08 00", "74 20 00 21");
+                    for (int block = 1; block <= 64; block++)
+                        Answer($"36 {block:X2} " + Hex(Enumerable.Repeat((byte)0xFF, 32)), $"76 {block:X2}");
+                    Answer("37", "77");
+                    Answer("31 01 F0 00 " + Hex(Crc(new byte[] { 1, 2, 3, 4 })), "71 01 F0 00");
+                    Answer("31 01 F0 00 " + Hex(Crc(Enumerable.Repeat((byte)0xFF, 2048).ToArray())), "71 01 F0 00");
+                    Answer("31 03 F0 00", "71 03 F0 00 02");
+                    Answer("10 01", "50 01");
+                }
+                string ecus = Path.Combine(dir, "ecus.txt");
+                File.WriteAllLines(ecus, lines);
+                Device = new DeviceStandInFixture(ecus);
+            }
+
+            private static string Hex(IEnumerable<byte> data) => string.Join(" ", data.Select(b => b.ToString("X2")));
+
+            // The key the reflash answers the seed with, from its own key function.
+            private static uint Key(uint seed) => (uint)typeof(FentanexEPSReflash).GetMethod("makeVal", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(new FentanexEPSReflash(null), new object[] { seed, 0xBBE81243u });
+
+            private static byte[] Crc(byte[] page) => BigEndian(new CRC32().AddCRC(page) ^ 0xFFFFFFFF);
+
+            private static byte[] BigEndian(uint v) => new[] { (byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v };
+
+            public void Dispose() => Device.Dispose();
+        }
+
+        /// <summary>An ECU that only talks ISO 14229 over the given engine.</summary>
+        public class EcuOnEngine : DispatchProxy
+        {
+            public Iso14229Engine Engine;
+
+            protected override object Invoke(MethodInfo method, object[] args)
+            {
+                if (method.Name == "get_Protocol")
+                    return Engine;
+                if (method.Name == nameof(IECU.Iso14229SendAndWait))
+                    return Engine.SendAndWait((int)args[0], (int)args[1], (Iso14229Service)args[2], (byte[])args[3]);
+                throw new NotSupportedException(method.Name);
+            }
+        }
+
+        private (List<flashState> States, List<Exception> Errors, bool InProgress) Flash(int ecuId)
+        {
+            SLDevice<SerialEndPoint> device = _fixture.Device.Connect();
+            try
+            {
+                IECU ecu = DispatchProxy.Create<IECU, EcuOnEngine>();
+                ((EcuOnEngine)(object)ecu).Engine = device.GetProtocolEngine<Iso14229Engine>(new Iso14229Engine.EngineStartup(
+                    ecuId, ecuId + 8, PRIVIVAN.DNL2.Core.Protocols.Iso14229.AddressFormat.Normal11bit, BusNumber.CAN1));
+                var flash = new FentanexEPSReflash(ecu, _fixture.Image);
+                var states = new List<flashState>();
+                var errors = new List<Exception>();
+                flash.Progress += (state, current, overall) => states.Add(state);
+                flash.Error += (e, message) => errors.Add(e);
+
+                flash.DoFlash();
+
+                return (states, errors, flash.FlashInProgress);
+            }
+            finally
+            {
+                device.Disconnect();
+            }
+        }
+
+        [Fact]
+        public void SmallImageIsFlashedToCompletion()
+        {
+            var (states, errors, inProgress) = Flash(Ecu);
+
+            Assert.Empty(errors);
+            Assert.Contains(flashState.Erase, states);
+            Assert.Contains(flashState.Write, states);
+            Assert.Equal(flashState.Done, states.Last());
+            Assert.False(inProgress);
+        }
+
+        [Fact]
+        public void NegativeResponseToTheEraseAbortsTheFlash()
+        {
+            var (states, errors, inProgress) = Flash(Refusing);
+
+            Assert.Contains("NAKed with code 22", Assert.Single(errors).Message);
+            Assert.DoesNotContain(flashState.Write, states);
+            Assert.DoesNotContain(flashState.Done, states);
+            Assert.False(inProgress);
+        }
+    }
+}
