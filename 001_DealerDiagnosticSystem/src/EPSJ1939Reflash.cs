@@ -356,7 +356,7 @@ namespace DealerDiagnosticSystem
 
         /// <summary>
         /// Answers a DM18 from the ECU. The received parameter goes through makeVal and is sent
-        /// back as a DM18 with entity BIOS and length 4.
+        /// back as a DM18 with entity LongKey and length 4.
         /// </summary>
         private void val_Handler(J1939Packet pkt)
         {
@@ -366,7 +366,7 @@ namespace DealerDiagnosticSystem
             i = makeVal(i);
 
             dm18 = new J1939Engine.DM18((byte)ecu.SourceAddress, (byte)ecu.DestinationAddress,
-                J1939Engine.SecurityEntityType.BIOS, 0x04, (UInt64)i);
+                J1939Engine.SecurityEntityType.LongKey, 0x04, (UInt64)i);
             J1939Packet temp = dm18.ToPacket();
             ((J1939Engine)ecu.Protocol).Send(temp);
         }
@@ -564,10 +564,10 @@ namespace DealerDiagnosticSystem
             // becomes 0xEDCBA987 and then 0xCBA987.
             ackCrc = (ackCrc ^ 0xFFFFFFFF) & 0x00FFFFFF;
             crc = (crc ^ 0xFFFFFFFF) & 0x00FFFFFF;
-            // The CRC of the sent blocks only goes to the ECU in a NoCommand DM14. It is sent
+            // The CRC of the sent blocks only goes to the ECU in an OpCompleted DM14. It is sent
             // without waiting for a reply, and the sleep below gives the ECU time to take it.
             J1939Packet ackPkt = J1939Engine.DM14((byte)ecu.SourceAddress, (byte)ecu.DestinationAddress,
-                J1939Engine.MemAccessCommand.NoCommand, 0, J1939Engine.MemAccessPtrType.Memory,
+                J1939Engine.MemAccessCommand.OpCompleted, 0, J1939Engine.MemAccessPtrType.Memory,
                 (Int32)ackCrc, 0x00, 0xFFFF);
             ((J1939Engine)ecu.Protocol).Send(ackPkt);
             Thread.Sleep(250);
@@ -585,7 +585,7 @@ namespace DealerDiagnosticSystem
             progress(flashState.Verify, 0, ovrProgress);
             //Request check
             J1939Packet crcReq = J1939Engine.DM14((byte)ecu.SourceAddress, (byte)ecu.DestinationAddress,
-                J1939Engine.MemAccessCommand.CheckSum, 1, J1939Engine.MemAccessPtrType.Memory, address,
+                J1939Engine.MemAccessCommand.EDCPGen, 1, J1939Engine.MemAccessPtrType.Memory, address,
                 0x01, 0xFFFF);
             J1939Packet resp = null;
             try
