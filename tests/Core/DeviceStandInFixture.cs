@@ -23,7 +23,7 @@ namespace Tests.Core
         }
 
         /// <summary>Runs the stand-in with another ECU data file (same format as Core/ecus.txt).</summary>
-        public DeviceStandInFixture(string ecuDataFile)
+        internal DeviceStandInFixture(string ecuDataFile)
         {
             string dll = typeof(DeviceStandInFixture).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
                 .First(a => a.Key == "DeviceStandIn").Value;
