@@ -167,19 +167,19 @@ namespace DealerDiagnosticSystem
             // start flashing
             try
             {
-                progress(flashState.Exit, 0, ovrProgress = 0);
+                progress(flashState.Entry, 0, ovrProgress = 0);
 
                 SecurityUnlock();
                 ChangeMode(0x02, true);
                 // Progress up to 10 covers unlock and session change.
-                progress(flashState.Exit, 10, ovrProgress = 5);
+                progress(flashState.Entry, 10, ovrProgress = 5);
                 if (flashType == FlashType.AppPlusBoot)
                 {
                     foreach (MemoryPage p in hexFile.Pages)
                         totalBytes += (int)p.Length;
                     // The byte total must be complete before Program runs, because Program divides
                     // by it.
-                    progress(flashState.Exit, 100, ovrProgress = 10);
+                    progress(flashState.Entry, 100, ovrProgress = 10);
                     Erase();
 
                     // UPDATE PROGRESS BAR
@@ -202,7 +202,7 @@ namespace DealerDiagnosticSystem
                     // Without AppPlusBoot nothing is erased or written. The image must still hold
                     // at least two pages, or indexing Pages[1] throws.
                     totalBytes = (int)hexFile.Pages[1].Length;
-                    progress(flashState.Exit, 100, ovrProgress = 20);
+                    progress(flashState.Entry, 100, ovrProgress = 20);
                 }
                 verify();
                 // Sub-function 0x01 requests a hard reset. The response is not checked.
@@ -553,7 +553,7 @@ namespace DealerDiagnosticSystem
         private const UInt32 KEY_L3_A = 0x0CD6E905;
         private const UInt32 KEY_L3_B = 0x4D3286FD;
 
-        private UInt32 makeVal(UInt32 seed, byte level)
+        internal static UInt32 makeVal(UInt32 seed, byte level)
         {
             if (level == 1) 
                 return GetKey(seed, KEY_GENA, KEY_GENB, KEY_L1_A, KEY_L1_B);
@@ -565,7 +565,7 @@ namespace DealerDiagnosticSystem
         /// <summary>
         /// All arithmetic is unsigned 32-bit, so products and shifts wrap silently.
         /// </summary>
-        private UInt32 HashSeed(UInt32 Seed, UInt32 Key)
+        private static UInt32 HashSeed(UInt32 Seed, UInt32 Key)
         {
             Seed = Seed ^ Key;
             UInt32 val1 = ((Seed >> 16) & 0xFFFF) * 0x2849;
@@ -578,7 +578,7 @@ namespace DealerDiagnosticSystem
         /// <summary>
         /// The four rounds feed into each other, so the order of the constants changes the key.
         /// </summary>
-        private UInt32 GetKey(UInt32 Seed, uint K1, uint K2, uint K3, uint K4)
+        private static UInt32 GetKey(UInt32 Seed, uint K1, uint K2, uint K3, uint K4)
         {
             Seed = HashSeed(Seed, K1);
             Seed = HashSeed(Seed, K2);

@@ -392,7 +392,7 @@ namespace DealerDiagnosticSystem {
             foreach (IECU ecu in App.TheTool.ECUs) {
                 if (ecu != null)
                 {
-                    if (ecu.Application == ECUApplicationEnum.ecuMain)
+                    if (ecu.Application == ECUApplicationEnum.ecuEngine)
                     {
                         imgEngineConnection.Visibility = Visibility.Visible;
                     }
@@ -1016,7 +1016,7 @@ namespace DealerDiagnosticSystem {
                 {
                     return;
                 }
-                if (ecu.Application == ECUApplicationEnum.ecuMain)
+                if (ecu.Application == ECUApplicationEnum.ecuEngine)
                 {
 
                     if (newstate == ECUStateEnum.ecustateConnected)

@@ -18,7 +18,7 @@ namespace DealerDiagnosticSystem
     /// The <c>SetFlashImage</c> function combines the application file and the calibration file
     /// into a single image to be used in the reflashing process if the Type is set to AppAndCal.
     /// </remarks>
-    public sealed class M3DReflash : ReflashBase
+    public class M3DReflash : ReflashBase
     {
         public override event ProgressHandler Progress;
         public override event ErrorHandler Error;
@@ -298,13 +298,21 @@ namespace DealerDiagnosticSystem
             // The overall progress advances 2, then 3, then 5, so setup contributes 10 percent in
             // total.
             progress(flashState.Setup, 20, ovrProgress += 2);
-            M3DSecurity security = new M3DSecurity(ecu, develMode);
-            security.securityAccess();
+            securityAccess();
             progress(flashState.Setup, 50, ovrProgress += 3);
             accessBootloader();
 
             writeFingerPrint();
             progress(flashState.Setup, 100, ovrProgress += 5);
+        }
+
+        /// <summary>
+        /// Unlocks the ECU for reprogramming; a variant with another key function overrides it.
+        /// </summary>
+        protected virtual void securityAccess()
+        {
+            M3DSecurity security = new M3DSecurity(ecu, develMode);
+            security.securityAccess();
         }
 
         private void startDiagnosticSession(byte type)
@@ -317,7 +325,7 @@ namespace DealerDiagnosticSystem
                 App.TheTool.SendAndWaitWithRetry(0, () =>
                 {
                     response = ecu.Iso15765SendAndWait(1000, 0,
-                        Iso15765Service.DiagSessionControl, new byte[] { type });
+                        Iso15765Service.StartDiagnosticSession, new byte[] { type });
                 });
             }
             catch (NackException e)
@@ -377,7 +385,7 @@ namespace DealerDiagnosticSystem
                 App.TheTool.SendAndWaitWithRetry(0, () =>
                 {
                     response = ecu.Iso15765SendAndWait(5000, 0,
-                        Iso15765Service.RoutineControl, new byte[] { 0x01 });
+                        Iso15765Service.StartRoutineByLocalId, new byte[] { 0x01 });
                 });
             }
             catch (NackException e)
@@ -572,7 +580,7 @@ namespace DealerDiagnosticSystem
                 App.TheTool.SendAndWaitWithRetry(0, () =>
                 {
                     response = ecu.Iso15765SendAndWait(4000, 0,
-                        Iso15765Service.RoutineControl, new byte[] { 0x01 });
+                        Iso15765Service.StartRoutineByLocalId, new byte[] { 0x01 });
                 });
             }
             catch (NackException e)
@@ -601,7 +609,7 @@ namespace DealerDiagnosticSystem
                 App.TheTool.SendAndWaitWithRetry(0, () =>
                 {
                     response = ecu.Iso15765SendAndWait(4000, 0,
-                        Iso15765Service.RoutineControl, new byte[] { 0x02 });
+                        Iso15765Service.StartRoutineByLocalId, new byte[] { 0x02 });
                 });
             }
             catch (NackException e)
@@ -656,7 +664,7 @@ namespace DealerDiagnosticSystem
                     App.TheTool.SendAndWaitWithRetry(0, () =>
                     {
                         // The fourth byte, 0x00, goes between the address and the length.
-                        response = ecu.Iso15765SendAndWait(500, 0, Iso15765Service.RequestDownload,
+                        response = ecu.Iso15765SendAndWait(500, 0, Iso15765Service.RequestDownloadService,
                             new byte[] { addrH, addrM, addrL, 0x00, lenH, lenM, lenL });
                     });
 
@@ -693,7 +701,7 @@ namespace DealerDiagnosticSystem
                     {
                         App.TheTool.SendAndWaitWithRetry(0, () =>
                         {
-                            response = ecu.Iso15765SendAndWait(5000, 0, Iso15765Service.TransferData, d);
+                            response = ecu.Iso15765SendAndWait(5000, 0, Iso15765Service.TransferDataRequest, d);
                         });
                     }
                     catch (NackException e)
@@ -757,7 +765,7 @@ namespace DealerDiagnosticSystem
                 App.TheTool.SendAndWaitWithRetry(0, () =>
                 {
                     response = ecu.Iso15765SendAndWait(3000, 0,
-                        Iso15765Service.RoutineControl, new byte[] { 0x04 });
+                        Iso15765Service.StartRoutineByLocalId, new byte[] { 0x04 });
                 });
             }
             catch (NackException e)
@@ -783,7 +791,7 @@ namespace DealerDiagnosticSystem
                 App.TheTool.SendAndWaitWithRetry(0, () =>
                 {
                     response = ecu.Iso15765SendAndWait(200, 0,
-                        Iso15765Service.RoutineControl, new byte[] { 0x05 });
+                        Iso15765Service.StartRoutineByLocalId, new byte[] { 0x05 });
                 });
             }
             catch (NackException e)
