@@ -1,14 +1,12 @@
 using System;
 using System.Linq;
-using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Windows.Controls;
 
 namespace DealerDiagnosticSystem
 {
     /// <summary>
-    /// Extension methods for VINs, model numbers, byte buffers and the web browser.
+    /// Extension methods for VINs, model numbers and byte buffers (WebBrowser.HideScriptErrors is in PageServiceInfo.xaml.cs).
     /// </summary>
     public static class ExtensionMethods
     {
@@ -94,19 +92,6 @@ namespace DealerDiagnosticSystem
             T[] result = new T[length];
             Array.Copy(source, start, result, 0, length);
             return result;
-        }
-
-        /// <summary>
-        /// Sets the browser's Silent property so script errors show no dialog (only once its
-        /// ActiveX browser exists).
-        /// </summary>
-        public static void HideScriptErrors(this WebBrowser wb, bool hide)
-        {
-            FieldInfo fiComWebBrowser = typeof(WebBrowser).GetField("_axIWebBrowser2", BindingFlags.Instance | BindingFlags.NonPublic);
-            if (fiComWebBrowser == null) return;
-            object objComWebBrowser = fiComWebBrowser.GetValue(wb);
-            if (objComWebBrowser == null) return;
-            objComWebBrowser.GetType().InvokeMember("Silent", BindingFlags.SetProperty, null, objComWebBrowser, new object[] { hide });
         }
     }
 }

@@ -836,22 +836,22 @@ namespace DealerDiagnosticSystem {
         }
 
         private void tool_FirmwareUpdateStateChanged(UpdateFirmwareProgressArgs.UpdateStatus reason, Exception e) {
-            if (reason == UpdateFirmwareProgressArgs.UpdateStatus.UpdateBegun) {
+            if (reason == UpdateFirmwareProgressArgs.UpdateStatus.InProgress) {
                 // The whole window is disabled while firmware updates. Closing reads IsEnabled to
                 // refuse a close during that time.
                 this.Dispatcher.BeginInvoke(new Action(() => {
                     this.IsEnabled = false;
                 }));
             }
-            else if (reason == UpdateFirmwareProgressArgs.UpdateStatus.UpdateComplete) {
+            else if (reason == UpdateFirmwareProgressArgs.UpdateStatus.Successful) {
                 Logging.Log.Debug("Firmware update complete.");
                 this.Dispatcher.BeginInvoke(new Action(() => {
                     this.IsEnabled = true;
                 }));
             }
-            else if (reason == UpdateFirmwareProgressArgs.UpdateStatus.ProwareFailed || 
-                reason == UpdateFirmwareProgressArgs.UpdateStatus.UpdateConnectionRequired || 
-                reason == UpdateFirmwareProgressArgs.UpdateStatus.UpdateFailed) {
+            else if (reason == UpdateFirmwareProgressArgs.UpdateStatus.FailedWrite || 
+                reason == UpdateFirmwareProgressArgs.UpdateStatus.FailedInit || 
+                reason == UpdateFirmwareProgressArgs.UpdateStatus.FailedComplete) {
                 Logging.Log.Debug("Firmware update failed.");
                 this.Dispatcher.BeginInvoke(new Action(() => {
                     this.IsEnabled = true;
