@@ -15,7 +15,7 @@ namespace DealerDiagnosticSystem
         {
             DataContractSerializer serializer = new DataContractSerializer(typeof(T));
             StringBuilder sb = new StringBuilder();
-            using (XmlWriter writer = XmlWriter.Create(sb, new XmlWriterSettings { Indent = true }))
+            using (XmlWriter writer = XmlWriter.Create(sb, new XmlWriterSettings { Indent = true, OmitXmlDeclaration = true }))
                 serializer.WriteObject(writer, obj);
             return sb.ToString();
         }
