@@ -2,7 +2,7 @@
 // ReportDataSource, DisplayMode, ZoomMode; only the members 001 calls.
 // RefreshReport renders the loaded report definition (RDL/RDLC) plainly: each body Textbox with a constant
 // value as a line of text, each Tablix as a grid whose column headers are its constant rows and whose
-// detail rows ("=Fields!Name.Value" cells) repeat once per item of the data source bound to its DataSetName.
+// detail rows ("=Fields!Name.Value" cells; a tablix without constant rows has no header) repeat once per item of the data source bound to its DataSetName.
 // A field is read from the item's public property of the DataField's name. Other expressions are shown as written.
 namespace Microsoft.Reporting.WinForms
 {
@@ -125,7 +125,8 @@ namespace Microsoft.Reporting.WinForms
             DataGridView grid = new DataGridView
             {
                 ReadOnly = true, AllowUserToAddRows = false, AllowUserToDeleteRows = false, RowHeadersVisible = false,
-                AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill, BackgroundColor = Color.White, ScrollBars = ScrollBars.None
+                AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill, BackgroundColor = Color.White, ScrollBars = ScrollBars.None,
+                ColumnHeadersVisible = false
             };
             foreach (XElement row in tablix.Descendants().Where(e => e.Name.LocalName == "TablixRow"))
             {
@@ -135,6 +136,7 @@ namespace Microsoft.Reporting.WinForms
                 bool detail = cells.Any(c => FieldExpression.IsMatch(Expression(c)));
                 if (!detail)
                 {
+                    grid.ColumnHeadersVisible = true;
                     for (int i = 0; i < cells.Length; i++)
                         grid.Columns[i].HeaderText = Value(cells[i], null);
                     continue;
@@ -142,7 +144,7 @@ namespace Microsoft.Reporting.WinForms
                 foreach (object item in items)
                     grid.Rows.Add(cells.Select(c => (object)Value(c, item)).ToArray());
             }
-            grid.Height = grid.ColumnHeadersHeight + grid.Rows.Cast<DataGridViewRow>().Sum(r => r.Height) + 3;
+            grid.Height = (grid.ColumnHeadersVisible ? grid.ColumnHeadersHeight : 0) + grid.Rows.Cast<DataGridViewRow>().Sum(r => r.Height) + 3;
             return grid;
         }
 
