@@ -17,8 +17,6 @@ namespace DealerDiagnosticSystem {
     APPandTbls = AppAndCal,
     AppPlusBoot = AppAndCal,
     Program = AppAndCal,
-    InternalFlash = AppAndCal,
-    Calibration = CalOnly,
   }
 
   /// <summary>
