@@ -27,13 +27,8 @@ namespace DealerDiagnosticSystem
 
         public event Action<HotKey> HotKeyPressed;
 
-        public ModifierKeys Modifiers { get; private set; }
-        public Key Key { get; private set; }
-
         public HotKey(ModifierKeys modifiers, Key key, Window window)
         {
-            Modifiers = modifiers;
-            Key = key;
             _id = _nextId++;
             _source = (HwndSource)PresentationSource.FromVisual(window);
             if (_source == null)
