@@ -93,10 +93,10 @@ namespace DealerDiagnosticSystem
     }
 
     /// <summary>
-    /// Data bytes per S-record line for HexFile.Save (Length20 is 0x20 = 32 bytes).
+    /// Data bytes per S-record line for HexFile.Save (Length20 is 20, as the other Save callers pass).
     /// </summary>
     public static class RecordLength
     {
-        public const byte Length20 = 0x20;
+        public const byte Length20 = 20;
     }
 }
