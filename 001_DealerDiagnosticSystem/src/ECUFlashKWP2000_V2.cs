@@ -764,7 +764,7 @@ namespace DealerDiagnosticSystem
         /// This is a fixed arithmetic transform of the seed followed by 18 shift/XOR rounds. The
         /// top bit of the value before each round chooses the XOR constant.
         /// </summary>
-        private int makeVal(int seed)
+        internal static int makeVal(int seed)
         {
             byte loop = 0;
             int quotient = seed / 30844;

@@ -678,7 +678,7 @@ namespace DealerDiagnosticSystem
             return BitConverter.ToInt32(a, 0);
         }
         //algorithm to create the security key from the ecu challenge
-        int makeVal(int inVal)
+        internal static int makeVal(int inVal)
         {
             // int arithmetic is unchecked here, so the shifts and products wrap. Moving this to
             // checked context or to another integer type changes the key.

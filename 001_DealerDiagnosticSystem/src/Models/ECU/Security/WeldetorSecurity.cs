@@ -1,11 +1,9 @@
-using SecurityKeys;
-
 namespace DealerDiagnosticSystem.Models.ECU
 {
     /// <summary>
-    /// Security access to the Weldetor engine controller (ISO 14229, level 1: seed at 0x01, key at
-    /// 0x02). The key function is the supplier's and is not in the tree: SeedKey
-    /// (stubs/SecurityKeys) stands in for it, so a real unit refuses the key.
+    /// Security access to the Weldetor engine controller (ISO 14229, seed at 0x01, key at 0x02). The key
+    /// is the family's own key function, the one WeldetorIsoReflash unlocks with (ECUFlashKWP2000_V2.cs): a 4-byte
+    /// seed, big-endian, through makeVal.
     /// </summary>
     public class WeldetorSecurity : SecurityAccessBase
     {
@@ -21,7 +19,8 @@ namespace DealerDiagnosticSystem.Models.ECU
 
         protected override byte[] ComputeKey(byte level, byte[] seed)
         {
-            return SeedKey.ComputeKey(seed);
+            int key = WeldetorIsoReflash.makeVal((seed[0] << 24) | (seed[1] << 16) | (seed[2] << 8) | seed[3]);
+            return new byte[] { (byte)(key >> 24), (byte)(key >> 16), (byte)(key >> 8), (byte)key };
         }
     }
 }
