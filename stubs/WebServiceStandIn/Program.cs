@@ -76,19 +76,13 @@ namespace WebServiceStandIn
         static async Task<string> Body(HttpRequest r) { using StreamReader sr = new StreamReader(r.Body, Encoding.UTF8); return await sr.ReadToEndAsync(); }
 
         /// <summary>
-        /// The program posts "ECUData=" + the serialized dictionary, not URL-encoded; the dictionary is
-        /// read as JSON, or as XML whose innermost Key/Value pairs belong to the enclosing Key.
+        /// The program posts "ECUData=" + the dictionary of dictionaries as data-contract XML, not
+        /// URL-encoded: each outer Key/Value holds the inner Key/Value pairs.
         /// </summary>
         public static Dictionary<string, Dictionary<string, string>> ParseEcuData(string body)
         {
             string text = body.StartsWith("ECUData=") ? body.Substring(8) : body;
             Dictionary<string, Dictionary<string, string>> result = new Dictionary<string, Dictionary<string, string>>();
-            if (text.TrimStart().StartsWith("{"))
-            {
-                foreach (KeyValuePair<string, JsonNode> kv in JsonNode.Parse(text).AsObject())
-                    result[kv.Key] = kv.Value.AsObject().ToDictionary(p => p.Key, p => p.Value?.ToString() ?? "");
-                return result;
-            }
             XElement root = XElement.Parse(text);
             foreach (XElement outer in root.Elements())
             {
