@@ -51,6 +51,6 @@ namespace Tests.Web
         }
     }
 
-    [CollectionDefinition("WebServiceStandIn")]
+    [CollectionDefinition("WebServiceStandIn", DisableParallelization = true)]
     public class WebServiceStandInCollection : ICollectionFixture<WebServiceStandInFixture> { }
 }
