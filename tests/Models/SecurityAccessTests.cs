@@ -49,21 +49,6 @@ namespace Tests.Models
             public void Dispose() => Device.Dispose();
         }
 
-        /// <summary>An ECU that only talks ISO 14229 over the given engine; it counts its requests.</summary>
-        public class EcuOnEngine : DispatchProxy
-        {
-            public Iso14229Engine Engine;
-            public List<byte[]> Sent = new List<byte[]>();
-
-            protected override object Invoke(MethodInfo method, object[] args)
-            {
-                if (method.Name != nameof(IECU.Iso14229SendAndWait))
-                    throw new NotSupportedException(method.Name);
-                Sent.Add((byte[])args[3]);
-                return Engine.SendAndWait((int)args[0], (int)args[1], (Iso14229Service)args[2], (byte[])args[3]);
-            }
-        }
-
         private List<byte[]> Unlock(int ecuId)
         {
             SLDevice<SerialEndPoint> device = _fixture.Device.Connect();

@@ -76,21 +76,6 @@ namespace Tests.Reflash
             public void Dispose() => Device.Dispose();
         }
 
-        /// <summary>An ECU that only talks ISO 14229 over the given engine.</summary>
-        public class EcuOnEngine : DispatchProxy
-        {
-            public Iso14229Engine Engine;
-
-            protected override object Invoke(MethodInfo method, object[] args)
-            {
-                if (method.Name == "get_Protocol")
-                    return Engine;
-                if (method.Name == nameof(IECU.Iso14229SendAndWait))
-                    return Engine.SendAndWait((int)args[0], (int)args[1], (Iso14229Service)args[2], (byte[])args[3]);
-                throw new NotSupportedException(method.Name);
-            }
-        }
-
         private (List<flashState> States, List<Exception> Errors, bool InProgress) Flash(int ecuId)
         {
             SLDevice<SerialEndPoint> device = _fixture.Device.Connect();
