@@ -16,7 +16,7 @@ namespace Tests.Models
     /// </summary>
     public class SecurityAccessTests : IClassFixture<SecurityAccessTests.EcusFixture>
     {
-        private const int Locked = 0x7E4, Unlocked = 0x7E5, Refusing = 0x7E6;
+        private const int Locked = 0x7E4, Refusing = 0x7E6;
         private const uint Seed = 0x12345678;
         private readonly EcusFixture _fixture;
 
@@ -38,7 +38,6 @@ namespace Tests.Models
                 {
                     $"isotp 0 {Locked:X3} 27 01 -> {Locked + 8:X3} 67 01 {Hex(Seed)}",
                     $"isotp 0 {Locked:X3} 27 02 {Hex(key)} -> {Locked + 8:X3} 67 02",
-                    $"isotp 0 {Unlocked:X3} 27 01 -> {Unlocked + 8:X3} 67 01 00 00 00 00",
                     $"isotp 0 {Refusing:X3} 27 01 -> {Refusing + 8:X3} 7F 27 33",
                 });
                 Device = new DeviceStandInFixture(file);
@@ -68,16 +67,13 @@ namespace Tests.Models
         }
 
         [Fact]
-        public void SeedIsAnsweredWithTheFamilysKeyOrSkippedWhenZero()
+        public void SeedIsAnsweredWithTheFamilysKey()
         {
             List<byte[]> sent = Unlock(Locked);
             Assert.Equal(2, sent.Count);
             Assert.Equal(new byte[] { 0x01 }, sent[0]);
             Assert.Equal(0x02, sent[1][0]);
             Assert.Equal(5, sent[1].Length);
-
-            // An all-zero seed: the level is open, no key is sent.
-            Assert.Single(Unlock(Unlocked));
         }
 
         [Fact]

@@ -31,14 +31,6 @@ namespace DealerDiagnosticSystem.Models.ECU
         protected void Unlock(byte level)
         {
             byte[] seed = Exchange(level, new byte[0]);
-
-            // An all-zero seed means the level is unlocked already.
-            bool unlocked = true;
-            foreach (byte b in seed)
-                if (b != 0) unlocked = false;
-            if (unlocked)
-                return;
-
             Exchange((byte)(level + 1), ComputeKey(level, seed));
         }
 
