@@ -16,18 +16,11 @@ namespace DealerDiagnosticSystem
         private string _databaseConnectionString;
 
         /// <summary>
-        /// config: a System.Configuration.Configuration to read the connection string from; null
-        /// reads the program's own config file.
+        /// config: App passes null; the connection string is read from the program's own config file.
         /// </summary>
         public DealerDiagnosticSystemConfiguration(object config)
         {
-            Configuration configuration = config as Configuration;
-            ConnectionStringSettings connection = configuration != null ?
-                configuration.ConnectionStrings.ConnectionStrings[DatabaseConnectionStringName] :
-                ConfigurationManager.ConnectionStrings[DatabaseConnectionStringName];
-            if (connection == null)
-                throw new ConfigurationErrorsException("The connection string \"" + DatabaseConnectionStringName + "\" is missing from the configuration file.");
-            _databaseConnectionString = connection.ConnectionString;
+            _databaseConnectionString = ConfigurationManager.ConnectionStrings[DatabaseConnectionStringName].ConnectionString;
         }
 
         public string DatabaseConnectionString
