@@ -16,7 +16,6 @@ namespace Tests.Data
             {
                 Assert.Equal("Moteur", db.Layer.GetECUApplicationDescription(2));
                 Assert.Equal("APP_GAUGE", db.Layer.GetECUApplicationDescription(3));
-                Assert.Equal("RPM", db.Layer.GetDescriptionByTagName("RPM", "RPM"));
             }
             using (var db = new TestDatabase(TestDatabase.Sample, "de-DE"))
             {

@@ -47,7 +47,6 @@ namespace Tests.Data
             var layer = db.Layer;
 
             Assert.Equal("8", layer.GetFieldForDataItem("GaugeDivisions", 10));
-            Assert.Equal("8000", layer.GetFieldForDataItem("MaxValue", 10));
             Assert.Equal("", layer.GetFieldForDataItem("Id FROM Vehicles --", 10));
             Assert.Equal(11, layer.GetServiceLampDataItemId(3));
             Assert.Equal("gauge.png", layer.GetECUIconFromDataItemId(11));

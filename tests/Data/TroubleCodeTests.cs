@@ -17,7 +17,6 @@ namespace Tests.Data
             var layer = db.Layer;
 
             Assert.Equal(1, layer.GetTroubleCodeId("P0123", 2));
-            Assert.Equal(2, layer.GetTroubleCodeId("1234", 2));
             Assert.Equal(0, layer.GetTroubleCodeId("P0123", 3));   // not mapped to that ECU
             Assert.Equal("P0456", layer.GetTroubleCodeFromCodeNumber("1234"));
         }

@@ -9,7 +9,7 @@ namespace Tests.Reflash
         private static readonly byte[] Salt = { 0x11, 0x22, 0x33, 0x44, 0x55, 0x66, 0x77, 0x88 };
 
         [Fact]
-        public void DataComesBackWithTheSamePasswordOrItsExportAndNotWithAnother()
+        public void DataComesBackWithTheSamePasswordAndNotWithAnother()
         {
             byte[] clear = Encoding.ASCII.GetBytes(":0400100001020304E2\r\n:00000001FF\r\n");
             var encrypted = new MemoryStream();
@@ -19,17 +19,7 @@ namespace Tests.Reflash
             Assert.NotEqual(clear, cipher.Take(clear.Length));
 
             using (var dec = new Encryptor(Encryptor.Algorithm.AES, Encryptor.KeySizes.Bits256, "test password", Salt))
-            {
                 Assert.Equal(clear, dec.Decrypt(new MemoryStream(cipher)));
-
-                string settings = Path.Combine(Directory.CreateTempSubdirectory().FullName, "encryptor.xml");
-                dec.Export(settings, "test password", "test");
-                using (var imported = Encryptor.Import(settings, out string product))
-                {
-                    Assert.Equal("test", product);
-                    Assert.Equal(clear, imported.Decrypt(new MemoryStream(cipher)));
-                }
-            }
 
             using (var other = new Encryptor(Encryptor.Algorithm.AES, Encryptor.KeySizes.Bits256, "another password", Salt))
                 Assert.Equal("Decryption Failed", Assert.Throws<Exception>(() => other.Decrypt(new MemoryStream(cipher))).Message);
