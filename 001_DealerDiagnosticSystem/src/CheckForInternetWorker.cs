@@ -177,6 +177,8 @@ namespace DealerDiagnosticSystem
 			}
 
 			_onInternetAvailableResult(_internetavailable, _needCredentials, error);
+			// The error went with the result, so the completion handler does not report it again.
+			_ex = null;
 		}
 
 		#endregion Implementation

@@ -133,7 +133,6 @@ namespace DealerDiagnosticSystem
                 catch (Exception ex)
                 {
                     Logging.Log.DebugException("Error checking version.", ex);
-                    _ex = ex;
                     _updateavailable = false;
                     _onError(ex.Message, ex);
                 }
@@ -141,7 +140,6 @@ namespace DealerDiagnosticSystem
             catch (Exception ex)
             {
                 Logging.Log.DebugException("Error getting version information.", ex);
-                _ex = ex;
                 _updateavailable = false;
                 _onError(ex.Message, ex);
             }

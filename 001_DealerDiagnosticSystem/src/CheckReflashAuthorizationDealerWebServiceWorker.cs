@@ -124,7 +124,6 @@ namespace DealerDiagnosticSystem
             catch (Exception ex)
             {
                 Logging.Log.DebugException("Error authorizing.", ex);
-                _ex = ex;
                 _authorized = false;
                 _onError(ex.Message, ex);
             }

@@ -25,8 +25,9 @@ namespace DealerDiagnosticSystem
         protected abstract void _backgroundWorker_DoWork(object sender, DoWorkEventArgs ev);
 
         /// <summary>
-        /// Runs on the thread that built the worker. An exception that escaped DoWork goes to
-        /// _onError; then the worker unhooks its handlers and disposes itself.
+        /// Runs on the thread that built the worker. An exception that escaped DoWork, or else a
+        /// failure DoWork stored in _ex, goes to _onError; then the worker unhooks its handlers
+        /// and disposes itself.
         /// </summary>
         protected void _backgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
@@ -35,6 +36,10 @@ namespace DealerDiagnosticSystem
                 _ex = e.Error;
                 if (_onError != null)
                     _onError(e.Error.Message, e.Error);
+            }
+            else if (!_success && _ex != null && _onError != null)
+            {
+                _onError(_web_errmsg, _ex);
             }
             _backgroundWorker.DoWork -= _backgroundWorker_DoWork;
             _backgroundWorker.RunWorkerCompleted -= _backgroundWorker_RunWorkerCompleted;

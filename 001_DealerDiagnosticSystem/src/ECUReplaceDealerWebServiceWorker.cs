@@ -97,7 +97,6 @@ namespace DealerDiagnosticSystem
             catch (Exception ex)
             {
                 Logging.Log.DebugException("Error collecting vehicledatadictionary for ECUReplaceDealerWebServiceWorker.", ex);
-                _ex = ex;
                 _onError(ex.Message, ex);
                 return;
             }
@@ -140,7 +139,8 @@ namespace DealerDiagnosticSystem
                 string[] response_array = null;
                 response_array = JsonConvert.DeserializeObject<string[]>(responseFromServer);
 
-                // A "null" body returns with neither callback invoked.
+                // A "null" body returns with neither callback invoked; the completion handler
+                // reports _ex.
                 if (response_array == null)
                 {
                     _ex = new Exception("Service is down.");
@@ -199,7 +199,6 @@ namespace DealerDiagnosticSystem
             catch (Exception ex)
             {
                 Logging.Log.DebugException("Error ECUReplaceDealerWebServiceWorker.", ex);
-                _ex = ex;
                 _onError(ex.Message, ex);
                 return;
             }

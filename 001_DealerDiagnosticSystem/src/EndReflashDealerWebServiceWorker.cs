@@ -70,6 +70,7 @@ namespace DealerDiagnosticSystem
                 if (response_array == null)
                 {
                     _ex = new Exception("Service is down.");
+                    return;
                 }
                 else
                 {

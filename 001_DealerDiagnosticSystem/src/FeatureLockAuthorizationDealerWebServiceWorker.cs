@@ -91,8 +91,8 @@ namespace DealerDiagnosticSystem
 
                 response_array = JsonConvert.DeserializeObject<string[]>(responseFromServer);
 
-                // A body of "null" gives a null array; in that case neither callback runs and only
-                // _ex records the failure.
+                // A body of "null" gives a null array; in that case neither callback runs and the
+                // completion handler reports _ex.
                 if (response_array == null)
                 {
                     _ex = new Exception("Service is down.");
@@ -136,9 +136,8 @@ namespace DealerDiagnosticSystem
             catch (Exception ex)
             {
                 Logging.Log.DebugException("Error authorizing.", ex);
-                _ex = ex;
                 _authorized = false;
-                _onAuthResult.Invoke("ERROR", _ex.Message, DateTime.Now);
+                _onAuthResult.Invoke("ERROR", ex.Message, DateTime.Now);
                 return;
             }
         }

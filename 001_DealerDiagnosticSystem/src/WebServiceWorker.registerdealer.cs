@@ -112,8 +112,7 @@ namespace DealerDiagnosticSystem
             catch (Exception ex)
             {
                 Logging.Log.DebugException("Error registering.", ex);
-                _ex = ex;
-                _onError(_ex.Message, ex);
+                _onError(ex.Message, ex);
             }
         }
         #endregion
