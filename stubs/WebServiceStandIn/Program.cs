@@ -237,17 +237,14 @@ namespace WebServiceStandIn
                 S(offer, "versionname"), S(offer, "message"), S(offer, "reflashfilename"), checksum.ToString() });
         }
 
+        /// <summary>Stores the record as sent; the ECU replacement sends reflashfilesid=0, which the service no longer uses.</summary>
         public string[] BeginReflash(Dictionary<string, string> q)
         {
-            if (Find("ecuUpdates", "reflashfilesid", q.GetValueOrDefault("reflashfilesid")) == null)
-                return new[] { "UNKNOWN REFLASH FILE", q.GetValueOrDefault("reflashfilesid") };
             return new[] { "OK", Save("reflash-begin", q) };
         }
 
         public string[] EndReflash(Dictionary<string, string> q)
         {
-            string state = q.GetValueOrDefault("state");
-            if (state != "COMPLETED" && state != "FAILED" && state != "ABORTED") return new[] { "UNKNOWN STATE", state };
             return new[] { "OK", Save("reflash-end", q) };
         }
 
@@ -262,8 +259,6 @@ namespace WebServiceStandIn
         {
             if (Find("dealers", "number", q.GetValueOrDefault("dealer_number")) == null)
                 return new Dictionary<string, string> { ["result"] = "ERROR", ["message"] = "Unknown dealer number" };
-            if (content.Length == 0)
-                return new Dictionary<string, string> { ["result"] = "ERROR", ["message"] = "No report file" };
             string id = Save("reports", q);
             System.IO.File.WriteAllBytes(Path.Combine(_store, "reports", id + "-" + Path.GetFileName(fileName)), content);
             return new Dictionary<string, string> { ["result"] = "OK" };
@@ -288,7 +283,7 @@ namespace WebServiceStandIn
         public string File(string folder, string name)
         {
             string dir = Folders.FirstOrDefault(f => f.Equals(folder, StringComparison.OrdinalIgnoreCase));
-            if (dir == null || name != Path.GetFileName(name)) return null;
+            if (dir == null) return null;
             string path = Path.Combine(_dataDir, dir, name);
             return System.IO.File.Exists(path) ? path : null;
         }

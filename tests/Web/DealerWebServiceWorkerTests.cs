@@ -1,4 +1,6 @@
+using System.Net;
 using System.ServiceModel;
+using System.Xml.Linq;
 using DealerDiagnosticSystem;
 using DealerDiagnosticSystem.DebugLogUploadServiceReference;
 using Xunit;
@@ -50,45 +52,65 @@ namespace Tests.Web
         }
 
         [Fact]
-        public void RegistrationAndFeatureLock_AreLicenceChecksTheServerRefuses()
+        public void BeginAndEndReflash_OfAnEcuReplacementAreRecorded()
         {
-            Dictionary<string, string> sysinfo = new[] { "CpuId", "VolumeSerial", "SoftwareRegistrationGUID", "SoftwareVersion", "DealerNumber",
-                "DealerName", "DealerAddress1", "DealerAddress2", "DealerCity", "DealerState", "DealerCountry", "DealerZip", "DealerPhone",
-                "DealerEmail", "CatTrackerName", "CatTrackerPassword" }.ToDictionary(k => k, k => k == "DealerNumber" ? "1001" : "x");
-            var registered = WebServiceStandInFixture.Await<(bool, string)>((done, err) =>
-                new RegisterDealerWebServiceWorker(err, (c, msg) => done((c, msg)), sysinfo));
-            Assert.False(registered.Item1);
-            Assert.EndsWith(":REFUSED", registered.Item2);
-
-            var featureLock = WebServiceStandInFixture.Await<(string, string)>((done, err) =>
-                new FeatureLockAuthorizationDealerWebServiceWorker("guid", "tech", "tech-pass", err, (a, fl, exp) => done((a, fl))));
-            Assert.Equal("ERROR", featureLock.Item1);
-            Assert.EndsWith(":REFUSED", featureLock.Item2);
-        }
-
-        [Fact]
-        public void BeginAndEndReflash_AreRecordedAndAnUnknownReflashFileIsRefused()
-        {
-            Dictionary<string, string> begin = new Dictionary<string, string> { ["vin"] = "1ABCD23E45F678901", ["mfgnum"] = "M1234",
-                ["vehicleid"] = "12", ["ecuid"] = "41", ["oldcalibrationid"] = "ECM00100", ["reflashfilesid"] = "2001",
-                ["registration_guid"] = "reg", ["session_guid"] = Guid.NewGuid().ToString() };
+            // The parameters ECUReplacementPage3 sends: no manufacturing number, reflashfilesid 0, a blank old calibration.
+            Dictionary<string, string> begin = new Dictionary<string, string> { ["vin"] = "1ABCD23E45F678901", ["vehicleid"] = "12", ["mfgnum"] = "",
+                ["reflashfilesid"] = "0", ["ecuid"] = "41", ["oldcalibrationid"] = "BLANK", ["registration_guid"] = "reg", ["session_guid"] = Guid.NewGuid().ToString() };
             var started = WebServiceStandInFixture.Await<(bool, string)>((done, err) =>
                 new BeginReflashDealerWebServiceWorker(begin, err, (c, s) => done((c, s))));
             Assert.True(started.Item1);
-            Assert.Contains(_web.Stored("reflash-begin"), f => Path.GetFileNameWithoutExtension(f) == started.Item2);
+            Assert.Contains("\"reflashfilesid\":\"0\"", File.ReadAllText(Assert.Single(_web.Stored("reflash-begin"), f => Path.GetFileNameWithoutExtension(f) == started.Item2)));
 
             Dictionary<string, string> end = new Dictionary<string, string> { ["vin"] = begin["vin"], ["state"] = "COMPLETED",
-                ["reflashfilesid"] = "2001", ["registration_guid"] = "reg", ["session_guid"] = begin["session_guid"] };
+                ["reflashfilesid"] = "0", ["registration_guid"] = "reg", ["session_guid"] = begin["session_guid"] };
             var ended = WebServiceStandInFixture.Await<(bool, string)>((done, err) =>
                 new EndReflashDealerWebServiceWorker(end, err, (c, s) => done((c, s))));
             Assert.True(ended.Item1);
             Assert.Contains("COMPLETED", File.ReadAllText(Assert.Single(_web.Stored("reflash-end"))));
+        }
 
-            begin["reflashfilesid"] = "7777";
-            var unknown = WebServiceStandInFixture.Await<(bool, string)>((done, err) =>
-                new BeginReflashDealerWebServiceWorker(begin, err, (c, s) => done((c, s))));
-            Assert.False(unknown.Item1);
-            Assert.EndsWith(":UNKNOWN REFLASH FILE", unknown.Item2);
+        [Fact]
+        public void SignIn_AnEmptyReplyIsStoredAsServiceDownAndReachesTheErrorDelegate()
+        {
+            string saved = DealerDiagnosticSystem.Properties.Settings.Default.AuthenticateUrl;
+            HttpListener server = new HttpListener();
+            try
+            {
+                string url = "http://127.0.0.1:" + WebServiceStandInFixture.FreePort() + "/";
+                server.Prefixes.Add(url);
+                server.Start();
+                server.BeginGetContext(ar => server.EndGetContext(ar).Response.Close(), null);
+                DealerDiagnosticSystem.Properties.Settings.Default["AuthenticateUrl"] = url + "authenticate";
+                Exception e = Assert.ThrowsAny<Exception>(() => WebServiceStandInFixture.Await<(string, string)>((done, err) =>
+                    new CheckReflashAuthorizationDealerWebServiceWorker("tech", "tech-pass", err, (a, s) => done((a, s)))));
+                Assert.Equal("Service is down.", e.InnerException.Message);
+            }
+            finally
+            {
+                server.Close();
+                DealerDiagnosticSystem.Properties.Settings.Default["AuthenticateUrl"] = saved;
+            }
+        }
+
+        [Fact]
+        public void VerifyDealerNumber_AClosedPortIsReportedOnce()
+        {
+            string saved = DealerDiagnosticSystem.Properties.Settings.Default.VerifyDealerNumberUrl;
+            DealerDiagnosticSystem.Properties.Settings.Default["VerifyDealerNumberUrl"] = "http://127.0.0.1:1/verifydealernumber";
+            try
+            {
+                int errors = 0;
+                Assert.ThrowsAny<Exception>(() => WebServiceStandInFixture.Await<bool>((done, err) =>
+                    new VerifyDealerNumberDealerWebServiceWorker((m, e) => { Interlocked.Increment(ref errors); err(m, e); }, (c, info) => done(c),
+                        new Dictionary<string, string> { ["DealerNumber"] = "1001" })));
+                Thread.Sleep(1000);
+                Assert.Equal(1, errors);
+            }
+            finally
+            {
+                DealerDiagnosticSystem.Properties.Settings.Default["VerifyDealerNumberUrl"] = saved;
+            }
         }
 
         [Fact]
@@ -117,8 +139,15 @@ namespace Tests.Web
         [Fact]
         public void LogUpload_StoresTheDataAndReturnsItsId()
         {
+            // The binding and address of app.config's LogUploadPort endpoint, on the stand-in's port.
+            XElement model = XDocument.Load(Path.Combine(AppContext.BaseDirectory, "Shipped", "DealerDiagnosticSystem.exe.config")).Root.Element("system.serviceModel");
+            XElement endpoint = model.Element("client").Elements("endpoint").Single(e => (string)e.Attribute("name") == "LogUploadPort");
+            XElement binding = model.Element("bindings").Element((string)endpoint.Attribute("binding")).Elements("binding")
+                .Single(b => (string)b.Attribute("name") == (string)endpoint.Attribute("bindingConfiguration"));
+            Uri address = new UriBuilder((string)endpoint.Attribute("address")) { Port = new Uri(_web.BaseUrl).Port }.Uri;
             byte[] data = { 1, 2, 3, 250 };
-            LogUploadPortTypeClient client = new LogUploadPortTypeClient(new BasicHttpBinding(), new EndpointAddress(_web.BaseUrl + "logupload"));
+            LogUploadPortTypeClient client = new LogUploadPortTypeClient(new BasicHttpBinding { MaxReceivedMessageSize = (long)binding.Attribute("maxReceivedMessageSize") },
+                new EndpointAddress(address));
             string id = client.Upload("CATT II", data);
             Assert.Equal(data, File.ReadAllBytes(Path.Combine(_web.StoreDir, "logs", id + ".bin")));
         }

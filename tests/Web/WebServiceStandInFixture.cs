@@ -18,10 +18,7 @@ namespace Tests.Web
 
         public WebServiceStandInFixture()
         {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = FreePort();
             BaseUrl = "http://127.0.0.1:" + port + "/";
             _app = WebServiceStandIn.StandIn.Build(port, Path.Combine(AppContext.BaseDirectory, "data", "standin-data.json"), StoreDir);
             _app.StartAsync().GetAwaiter().GetResult();
@@ -30,6 +27,15 @@ namespace Tests.Web
             foreach (SettingsProperty p in settings.Properties)
                 if (settings[p.Name] is string url && url.StartsWith("http://127.0.0.1:5080/"))
                     settings[p.Name] = BaseUrl + url.Substring("http://127.0.0.1:5080/".Length);
+        }
+
+        public static int FreePort()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
         }
 
         public string[] Stored(string kind) =>
