@@ -428,9 +428,10 @@ namespace DealerDiagnosticSystem
         private HotKey _disableEngineeringLogHotKey;
         private HotKey _showExtendedFeaturesTabHotKey;
         /// <summary>
-        /// All keys are Ctrl+Shift combinations bound to the current main window: R dealer number,
-        /// Z submit log, C comm log, E engineering toggle, F disable engineering, X extended
-        /// features. Each key fails independently, and a failure is only logged.
+        /// All keys are Ctrl+Shift combinations registered for the UI thread, so they outlive the
+        /// window given (InitialWindow at the first activation): R dealer number, Z submit log,
+        /// C comm log, E engineering toggle, F disable engineering, X extended features. Each key
+        /// fails independently, and a failure is only logged.
         /// </summary>
         private void RegisterHotKeys()
         {

@@ -7,8 +7,10 @@ using System.Windows.Interop;
 namespace DealerDiagnosticSystem
 {
     /// <summary>
-    /// A system-wide hot key registered for a window (RegisterHotKey); HotKeyPressed is raised
-    /// when the key combination is pressed. Dispose unregisters it.
+    /// A system-wide hot key registered for the UI thread (RegisterHotKey with no window, so it
+    /// outlives the window it is given); WM_HOTKEY is posted to the thread's queue and heard
+    /// through ComponentDispatcher.ThreadFilterMessage, and HotKeyPressed is raised when the key
+    /// combination is pressed. Create and Dispose it on the UI thread; Dispose unregisters it.
     /// </summary>
     public class HotKey : IDisposable
     {
@@ -21,7 +23,6 @@ namespace DealerDiagnosticSystem
         [DllImport("user32.dll", SetLastError = true)]
         private static extern bool UnregisterHotKey(IntPtr hWnd, int id);
 
-        private readonly HwndSource _source;
         private readonly int _id;
         private bool _disposed;
 
@@ -30,26 +31,19 @@ namespace DealerDiagnosticSystem
         public HotKey(ModifierKeys modifiers, Key key, Window window)
         {
             _id = _nextId++;
-            _source = (HwndSource)PresentationSource.FromVisual(window);
-            if (_source == null)
-                throw new InvalidOperationException("The window has no handle yet.");
-            _source.AddHook(WndProc);
-            if (!RegisterHotKey(_source.Handle, _id, (uint)modifiers, (uint)KeyInterop.VirtualKeyFromKey(key)))
-            {
-                _source.RemoveHook(WndProc);
+            if (!RegisterHotKey(IntPtr.Zero, _id, (uint)modifiers, (uint)KeyInterop.VirtualKeyFromKey(key)))
                 throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
-            }
+            ComponentDispatcher.ThreadFilterMessage += ThreadFilterMessage;
         }
 
-        private IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
+        private void ThreadFilterMessage(ref MSG msg, ref bool handled)
         {
-            if (msg == WM_HOTKEY && wParam.ToInt32() == _id)
+            if (!handled && msg.message == WM_HOTKEY && msg.wParam.ToInt32() == _id)
             {
                 if (HotKeyPressed != null)
                     HotKeyPressed(this);
                 handled = true;
             }
-            return IntPtr.Zero;
         }
 
         public void Dispose()
@@ -57,8 +51,8 @@ namespace DealerDiagnosticSystem
             if (_disposed)
                 return;
             _disposed = true;
-            UnregisterHotKey(_source.Handle, _id);
-            _source.RemoveHook(WndProc);
+            UnregisterHotKey(IntPtr.Zero, _id);
+            ComponentDispatcher.ThreadFilterMessage -= ThreadFilterMessage;
         }
     }
 }
