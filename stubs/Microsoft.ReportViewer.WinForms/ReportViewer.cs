@@ -20,15 +20,12 @@ namespace Microsoft.Reporting.WinForms
 
     public enum DisplayMode
     {
-        Normal,
         PrintLayout
     }
 
     public enum ZoomMode
     {
-        Percent,
-        FullPage,
-        PageWidth
+        FullPage
     }
 
     public class ReportDataSource
@@ -71,20 +68,18 @@ namespace Microsoft.Reporting.WinForms
         public ReportViewer()
         {
             LocalReport = new LocalReport();
-            ZoomMode = ZoomMode.Percent;
             Controls.Add(_page);
             _page.Resize += (s, e) => FitWidths();
         }
 
         public LocalReport LocalReport { get; private set; }
         public ZoomMode ZoomMode { get; set; }
-        public DisplayMode DisplayMode { get; private set; }
 
+        /// <summary>PrintLayout, the one mode there is: the page on grey with a margin.</summary>
         public void SetDisplayMode(DisplayMode mode)
         {
-            DisplayMode = mode;
-            BackColor = mode == DisplayMode.PrintLayout ? Color.Gray : Color.White;
-            _page.Margin = mode == DisplayMode.PrintLayout ? new Padding(10) : Padding.Empty;
+            BackColor = Color.Gray;
+            _page.Margin = new Padding(10);
         }
 
         public void RefreshReport()

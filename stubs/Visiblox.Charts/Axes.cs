@@ -16,7 +16,6 @@ namespace Visiblox.Charts
     {
         IRange Range { get; }
         Zoom Zoom { get; set; }
-        Brush Foreground { get; set; }
     }
 
     public class Zoom
@@ -69,13 +68,11 @@ namespace Visiblox.Charts
         public ValueAxis()
         {
             Zoom = new Zoom();
-            Foreground = Brushes.Black;
         }
 
         public object Minimum { get; set; }
         public object Maximum { get; set; }
         public Zoom Zoom { get; set; }
-        public Brush Foreground { get; set; }
 
         public IRange Range { get { return this; } }
     }

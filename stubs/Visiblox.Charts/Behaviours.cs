@@ -1,8 +1,8 @@
 // Stand-in for Visiblox.Charts' behaviours (BehaviourBase, BehaviourManager, ZoomBehaviour): only the members 001 calls.
-// The zoom behaviour zooms the chart's axes about their centre with the mouse wheel.
+// The zoom behaviour zooms the chart's Y axes about their centre with the mouse wheel (001 turns X zoom and
+// the restriction to the initial range off, and lets every enabled behaviour act).
 namespace Visiblox.Charts
 {
-    using System;
     using System.Collections.ObjectModel;
     using System.Windows.Input;
 
@@ -32,7 +32,6 @@ namespace Visiblox.Charts
 
         public ObservableCollection<BehaviourBase> Behaviours { get; private set; }
 
-        /// <summary>When false only the first enabled behaviour acts.</summary>
         public bool AllowMultipleEnabled { get; set; }
 
         protected internal override bool OnMouseWheel(Chart chart, MouseWheelEventArgs e)
@@ -43,8 +42,6 @@ namespace Visiblox.Charts
                 if (behaviour == null || !behaviour.IsEnabled)
                     continue;
                 changed |= behaviour.OnMouseWheel(chart, e);
-                if (!AllowMultipleEnabled)
-                    break;
             }
             return changed;
         }
@@ -54,9 +51,7 @@ namespace Visiblox.Charts
     {
         public ZoomBehaviour()
         {
-            XZoomEnabled = true;
             YZoomEnabled = true;
-            RestrictZoomOutToInitialRange = true;
         }
 
         public bool XZoomEnabled { get; set; }
@@ -67,8 +62,6 @@ namespace Visiblox.Charts
         {
             double factor = e.Delta > 0 ? 0.8 : 1.25;
             bool changed = false;
-            if (XZoomEnabled)
-                changed |= ZoomAxis(chart.XAxis, factor);
             if (YZoomEnabled)
             {
                 foreach (IAxis axis in chart.YAxes())
@@ -79,17 +72,9 @@ namespace Visiblox.Charts
 
         private bool ZoomAxis(IAxis axis, double factor)
         {
-            if (axis == null)
-                return false;
-            if (axis.Zoom == null)
-                axis.Zoom = new Zoom();
             double centre = axis.Zoom.Offset + axis.Zoom.Scale / 2;
             double scale = axis.Zoom.Scale * factor;
-            if (RestrictZoomOutToInitialRange)
-                scale = Math.Min(scale, 1.0);
             double offset = centre - scale / 2;
-            if (RestrictZoomOutToInitialRange)
-                offset = Math.Max(0, Math.Min(offset, 1 - scale));
             axis.Zoom.Scale = scale;
             axis.Zoom.Offset = offset;
             return true;

@@ -123,11 +123,7 @@ namespace Visiblox.Charts
         public ObservableCollection<IAxis> AdditionalSecondaryYAxes { get; private set; }
         public BehaviourBase Behaviour { get; set; }
 
-        public IAxis XAxis
-        {
-            get { return _xAxis; }
-            set { _xAxis = value; Redraw(); }
-        }
+        public IAxis XAxis { get { return _xAxis; } }
 
         public IAxis YAxis
         {
@@ -264,8 +260,8 @@ namespace Visiblox.Charts
                 return;
             bool dateX = Series.SelectMany(s => s.Points()).Take(1).Any(p => p.X is DateTime);
             Func<double, string> xLabel = v => dateX ? new DateTime((long)v).ToString("HH:mm:ss") : v.ToString("G4");
-            dc.DrawText(Text(xLabel(xMin), XAxis == null ? null : XAxis.Foreground), new Point(plot.Left, plot.Bottom + 2));
-            FormattedText xMaxText = Text(xLabel(xMax), XAxis == null ? null : XAxis.Foreground);
+            dc.DrawText(Text(xLabel(xMin), null), new Point(plot.Left, plot.Bottom + 2));
+            FormattedText xMaxText = Text(xLabel(xMax), null);
             dc.DrawText(xMaxText, new Point(plot.Right - xMaxText.Width, plot.Bottom + 2));
 
             for (int i = 0; i < left.Length + right.Length; i++)
@@ -276,11 +272,12 @@ namespace Visiblox.Charts
                 if (!YRange(axis, out yMin, out yMax))
                     continue;
                 double x = isLeft ? plot.Left - AxisWidth * i : plot.Right + AxisWidth * (i - left.Length);
-                dc.DrawLine(new Pen(axis.Foreground ?? Brushes.Black, 1), new Point(x, plot.Top), new Point(x, plot.Bottom));
+                Brush foreground = axis is LinearAxis ? ((LinearAxis)axis).Foreground : null;
+                dc.DrawLine(new Pen(foreground ?? Brushes.Black, 1), new Point(x, plot.Top), new Point(x, plot.Bottom));
                 for (int tick = 0; tick <= 2; tick++)
                 {
                     double value = yMin + (yMax - yMin) * tick / 2;
-                    FormattedText label = Text(value.ToString("G4"), axis.Foreground);
+                    FormattedText label = Text(value.ToString("G4"), foreground);
                     double y = plot.Bottom - plot.Height * tick / 2 - label.Height / 2;
                     dc.DrawText(label, new Point(isLeft ? x - label.Width - 2 : x + 2, y));
                 }

@@ -6,7 +6,7 @@ namespace Visiblox.Charts
     using System.Collections.ObjectModel;
     using System.Collections.Specialized;
 
-    public interface IDataPoint
+    internal interface IDataPoint
     {
         IComparable X { get; }
         IComparable Y { get; }
@@ -27,8 +27,8 @@ namespace Visiblox.Charts
             Y = y;
         }
 
-        public Tx X { get; set; }
-        public Ty Y { get; set; }
+        public Tx X { get; private set; }
+        public Ty Y { get; private set; }
 
         IComparable IDataPoint.X { get { return X; } }
         IComparable IDataPoint.Y { get { return Y; } }

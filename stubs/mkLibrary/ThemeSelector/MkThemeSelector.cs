@@ -12,13 +12,6 @@ namespace mkLibrary.ThemeSelector
 
         public static void SelectTheme(FrameworkElement element)
         {
-            if (element == null)
-                throw new ArgumentNullException("element");
-            foreach (ResourceDictionary merged in element.Resources.MergedDictionaries)
-            {
-                if (ThemeUri.Equals(merged.Source))
-                    return;
-            }
             element.Resources.MergedDictionaries.Add(new ResourceDictionary { Source = ThemeUri });
         }
     }
