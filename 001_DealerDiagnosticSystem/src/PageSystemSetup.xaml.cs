@@ -607,11 +607,11 @@ namespace DealerDiagnosticSystem
 
                     // The device's reply arrives through tool_PacketReceived, which refills the
                     // labels cleared above.
-                    App.TheTool.Device.Send(SLDeviceCommand.Reboot, 0, new byte[] { });
+                    App.TheTool.Device.Send(SLDeviceCommand.Boot, 0, new byte[] { });
                 }
                 catch (Exception ex)
                 {
-                    DealerDiagnosticSystem.Logging.Log.ErrorException("Failed to send Reboot.", ex);
+                    DealerDiagnosticSystem.Logging.Log.ErrorException("Failed to send Boot.", ex);
                 }
             });
         }

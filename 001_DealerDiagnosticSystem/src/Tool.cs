@@ -850,8 +850,8 @@ namespace DealerDiagnosticSystem
 
             try
             {
-                // This sends the Reboot command and returns true if it answered within 2 s.
-                Device.SendAndWait( SLDeviceCommand.Reboot, new byte[0], 2000 );
+                // This sends the ReportID command and returns true if it answered within 2 s.
+                Device.SendAndWait( SLDeviceCommand.ReportId, new byte[0], 2000 );
             }
             catch( Exception )
             {

@@ -22,6 +22,10 @@ namespace PRIVIVAN.DNL2.Core.Devices
 		SetFilter = 0x26,
 		SendCANX = 0x27,
 		SoftFilter = 0x28,
+		/// <summary>
+		/// Asks for the system information (bootloader, hardware, application); the reply is 0x70.
+		/// </summary>
+		Boot = 0x30,
 
 		CANReply = 0x31,
 		CANTrace = 0x32,
