@@ -140,7 +140,7 @@ namespace DealerDiagnosticSystem.Properties {
 
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("PRIVIVAN.DNL2.Core.EndPoints.SerialEndPoint, PRIVIVAN.DNL2.Core")]
+        [global::System.Configuration.DefaultSettingValueAttribute("PRIVIVAN.DNL2.Core.EndPoints.ACDMEndPoint, PRIVIVAN.DNL2.Core")]
         public string DeviceType {
             get {
                 return ((string)(this["DeviceType"]));

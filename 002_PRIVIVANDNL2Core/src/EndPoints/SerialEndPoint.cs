@@ -9,8 +9,10 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
 
 	/// <summary>
 	/// The attribute strings name the static methods GetDeviceInfo and GetDeviceLocations, so
-	/// renaming either method means updating these strings too.
+	/// renaming either method means updating these strings too. StateChanged is the event that
+	/// EndPoint.ListenForStateChanges binds; a serial port gives no plug notice, so it is never raised.
 	/// </summary>
+	[EndPoint.StateChangeEventAttribute("StateChanged")]
 	[EndPoint.QueryEndPointInfoAttribute("GetDeviceInfo")]
 	[EndPoint.QueryLocationAttribute("GetDeviceLocations")]
 	[EndPoint.ConfigSectionName("endPoints/SerialEndPoint")]
@@ -25,6 +27,8 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
 		/// Used to synchronize the on data recieved function.
 		/// </summary>
 		private object _onDataReceivedLock;
+
+		private static event EndPoint.EndPointStateChangeDelegate StateChanged;
 
 		/// <summary>
 		/// Gets a value if the end point is connected.
