@@ -385,6 +385,15 @@ namespace DealerDiagnosticSystem
             addToListBox = true;
         }
 
+        private void btnSendCmd_Click(object sender, RoutedEventArgs e)
+        {
+            Byte[] packet = buildpacket();
+            if (packet != null)
+            {
+                App.TheTool.Device.Send(PRIVIVAN.DNL2.Core.Devices.SLDeviceCommand.SendCAN, 0, packet);
+            }
+        }
+
         private void btnReboot_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             txtLongPacket.Text = "";
