@@ -129,7 +129,7 @@ namespace PRIVIVAN.DNL2.Core.Protocols.MSE
         {
             _nackPacket = nackPacket;
             _packetNacked = packetNacked;
-            _reason = (NackReason)nackPacket.Payload[1];            
+            _reason = (NackReason)nackPacket.Payload[2];            
         }
         
         /// <summary>
