@@ -139,7 +139,7 @@ namespace PRIVIVAN.DNL2.Core.Protocols.Iso14229
             if (canPacket.StandardId != _targetAddress && canPacket.ExtendedId != _targetAddress)
                 return;
 
-            if (canPacket.StandardId == _targetAddress)
+            if (canPacket.StandardId == _targetAddress || canPacket.ExtendedId == _targetAddress)
             {
                 byte ctr = (byte)((canPacket.Payload[0] & 0xF0) >> 4);
 
@@ -159,7 +159,7 @@ namespace PRIVIVAN.DNL2.Core.Protocols.Iso14229
                         else
                             data = new byte[0];
 
-                        packet = new Iso14229Packet(_addressFormat, canPacket.StandardId, 0, (Iso14229Service)canPacket.Payload[1], data);
+                        packet = new Iso14229Packet(_addressFormat, _targetAddress, 0, (Iso14229Service)canPacket.Payload[1], data);
 
                         if (PacketReceived != null)
                             PacketReceived(this, new Iso14229PackeReceivedEventArgs(packet));
@@ -243,6 +243,12 @@ namespace PRIVIVAN.DNL2.Core.Protocols.Iso14229
         private void SendFlowControl()
         {
             // Block size 0 and separation time 0 ask the sender to send all frames with no gap.
+            if (_addressFormat == AddressFormat.Extended29bit)
+            {
+                // A 29-bit id goes through the Int32 overload of base.Send.
+                base.Send(_sourceAddress, new byte[] { 0x30, 0, 0x01 });
+                return;
+            }
             base.Send((short)_sourceAddress, new byte[] { 0x30, // Clear to send
                     0, // Separation Time between packets, 0 = none
                     0x01 // rest are don't care
@@ -267,8 +273,8 @@ namespace PRIVIVAN.DNL2.Core.Protocols.Iso14229
         }
 
         /// <summary>
-        /// Builds the first frame or a single frame; only 11-bit normal addressing is handled, and
-        /// any other format throws.
+        /// Builds the first frame or a single frame; 11-bit normal and 29-bit extended addressing
+        /// build the same frames (sent on an 11-bit or a 29-bit id), and any other format throws.
         /// </summary>
         public void Send(Iso14229Packet packet)
         {
@@ -283,6 +289,7 @@ namespace PRIVIVAN.DNL2.Core.Protocols.Iso14229
             switch (packet.AddressingMode)
             {
                 case AddressFormat.Normal11bit:
+                case AddressFormat.Extended29bit:
                     if (payloadLen > 7)
                     {
                         // Only the first frame is built here, holding the whole message; it is up
@@ -312,6 +319,12 @@ namespace PRIVIVAN.DNL2.Core.Protocols.Iso14229
                     break;
                 default:
                     throw new Exception("TEST");
+            }
+
+            if (packet.AddressingMode == AddressFormat.Extended29bit)
+            {
+                base.Send(packet.Source, toSend);
+                return;
             }
 
             short source = (short)(packet.Source & 0xFFFF);
@@ -417,6 +430,7 @@ namespace PRIVIVAN.DNL2.Core.Protocols.Iso14229
             switch (pkt.AddressingMode)
             {
                 case AddressFormat.Normal11bit:
+                case AddressFormat.Extended29bit:
                     if (PayloadLen > 7)
                     {
                         toSend = new byte[7 + PayloadLen];
@@ -438,6 +452,15 @@ namespace PRIVIVAN.DNL2.Core.Protocols.Iso14229
                             toSend[i] = 0x00;
                     }
 
+                    if (pkt.AddressingMode == AddressFormat.Extended29bit)
+                    {
+                        toSend[0] = (byte)((pkt.Source & 0x1FE00000) >> 21);
+                        toSend[1] = (byte)(((pkt.Source & 0x1C0000) >> 13) | 0x3);
+                        toSend[2] = (byte)((pkt.Source & 0x0000FF00) >> 8);
+                        toSend[3] = (byte)((pkt.Source & 0x000000FF));
+                        toSend[4] = 0x08;
+                        break;
+                    }
                     toSend[0] = (byte)((int)(pkt.Source & 0x7F8) >> 3);
                     toSend[1] = (byte)((int)(pkt.Source & 0x007) << 5);
                     toSend[2] = 0x00;
