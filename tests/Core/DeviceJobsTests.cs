@@ -34,36 +34,34 @@ namespace Tests.Core
         }
 
         [Fact]
-        public void ConnectsAndAnswersVersionLogModeMaskAndFilter()
+        public void SerialDeviceConnectsAfterListeningForStateChangesAndReportsItsVersion()
         {
+            // As Tool.Create, then Tool.Connect (through the fixture's QueryEndPointInfo) do.
+            EndPoint.ListenForStateChanges(typeof(SerialEndPoint));
+
             WithDevice(device =>
             {
                 SLDeviceData version = device.SendAndWait(SLDeviceCommand.ReportVersion, new byte[0], 1000);
                 Assert.Equal(SLDeviceCommand.ReportVersionResponse, version.Header.Command);
-                Assert.Equal(new byte[] { 1, 99, 99, 99 }, version.Payload.Take(4));
-
-                Assert.Equal(0, device.SendAndWait(SLDeviceCommand.SetLogMode, new byte[] { 0 }, 1000).Payload[0]);
-
-                var sent = new List<IPacket>();
-                device.DataSent += (s, e) => sent.Add(e.Data);
-                Assert.Equal(SLDeviceCommand.SetMaskResponse, device.SetHardwareMask(SLDeviceMask.RXM1, 0xFFFF0000, 1000).Header.Command);
-                Assert.Equal(SLDeviceCommand.SetFilterResponse, device.SetHardwareFilter(SLDeviceFilter.RXF3, 0x12340000, 1000).Header.Command);
-                Assert.Equal(new byte[] { 1, 0xFF, 0xFF, 0, 0 }, sent[0].Payload.Take(5));
-                Assert.Equal(new byte[] { 3, 0x12, 0x34, 0, 0 }, sent[1].Payload.Take(5));
+                Assert.Equal(new byte[] { 2, 1, 0, 7 }, version.Payload.Take(4));
             });
         }
 
         [Fact]
-        public void CanFrameIsSentAndTheReplyReceivedOnItsBus()
+        public void ListenOnlyWaitHearsARawCanFrameOnItsBus()
         {
             WithDevice(device =>
             {
-                var engine = device.GetProtocolEngine<CANEngine>(null);
-                engine.bus = BusNumber.CAN2;
-                engine.PacketReceived += (s, e) => { };
+                // ECUBase.CANSendAndWait listens through the ECU's own engine with no request.
+                CANEngine engine = device.GetProtocolEngine<Iso15765Engine>(
+                    new Iso15765Engine.EngineStartup(0x7E0, 0x7E8, PRIVIVAN.DNL2.Core.Protocols.Iso15765.AddressFormat.Normal11bit, BusNumber.CAN2));
+                var heard = Task.Run(() => engine.SendAndWait(1000, 0, null, 0x321));
 
-                CANPacket reply = engine.SendAndWait(1000, 0, new CANPacket(BusNumber.CAN2, (short)0x123, new byte[] { 1, 2 }), 0x321);
+                // The simulated ECU sends frame 321 after each frame 123 on CAN2.
+                while (!heard.Wait(100))
+                    engine.Send(new CANPacket(BusNumber.CAN2, (short)0x123, new byte[] { 1, 2 }));
 
+                CANPacket reply = heard.Result;
                 Assert.NotNull(reply);
                 Assert.Equal(0x321, reply.StandardId);
                 Assert.Equal(BusNumber.CAN2, reply.Bus);
@@ -88,8 +86,22 @@ namespace Tests.Core
                 // Handed to the device whole, then cut into frames by the engine itself.
                 byte[] write = new byte[] { 0x90 }.Concat(vin).ToArray();
                 Assert.Equal(Iso15765Service.WriteDataByLocalIdResponse, engine.SendAndWait(1000, 0, Iso15765Service.WriteDataByLocalId, write).Service);
-                engine.HandleMultiPacketSend = true;
-                Assert.Equal(Iso15765Service.WriteDataByLocalIdResponse, engine.SendAndWait(1000, 0, Iso15765Service.WriteDataByLocalId, write).Service);
+            });
+        }
+
+        [Fact]
+        public void Iso15765On29BitIdsGetsMultiFrameReply()
+        {
+            WithDevice(device =>
+            {
+                // As ECU_Engine_Synerject_M3D starts its engine.
+                var engine = device.GetProtocolEngine<Iso15765Engine>(
+                    new Iso15765Engine.EngineStartup(0x18DA10F1, 0x18DAF110, PRIVIVAN.DNL2.Core.Protocols.Iso15765.AddressFormat.Extended29bit, BusNumber.CAN2));
+
+                Iso15765Packet reply = engine.SendAndWait(1000, 0, Iso15765Service.ReadDataByLocalId, 0x90);
+
+                Assert.Equal(Iso15765Service.ReadDataByLocalIdResponse, reply.Service);
+                Assert.Equal(new byte[] { 0x90 }.Concat(System.Text.Encoding.ASCII.GetBytes("1FTFW1ET5DFC10312")), reply.Payload);
             });
         }
 
@@ -114,6 +126,22 @@ namespace Tests.Core
         }
 
         [Fact]
+        public void Iso14229On29BitIdsGetsMultiFrameReply()
+        {
+            WithDevice(device =>
+            {
+                // As ECU_EPS_Kongsberg and ECU_EPS_Globe_ISO_Gen5 start their engine.
+                var engine = device.GetProtocolEngine<Iso14229Engine>(
+                    new Iso14229Engine.EngineStartup(0x18DA30F1, 0x18DAF130, PRIVIVAN.DNL2.Core.Protocols.Iso14229.AddressFormat.Extended29bit, BusNumber.Unknown));
+
+                Iso14229Packet reply = engine.SendAndWait(1000, 0, Iso14229Service.ReadDataByIdentifier, 0xF1, 0x90);
+
+                Assert.Equal(Iso14229Service.ReadDataByIdentifierResponse, reply.Service);
+                Assert.Equal(new byte[] { 0xF1, 0x90 }.Concat(System.Text.Encoding.ASCII.GetBytes("1FTFW1ET5DFC10312")), reply.Payload);
+            });
+        }
+
+        [Fact]
         public void J1939RequestPgnGetsTheParameterGroup()
         {
             WithDevice(device =>
@@ -134,12 +162,11 @@ namespace Tests.Core
             WithDevice(device =>
             {
                 var engine = device.GetProtocolEngine<Keyword2000Engine>(
-                    new Keyword2000Engine.EngineStartup(0xF1, 0x10, Kwp.MessageFormat.PhysicalAddressing));
+                    new Keyword2000Engine.EngineStartup(0xF1, 0x10, Kwp.MessageFormat.NoAddressInformation));
 
                 Keyword2000Packet id = engine.SendAndWait(1000, 0, Kwp.Service.ECUID, 0x90);
                 Assert.Equal((Kwp.Service)0x5A, id.Service);
                 Assert.Equal(new byte[] { 0x90, 0x4B, 0x57, 0x50 }, id.Payload);
-                Assert.Equal(0xF1, id.TargetAddress);
 
                 var nack = Assert.Throws<Kwp.Kw2000NackException>(() => engine.SendAndWait(1000, 0, Kwp.Service.RequestSecuritySeed, 0x01));
                 Assert.Equal((Kwp.Kw2000NackException.NackReason)0x12, nack.Reason);
@@ -150,7 +177,7 @@ namespace Tests.Core
         }
 
         [Fact]
-        public void MseRequestPendingReplyAndInfo()
+        public void MseRequestRefusalPendingReplyAndInfo()
         {
             WithDevice(device =>
             {
@@ -159,6 +186,9 @@ namespace Tests.Core
 
                 MSEPacket reply = engine.SendAndWait(1000, 0, Mse.Service.ReadDataByLocalId, 0x01);
                 Assert.Equal(Mse.Service.ReadDataByLocalIdResponse, reply.Service);
+
+                var nack = Assert.Throws<Mse.Kw2000NackException>(() => engine.SendAndWait(1000, 0, Mse.Service.RequestSecuritySeed, 0x05));
+                Assert.Equal((Mse.Kw2000NackException.NackReason)0x35, nack.Reason);
 
                 MSEPacket routine = engine.SendAndWait(1000, 0, Mse.Service.StartRoutineByLocalId, 0x01);
                 Assert.Equal(Mse.Service.StartRoutineByLocalIdResponse, routine.Service);

@@ -3,8 +3,6 @@ using DealerDiagnosticSystem;
 using DealerDiagnosticSystem.Model.ECU;
 using DealerDiagnosticSystem.Models.ECU;
 using PRIVIVAN.DNL2.Core.Protocols;
-using PRIVIVAN.DNL2.Core.Devices;
-using PRIVIVAN.DNL2.Core.EndPoints;
 using PRIVIVAN.DNL2.Core.Protocols.Iso14229;
 using Tests.Core;
 using Xunit;
@@ -15,27 +13,25 @@ namespace Tests.Reflash
     /// The EPS reflash of the program flashing a small image into simulated ECUs of the device stand-in:
     /// one answers every step, the other refuses the erase.
     /// </summary>
-    public class FentanexEPSReflashTests : IClassFixture<FentanexEPSReflashTests.EcusFixture>
+    public class FentanexEPSReflashTests : IClassFixture<FentanexEPSReflashTests.Ecus>
     {
         private const int Ecu = 0x7E2, Refusing = 0x7E3;
         private const uint Seed = 0x12345678;
-        private readonly EcusFixture _fixture;
+        private readonly Ecus _fixture;
 
-        public FentanexEPSReflashTests(EcusFixture fixture)
+        public FentanexEPSReflashTests(Ecus fixture)
         {
             _fixture = fixture;
         }
 
         /// <summary>The ECUs' data file: the image is 01 02 03 04 at 0 and an erased 2 KB boot page.</summary>
-        public sealed class EcusFixture : IDisposable
+        public sealed class Ecus : EcusFixture
         {
             public readonly string Image;
-            public readonly DeviceStandInFixture Device;
 
-            public EcusFixture()
+            public Ecus()
             {
-                string dir = Directory.CreateTempSubdirectory().FullName;
-                Image = Path.Combine(dir, "eps.hex");
+                Image = Path.Combine(Folder, "eps.hex");
                 File.WriteAllLines(Image, new[] { ":0400000001020304F2", ":00000001FF" });
 
                 var lines = new List<string>();
@@ -53,37 +49,30 @@ namespace Tests.Reflash
                     for (int block = 1; block <= 64; block++)
                         Answer($"36 {block:X2} " + Hex(Enumerable.Repeat((byte)0xFF, 32)), $"76 {block:X2}");
                     Answer("37", "77");
-                    Answer("31 01 F0 00 " + Hex(Crc(new byte[] { 1, 2, 3, 4 })), "71 01 F0 00");
-                    Answer("31 01 F0 00 " + Hex(Crc(Enumerable.Repeat((byte)0xFF, 2048).ToArray())), "71 01 F0 00");
+                    // The standard CRC-32 of each page: 01 02 03 04, and 2048 bytes of FF.
+                    Answer("31 01 F0 00 B6 3C FB CD", "71 01 F0 00");
+                    Answer("31 01 F0 00 3F 55 D1 7F", "71 01 F0 00");
                     Answer("31 03 F0 00", "71 03 F0 00 02");
                     Answer("10 01", "50 01");
                 }
-                string ecus = Path.Combine(dir, "ecus.txt");
-                File.WriteAllLines(ecus, lines);
-                Device = new DeviceStandInFixture(ecus);
+                Start(lines);
             }
 
             private static string Hex(IEnumerable<byte> data) => string.Join(" ", data.Select(b => b.ToString("X2")));
 
-            // The key the reflash answers the seed with, from its own key function.
+            // The stand-in answers only an exact request, so the key request it accepts is made with
+            // the reflash's own key function.
             private static uint Key(uint seed) => (uint)typeof(FentanexEPSReflash).GetMethod("makeVal", BindingFlags.NonPublic | BindingFlags.Instance)
                 .Invoke(new FentanexEPSReflash(null), new object[] { seed, 0xBBE81243u });
 
-            private static byte[] Crc(byte[] page) => BigEndian(new CRC32().AddCRC(page) ^ 0xFFFFFFFF);
-
             private static byte[] BigEndian(uint v) => new[] { (byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v };
-
-            public void Dispose() => Device.Dispose();
         }
 
         private (List<flashState> States, List<Exception> Errors, bool InProgress) Flash(int ecuId)
         {
-            SLDevice<SerialEndPoint> device = _fixture.Device.Connect();
-            try
+            return _fixture.OnEcu(new Iso14229Engine.EngineStartup(
+                ecuId, ecuId + 8, PRIVIVAN.DNL2.Core.Protocols.Iso14229.AddressFormat.Normal11bit, BusNumber.CAN1), ecu =>
             {
-                IECU ecu = DispatchProxy.Create<IECU, EcuOnEngine>();
-                ((EcuOnEngine)(object)ecu).Engine = device.GetProtocolEngine<Iso14229Engine>(new Iso14229Engine.EngineStartup(
-                    ecuId, ecuId + 8, PRIVIVAN.DNL2.Core.Protocols.Iso14229.AddressFormat.Normal11bit, BusNumber.CAN1));
                 var flash = new FentanexEPSReflash(ecu, _fixture.Image);
                 var states = new List<flashState>();
                 var errors = new List<Exception>();
@@ -93,11 +82,7 @@ namespace Tests.Reflash
                 flash.DoFlash();
 
                 return (states, errors, flash.FlashInProgress);
-            }
-            finally
-            {
-                device.Disconnect();
-            }
+            });
         }
 
         [Fact]
