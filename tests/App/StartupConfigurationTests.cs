@@ -10,7 +10,7 @@ namespace Tests.App
     public class StartupConfigurationTests
     {
         // App's start-up: the configuration read from the shipped app.config opens the shipped database
-        // through DataLayer_DB3, and the DeviceType setting names the serial end point.
+        // through DataLayer_DB3, and the DeviceType setting names the device's own USB end point.
         [Fact]
         public void ShippedConfigurationOpensTheDatabaseAndNamesTheEndPoint()
         {
@@ -20,7 +20,7 @@ namespace Tests.App
             var layer = DataLayer.Create<DataLayer_DB3>(LogManager.CreateNullLogger(), configuration.DatabaseConnectionString, null, "en-us", "English");
 
             Assert.Empty(layer.GetAllProductLines(0, "OBLEVIA"));
-            Assert.Equal(typeof(SerialEndPoint), configuration.EndPointType);
+            Assert.Equal(typeof(ACDMEndPoint), configuration.EndPointType);
         }
     }
 }
