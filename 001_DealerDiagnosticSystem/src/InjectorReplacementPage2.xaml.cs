@@ -258,8 +258,10 @@ namespace DealerDiagnosticSystem
                         return;
                     }
            
-                    ushort valMin4 = Convert.ToUInt16(igData[0][11]);
-                    ushort valMax4 = Convert.ToUInt16(igData[0][12]);
+                    // Named valMin4 and valMax4, but these read columns 9 and 10, the same pair as
+                    // the third range above.
+                    ushort valMin4 = Convert.ToUInt16(igData[0][9]);
+                    ushort valMax4 = Convert.ToUInt16(igData[0][10]);
                     ushort value = Convert.ToUInt16(lineB.Substring(0, 4));
                     if (value < valMin4 || value > valMax4)
                     {

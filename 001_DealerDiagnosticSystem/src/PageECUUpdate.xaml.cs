@@ -594,6 +594,7 @@ namespace DealerDiagnosticSystem
 				        	delegate
 				        	{
 								txtStep.Text = Properties.Resources.DownloadFailed;
+								_updateInProgress = false;
 				if (e != null)
 				{
 					string result = "";
@@ -753,6 +754,7 @@ namespace DealerDiagnosticSystem
 								PRIVIVANMessageBox.Show(Properties.Resources.Error + "  " + Properties.Resources.UpdateFailedRetry,
 													PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok, false);
 								EnablePage(true);
+								_updateInProgress = false;
 							}));
 				}
 				else
@@ -772,6 +774,7 @@ namespace DealerDiagnosticSystem
 								PRIVIVANMessageBox.Show(Properties.Resources.Error + "  " + e.Message,
 													PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok, false);
 								EnablePage(true);
+								_updateInProgress = false;
 							}));
 			}
 		}

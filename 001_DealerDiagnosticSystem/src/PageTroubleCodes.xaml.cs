@@ -268,6 +268,7 @@ namespace DealerDiagnosticSystem
                     if (url.ToLower().StartsWith("http"))
                     {
                         Uri myuri = new Uri(url);
+                        this.webBrowserTroubleCodeInfo.Navigate(myuri);
                         this.webBrowserTroubleCodeInfo.Visibility = Visibility.Visible;
                     }
                     else
