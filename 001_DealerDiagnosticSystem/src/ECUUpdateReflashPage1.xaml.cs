@@ -94,7 +94,7 @@ namespace DealerDiagnosticSystem
             reflash.Progress += Reflash_Progress;
             try
             {
-                reflash.LoadImgFile(_ecuUpdateReflashController.ReflashFilename);
+                reflash.LoadImgFile(_ecuUpdateReflashController.ReflashFilename, FlashType.AppAndCal);
                 reflash.SetFlashImage(_ecuUpdateReflashController.CalName, "");
                 _reflashing = true;
                 App.Instance.SuspendCommChecks = true;
@@ -131,6 +131,12 @@ namespace DealerDiagnosticSystem
                     txtStep.Text = Properties.Resources.ReflashComplete;
                     EndReflash();
                 }
+                else if (state == flashState.Error)
+                {
+                    txtStep.Text = Properties.Resources.ReflashFailed;
+                    EndReflash();
+                    PRIVIVANMessageBox.Show(Properties.Resources.ReflashFailed, PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok, false);
+                }
             }));
         }
 
@@ -150,6 +156,7 @@ namespace DealerDiagnosticSystem
             btnSelectFile.IsEnabled = enable;
             btnDone.IsEnabled = enable;
             txtCalName.IsEnabled = enable;
+            App.TheMainWindow.stkButtons.IsEnabled = enable;
             this.Cursor = enable ? System.Windows.Input.Cursors.Arrow : System.Windows.Input.Cursors.Wait;
         }
 

@@ -115,7 +115,7 @@ namespace DealerDiagnosticSystem
         }
 
         /// <summary>
-        /// Reads every connected ECU's ids, data items, historical data items and trouble codes into
+        /// Reads every connected ECU's ids, data items, historical data items, trouble codes and their snapshots into
         /// the vehicle's report data. Runs on a worker thread; returns false when the worker was
         /// cancelled, leaving the vehicle's report data as it was.
         /// </summary>
@@ -128,6 +128,7 @@ namespace DealerDiagnosticSystem
             Dictionary<string, List<DataItemDescriptor>> ecuDataItems = new Dictionary<string, List<DataItemDescriptor>>();
             Dictionary<string, List<DataItemDescriptor>> ecuHistoricalDataItems = new Dictionary<string, List<DataItemDescriptor>>();
             Dictionary<string, List<Dictionary<string, string>>> ecuTroubleCodes = new Dictionary<string, List<Dictionary<string, string>>>();
+            Dictionary<string, Dictionary<string, List<FreezeFrameItem>>> ecuSnapshotData = new Dictionary<string, Dictionary<string, List<FreezeFrameItem>>>();
             List<ReportTroubleCode> reportTroubleCodes = new List<ReportTroubleCode>();
             List<ReportDataItem> reportDataItems = new List<ReportDataItem>();
             List<ReportDataItem> reportHistoricalDataItems = new List<ReportDataItem>();
@@ -233,14 +234,26 @@ namespace DealerDiagnosticSystem
                     }
                 }
                 ecuTroubleCodes[name] = codes;
+
+                Dictionary<int, TroubleCode> snapshotCodes = ecu.GetDTCSnapshotRecordList();
+                if (snapshotCodes != null)
+                {
+                    Dictionary<string, List<FreezeFrameItem>> snapshots = new Dictionary<string, List<FreezeFrameItem>>();
+                    foreach (KeyValuePair<int, TroubleCode> pair in snapshotCodes)
+                    {
+                        List<FreezeFrameItem> snapshot = ecu.GetDTCSnapshotRecord(pair.Key, pair.Value);
+                        if (snapshot != null)
+                            snapshots[pair.Value.CodeNumber + ": " + pair.Value.Description] = snapshot;
+                    }
+                    ecuSnapshotData[name] = snapshots;
+                }
             }
 
             vehicle.ECUData = ecuData;
             vehicle.ECUDataItems = ecuDataItems;
             vehicle.ECUHistoricalDataItems = ecuHistoricalDataItems;
             vehicle.ECUTroubleCodes = ecuTroubleCodes;
-            if (vehicle.ECUTroubleCodeSnapshotData == null)
-                vehicle.ECUTroubleCodeSnapshotData = new Dictionary<string, Dictionary<string, List<FreezeFrameItem>>>();
+            vehicle.ECUTroubleCodeSnapshotData = ecuSnapshotData;
             vehicle.ReportTroubleCodes = reportTroubleCodes;
             vehicle.ReportDataItems = reportDataItems;
             vehicle.ReportHistoricalDataItems = reportHistoricalDataItems;
