@@ -7,6 +7,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using DealerDiagnosticSystem.Models.Application;
 using DealerDiagnosticSystem.Models.ECU;
 using DealerDiagnosticSystem.UI.Windows;
 using Visiblox.Charts;
@@ -17,7 +18,8 @@ namespace DealerDiagnosticSystem
     /// The Logs page: shows a data log file (DataLogFile) as one chart line per data item (at most
     /// six), with the value of each at the slider's time. It hosts the data-logging dialogs: add
     /// items, search a value, crop the view, save a cropped file, and marks (notes kept in the
-    /// file's comments as "[time]note").
+    /// file's comments as "[time]note"). In logging mode it lists the device's trips, opens one
+    /// (saved as a CLG file first) and erases them all.
     /// </summary>
     public partial class PageLogs : UserControl
     {
@@ -69,6 +71,7 @@ namespace DealerDiagnosticSystem
             btnCropSave.IsEnabled = loaded;
             btnMark.IsEnabled = loaded;
             sldPosition.IsEnabled = loaded;
+            btnOpenTrip.IsEnabled = cmbTrips.Items.Count > 0;
         }
 
         private void ShowDialog(Window w)
@@ -85,13 +88,88 @@ namespace DealerDiagnosticSystem
             dialog.Filter = "Data Logs|*.CSV;*.CLG|All|*.*";
             if (dialog.ShowDialog() != true)
                 return;
+            OpenFile(dialog.FileName);
+        }
+
+        private void OpenFile(string filename)
+        {
             try
             {
-                LoadFile(dialog.FileName);
+                LoadFile(filename);
             }
             catch (Exception ex)
             {
-                Logging.Log.DebugException("Could not load the data log " + dialog.FileName, ex);
+                Logging.Log.DebugException("Could not load the data log " + filename, ex);
+                PRIVIVANMessageBox.Show(ex.Message, PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok, false);
+            }
+        }
+
+        /// <summary>
+        /// Reads the list of trips stored on the device into the trip box.
+        /// </summary>
+        private void btnTrips_Click(object sender, RoutedEventArgs e)
+        {
+            cmbTrips.Items.Clear();
+            App.TheTool.SetLogMode(Tool.LogMode.Command);
+            List<TripInfo> trips = new DeviceDataLogReader().GetTripList();
+            if (trips == null)
+            {
+                PRIVIVANMessageBox.Show("Could not read the trip list from the device.", PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok, false);
+            }
+            else
+            {
+                for (int i = 0; i < trips.Count; i++)
+                {
+                    cmbTrips.Items.Add(new ComboBoxItem { Content = "Trip " + (i + 1), Tag = trips[i] });
+                }
+                cmbTrips.SelectedIndex = trips.Count > 0 ? 0 : -1;
+            }
+            EnableButtons();
+        }
+
+        /// <summary>
+        /// Saves the chosen trip as a CLG file, then shows that file.
+        /// </summary>
+        private void btnOpenTrip_Click(object sender, RoutedEventArgs e)
+        {
+            ComboBoxItem trip = cmbTrips.SelectedItem as ComboBoxItem;
+            if (trip == null)
+                return;
+            Microsoft.Win32.SaveFileDialog dialog = new Microsoft.Win32.SaveFileDialog();
+            dialog.DefaultExt = ".CLG";
+            dialog.Filter = "Data Logs|*.CLG";
+            if (dialog.ShowDialog() != true)
+                return;
+            string filename = dialog.FileName;
+            lblNoData.Content = "0%";
+            lblNoData.Visibility = Visibility.Visible;
+            new DeviceDataLogReader().SaveTrip((TripInfo)trip.Tag, DeviceDataLogReader.OutputFormat.CLG, filename, (o, args) =>
+            {
+                Dispatcher.BeginInvoke(new Action(() =>
+                {
+                    lblNoData.Content = args.ProgressPercentage + "%";
+                    if (args.ProgressPercentage < 100)
+                        return;
+                    lblNoData.Visibility = Visibility.Hidden;
+                    OpenFile(filename);
+                }));
+            });
+        }
+
+        private void btnEraseTrips_Click(object sender, RoutedEventArgs e)
+        {
+            if (PRIVIVANMessageBox.Show("This will erase all stored logs. Are you sure?", PRIVIVANMessageBox.PRIVIVANMessageBoxButton.No, false) != PRIVIVANMessageBox.PRIVIVANMessageBoxResult.Yes)
+                return;
+            try
+            {
+                App.TheTool.SetLogMode(Tool.LogMode.Command);
+                new DeviceDataLogReader().EraseAllTrips();
+                cmbTrips.Items.Clear();
+                EnableButtons();
+            }
+            catch (Exception ex)
+            {
+                Logging.Log.DebugException("Could not erase the trips.", ex);
                 PRIVIVANMessageBox.Show(ex.Message, PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok, false);
             }
         }
@@ -140,7 +218,7 @@ namespace DealerDiagnosticSystem
                         full.Add(new DataPoint<DateTime, double>(new DateTime(logItem.Milliseconds * 10000L), value));
                     }
                 }
-                DataLoggerDataItem item = new DataLoggerDataItem(descriptor.Id, descriptor.Name, descriptor.DefaultUnit, index, brush);
+                DataLoggerDataItem item = new DataLoggerDataItem(descriptor.Id, descriptor.Name, english ? UnitsConversion.ConvertedUnitString(descriptor.Id, descriptor.DefaultUnit) : descriptor.DefaultUnit, index, brush);
                 item.FullGraph = full;
                 item.Graph = ViewOf(full);
                 _items.Add(item);

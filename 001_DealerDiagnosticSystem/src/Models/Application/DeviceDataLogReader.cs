@@ -461,7 +461,7 @@ namespace DealerDiagnosticSystem.Models.Application
                 numPg++;
                 try
                 {
-                    if ((numPg % 10) == 0)
+                    if ((numPg % 10) == 0 && numPg < totPagesInTrip)
                         handler(this, new ProgressChangedEventArgs(numPg * 100 / totPagesInTrip, new int[] { 1, 1 }));
                 }
                 catch { }
