@@ -65,8 +65,6 @@ namespace DealerDiagnosticSystem
         private void _resetWorker_DoWork(object sender, DoWorkEventArgs e)
         {
             ECU_Engine_Fentanex_M3D engine = App.TheTool.EngineECU() as ECU_Engine_Fentanex_M3D;
-            if (engine == null)
-                throw new InvalidOperationException("No Fentanex engine ECU connected.");
 
             foreach (KeyValuePair<ECU_Engine_Fentanex_M3D.AdaptationVariable, ECU_Engine_Fentanex_M3D.AdaptationVariableDesc> item in engine.AdaptationMapping)
             {

@@ -152,7 +152,7 @@ namespace PRIVIVANGauges
             if (GaugeStyle == GaugeType.Dial && !Enum && radius > 0)
             {
                 Pen arcPen = new Pen(fore, 2);
-                int ticks = Math.Max(2, MajorTickCount);
+                int ticks = MajorTickCount;
                 for (int i = 0; i < ticks; i++)
                 {
                     double a = StartAngle + (EndAngle - StartAngle) * i / (ticks - 1);
@@ -169,7 +169,7 @@ namespace PRIVIVANGauges
                     dc.DrawLine(arcPen, PointAt(center, radius, a1), PointAt(center, radius, a2));
                 }
                 double span = MaxValue - MinValue;
-                double frac = span == 0 ? 0 : Math.Max(0, Math.Min(1, (Value - MinValue) / span));
+                double frac = span == 0 ? 0 : (Value - MinValue) / span;
                 double na = StartAngle + (EndAngle - StartAngle) * frac;
                 dc.DrawLine(new Pen(Brushes.Red, 3), center, PointAt(center, radius - 4, na));
             }
@@ -195,14 +195,7 @@ namespace PRIVIVANGauges
 
         private static Brush ColorBrush(string color)
         {
-            try
-            {
-                return new SolidColorBrush((Color)ColorConverter.ConvertFromString(color));
-            }
-            catch (Exception)
-            {
-                return Brushes.Green;
-            }
+            return new SolidColorBrush((Color)ColorConverter.ConvertFromString(color));
         }
     }
 }
