@@ -1,4 +1,6 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using DealerDiagnosticSystem.Models.ECU;
 
 namespace DealerDiagnosticSystem
@@ -56,6 +58,24 @@ namespace DealerDiagnosticSystem
         public ECUUpdateReflashController(PageECUUpdate page)
         {
             _page = page;
+        }
+
+        /// <summary>
+        /// The connected units that can be reflashed (both pages list them to choose from).
+        /// </summary>
+        public static List<IECU> ReflashableECUs()
+        {
+            List<IECU> reflashable = new List<IECU>();
+            ArrayList ecus = App.TheTool.ECUs;
+            lock (ecus)
+            {
+                foreach (IECU ecu in ecus)
+                {
+                    if (ecu != null && ecu.Reflash != null)
+                        reflashable.Add(ecu);
+                }
+            }
+            return reflashable;
         }
 
         /// <summary>

@@ -1,4 +1,3 @@
-using System.Collections;
 using System.Windows;
 using System.Windows.Controls;
 using DealerDiagnosticSystem.Models.ECU;
@@ -26,15 +25,8 @@ namespace DealerDiagnosticSystem
         private void LoadECUs()
         {
             cmbECU.Items.Clear();
-            ArrayList ecus = App.TheTool.ECUs;
-            lock (ecus)
-            {
-                foreach (IECU ecu in ecus)
-                {
-                    if (ecu != null && ecu.Reflash != null)
-                        cmbECU.Items.Add(ecu);
-                }
-            }
+            foreach (IECU ecu in ECUUpdateReflashController.ReflashableECUs())
+                cmbECU.Items.Add(ecu);
             cmbECU.SelectedIndex = 0;
             btnContinue.IsEnabled = cmbECU.Items.Count > 0;
             if (App.TheTool.ConnectedVehicle != null)

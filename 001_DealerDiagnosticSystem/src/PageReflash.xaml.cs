@@ -1,4 +1,3 @@
-using System.Collections;
 using System.Windows;
 using System.Windows.Controls;
 using DealerDiagnosticSystem.Models.ECU;
@@ -28,15 +27,8 @@ namespace DealerDiagnosticSystem
                 return;
             cmbECU.Items.Clear();
             grdReflash.Children.Clear();
-            ArrayList ecus = App.TheTool.ECUs;
-            lock (ecus)
-            {
-                foreach (IECU ecu in ecus)
-                {
-                    if (ecu != null && ecu.Reflash != null)
-                        cmbECU.Items.Add(ecu);
-                }
-            }
+            foreach (IECU ecu in ECUUpdateReflashController.ReflashableECUs())
+                cmbECU.Items.Add(ecu);
             lblNoData.Content = App.TheTool.CurrentVehicleId > 0 ? Properties.Resources.SelectECU : Properties.Resources.NoVehicleSelected;
             lblNoData.Visibility = cmbECU.Items.Count > 0 ? Visibility.Hidden : Visibility.Visible;
             cmbECU.SelectedIndex = 0;
