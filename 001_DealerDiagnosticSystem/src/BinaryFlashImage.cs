@@ -218,7 +218,8 @@ namespace DealerDiagnosticSystem
         }
 
         /// <summary>
-        /// Scans the file backwards two characters at a time until it reaches the last S3 record; a
+        /// Scans the file backwards one character at a time, reading each character pair, until it
+        /// reaches the last S3 record; a
         /// file with no S3 record runs off the start and throws.
         /// </summary>
         public static UInt32 GetLargestAddressFromMOT(string filename)
@@ -236,12 +237,12 @@ namespace DealerDiagnosticSystem
             while (true)
             {
                 instr = line[totalCount].ToString() + line[totalCount + 1].ToString();
-                totalCount -= 2;
+                totalCount -= 1;
                 if (instr == "S3")
                 {
                     break;
                 }
-                data.Insert(0, instr);
+                data.Insert(0, line[totalCount + 2]);
             }
             string hexdata = data.ToString();
             // The first two hex digits are the record's byte count, and the next eight are its
@@ -249,8 +250,8 @@ namespace DealerDiagnosticSystem
             uint datalen = UInt32.Parse(hexdata.Substring(0, 2), System.Globalization.NumberStyles.HexNumber);
             uint address = UInt32.Parse(hexdata.Substring(2, 8), System.Globalization.NumberStyles.HexNumber);
 
-            // Example: count 0x15 at address 0x1000 gives 0x1000 + 10 = 0x100A.
-            return ((datalen - 1) / 2) + address;
+            // Example: count 0x15 at address 0x1000 gives 0x1000 + 15 = 0x100F.
+            return (datalen - 6) + address;
         }
 
         #endregion
