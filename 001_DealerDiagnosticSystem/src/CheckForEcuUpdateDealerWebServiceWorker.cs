@@ -78,7 +78,8 @@ namespace DealerDiagnosticSystem
             }
             else
             {
-                System.Threading.Thread.CurrentThread.Name = System.Threading.Thread.CurrentThread.Name + "X";
+                try { System.Threading.Thread.CurrentThread.Name = System.Threading.Thread.CurrentThread.Name + "X"; }
+                catch (InvalidOperationException) { }
             }
 
             Logging.Log.Debug("CheckForECUUpdateDealerWebServiceWorker doWork");
@@ -143,7 +144,7 @@ namespace DealerDiagnosticSystem
 
                             if (ecuids == null)
                             {
-                                return;
+                                continue;
                             }
                             foreach (KeyValuePair<string, string> kvp in ecuids)
                             {
@@ -315,6 +316,15 @@ namespace DealerDiagnosticSystem
             {
                 Logging.Log.DebugException("Error collecting vehicledatadictionary for CheckForECUUpdateDealerWebServiceWorker.", ex);
                 _ex = ex;
+                //unsuspend data updates
+                lock (App.TheTool.ECUs)
+                {
+                    foreach (IECU theEcu in App.TheTool.ECUs)
+                    {
+                        theEcu.DataUpdateSuspended = false;
+                    }
+                }
+                App.TheMainWindow.RestartDisplayUpdate();
                 return;
             }
             //unsuspend data updates
