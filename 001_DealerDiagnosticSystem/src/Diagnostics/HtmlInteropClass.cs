@@ -100,13 +100,13 @@ namespace DealerDiagnosticSystem.Diagnostics
                 {
                     if (!string.IsNullOrEmpty(anyset))
                     {
-                        dtcStatus = anyset;
+                        dtcstatus = anyset;
                     }
                     else
                     {
                         // With "any" and no ACTIVE or INACTIVE code, or with an unknown code or no
                         // ECUs, the page gets "DTCNOTSET".
-                        dtcStatus = "DTCNOTSET";
+                        dtcstatus = "DTCNOTSET";
                     }
                     
                 }
@@ -116,8 +116,9 @@ namespace DealerDiagnosticSystem.Diagnostics
                 }
                 else
                 {
-                    dtcStatus = "DTCNOTSET";
+                    dtcstatus = "DTCNOTSET";
                 }
+                dtcStatus = dtcstatus;
 
                 // InvokeScript must run on the UI thread that owns the browser; the call blocks
                 // the worker until the page has been notified.
@@ -125,7 +126,7 @@ namespace DealerDiagnosticSystem.Diagnostics
                 {
                     try
                     {
-                        _webBrowser.InvokeScript("troubleCodeStatusResponse", new Object[] {dtcStatus});
+                        _webBrowser.InvokeScript("troubleCodeStatusResponse", new Object[] {dtcstatus});
                     }
                     // ReSharper disable EmptyGeneralCatchClause
                     catch (Exception)
@@ -190,7 +191,7 @@ namespace DealerDiagnosticSystem.Diagnostics
                 {
                     try
                     {
-                        _webBrowser.InvokeScript("clearTroubleCodesResponse", new Object[]{dtcStatus});
+                        _webBrowser.InvokeScript("clearTroubleCodesResponse", new Object[]{message ?? "OK"});
                     }
                     // ReSharper disable EmptyGeneralCatchClause
                     catch (Exception)
