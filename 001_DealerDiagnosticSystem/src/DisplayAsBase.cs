@@ -191,8 +191,12 @@ namespace DealerDiagnosticSystem
       {
         tempVal >>= (byteOffset % 8);
       }
-      // The mask clears the sign bits, so the result is never negative.
+      // The mask clears the sign bits; the top bit of the field is then extended as the sign.
       tempVal &= (long)(Math.Pow(2, realItemSize) - 1);
+      if (realItemSize < 64 && ((tempVal >> (realItemSize - 1)) & 1) != 0)
+      {
+        tempVal -= (1L << realItemSize);
+      }
       return tempVal;
     }
 
