@@ -221,9 +221,9 @@ namespace DealerDiagnosticSystem
 					else
 					{
 						string modelnumber = App.TheDataLayer.GetModelNumberFromMfgNum(mfgnum);
-						if (modelnumber != null)
+						if (!string.IsNullOrEmpty(modelnumber))
 						{
-							// A blank model number shows nothing and leaves the page disabled.
+							// A blank model number is reported as invalid.
 							if (!modelnumber.Equals(""))
 							{
 								this.Dispatcher.Invoke(new System.Action(() =>
@@ -361,17 +361,23 @@ namespace DealerDiagnosticSystem
 							{
 								_updates = responses;
 								//get new calibration file
+								bool found = false;
 								foreach (KeyValuePair<int, Dictionary<string, string>> update in _updates)
 								{
 									Dictionary<string, string> updatevalues = update.Value;
 									// Only 12-character file names are taken, and when several
-									// match the last one wins; if none match, the controller keeps
-									// its earlier file name.
+									// match the last one wins; if none match, the flow aborts.
 									if (updatevalues["reflashfilename"].Length == 12)
 									{
 										_ecuReplacementController.ReflashFilename = updatevalues["reflashfilename"];
 										_ecuReplacementController.CalName = updatevalues["versionname"];
+										found = true;
 									}
+								}
+								if (!found)
+								{
+									UI.Windows.PRIVIVANMessageBox.Show(Properties.Resources.CannotContinueECUCalibrationFileNotAvailable, UI.Windows.PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok, false);
+									abort = true;
 								}
 							}
 							else
