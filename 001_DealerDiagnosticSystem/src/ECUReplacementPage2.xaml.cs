@@ -92,9 +92,9 @@ namespace DealerDiagnosticSystem
 		private void _updateECUIDBackgroundWorker_DoWork(object sender, DoWorkEventArgs e)
 		{
 			string response = App.TheTool.CheckForNewValidEngineECU();
-			// An empty, no-data or QT0220 response counts as no new unit detected, so the QT0220
-			// branch below is reached only when that text is absent.
-			if ((response.Equals("NoDataAvailable")) || (response.Contains("QT0220")) || (response == null) || (response.Equals("")))
+			// An empty or no-data response counts as no new unit detected; a QT0220 response is
+			// handled by the branch below.
+			if ((response.Equals("NoDataAvailable")) || (response == null) || (response.Equals("")))
 			{
 				this.Dispatcher.Invoke(new System.Action(() =>
 				{
