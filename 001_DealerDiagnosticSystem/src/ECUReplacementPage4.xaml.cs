@@ -379,6 +379,13 @@ namespace DealerDiagnosticSystem
             Dispatcher.Invoke(new Action(() =>
             {
                 _pageTests.EnablePage(true);
+                if (e.Error != null)
+                {
+                    Log.Debug(e.Error.ToString());
+                    App.Instance.SuspendCommChecks = false;
+                    PRIVIVANMessageBox.Show(e.Error.Message, PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok, false);
+                    txtMessage.Text = Properties.Resources.SelectContinueToRetryWrite;
+                }
                 
             }));
             _aborted = false;
