@@ -80,11 +80,12 @@ namespace DealerDiagnosticSystem
         }
 
         /// <summary>
-        /// Adds page 4 on top of this page without removing this page or stopping its watcher.
+        /// Stops this page's watcher and adds page 4 on top of this page without removing this page.
         /// </summary>
         private void btnCancelVehicleRegistration2_Click(object sender, RoutedEventArgs e)
         {
             // Cancel returns to Page 4
+            _aborted = true;
             if (this.Parent != null)
             {
                 ((Grid)this.Parent).Children.Add(new ECUReplacementPage4(_ecuReplacementController, _pageTests));
