@@ -226,13 +226,13 @@ namespace DealerDiagnosticSystem
 
                         // This wait runs inside Invoke and holds the UI thread for 4 seconds
                         // before the registration flag is read.
-                        if (this._pageECUUpdate.RegistrationRequired)
+                        if (this._pageECUUpdate.RegistrationRequired && this._selectedECU != null)
                         {
                             AutoResetEvent autoResetEvent = new AutoResetEvent(false);
                             autoResetEvent.WaitOne(4000);
 
-                            // Unlike the other uses of _selectedECU here, this call has no null
-                            // check.
+                            // Like the other uses of _selectedECU here, this call is guarded by a
+                            // null check.
                             bool regFlagStatus = this._selectedECU.VehicleRegistrationFlag();
                             Log.Debug("ECUUpdateComplete, Registration Flag = " + regFlagStatus.ToString());
                             if (regFlagStatus == false)
