@@ -86,7 +86,7 @@ namespace DealerDiagnosticSystem
                         _ex = new Exception("Service is down.");
                         return; 
                     }
-                    Logging.Log.Trace("ACVersionService.GetLatestVersion(" + reginiurl + ", " + myversion + ") responded with " + sr_result[0] + ", " + sr_result[1]);
+                    Logging.Log.Trace("ACVersionService.GetLatestVersion(" + reginiurl + ", " + myversion + ") responded with " + string.Join(", ", sr_result));
                     response = sr_result[0];
                     if (!response.Equals("OK"))
                     {

@@ -59,7 +59,7 @@ namespace DealerDiagnosticSystem
                 // callback runs.
                 response_array = JsonConvert.DeserializeObject<string[]>(responseFromServer);
                 Logging.Log.Debug("FentanexIdsWebServiceWorker doWork returned");
-                Logging.Log.Trace("FentanexIdsWebServiceWorker(" + theDealerNumber + ") responded with " + response_array[0] + ", " + response_array[1]);
+                Logging.Log.Trace("FentanexIdsWebServiceWorker(" + theDealerNumber + ") responded with " + string.Join(", ", response_array));
                 // Is it OK?
                 string status = response_array[0];
                 if (!status.Equals("OK"))

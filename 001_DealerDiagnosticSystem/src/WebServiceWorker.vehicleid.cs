@@ -92,7 +92,7 @@ namespace DealerDiagnosticSystem
                 }
 
 
-                Logging.Log.Trace("ACVehicleIdService.GetVehicleId(" + dealerinfo + ", " + _vin + ") responded with " + lastcal[0] + ", " + lastcal[1]);
+                Logging.Log.Trace("ACVehicleIdService.GetVehicleId(" + dealerinfo + ", " + _vin + ") responded with " + string.Join(", ", lastcal));
                 string status = lastcal[0];
                 Dictionary<string,string> vehicleinfo = new Dictionary<string,string>();
                 if (!status.Equals("OK"))
