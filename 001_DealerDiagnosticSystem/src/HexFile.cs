@@ -227,7 +227,7 @@ namespace DealerDiagnosticSystem
 
         public void LoadFile(string FileName)
         {
-            StreamReader sr;
+            StreamReader sr = null;
             FileType type;
             string ln;
 
@@ -261,6 +261,11 @@ namespace DealerDiagnosticSystem
             catch (Exception ex)
             {
                 throw new Exception("Could not parse file: " + ex.Message, ex);
+            }
+            finally
+            {
+                if (sr != null)
+                    sr.Close();
             }
         }
 
@@ -402,49 +407,56 @@ namespace DealerDiagnosticSystem
             uint maxAddr = uint.MaxValue;
             uint minAddr = 0;
 
-            while (!sr.EndOfStream)
+            try
             {
-                string ln = sr.ReadLine();
-                if (ln == "")
-                    continue;
-
-                sRecLine line = new sRecLine(ln);
-                if (line.RecordType != sRecLine.RecType.Data2 && line.RecordType != sRecLine.RecType.Data3 && line.RecordType != sRecLine.RecType.Data4)
+                while (!sr.EndOfStream)
                 {
-                    if (maxAddr != uint.MaxValue)
-                    {
-                        AddPage(new MemoryPage(minAddr, maxAddr - minAddr, 0xFF));
-                        minAddr = 0;
-                        maxAddr = uint.MaxValue;
-                    }
-                    continue;
-                }
+                    string ln = sr.ReadLine();
+                    if (ln == "")
+                        continue;
 
-                if (maxAddr == uint.MaxValue)
-                    minAddr = line.Address;
-                else
-                {
-                    // make sure the memory pages are sequential.
-                    if (maxAddr != line.Address)
+                    sRecLine line = new sRecLine(ln);
+                    if (line.RecordType != sRecLine.RecType.Data2 && line.RecordType != sRecLine.RecType.Data3 && line.RecordType != sRecLine.RecType.Data4)
                     {
-                        if (line.Address > maxAddr)
+                        if (maxAddr != uint.MaxValue)
                         {
                             AddPage(new MemoryPage(minAddr, maxAddr - minAddr, 0xFF));
-                            minAddr = line.Address;
+                            minAddr = 0;
+                            maxAddr = uint.MaxValue;
                         }
-                        else
-                            throw new Exception("Non-sequential data is unsupported.");
+                        continue;
                     }
+
+                    if (maxAddr == uint.MaxValue)
+                        minAddr = line.Address;
+                    else
+                    {
+                        // make sure the memory pages are sequential.
+                        if (maxAddr != line.Address)
+                        {
+                            if (line.Address > maxAddr)
+                            {
+                                AddPage(new MemoryPage(minAddr, maxAddr - minAddr, 0xFF));
+                                minAddr = line.Address;
+                            }
+                            else
+                                throw new Exception("Non-sequential data is unsupported.");
+                        }
+                    }
+
+                    // Example: 16 data bytes at 0x1000 give maxAddr 0x1010. A following record at
+                    // 0x1010 extends the run; one at 0x2000 closes a 0x10-byte page at 0x1000.
+                    maxAddr = line.Address + (uint)line.Data.Length / 2;
                 }
 
-                // Example: 16 data bytes at 0x1000 give maxAddr 0x1010. A following record at
-                // 0x1010 extends the run; one at 0x2000 closes a 0x10-byte page at 0x1000.
-                maxAddr = line.Address + (uint)line.Data.Length / 2;
+                // add any remaining data that has been gathered.
+                if (maxAddr != uint.MaxValue)
+                    AddPage(new MemoryPage(minAddr, maxAddr - minAddr, 0xFF));
             }
-
-            // add any remaining data that has been gathered.
-            if (maxAddr != uint.MaxValue)
-                AddPage(new MemoryPage(minAddr, maxAddr - minAddr, 0xFF));
+            finally
+            {
+                sr.Close();
+            }
         }
 
         private void mot_process_line(string ln)
@@ -481,6 +493,9 @@ namespace DealerDiagnosticSystem
 
         private void intel_process_line(string ln)
         {
+            if (ln == "")
+                return;
+
             intelLine line = new intelLine(ln);
 
             switch (line.RecordType)
