@@ -88,9 +88,12 @@ namespace DealerDiagnosticSystem
         /// </summary>
         void OnPartReplacementResult(string response, string errmsg)
         {
-            // When internet is disabled nothing is marshalled, so the overlay stays visible and
-            // txtResult is not updated.
-            if (App.Instance.InternetEnabled)
+            // The result is shown and the overlay hidden even when the internet flag is off,
+            // because the service has answered.
+            if (!App.Instance.InternetEnabled)
+            {
+                Logging.Log.Debug("PartReplacement web service failed no internet.");
+            }
             {
                 this.Dispatcher.Invoke(new Action(() =>
                 {
@@ -126,10 +129,6 @@ namespace DealerDiagnosticSystem
 
                 }));
             }
-            else
-            {
-                Logging.Log.Debug("PartReplacement web service failed no internet.");
-            }
         }
 
         /// <summary>
@@ -149,8 +148,7 @@ namespace DealerDiagnosticSystem
                     if(e.GetType() == typeof(EndpointNotFoundException))
                     {
                         txtResult.Text = DealerDiagnosticSystem.Properties.Resources.InjectorReplacementFailed;
-                        // Internet is marked unavailable, so a later OnPartReplacementResult call
-                        // on any page skips its UI update.
+                        // Internet is marked unavailable.
                         App.Instance.InternetEnabled = false;
                         UI.Windows.PRIVIVANMessageBox.Show(DealerDiagnosticSystem.Properties.Resources.ServerNotAvailable, UI.Windows.PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok, false);
 

@@ -73,13 +73,12 @@ namespace DealerDiagnosticSystem
 
         /// <summary>
         /// Called with the server reply, which may be off the UI thread, so all control access goes
-        /// through the Dispatcher. When InternetEnabled is false nothing is updated, and the
-        /// spinner and overlay stay shown.
+        /// through the Dispatcher. The reply is shown even when InternetEnabled is false, because
+        /// the service has answered.
         /// </summary>
         private void OnPartReplacementResult(string response, string errmsg)
         {
 
-            if (App.Instance.InternetEnabled)
             {
                 Dispatcher.Invoke((Action)(() =>
                 {
@@ -136,8 +135,7 @@ namespace DealerDiagnosticSystem
                         if (e.GetType() == typeof(System.ServiceModel.EndpointNotFoundException))
                         {
                             txtResult.Text = Properties.Resources.OilPumpReplacementFail;
-                            // Marks the tool offline, so later result callbacks skip their UI
-                            // updates, then returns to the identify page.
+                            // Marks the tool offline, then returns to the identify page.
                             App.Instance.InternetEnabled = false;
                             PRIVIVANMessageBox.Show(Properties.Resources.ServerNotAvailable, UI.Windows.PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok, false);
                             App.TheMainWindow.OpenIdentifyPage(true);
