@@ -343,8 +343,8 @@ namespace DealerDiagnosticSystem.Models.ECU
                 
             }
             // This is reached only when every item was processed without an early return or
-            // exception, so the cache is marked valid only after a complete run.
-            ecuidFetched = true;
+            // exception, so the cache is marked valid only after a complete run of the full list.
+            ecuidFetched = !VINOnly;
 
             }
             catch (Exception exp)
