@@ -409,8 +409,8 @@ namespace DealerDiagnosticSystem.Models.ECU
 
                     // Identifier 43 reads gauge fields 3 and 4 as major.minor text. The key is
                     // built as the field 3 value, an underscore, then the field 4 value.
-                    calcrc = FentanexGaugeFirmwareID(ecuid, "3", 0, 0, numRetries, timeout);
-                    appcrc = FentanexGaugeFirmwareID(ecuid, "4", 0, 0, numRetries, timeout);
+                    calcrc = FentanexGaugeFirmwareID(ecuid, "3", 0, 0, numRetries, timeout) ?? "";
+                    appcrc = FentanexGaugeFirmwareID(ecuid, "4", 0, 0, numRetries, timeout) ?? "";
 
 
                     // Missing App or CAL values indicate bootloader mode
