@@ -240,8 +240,7 @@ namespace DealerDiagnosticSystem.Models.ECU
                 {
                     // A negative response other than 0x78 throws inside Clear14229Codes, and this
                     // method then returns false.
-                    Clear14229Codes();
-                    reqSuccess = true;
+                    reqSuccess = Clear14229Codes() != null;
                 }
             }           
             catch (Exception ex)
