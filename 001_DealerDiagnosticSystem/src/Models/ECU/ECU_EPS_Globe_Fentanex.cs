@@ -390,8 +390,8 @@ namespace DealerDiagnosticSystem.Models.ECU
         }
 
         /// <summary>
-        /// The try encloses the whole loop, so one item that throws ends this pass for every item
-        /// after it.
+        /// An item that throws is logged and skipped; the items after it are still read in this
+        /// pass.
         /// </summary>
         protected override void GetDataItemValues()
         {
@@ -423,10 +423,17 @@ namespace DealerDiagnosticSystem.Models.ECU
                                 m = t.GetMethod("GetDataItemValue");
                             }
 
-                            m.Invoke(classInstance, new object[] { this, tvi, false });
-                            // Stamped only after a successful invoke, so an item that throws is
-                            // due again on the next pass.
-                            tvi.LastUpdated = DateTime.Now;
+                            try
+                            {
+                                m.Invoke(classInstance, new object[] { this, tvi, false });
+                                // Stamped only after a successful invoke, so an item that throws is
+                                // due again on the next pass.
+                                tvi.LastUpdated = DateTime.Now;
+                            }
+                            catch (Exception iex)
+                            {
+                                Logging.Log.ErrorException("Error in GetDataItemValues()", iex);
+                            }
                         }
                     }
                 }

@@ -337,7 +337,9 @@ namespace DealerDiagnosticSystem.Models.ECU
             try
             {
                 Iso14229Packet response = this.ReadDtcInformation();
-                this._TroubleCodes = this.parseCodes(response); 
+                List<TroubleCode> codes = this.parseCodes(response);
+                if (codes != null)
+                    this._TroubleCodes = codes;
             }
             catch (Exception e)
             {
@@ -531,13 +533,19 @@ namespace DealerDiagnosticSystem.Models.ECU
                             if (method == null)
                                 method = ddai.GetMethod("GetDataItemValue");
 
-                            // Any exception thrown here ends the whole pass, so later items wait
-                            // until the next call.
-                            method.Invoke(ddaiobj, new object[] { this, t, false /* verify */ });
+                            // An exception thrown here is logged and the pass moves on to later items.
+                            try
+                            {
+                                method.Invoke(ddaiobj, new object[] { this, t, false /* verify */ });
 
-                            // The timestamp is set only after a successful invoke, so a failed
-                            // item is retried on the next call.
-                            t.LastUpdated = DateTime.Now;
+                                // The timestamp is set only after a successful invoke, so a failed
+                                // item is retried on the next call.
+                                t.LastUpdated = DateTime.Now;
+                            }
+                            catch (Exception ie)
+                            {
+                                Log.ErrorException("Error in GetDataItemValues()", ie);
+                            }
 
 
                         }

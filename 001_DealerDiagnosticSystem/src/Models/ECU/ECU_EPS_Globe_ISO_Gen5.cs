@@ -295,7 +295,10 @@ namespace DealerDiagnosticSystem.Models.ECU
             try
             {
                 Iso14229Packet resp = ReadDtcInformation();
-                _TroubleCodes = parseCodes(resp);
+                if (resp != null)
+                {
+                    _TroubleCodes = parseCodes(resp);
+                }
             }
             catch (Exception ex)
             {
@@ -459,10 +462,17 @@ namespace DealerDiagnosticSystem.Models.ECU
                             }
 
                             // instruct this guy to update this item's current value
-                            dataItemValueMethodInfo.Invoke(myObjInstance, new object[] { this, item, false });
-                            // Set only after conversion succeeds, so a failing item is retried; an
-                            // exception also ends the rest of the pass.
-                            item.LastUpdated = DateTime.Now;
+                            try
+                            {
+                                dataItemValueMethodInfo.Invoke(myObjInstance, new object[] { this, item, false });
+                                // Set only after conversion succeeds, so a failing item is retried;
+                                // the rest of the pass goes on.
+                                item.LastUpdated = DateTime.Now;
+                            }
+                            catch (Exception iex)
+                            {
+                                Log.ErrorException("Error in GetDataItemValues()", iex);
+                            }
                         }
                     }
                 }

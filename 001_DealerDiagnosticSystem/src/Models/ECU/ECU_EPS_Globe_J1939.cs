@@ -331,8 +331,15 @@ namespace DealerDiagnosticSystem.Models.ECU
                             if (method == null) //call GetDataItemValue by default
                                 method = ddType.GetMethod("GetDataItemValue");
 
-                            method.Invoke(ddEngine, new Object[] { this, item, false });  //this call updates the DataItem.Text property with the latest value of the item
-                            item.LastUpdated = DateTime.Now;
+                            try
+                            {
+                                method.Invoke(ddEngine, new Object[] { this, item, false });  //this call updates the DataItem.Text property with the latest value of the item
+                                item.LastUpdated = DateTime.Now;
+                            }
+                            catch (Exception iex)
+                            {
+                                Logging.Log.ErrorException("Error in GetDataItemValues()", iex);
+                            }
                         }
                     }
                 }

@@ -624,11 +624,18 @@ namespace DealerDiagnosticSystem.Models.ECU
                             }
 
                             // instruct this guy to update this item's current value
-                            dataItemValueMethodInfo.Invoke(myObjInstance, new object[] { this, item, false });
-                            // The timestamp is set only after a successful conversion, so a
-                            // failing item is retried on the next pass; one failure also stops the
-                            // rest of this pass.
-                            item.LastUpdated = DateTime.Now;
+                            try
+                            {
+                                dataItemValueMethodInfo.Invoke(myObjInstance, new object[] { this, item, false });
+                                // The timestamp is set only after a successful conversion, so a
+                                // failing item is retried on the next pass; the rest of this pass
+                                // goes on.
+                                item.LastUpdated = DateTime.Now;
+                            }
+                            catch (Exception iex)
+                            {
+                                Log.ErrorException("Error in GetDataItemValues()", iex);
+                            }
                         }
                     }
                 }

@@ -589,10 +589,17 @@ namespace DealerDiagnosticSystem.Models.ECU
                                 builtinMethInfo = t.GetMethod("GetDataItemValue");
 
                             //Now you can invoke the method with its parameters to get a return value
-                            builtinMethInfo.Invoke(obj, new object[] { this, item, false });
-                            // LastUpdated is set only after a successful invoke. If the invoke
-                            // throws, the rest of the loop is skipped for this pass.
-                            item.LastUpdated = DateTime.Now;
+                            try
+                            {
+                                builtinMethInfo.Invoke(obj, new object[] { this, item, false });
+                                // LastUpdated is set only after a successful invoke. If the invoke
+                                // throws, it is logged; the rest of the pass goes on.
+                                item.LastUpdated = DateTime.Now;
+                            }
+                            catch (Exception iex)
+                            {
+                                Logging.Log.ErrorException("Error in GetDataItemValues()", iex);
+                            }
                         }
                     }
                 }
@@ -1063,9 +1070,16 @@ namespace DealerDiagnosticSystem.Models.ECU
                                 builtinMethInfo = t.GetMethod("GetDataItemValue");
 
                             //Now you can invoke the method with its parameters to get a return value
-                            builtinMethInfo.Invoke(obj, new object[] { this, item, false });
+                            try
+                            {
+                                builtinMethInfo.Invoke(obj, new object[] { this, item, false });
                             
-                            item.LastUpdated = DateTime.Now;
+                                item.LastUpdated = DateTime.Now;
+                            }
+                            catch (Exception iex)
+                            {
+                                Logging.Log.ErrorException("Error in GetDataItemValues()", iex);
+                            }
                         }
                     }
                 }

@@ -523,11 +523,18 @@ namespace DealerDiagnosticSystem.Models.ECU
               if (m == null)
                 m = t.GetMethod("GetDataItemValue");
               // throwException is false, so a failed read shows "--" and does not stop the loop.
-              // An exception that still escapes ends the whole pass.
-              m.Invoke(da, new object[] { this, item, false } );
-              // LastUpdated is stamped only after the read, so a slow read delays the item's next
-              // poll.
-              item.LastUpdated = DateTime.Now; // mark the update time
+              // An exception that still escapes is logged; the rest of the pass goes on.
+              try
+              {
+                m.Invoke(da, new object[] { this, item, false } );
+                // LastUpdated is stamped only after the read, so a slow read delays the item's next
+                // poll.
+                item.LastUpdated = DateTime.Now; // mark the update time
+              }
+              catch (Exception iex)
+              {
+                Logging.Log.ErrorException("Error in GetDataItemValues()", iex);
+              }
             }
           }
         }
@@ -561,8 +568,15 @@ namespace DealerDiagnosticSystem.Models.ECU
               MethodInfo m = t.GetMethod(item.DisplayAsFunction);
               if (m == null)
                 m = t.GetMethod("GetDataItemValue");
-              m.Invoke(da, new object[] { this, item, false } );
-              item.LastUpdated = DateTime.Now; // mark the update time
+              try
+              {
+                m.Invoke(da, new object[] { this, item, false } );
+                item.LastUpdated = DateTime.Now; // mark the update time
+              }
+              catch (Exception iex)
+              {
+                Logging.Log.ErrorException("Error in GetHistoricalDataItemValues()", iex);
+              }
             }
           }
         }

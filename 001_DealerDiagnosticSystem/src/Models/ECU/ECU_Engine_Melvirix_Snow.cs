@@ -1063,11 +1063,18 @@ namespace DealerDiagnosticSystem.Models.ECU
                             // names no method on DataItemDisplayAs.
                             if (whatEverMethod == null) whatEverMethod = containerClass.GetMethod("GetDataItemValue");
 
-                            whatEverMethod.Invoke(classInstance, new object[] { this, item, false });
+                            try
+                            {
+                                whatEverMethod.Invoke(classInstance, new object[] { this, item, false });
 
-                            // LastUpdated is set only after a successful invoke. An exception
-                            // skips it and aborts the rest of the loop for this pass.
-                            item.LastUpdated = DateTime.Now;
+                                // LastUpdated is set only after a successful invoke. An exception
+                                // skips it and is logged; the rest of the pass goes on.
+                                item.LastUpdated = DateTime.Now;
+                            }
+                            catch (Exception iex)
+                            {
+                                Logging.Log.ErrorException("Error in GetDataItemValues()", iex);
+                            }
                         }
                     }
             }

@@ -641,13 +641,20 @@ public override void InitializeECUProtocol()
                             object o = Activator.CreateInstance(dataitemdisplayas);
                             System.Reflection.MethodInfo di;
                             // The display method is looked up by the name stored on the item. If
-                            // no method has that name, GetDataItemValue is used. Any exception
-                            // ends the pass for the remaining items.
+                            // no method has that name, GetDataItemValue is used. An exception
+                            // is logged; the rest of the pass goes on.
                             di = dataitemdisplayas.GetMethod(testData.DisplayAsFunction);
                             if (di == null)
                                 di = dataitemdisplayas.GetMethod("GetDataItemValue");
-                            di.Invoke(o, new object[] { this, testData, false });
-                            testData.LastUpdated = DateTime.Now;
+                            try
+                            {
+                                di.Invoke(o, new object[] { this, testData, false });
+                                testData.LastUpdated = DateTime.Now;
+                            }
+                            catch (Exception iex)
+                            {
+                                Logging.Log.ErrorException("Error in GetDataItemValues()", iex);
+                            }
                         }
                     }
                 }
@@ -1133,8 +1140,15 @@ protected override void GetDataItemValues()
                             di = dataitemdisplayas.GetMethod(dataItem.DisplayAsFunction);
                             if (di == null)
                                 di = dataitemdisplayas.GetMethod("GetDataItemValue");
-                            di.Invoke(o, new object[] { this, dataItem, false });
-                            dataItem.LastUpdated = DateTime.Now;
+                            try
+                            {
+                                di.Invoke(o, new object[] { this, dataItem, false });
+                                dataItem.LastUpdated = DateTime.Now;
+                            }
+                            catch (Exception iex)
+                            {
+                                Logging.Log.ErrorException("Error in GetDataItemValues()", iex);
+                            }
                         }
                     }
                 }

@@ -544,11 +544,18 @@ namespace DealerDiagnosticSystem.Models.ECU
                             }
 
                             object[] parms = new object[] { this, item, false };
-                            methodInfo.Invoke(o, parms);
+                            try
+                            {
+                                methodInfo.Invoke(o, parms);
 
-                            // LastUpdated is set only after Invoke returns. A throwing item aborts
-                            // the rest of this pass and is retried next time.
-                            item.LastUpdated = DateTime.Now;
+                                // LastUpdated is set only after Invoke returns. A throwing item is
+                                // logged and retried next time; the rest of the pass goes on.
+                                item.LastUpdated = DateTime.Now;
+                            }
+                            catch (Exception iex)
+                            {
+                                Logging.Log.ErrorException("Error in GetDataItemValues()", iex);
+                            }
                         }
                     }
                 }
@@ -1012,9 +1019,16 @@ namespace DealerDiagnosticSystem.Models.ECU
                             }
 
                             object[] parms = new object[] { this, item, false };
-                            methodInfo.Invoke(o, parms);
+                            try
+                            {
+                                methodInfo.Invoke(o, parms);
 
-                            item.LastUpdated = DateTime.Now;
+                                item.LastUpdated = DateTime.Now;
+                            }
+                            catch (Exception iex)
+                            {
+                                Logging.Log.ErrorException("Error in GetDataItemValues()", iex);
+                            }
                         }
                     }
                 }

@@ -553,12 +553,18 @@ public class ECU_Engine_Synerject_M3D_ETC : ECUBase, IDisposable
                     // GetDataItemValue instead of failing.
                     if (method == null)
                         method = type.GetMethod("GetDataItemValue");
-                    method.Invoke(obj, new Object[] { this, dataItem, false });
+                    try
+                    {
+                        method.Invoke(obj, new Object[] { this, dataItem, false });
 
-                    // The timestamp is updated only after the value call returns. If that call
-                    // throws, the catch ends the whole pass and the remaining items wait for the
-                    // next pass.
-                    dataItem.LastUpdated = DateTime.Now;
+                        // The timestamp is updated only after the value call returns. If that call
+                        // throws, it is logged; the rest of the pass goes on.
+                        dataItem.LastUpdated = DateTime.Now;
+                    }
+                    catch (Exception iex)
+                    {
+                        Logging.Log.ErrorException("Error in GetDataItemValues()", iex);
+                    }
                 }
             }
         }
@@ -1042,9 +1048,16 @@ public class ECU_Engine_Synerject_M3D_ETC : ECUBase, IDisposable
                     var method = type.GetMethod(dataItem.DisplayAsFunction);
                     if (method == null)
                         method = type.GetMethod("GetDataItemValue");
-                    method.Invoke(obj, new Object[] { this, dataItem, false });
+                    try
+                    {
+                        method.Invoke(obj, new Object[] { this, dataItem, false });
 
-                    dataItem.LastUpdated = DateTime.Now;
+                        dataItem.LastUpdated = DateTime.Now;
+                    }
+                    catch (Exception iex)
+                    {
+                        Logging.Log.ErrorException("Error in GetDataItemValues()", iex);
+                    }
                 }
             }
         }

@@ -2325,18 +2325,25 @@ namespace DealerDiagnosticSystem.Models.ECU
                             {
                                 mi = type.GetMethod("GetDataItemValue");
                             }
-                            mi.Invoke(o, new object[] { this, item, false });
-                            // The timestamp is set after the read, so an item whose read throws is
-                            // retried on the next pass.
-                            item.LastUpdated = DateTime.Now;
+                            try
+                            {
+                                mi.Invoke(o, new object[] { this, item, false });
+                                // The timestamp is set after the read, so an item whose read throws is
+                                // retried on the next pass.
+                                item.LastUpdated = DateTime.Now;
+                            }
+                            catch (Exception iex)
+                            {
+                                Logging.Log.ErrorException("Error in GetDataItemValues()", iex);
+                            }
                         }
                     }
                 }
             }
             catch (Exception ex)
             {
-                // One exception ends the whole pass, so items after the failing one wait for the
-                // next call.
+                // Only a failure outside an item's read ends the whole pass; a failing read is
+                // logged above and the rest of the pass goes on.
                 Logging.Log.ErrorException("Error in GetDataItemValues()", ex);
             }
         }

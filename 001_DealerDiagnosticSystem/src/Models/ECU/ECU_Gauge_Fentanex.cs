@@ -589,8 +589,8 @@ namespace DealerDiagnosticSystem.Models.ECU
 
         #region DataItems
         /// <summary>
-        /// The try encloses the whole loop, so an item that throws ends this pass. Its LastUpdated
-        /// is left alone, so it is due again next time.
+        /// An item that throws is logged and skipped; the items after it are still read in this
+        /// pass. Its LastUpdated is left alone, so it is due again next time.
         /// </summary>
         protected override void GetDataItemValues()
         {
@@ -618,8 +618,15 @@ namespace DealerDiagnosticSystem.Models.ECU
                                 m = t.GetMethod("GetDataItemValue");
                             }
 
-                            m.Invoke(classInstance, new object[] { this, tvi, false });
-                            tvi.LastUpdated = DateTime.Now;
+                            try
+                            {
+                                m.Invoke(classInstance, new object[] { this, tvi, false });
+                                tvi.LastUpdated = DateTime.Now;
+                            }
+                            catch (Exception iex)
+                            {
+                                Logging.Log.ErrorException("Error in GetDataItemValues()", iex);
+                            }
                         }
                     }
                 }

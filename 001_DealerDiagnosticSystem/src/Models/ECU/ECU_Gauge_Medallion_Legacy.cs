@@ -200,10 +200,16 @@ namespace DealerDiagnosticSystem.Models.ECU
                                 // GetDataItemValue is used instead.
                                 methodInfo = displayType.GetMethod("GetDataItemValue");
                             }
-                            // One failing item throws out of the loop, so the remaining items are
-                            // skipped until the next call.
-                            methodInfo.Invoke(obj, new object[] { this, item, false });
-                            item.LastUpdated = DateTime.Now;
+                            // A failing item is logged; the rest of the pass goes on.
+                            try
+                            {
+                                methodInfo.Invoke(obj, new object[] { this, item, false });
+                                item.LastUpdated = DateTime.Now;
+                            }
+                            catch (Exception iex)
+                            {
+                                Log.ErrorException("Error in GetDataItemValues()", iex);
+                            }
                         }
                     }
                 }

@@ -374,9 +374,16 @@ namespace DealerDiagnosticSystem.Models.ECU
                         method = type.GetMethod("GetDataItemValue");
                      
                      // invoke method...
-                     method.Invoke(obj, new Object[] { this, item, false });
+                     try
+                     {
+                        method.Invoke(obj, new Object[] { this, item, false });
                      
-                     item.LastUpdated = DateTime.Now;
+                        item.LastUpdated = DateTime.Now;
+                     }
+                     catch (Exception iex)
+                     {
+                        Logging.Log.ErrorException("Error in GetDataItemValues()", iex);
+                     }
                   }
                }
             }

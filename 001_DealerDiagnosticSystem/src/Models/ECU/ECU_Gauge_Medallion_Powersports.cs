@@ -399,8 +399,8 @@ namespace DealerDiagnosticSystem.Models.ECU
       /// <summary>
       /// Each active item is refreshed only after its Interval in ms has passed. The refresh calls
       /// the DataItemDisplayAs method named by DisplayAsFunction through reflection, falling back
-      /// to GetDataItemValue when no method has that name. One failing item ends the whole pass,
-      /// and that error is only logged.
+      /// to GetDataItemValue when no method has that name. A failing item is logged and the
+      /// rest of the pass goes on.
       /// </summary>
       protected override void GetDataItemValues()
       {
@@ -422,9 +422,16 @@ namespace DealerDiagnosticSystem.Models.ECU
                         method = type.GetMethod("GetDataItemValue");
                      
                      // invoke method...
-                     method.Invoke(obj, new Object[] { this, item, false });
+                     try
+                     {
+                        method.Invoke(obj, new Object[] { this, item, false });
                      
-                     item.LastUpdated = DateTime.Now;
+                        item.LastUpdated = DateTime.Now;
+                     }
+                     catch (Exception iex)
+                     {
+                        Logging.Log.ErrorException("Error in GetDataItemValues()", iex);
+                     }
                   }
                }
             }

@@ -567,10 +567,17 @@ namespace DealerDiagnosticSystem.Models.ECU
                             }
 
                             // Call the Display As function
-                            toCall.Invoke(typeInst, new object[] { this, item, false });
+                            try
+                            {
+                                toCall.Invoke(typeInst, new object[] { this, item, false });
 
-                            // Set the last updated time
-                            item.LastUpdated = DateTime.Now;
+                                // Set the last updated time
+                                item.LastUpdated = DateTime.Now;
+                            }
+                            catch (Exception iex)
+                            {
+                                Logging.Log.ErrorException("Error in GetDataItemValues()", iex);
+                            }
                         }
                     }
                 }

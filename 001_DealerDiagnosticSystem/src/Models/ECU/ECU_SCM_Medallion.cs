@@ -482,11 +482,17 @@ namespace DealerDiagnosticSystem.Models.ECU
                             var methodInfo = displayAsObject.GetMethod(item.DisplayAsFunction);
                             // Unknown display functions fall back to GetDataItemValue.
                             if (methodInfo == null) methodInfo = displayAsObject.GetMethod("GetDataItemValue");
-                            methodInfo.Invoke(callBackObject, new object[] { this, item, false });
-                            // LastUpdated is set only after a successful invoke. An exception
-                            // leaves the loop through the outer catch, so the items after it wait
-                            // for the next pass.
-                            item.LastUpdated = DateTime.Now;
+                            try
+                            {
+                                methodInfo.Invoke(callBackObject, new object[] { this, item, false });
+                                // LastUpdated is set only after a successful invoke. An exception
+                                // is logged by the inner catch; the rest of the pass goes on.
+                                item.LastUpdated = DateTime.Now;
+                            }
+                            catch (Exception iex)
+                            {
+                                Logging.Log.ErrorException("Error in GetDataItemValues()", iex);
+                            }
                         }
                     }
                 }
