@@ -299,10 +299,9 @@ namespace DealerDiagnosticSystem.Models.ECU
                 }
                 else
                 {
-                    // The clear reply is ignored; only a thrown negative response makes this
+                    // A missing clear reply or a thrown negative response makes this
                     // return false.
-                    this.Clear14229Codes();
-                    retVal = true;
+                    retVal = this.Clear14229Codes() != null;
                 }
             }
             catch (Exception ex)
