@@ -272,10 +272,10 @@ namespace DealerDiagnosticSystem.Models.ECU
                 }
                 else
                 {
-                    // Success depends only on no exception, which a non-0x78 negative reply
+                    // Success needs a reply and no exception, which a non-0x78 negative reply
                     // causes.
                     Iso14229Packet packet = Clear14229Codes();
-                    retVal = true;
+                    retVal = packet != null;
                 }
             }
             catch (Exception ex)
