@@ -142,8 +142,7 @@ namespace DealerDiagnosticSystem.Models.ECU
 
             try
             {
-                ClearJ1939Codes();
-                retval = true;
+                retval = ClearJ1939Codes() != null;
             }
             catch (Exception ex)
             {
