@@ -304,10 +304,10 @@ namespace DealerDiagnosticSystem.Models.ECU
                 }
                 else
                 {
-                    // The reply is not checked here; only a thrown exception from a negative
-                    // response makes this return false.
+                    // A missing reply, or a thrown exception from a negative response, makes
+                    // this return false.
                     Iso14229Packet packet = Clear14229Codes();
-                    retVal = true;
+                    retVal = packet != null;
                 }
             }
             catch (Exception ex)
@@ -331,7 +331,10 @@ namespace DealerDiagnosticSystem.Models.ECU
             try
             {
                 Iso14229Packet resp = ReadDtcInformation();
-                _TroubleCodes = parseCodes(resp);
+                if (resp != null)
+                {
+                    _TroubleCodes = parseCodes(resp);
+                }
             }
             catch (Exception ex)
             {
