@@ -186,8 +186,8 @@ namespace DealerDiagnosticSystem.Models.ECU
             try
             {
                 // The fourth parameter is ignored, and only the low byte of each of the first
-                // three is sent. A missing reply still returns true.
-                RunOutputStateTestIso15765(param1, param2, param3);
+                // three is sent. A missing reply returns false.
+                if (RunOutputStateTestIso15765(param1, param2, param3) == null) { return false; }
                 return true;
             }
             catch (Exception ex)
@@ -454,7 +454,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             bool result = false;
             try
             {
-                ClearDiagnosticInformation();
+                if (ClearDiagnosticInformation() == null) { return false; }
                 return true;
             }
             catch (Exception ex)
@@ -867,9 +867,13 @@ namespace DealerDiagnosticSystem.Models.ECU
             try
             {
                 int vcValue;
-                // If parsing fails, TryParse leaves vcValue at 0 and 0 is written. The cast keeps
+                // If parsing fails, nothing is written and null is returned. The cast keeps
                 // only the low byte, so 300 is sent as 44.
-                int.TryParse(vc, out vcValue);
+                if (!int.TryParse(vc, out vcValue))
+                {
+                    Logging.Log.Error("Error in WriteVariantCodeIso15765, variant code is not a number");
+                    return null;
+                }
                 byte[] data = new byte[2];
                 data[0] = 0xA0;
                 data[1] = (byte)vcValue;
