@@ -230,9 +230,8 @@ namespace DealerDiagnosticSystem.Models.ECU
       bool ret = false;
       try
       {
-        // Returns true whenever no exception was thrown, including when no reply arrived.
-        ClearKeyword2000Codes();
-        ret = true;
+        // Returns true only when a reply arrived and no exception was thrown.
+        ret = ClearKeyword2000Codes() != null;
       }
       catch (Exception ex)
       {
@@ -270,7 +269,8 @@ namespace DealerDiagnosticSystem.Models.ECU
           Logging.Log.Debug("GetTroubleCodes() resp is null");
         }
         // A null packet gives a null list, and it replaces the previous codes.
-        _TroubleCodes = parseCodes(packet);
+        if (packet == null || packet.Service != Service.NegativeAcknowlege)
+          _TroubleCodes = parseCodes(packet);
       }
       catch (Exception ex)
       {
