@@ -812,6 +812,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             catch (Exception e)
             {
                 Logging.Log.DebugException("Error in Clear14229Codes(). ", e);
+                throw;
             }
 
             if (resp != null && resp.Service == Iso14229Service.NegativeAcknowlege)
@@ -850,6 +851,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             catch (Exception e)
             {
                 Logging.Log.DebugException("Error in RunOutputStateTestIso14229(). ", e);
+                throw;
             }
 
             if (resp != null && resp.Service == Iso14229Service.NegativeAcknowlege)
