@@ -209,10 +209,9 @@ public override void InitializeECUProtocol()
                 M3CSecurity secure = new M3CSecurity(this,false);
                 secure.securityAccess(M3CSecurity.SecurityAccessLevel.Customer1);
 
-                // The response packet is ignored. The method reports true whenever no exception
-                // was raised, including when no answer arrived at all.
-                RunOutputStateTestIso15765(param1, param2, param3);
-                return true;
+                // The method reports true only when an answer arrived and no exception was
+                // raised.
+                return RunOutputStateTestIso15765(param1, param2, param3) != null;
             }
             catch (Exception ex)
             {
@@ -420,8 +419,7 @@ public override void InitializeECUProtocol()
             bool retVal = false;
             try
             {
-                ClearDiagnosticInformation();
-                return true;
+                return ClearDiagnosticInformation() != null;
             }
             catch (Exception ex)
             {

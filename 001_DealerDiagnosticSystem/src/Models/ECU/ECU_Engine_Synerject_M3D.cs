@@ -178,8 +178,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             bool ret = false;
             try
             {
-                RunOutputStateTestIso15765(param1, param2, param3);
-                ret = true;
+                ret = RunOutputStateTestIso15765(param1, param2, param3) != null;
             }
             catch (Exception ex)
             {
@@ -348,8 +347,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             bool ret = false;
             try
             {
-                ClearDiagnosticInformation();
-                return true;
+                return ClearDiagnosticInformation() != null;
             }
             catch (Exception ex)
             {
