@@ -164,9 +164,9 @@ public class ECU_Engine_Synerject_M3D_ETC : ECUBase, IDisposable
         {
             // Each parameter is cast to a byte, so only its low 8 bits reach the bus. For example,
             // 0x1FF is sent as 0xFF.
-            RunOutputStateTestIso15765(param1, param2, param3);
-            // A null response, meaning no answer, still counts as success here. Only an exception
-            // gives false.
+            // A null response, meaning no answer, returns false, as does an exception.
+            if (RunOutputStateTestIso15765(param1, param2, param3) == null)
+                return false;
             return true;
         }
         catch (Exception ex)
@@ -338,9 +338,10 @@ public class ECU_Engine_Synerject_M3D_ETC : ECUBase, IDisposable
 
         try
         {
-            // A null response, meaning no reply, still returns true. Only a NAK exception or
-            // another exception gives false.
-            ClearDiagnosticInformation();
+            // A null response, meaning no reply, returns false, as does a NAK exception or
+            // another exception.
+            if (ClearDiagnosticInformation() == null)
+                return false;
             return true;
         }
         catch (Exception ex)
@@ -930,7 +931,7 @@ public class ECU_Engine_Synerject_M3D_ETC : ECUBase, IDisposable
             Logging.Log.DebugException("Error in ClearDiagnosticInformation(). ", ex);
         }
         // As with the other requests, a null response is returned as is, and ClearTroubleCodes
-        // treats it as success.
+        // treats it as failure.
         if (resp != null && resp.Service == Iso15765Service.NegativeAcknowlege)
         {
             if (resp.Service != Iso15765Service.NegativeAcknowlege || resp.Payload[1] != 0x78)
