@@ -251,10 +251,9 @@ namespace DealerDiagnosticSystem.Models.ECU
             bool result = false;
             try
             {
-                // Returns true unless an exception reaches here. A negative response throws inside
-                // RunOutputStateTestIso14229; a missing response does not.
-                this.RunOutputStateTestIso14229(param1, param2, param3, param4);
-                return true;
+                // Returns true only when a response arrived and no exception reached here. A
+                // negative response throws inside RunOutputStateTestIso14229.
+                return (null != this.RunOutputStateTestIso14229(param1, param2, param3, param4));
             }
             catch (Exception ex)
             {
@@ -407,7 +406,7 @@ namespace DealerDiagnosticSystem.Models.ECU
                                 ECUState = ECUStateEnum.ecustateConnected;
                                 // The status code is the byte after the sub-function and the two
                                 // routine identifier bytes.
-                                status = (OilPumpPrimeStatus)resp.Payload[3];
+                                status = (resp.Payload.Length > 3) ? (OilPumpPrimeStatus)resp.Payload[3] : OilPumpPrimeStatus.NoResponse;
                             }
 
                             statusDelegate((OilPumpPrimeStatus)status);
@@ -789,10 +788,9 @@ namespace DealerDiagnosticSystem.Models.ECU
             bool result = false;
             try
             {
-                // Any exception gives false. A missing response gives true, because
-                // Clear14229Codes only throws on a negative response.
-                this.Clear14229Codes();
-                result = true;
+                // Any exception gives false, and so does a missing response. Clear14229Codes
+                // only throws on a negative response.
+                result = (null != this.Clear14229Codes());
             }
             catch (Exception ex)
             {
