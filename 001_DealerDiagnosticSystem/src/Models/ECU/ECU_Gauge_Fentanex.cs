@@ -185,12 +185,14 @@ namespace DealerDiagnosticSystem.Models.ECU
 
         /// <summary>
         /// Writes and validates one byte at a time, so 17 bytes cost 34 requests. A timeout or
-        /// mismatch throws out of this method instead of returning false. A shorter string leaves
-        /// the rest of the 17-byte block that ReadModelNumber reads unchanged.
+        /// mismatch throws out of this method instead of returning false. The string is cut or
+        /// padded with spaces to the 17-byte block that ReadModelNumber reads.
         /// </summary>
         public override bool WriteModelNumber(string modelnumber)
         {
-            gaugeWriteEpromBlock(0x1412U, modelnumber.StringToByteArray());
+            byte[] data = modelnumber.PadRight(17).StringToByteArray();
+            Array.Resize(ref data, 17);
+            gaugeWriteEpromBlock(0x1412U, data);
             return true;
         }
 

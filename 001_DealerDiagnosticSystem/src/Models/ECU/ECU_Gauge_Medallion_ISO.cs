@@ -159,7 +159,9 @@ namespace DealerDiagnosticSystem.Models.ECU
 
         public override bool WriteModelNumber(string modelnumber)
         {
-            this.gaugeWriteEpromBlock(5138, modelnumber.StringToByteArray());
+            byte[] data = modelnumber.PadRight(17).StringToByteArray();
+            Array.Resize(ref data, 17);
+            this.gaugeWriteEpromBlock(5138, data);
             return true;
         }
         public override bool WritePartNumber(string gaugePartNumber)

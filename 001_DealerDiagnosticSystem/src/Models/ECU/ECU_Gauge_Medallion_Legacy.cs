@@ -143,9 +143,11 @@ namespace DealerDiagnosticSystem.Models.ECU
 
         public override bool WriteModelNumber(String modelnumber)
         {
-            // The model number starts at 0xBF and is read back as 17 bytes. A longer string writes
-            // past that range, and a shorter one leaves old trailing bytes in place.
-            gaugeWriteEpromBlock(0xBF, modelnumber.StringToByteArray());
+            // The model number starts at 0xBF and is read back as 17 bytes. The data is cut or
+            // padded with spaces to exactly that length before it is written.
+            byte[] data = modelnumber.PadRight(17).StringToByteArray();
+            Array.Resize(ref data, 17);
+            gaugeWriteEpromBlock(0xBF, data);
             return true;
         }
 

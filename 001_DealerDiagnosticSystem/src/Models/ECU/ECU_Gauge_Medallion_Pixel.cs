@@ -165,9 +165,11 @@ namespace DealerDiagnosticSystem.Models.ECU
 
       public override bool WriteModelNumber(string modelnumber)
       {
-         // The model number lives at EPROM 0x1412 and is read back as 0x11 bytes. Only the given
-         // bytes are written, so older bytes beyond a shorter string stay in place.
-         gaugeWriteEpromBlock(0x1412, modelnumber.StringToByteArray());
+         // The model number lives at EPROM 0x1412 and is read back as 0x11 bytes. The string is
+         // cut or padded with spaces to that length before it is written.
+         byte[] data = modelnumber.PadRight(0x11).StringToByteArray();
+         Array.Resize(ref data, 0x11);
+         gaugeWriteEpromBlock(0x1412, data);
          return true;
       }
 
