@@ -353,13 +353,14 @@ namespace DealerDiagnosticSystem.Models.ECU
 
          long val = long.MaxValue;
 
-         // Voting works like this: any two equal copies win. If all three differ, the smallest
-         // wins. If all three reads fail, val stays long.MaxValue.
-         if (odometer_1 == odometer_2 || odometer_1 == odometer_3)
+         // Voting works like this: any two equal copies that were read win. If all three differ,
+         // the smallest wins, so a copy that failed never beats one that was read. If all three
+         // reads fail, val stays long.MaxValue.
+         if ((odometer_1 == odometer_2 || odometer_1 == odometer_3) && odometer_1 != long.MaxValue)
          {
             val = odometer_1;
          }
-         else if (odometer_2 == odometer_3)
+         else if (odometer_2 == odometer_3 && odometer_2 != long.MaxValue)
          {
             val = odometer_2;
          }
