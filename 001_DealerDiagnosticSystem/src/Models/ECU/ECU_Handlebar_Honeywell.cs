@@ -212,8 +212,8 @@ namespace DealerDiagnosticSystem.Models.ECU
             bool retVal = false;
             try
             {
-                // The NACK exception thrown by the helper is what turns this into false; a
-                // response that is null or 0x78 still returns true.
+                // An exception thrown by the helper, for a NACK or a failed send, is what turns
+                // this into false; a response that is null or 0x78 still returns true.
                 RunOutputStateTestIso14229(param1, param2, param3, param4);
                 return true;
             }
@@ -333,6 +333,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             catch (Exception ex)
             {
                 Logging.Log.DebugException("Error in RunOutputStateTestIso14229(). ", ex);
+                throw;
             }
 
             if (resp != null && resp.Service == Iso14229Service.NegativeAcknowlege)
@@ -361,6 +362,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             catch (Exception ex)
             {
                 Logging.Log.DebugException("Error in Clear14229Codes(). ", ex);
+                throw;
             }
 
             if (resp != null && resp.Service == Iso14229Service.NegativeAcknowlege)
