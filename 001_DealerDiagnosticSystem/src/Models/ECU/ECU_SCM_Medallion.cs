@@ -151,7 +151,7 @@ namespace DealerDiagnosticSystem.Models.ECU
             Boolean retVal = false;
             try
             {
-                RunOutputStateTestIso14229(param1, param2, param3, param4);
+                if (RunOutputStateTestIso14229(param1, param2, param3, param4) == null) return false;
                 // True means the request was sent without an exception or a non-0x78 NAK, not that
                 // the output changed.
                 return true;
@@ -181,8 +181,7 @@ namespace DealerDiagnosticSystem.Models.ECU
                 }
                 else
                 {
-                    Clear14229Codes();
-                    retVal = true;
+                    retVal = Clear14229Codes() != null;
                 }
             }
             catch (Exception ex)
