@@ -167,6 +167,10 @@ namespace DealerDiagnosticSystem.Models.Vehicle
                 // is searched for and nothing is subscribed.
                 if (_primaryEcu == null)
                 {
+                    foreach (var ecu in _ecus.Values)
+                    {
+                        ecu.ECUConnectionStateChanged -= new ECUConnectionStateChangedDelegate(ecu_ECUConnectionStateChanged);
+                    }
                     throw new Exception("A primary ECU has not been defined for this vehicle.");
                 }
 
@@ -754,6 +758,7 @@ namespace DealerDiagnosticSystem.Models.Vehicle
             // _disposed makes repeated Dispose calls do nothing.
             if (!_disposed)
             {
+                if (_ecus != null)
                 foreach (var ecu in _ecus.Values)
                 {
                     // A new delegate instance still removes the handler, because delegates compare
