@@ -36,7 +36,7 @@ namespace DealerDiagnosticSystem
             }
 
             // The spinner and overlay stay visible until a server callback hides them. On a failed
-            // write they are never hidden.
+            // write they are hidden here.
             txtResult.Text = Properties.Resources.PleaseWait;
 
             spinner.Visibility = Visibility.Visible;
@@ -67,6 +67,9 @@ namespace DealerDiagnosticSystem
                 return;
             }
 
+            spinner.Visibility = Visibility.Hidden;
+            rectNoData.Visibility = Visibility.Hidden;
+            lblNoData.Visibility = Visibility.Hidden;
             txtResult.Text = Properties.Resources.OilPumpReplacementFail;
             return;      
         }
