@@ -556,6 +556,7 @@ namespace DealerDiagnosticSystem
 			{
 				PRIVIVANMessageBox.Show(Properties.Resources.NoUpdateSelected, PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok, false);
 				EnablePage(true);
+				_updateInProgress = false;
 			}
 		}
 		
@@ -587,6 +588,7 @@ namespace DealerDiagnosticSystem
 		
 		private void OnDownloadError(Downloader sender, Exception e)
 		{
+			_updateInProgress = false;
 			try{
 				File.Delete(_downloader.DestPath);
 				this.Dispatcher.Invoke(new Action
@@ -644,6 +646,7 @@ namespace DealerDiagnosticSystem
 								PRIVIVANMessageBox.Show(ex.Message,
 													PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok, false);
 								EnablePage(true);
+								_updateInProgress = false;
 							}));
 			}
 		}
