@@ -125,6 +125,7 @@ namespace DealerDiagnosticSystem
             _getVINBackgroundWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(_getVINBackgroundWorker_RunWorkerCompleted);
 
             btnContinueWithVIN.IsEnabled=false;
+            Instance_FeatureLockChanged(this, EventArgs.Empty);
             getProductLines();
 
             // A positive id means a previous case was passed in. Its VIN is restored, and a
@@ -159,8 +160,7 @@ namespace DealerDiagnosticSystem
         public void NoVehicleSelected()
         {
             ClearVehicle();
-            // Unlike getProductLines, this rebuild does not filter out PROTO, so prototype lines
-            // appear here even outside engineering mode.
+            // Like getProductLines, this rebuild leaves out PROTO lines outside engineering mode.
             _productlines = App.TheDataLayer.GetAllProductLines(Convert.ToInt32(SystemInfo.VehicleReleaseLevel()), App.Brand);
             this.cmbProductLine.Items.Clear();
             PRIVIVANListBoxItem t = new PRIVIVANListBoxItem();
@@ -168,6 +168,8 @@ namespace DealerDiagnosticSystem
             this.cmbProductLine.Items.Add(t);
             foreach (string ml in _productlines)
             {
+                if (ml == null || (ml.Equals("PROTO") && EngineeringModeVisible != Visibility.Visible))
+                    continue;
                 PRIVIVANListBoxItem tmp = new PRIVIVANListBoxItem();
                 tmp.Content = App.TheDataLayer.GetDescriptionByTagName(ml, ml);
                 tmp.Tag = ml;
@@ -319,6 +321,8 @@ namespace DealerDiagnosticSystem
             // when no vehicle is selected or its product line is not in the list.
             foreach( string ml in this._productlines )
             {
+                if (ml == null || (ml.Equals("PROTO") && EngineeringModeVisible != Visibility.Visible))
+                    continue;
                 idx++;
                 if(_selectedVehicleId>0 && ml.Equals(productline))
                 {
@@ -1413,6 +1417,7 @@ namespace DealerDiagnosticSystem
 
             // _selectedECU was set on the UI thread in populateECUID. The ECU combo stays disabled
             // until completion so it cannot change during this read.
+            selectedECUIDs = null;
             selectedECUIDs = _selectedECU.DisplayECUIDs(tries, true);
             Log.Debug("Got ECUID");
         }
