@@ -1267,6 +1267,10 @@ namespace DealerDiagnosticSystem
 
         void _wndLoadSet_LoadDataSet(object sender, DealerDiagnosticSystem.UI.Windows.DataSetLoadDialogBox.DataSetNameEventArgs e)
         {
+            if (e.DataSetName == null)
+            {
+                return;
+            }
             if (TabControlSensorData.SelectedItem == tabItemMeters)
             {
                 if (e.DataSetName == null)
@@ -2006,7 +2010,12 @@ namespace DealerDiagnosticSystem
             {
                 foreach (IECU ecu in allActiveEcus)
                 {
-                    item = ecu.DataItems.Find(f => f.Id == itemId);
+                    List<DataItemDescriptor> datitems = ecu.DataItems;
+                    if (datitems == null)
+                    {
+                        continue;
+                    }
+                    item = datitems.Find(f => f.Id == itemId);
                     if (item != null)
                     {
                         break;
