@@ -77,11 +77,9 @@ namespace DealerDiagnosticSystem
                     if (objs != null)
                     {
                         // Only the first two entries are used and any further entries are ignored.
-                        // Missing entries keep whatever url this field held before.
-                        if (objs.Length > 0)
-                            _servicemanualurl1 = (string)objs[0];
-                        if (objs.Length > 1)
-                            _servicemanualurl2 = (string)objs[1];
+                        // Missing entries leave the matching url null.
+                        _servicemanualurl1 = (objs.Length > 0) ? (string)objs[0] : null;
+                        _servicemanualurl2 = (objs.Length > 1) ? (string)objs[1] : null;
                         // A null or empty url collapses its tab so that no header is shown.
                         tabServiceManual1.Visibility = ((_servicemanualurl1 != null) && (!_servicemanualurl1.Equals(""))) ? Visibility.Visible : Visibility.Collapsed;
                         tabServiceManual2.Visibility = ((_servicemanualurl2 != null) && (!_servicemanualurl2.Equals(""))) ? Visibility.Visible : Visibility.Collapsed;
@@ -102,10 +100,8 @@ namespace DealerDiagnosticSystem
                     string[] manuals = App.TheDataLayer.GetManualsForVehicle(App.TheTool.ConnectedVehicle.AppId, "operator");
                     if (manuals != null)
                     {
-                        if (manuals.Length > 0)
-                            _operatormanualurl1 = manuals[0];
-                        if (manuals.Length > 1)
-                            _operatormanualurl2 = manuals[1];
+                        _operatormanualurl1 = (manuals.Length > 0) ? manuals[0] : null;
+                        _operatormanualurl2 = (manuals.Length > 1) ? manuals[1] : null;
                         tabOperatorManual1.Visibility = ((_operatormanualurl1 != null) && (!_operatormanualurl1.Equals(""))) ? Visibility.Visible : Visibility.Collapsed;
                         tabOperatorManual2.Visibility = ((_operatormanualurl2 != null) && (!_operatormanualurl2.Equals(""))) ? Visibility.Visible : Visibility.Collapsed;
                     }
@@ -124,10 +120,8 @@ namespace DealerDiagnosticSystem
                     string[] wiring = App.TheDataLayer.GetManualsForVehicle(App.TheTool.ConnectedVehicle.AppId, "wiring");
                     if (wiring != null)
                     {
-                        if (wiring.Length > 0)
-                            _wiringdiagramurl1 = wiring[0];
-                        if (wiring.Length > 1)
-                            _wiringdiagramurl2 = wiring[1];
+                        _wiringdiagramurl1 = (wiring.Length > 0) ? wiring[0] : null;
+                        _wiringdiagramurl2 = (wiring.Length > 1) ? wiring[1] : null;
                         tabWiringDiagram1.Visibility = ((_wiringdiagramurl1 != null) && (!_wiringdiagramurl1.Equals(""))) ? Visibility.Visible : Visibility.Collapsed;
                         tabWiringDiagram2.Visibility = ((_wiringdiagramurl2 != null) && (!_wiringdiagramurl2.Equals(""))) ? Visibility.Visible : Visibility.Collapsed;
                     }
