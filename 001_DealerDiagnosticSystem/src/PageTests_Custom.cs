@@ -84,6 +84,7 @@ namespace DealerDiagnosticSystem
             grdServiceLamp.Children.Clear();
             grdServiceLamp.Children.Add(_ServiceLampPage);
 
+            grdECUReplacement.Children.Clear();
             _ecuReplacementPage = new ECUReplacementPage0(this);
             grdECUReplacement.Children.Add(_ecuReplacementPage);
             TabControlTests.SelectedIndex = 0;
