@@ -121,7 +121,7 @@ namespace DealerDiagnosticSystem
                 resArr = JsonConvert.DeserializeObject<string[]>(jsonResult);
                 Logging.Log.Debug("PartReplacementWebServiceWorker doWork ReportPartReplacement returned");
 
-                Logging.Log.Trace("ACPartReplacementService.ReportPartReplacement(" + regguid + ", " + _vin + ", " + _pto_inj_a + ", " + _pto_inj_b + ", " + _pto_inj_c + ", " + _mag_inj_a + ", " + _mag_inj_b + ", " + _mag_inj_c + ", " + _oil_pump_a + ", " + _oil_pump_b + ", " + _oil_pump_c + ") responded with " + resArr[0] + ", " + resArr[1]);
+                Logging.Log.Trace("ACPartReplacementService.ReportPartReplacement(" + regguid + ", " + _vin + ", " + _pto_inj_a + ", " + _pto_inj_b + ", " + _pto_inj_c + ", " + _mag_inj_a + ", " + _mag_inj_b + ", " + _mag_inj_c + ", " + _oil_pump_a + ", " + _oil_pump_b + ", " + _oil_pump_c + ") responded with " + resArr[0] + ", " + (resArr.Length > 1 ? resArr[1] : ""));
                 _result = resArr[0];
                 if (!_result.Equals("OK"))
                 {
