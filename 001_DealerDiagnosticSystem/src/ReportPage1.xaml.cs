@@ -305,6 +305,7 @@ namespace DealerDiagnosticSystem
                 else
                 {
                     saveArchive();
+                    this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Loaded, new Action(ContinueWithComponentReplacement));
                 }
 
             }
@@ -418,9 +419,9 @@ namespace DealerDiagnosticSystem
                          {
                              EnablePage(true);
                              PRIVIVANMessageBox.Show(Properties.Resources.ErrorSubmittingReportData, PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok, false);
+                             App.TheMainWindow.EnableButtons(true, false);
                              if (_componentReplacementController != null)
                              {
-                                 App.TheMainWindow.EnableButtons(true, false);
                                  ((Grid) this.Parent).Children.Add(new ComponentReplacementPage0(_pageTests));
                              }
                          }));
@@ -443,7 +444,14 @@ namespace DealerDiagnosticSystem
                     File.Move(_fullpath,_sentpath);
                 }
                 File.Delete(_zipfile);
-                SubmitReports();         // Attempt to submit any other reports that failed here.
+                if (complete)
+                {
+                    SubmitReports();         // Attempt to submit any other reports that failed here.
+                }
+                else
+                {
+                    this.Dispatcher.Invoke(new Action(() => { App.TheMainWindow.EnableButtons(true, false); EnablePage(true); }));
+                }
               
             }
             catch (Exception e)
