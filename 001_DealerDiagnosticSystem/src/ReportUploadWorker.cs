@@ -112,12 +112,12 @@ namespace DealerDiagnosticSystem
                     Dictionary<string, string> response_dict = (Dictionary<string, string>)JsonConvert.DeserializeObject(Encoding.ASCII.GetString(response_body, 0, response_body.Length), typeof(Dictionary<string, string>));
                     if (response_dict["result"].Equals("OK"))
                     {
-                        _onResult(true, "");
+                        _success = true;
                     }
                     else
                     {
                         // "message" is read only for replies other than OK.
-                        _onResult(false, response_dict["message"]);
+                        _web_errmsg = response_dict["message"];
                     }
                 }
             }
@@ -138,6 +138,11 @@ namespace DealerDiagnosticSystem
             if (!_success && _ex != null && _onError != null)  // App error occurred filling in our Event args
             {
                 _onError(_web_errmsg, _ex);  // App event call
+            }
+
+            if (_ex == null && _onResult != null)
+            {
+                _onResult(_success, _web_errmsg);
             }
 
             // Each instance runs once; after completion it unhooks its handlers and disposes
