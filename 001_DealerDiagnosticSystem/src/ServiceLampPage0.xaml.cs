@@ -25,7 +25,8 @@ namespace DealerDiagnosticSystem
         // Thread stuff...
         private bool _captureThreadShouldRun;
         /// <summary>
-        /// Runs from construction until StopUpdateServiceLampInfo clears _captureThreadShouldRun.
+        /// Started at construction and again by StartUpdateServiceLampInfo; runs until
+        /// StopUpdateServiceLampInfo clears _captureThreadShouldRun or a newer thread replaces it.
         /// The flag is read only at the top of each loop pass, so one more refresh can still happen
         /// after the stop.
         /// </summary>
@@ -68,6 +69,14 @@ namespace DealerDiagnosticSystem
         public void StartUpdateServiceLampInfo()
         {
             List<int> DataItemIdList = new List<int>();
+
+            // Start a fresh capture thread; any earlier one sees it is no longer current and ends.
+            Thread capturethread = new Thread(CaptureTestInfo);
+            capturethread.Name = "PageTests CaptureTestInfo";
+            capturethread.IsBackground = true;
+            _captureThread = capturethread;
+            _captureThreadShouldRun = true;
+            capturethread.Start();
 
             // Failures are only logged. The page then stays empty, and the capture thread keeps
             // polling with nothing to match.
@@ -127,7 +136,7 @@ namespace DealerDiagnosticSystem
         /// </summary>
         private void CaptureTestInfo()
         {
-            while (_captureThreadShouldRun)
+            while (_captureThreadShouldRun && _captureThread == Thread.CurrentThread)
             {
                 lock (this)
                 {
@@ -262,6 +271,7 @@ namespace DealerDiagnosticSystem
                                 //display this error message in screen
                                 UI.Windows.PRIVIVANMessageBox.Show(Properties.Resources.ErrorResetingServiceLamp, UI.Windows.PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok, false);
                                 btnResetServiceLamp.IsEnabled = true;
+                                this.StartUpdateServiceLampInfo();
                             }));
                         }
                         else //command succeeded
@@ -293,6 +303,7 @@ namespace DealerDiagnosticSystem
                         //display this error message in screen
                         UI.Windows.PRIVIVANMessageBox.Show(Properties.Resources.ErrorResetingServiceLamp + " " + ex.Message, UI.Windows.PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok, false);
                         btnResetServiceLamp.IsEnabled = true;
+                        this.StartUpdateServiceLampInfo();
                     }));
 
                 }
