@@ -124,6 +124,8 @@ namespace DealerDiagnosticSystem
                             // worker until it is dismissed. The page switch happens only after the
                             // technician acknowledges.
                             UI.Windows.PRIVIVANMessageBox.Show(Properties.Resources.KeyOffTimeout, UI.Windows.PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok, false);
+                            if (this.Parent == null)
+                                return;
                             ServiceLampPage0 prev_page = new ServiceLampPage0(_pageTests);
                             ((Grid)this.Parent).Children.Add(prev_page);
                             // The new page's own capture thread is already running from its
@@ -186,6 +188,8 @@ namespace DealerDiagnosticSystem
                     this.Dispatcher.Invoke((Action)(() =>
                     {
                         UI.Windows.PRIVIVANMessageBox.Show(Properties.Resources.KeyOnTimeout, UI.Windows.PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok, false);
+                        if (this.Parent == null)
+                            return;
                         ServiceLampPage0 prev_page = new ServiceLampPage0(_pageTests);
                         ((Grid)this.Parent).Children.Add(prev_page);
                         prev_page.StartUpdateServiceLampInfo();
@@ -202,6 +206,8 @@ namespace DealerDiagnosticSystem
                     // Switch to new page...
                     this.Dispatcher.Invoke((Action)(() =>
                         {
+                            if (this.Parent == null)
+                                return;
                             ServiceLampPage0 prev_page = new ServiceLampPage0(_pageTests);
                             ((Grid)this.Parent).Children.Add(prev_page);
                             prev_page.StartUpdateServiceLampInfo();
