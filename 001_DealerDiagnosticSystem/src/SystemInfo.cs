@@ -311,6 +311,8 @@ namespace DealerDiagnosticSystem
             {
                 // A missing key is repaired by writing "0" back, so later reads find it.
                 Dictionary<String, String> newSysInfo = StoredSysInfo();
+                if (newSysInfo == null)
+                    return "0";
                 newSysInfo["VehicleReleaseLevel"] = "0";
                 UpdateSystemInfo(newSysInfo);
                 return "0";
