@@ -1983,17 +1983,14 @@ namespace DealerDiagnosticSystem
             else if(e.NewState == Vehicle.VehicleState.Connected)
             {
                 // Check if we are connected to a new vehicle
-                ThreadPool.QueueUserWorkItem((s) =>
+                if (((_prevConnectedVehicleId != null) && (_prevConnectedVehicleId != _connectedVehicle.UniqueVehicleId)) || (_connectedVehicle.UniqueVehicleId == null))
                 {
-                    if (((_prevConnectedVehicleId != null) && (_prevConnectedVehicleId != _connectedVehicle.UniqueVehicleId)) || (_connectedVehicle.UniqueVehicleId == null))
-                    {
-                        disconnect_required = true;
-                    }
-                    else
-                    {
-                        _prevConnectedVehicleId = _connectedVehicle.UniqueVehicleId;
-                    }
-                });
+                    disconnect_required = true;
+                }
+                else
+                {
+                    _prevConnectedVehicleId = _connectedVehicle.UniqueVehicleId;
+                }
             }
             else if( e.NewState == Vehicle.VehicleState.WrongVehicle && e.OldState == Vehicle.VehicleState.Connected)
             {
