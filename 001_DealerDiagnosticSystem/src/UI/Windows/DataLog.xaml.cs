@@ -174,11 +174,11 @@ namespace DealerDiagnosticSystem.UI.Windows
 
             // Index 0 is the "select" placeholder added first in the constructor, so it means no
             // choice was made. Both lists rely on that placeholder staying first.
-            if (cmbDataItem.SelectedIndex == 0) {
+            if (cmbDataItem.SelectedIndex <= 0) {
                 errors = true;
             }
 
-            if (cmbRelation.SelectedIndex == 0) {
+            if (cmbRelation.SelectedIndex <= 0) {
                 errors = true;
             }
 
