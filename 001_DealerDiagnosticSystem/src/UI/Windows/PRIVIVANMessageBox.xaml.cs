@@ -162,7 +162,7 @@ namespace DealerDiagnosticSystem.UI.Windows
 
             if (PRIVIVANMessageBoxButton.Retry == (buttons & PRIVIVANMessageBoxButton.Retry))
             {
-                EnableButton(me, PRIVIVANMessageBoxButton.Cancel);
+                EnableButton(me, PRIVIVANMessageBoxButton.Retry);
             }
 
             if (PRIVIVANMessageBoxButton.Yes == (buttons & PRIVIVANMessageBoxButton.Yes))
