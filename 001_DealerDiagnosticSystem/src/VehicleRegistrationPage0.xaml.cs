@@ -84,7 +84,12 @@ namespace DealerDiagnosticSystem
             // from the UI thread. The Invoke keeps this correct if it was started elsewhere.
             this.Dispatcher.Invoke((Action)(() =>
             {
-                if (_alreadyRegistered)
+                if (e.Error != null)
+                {
+                    btnContinue.Visibility = Visibility.Hidden;
+                    txtRegister.Text = e.Error.Message;
+                }
+                else if (_alreadyRegistered)
                 {
                     btnContinue.Visibility = Visibility.Hidden;
                     txtRegister.Text = Properties.Resources.AlreadyRegistered;
@@ -94,7 +99,7 @@ namespace DealerDiagnosticSystem
                     btnContinue.Visibility = Visibility.Visible;
                     txtRegister.Text = Properties.Resources.WhenRegistering;
                 }
-                // The page is enabled on both outcomes, so the wait always ends once the check
+                // The page is enabled on every outcome, so the wait always ends once the check
                 // completes.
                 _page.EnablePage(true);
             }));
