@@ -96,11 +96,12 @@ namespace DealerDiagnosticSystem
         }
 
         /// <summary>
-        /// Comm checks are restored here, but _aborted is not set, so a running watcher keeps going
-        /// and may later add another page as well.
+        /// Comm checks are restored here, and _aborted is set so a running watcher stops
+        /// instead of adding another page.
         /// </summary>
         private void btnCancelVehicleRegistration2_Click(object sender, RoutedEventArgs e)
         {
+            _aborted = true;
             App.Instance.SuspendCommChecks = false;
             ((Grid)this.Parent).Children.Add(new VehicleRegistrationPage0(_page));
         }
@@ -151,6 +152,8 @@ namespace DealerDiagnosticSystem
                     this.Dispatcher.Invoke((Action)(() =>
                         {
                             UI.Windows.PRIVIVANMessageBox.Show(Properties.Resources.KeyOffTimeout, UI.Windows.PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok, false);
+                            if (this.Parent == null)
+                                return;
                             ((Grid)this.Parent).Children.Add(new VehicleRegistrationPage0(_page));
                         }));
                     break;
@@ -214,6 +217,8 @@ namespace DealerDiagnosticSystem
                         App.Instance.SuspendCommChecks = false;
 
                         UI.Windows.PRIVIVANMessageBox.Show(Properties.Resources.KeyOnTimeout, UI.Windows.PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok, false);
+                        if (this.Parent == null)
+                            return;
                         ((Grid)this.Parent).Children.Add(new VehicleRegistrationPage0(_page));
                     }));
                     break;
@@ -225,6 +230,12 @@ namespace DealerDiagnosticSystem
                     // We wait a bit in case the device doesn't actually
                     // respond to a broadcast as soon as it is connected...  
                     Thread.Sleep(1800);
+
+                    if (_aborted == true)
+                    {
+                        _aborted = false;
+                        break;
+                    }
 
                     // Read on this worker thread rather than the UI thread, so a slow ECU reply
                     // does not freeze the screen.
@@ -248,6 +259,8 @@ namespace DealerDiagnosticSystem
                             App.Instance.SuspendCommChecks = false;
 
                             UI.Windows.PRIVIVANMessageBox.Show(Properties.Resources.VehicleRegistrationFailed, UI.Windows.PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok, false);
+                            if (this.Parent == null)
+                                return;
                             ((Grid)this.Parent).Children.Add(new VehicleRegistrationPage1(_page));
                         }));
                     }
