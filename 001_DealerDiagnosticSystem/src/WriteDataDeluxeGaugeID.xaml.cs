@@ -65,7 +65,8 @@ namespace DealerDiagnosticSystem
             try
             {
                 // only allow 8 characters
-                var newPartID = txtPartNumber.Text.ToString().Trim().Substring(0, 8);
+                var newPartID = txtPartNumber.Text.ToString().Trim();
+                if (newPartID.Length > 8) newPartID = newPartID.Substring(0, 8);
                 // The success box is shown only when the write returns true. On false nothing is
                 // shown.
                 if (((Models.ECU.ECU_Gauge_Medallion_Pixel)_selectedECU).WritePartNumber(newPartID))
@@ -87,7 +88,8 @@ namespace DealerDiagnosticSystem
             try
             {
                 // only allow 17 characters
-                var newVIN = txtModel.Text.ToString().Trim().Substring(0, 17);
+                var newVIN = txtModel.Text.ToString().Trim();
+                if (newVIN.Length > 17) newVIN = newVIN.Substring(0, 17);
                 if (((Models.ECU.ECU_Gauge_Medallion_Pixel)_selectedECU).WriteModelNumber(newVIN))
                     PRIVIVANMessageBox.Show(Properties.Resources.ValueWritten, PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok);
             }
