@@ -63,7 +63,8 @@ namespace DealerDiagnosticSystem
             try
             {
                 // only allow 8 characters
-                var newPartID = txtPartNumber.Text.ToString().Trim().Substring(0, 8);
+                var newPartID = txtPartNumber.Text.ToString().Trim();
+                newPartID = newPartID.Substring(0, Math.Min(8, newPartID.Length));
                 // The success box is shown only when the write returns true.
                 if (((Models.ECU.ECU_Gauge_Medallion_Legacy)_selectedECU).WritePartNumber(newPartID))
                     PRIVIVANMessageBox.Show(Properties.Resources.ValueWritten, PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok);
@@ -84,7 +85,8 @@ namespace DealerDiagnosticSystem
             try
             {
                 // only allow 17 characters
-                var newVIN = txtModel.Text.ToString().Trim().Substring(0, 17);
+                var newVIN = txtModel.Text.ToString().Trim();
+                newVIN = newVIN.Substring(0, Math.Min(17, newVIN.Length));
                 if (((Models.ECU.ECU_Gauge_Medallion_Legacy)_selectedECU).WriteModelNumber(newVIN))
                     PRIVIVANMessageBox.Show(Properties.Resources.ValueWritten, PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok);
             }
