@@ -41,9 +41,19 @@ namespace DealerDiagnosticSystem
         private void ReadIDs()
         {
             // All three reads finish before any box is updated, so the boxes change together.
-            var vin = _selectedECU.LookForVIN();
-            var model = _selectedECU.LookForModelNumber();
-            var pin = _selectedECU.ReadPIN();
+            string vin, model, pin;
+            try
+            {
+                vin = _selectedECU.LookForVIN();
+                model = _selectedECU.LookForModelNumber();
+                pin = _selectedECU.ReadPIN();
+            }
+            catch (Exception ex)
+            {
+                Dispatcher.Invoke(new Action(() =>
+                    PRIVIVANMessageBox.Show(ex.Message, PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok)));
+                return;
+            }
             // Text boxes belong to the UI thread; the values read off the pool thread are handed
             // back through the dispatcher.
             Dispatcher.Invoke(new Action(() =>
