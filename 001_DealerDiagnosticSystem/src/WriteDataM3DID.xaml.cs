@@ -41,16 +41,26 @@ namespace DealerDiagnosticSystem
         /// </summary>
         private void ReadIDs()
         {
-            var VINvalue = _selectedECU.LookForVIN();
-            var modelNumber = _selectedECU.LookForModelNumber();
-            var pin = _selectedECU.ReadPIN();
-
-            this.Dispatcher.Invoke(new Action(() =>
+            try
             {
-                txtVIN.Text = VINvalue;
-                txtModel.Text = modelNumber;
-                txtPin.Text = pin;
-            }));
+                var VINvalue = _selectedECU.LookForVIN();
+                var modelNumber = _selectedECU.LookForModelNumber();
+                var pin = _selectedECU.ReadPIN();
+
+                this.Dispatcher.Invoke(new Action(() =>
+                {
+                    txtVIN.Text = VINvalue;
+                    txtModel.Text = modelNumber;
+                    txtPin.Text = pin;
+                }));
+            }
+            catch (Exception ex)
+            {
+                this.Dispatcher.Invoke(new Action(() =>
+                {
+                    PRIVIVANMessageBox.Show(ex.Message, PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok, false);
+                }));
+            }
         }
 
         /// <summary>
