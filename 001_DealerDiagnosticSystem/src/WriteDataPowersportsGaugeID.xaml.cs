@@ -145,7 +145,8 @@ namespace DealerDiagnosticSystem
             try
             {
                 // only allow 16 characters
-                var newPartID = txtPartNumber.Text.ToString().Trim().Substring(0, 16);
+                var newPartID = txtPartNumber.Text.ToString().Trim();
+                newPartID = newPartID.Substring(0, Math.Min(16, newPartID.Length));
                 if (_selectedECU.WritePartNumber(newPartID))
                     PRIVIVANMessageBox.Show(Properties.Resources.ValueWritten, PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok);
             }
@@ -165,7 +166,8 @@ namespace DealerDiagnosticSystem
             try
             {
                 // only allow 17 characters
-                var newVIN = txtModel.Text.ToString().Trim().Substring(0, 17);
+                var newVIN = txtModel.Text.ToString().Trim();
+                newVIN = newVIN.Substring(0, Math.Min(17, newVIN.Length));
                 if (_selectedECU.WriteModelNumber(newVIN))
                     PRIVIVANMessageBox.Show(Properties.Resources.ValueWritten, PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok);
             }
@@ -180,7 +182,8 @@ namespace DealerDiagnosticSystem
             try
             {
                 // only allow 6 characters
-                var newPIN = txtPin.Text.ToString().Trim().Substring(0, 6);
+                var newPIN = txtPin.Text.ToString().Trim();
+                newPIN = newPIN.Substring(0, Math.Min(6, newPIN.Length));
                 // The success box is shown only when WritePIN returns true.
                 if (_selectedECU.WritePIN(newPIN))
                     PRIVIVANMessageBox.Show(Properties.Resources.ValueWritten, PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok);
