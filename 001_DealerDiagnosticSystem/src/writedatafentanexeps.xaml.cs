@@ -8,6 +8,7 @@ using DealerDiagnosticSystem.UI.Windows;
 using PRIVIVAN.DNL2.Core;
 using DealerDiagnosticSystem.Properties;
 using System.Threading;
+using System;
 
 namespace DealerDiagnosticSystem
 {
@@ -41,7 +42,14 @@ namespace DealerDiagnosticSystem
             // The call runs on a pool thread so the UI does not block while the ECU is busy.
             ThreadPool.QueueUserWorkItem(new WaitCallback(delegate(object state)
             {
-                _selectedECU.StartBroadcast();
+                try
+                {
+                    _selectedECU.StartBroadcast();
+                }
+                catch (Exception ex)
+                {
+                    Dispatcher.BeginInvoke(new Action(() => PRIVIVANMessageBox.Show(ex.Message, PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok)));
+                }
             }));
 
             // Shown as soon as the work is queued, so it does not confirm the broadcast actually
@@ -54,7 +62,14 @@ namespace DealerDiagnosticSystem
         {
             ThreadPool.QueueUserWorkItem(new WaitCallback(delegate(object state)
             {
-                _selectedECU.StopBroadcast();
+                try
+                {
+                    _selectedECU.StopBroadcast();
+                }
+                catch (Exception ex)
+                {
+                    Dispatcher.BeginInvoke(new Action(() => PRIVIVANMessageBox.Show(ex.Message, PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok)));
+                }
             }));
 
             // Shown as soon as the work is queued, so it does not confirm the broadcast actually
