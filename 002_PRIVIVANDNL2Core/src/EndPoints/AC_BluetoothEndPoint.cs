@@ -61,6 +61,7 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
                 rxThread.Abort();
                 rxThread.Join();
                 rxThread = null;
+                client = new BluetoothClient();
             }
         }
 
@@ -127,11 +128,16 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
             ioStream.Flush();
             try
             {
-                // The loop ends when the thread is put into a wait or sleep state, or when Read or
-                // the handlers throw.
+                // The loop ends when the thread is put into a wait or sleep state, when Read returns
+                // zero, or when Read or the handlers throw.
                 while (Thread.CurrentThread.ThreadState != ThreadState.WaitSleepJoin)
                 {
                     int count = ioStream.Read(rxBuffer,0,512);
+                    if (count == 0)
+                    {
+                        client.Close();
+                        break;
+                    }
                     WriteToDataBuffer(rxBuffer,0,count);
                     byte[] data = new byte[count];
                     Array.Copy(rxBuffer,data,count);
