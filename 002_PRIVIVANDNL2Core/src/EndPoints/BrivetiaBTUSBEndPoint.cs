@@ -98,7 +98,7 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
             // Dispose removes the entry from the connected map while _endPointInfo still holds its
             // key. Clearing it first would leave the entry behind.
             Dispose();
-            Log.GetLibLog().Debug("Disconnecting from endpoint [" + typeof(BrivetiaBTUSBEndPoint).ToString() + "]. EndPointInfo: " + _endPointInfo.ToString());
+            Log.GetLibLog().Debug("Disconnecting from endpoint [" + typeof(BrivetiaBTUSBEndPoint).ToString() + "]. EndPointInfo: " + _endPointInfo);
             _endPointInfo = null;
         }
 

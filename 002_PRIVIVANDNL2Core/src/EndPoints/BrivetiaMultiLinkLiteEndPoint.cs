@@ -90,7 +90,7 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
             // Dispose is called while _endPointInfo still holds the connection string, which is
             // the map key it removes. The field is cleared only afterwards.
             Dispose();
-            Log.GetLibLog().Debug("Disconnecting from endpoint [" + typeof(BrivetiaMultiLinkLiteEndPoint).ToString() + "]. EndPointInfo: " + _endPointInfo.ToString());
+            Log.GetLibLog().Debug("Disconnecting from endpoint [" + typeof(BrivetiaMultiLinkLiteEndPoint).ToString() + "]. EndPointInfo: " + _endPointInfo);
             _endPointInfo = null;
         }
 

@@ -87,7 +87,7 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
             // Dispose must see _endPointInfo to remove its map entry, so clearing the field waits
             // until after it.
             Dispose();
-            Log.GetLibLog().Debug("Disconnecting from endpoint [" + typeof(CUVDMEndPoint).ToString() + "]. EndPointInfo: " + _endPointInfo.ToString());
+            Log.GetLibLog().Debug("Disconnecting from endpoint [" + typeof(CUVDMEndPoint).ToString() + "]. EndPointInfo: " + _endPointInfo);
             _endPointInfo = null;
         }
 

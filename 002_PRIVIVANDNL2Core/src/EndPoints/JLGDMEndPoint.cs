@@ -73,7 +73,7 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
 
             Dispose();
 
-            Log.GetLibLog().Debug("Disconnecting from endpoint [" + typeof(JLGDMEndPoint).ToString() + "]. EndPointInfo: " + _endPointInfo.ToString());
+            Log.GetLibLog().Debug("Disconnecting from endpoint [" + typeof(JLGDMEndPoint).ToString() + "]. EndPointInfo: " + _endPointInfo);
             _endPointInfo = null;
         }
         public override void Dispose()

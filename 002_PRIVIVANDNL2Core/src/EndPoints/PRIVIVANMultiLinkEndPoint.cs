@@ -86,7 +86,7 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
             // This runs before _endPointInfo is cleared, because Dispose needs that value to
             // locate and remove this instance's map entry.
             Dispose();
-            Log.GetLibLog().Debug("Disconnecting from endpoint [" + typeof(PRIVIVANMultiLinkEndPoint).ToString() + "]. EndPointInfo: " + _endPointInfo.ToString());
+            Log.GetLibLog().Debug("Disconnecting from endpoint [" + typeof(PRIVIVANMultiLinkEndPoint).ToString() + "]. EndPointInfo: " + _endPointInfo);
             _endPointInfo = null;
         }
 

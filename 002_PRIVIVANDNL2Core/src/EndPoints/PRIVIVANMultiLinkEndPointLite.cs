@@ -71,7 +71,7 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
 
             Dispose();
 
-            Log.GetLibLog().Debug("Disconnecting from endpoint [" + typeof(PRIVIVANMultiLinkEndPointLite).ToString() + "]. EndPointInfo: " + _endPointInfo.ToString());
+            Log.GetLibLog().Debug("Disconnecting from endpoint [" + typeof(PRIVIVANMultiLinkEndPointLite).ToString() + "]. EndPointInfo: " + _endPointInfo);
             _endPointInfo = null;
         }
         public override void Dispose()

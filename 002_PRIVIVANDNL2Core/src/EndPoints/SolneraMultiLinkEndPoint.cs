@@ -90,7 +90,7 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
             // The order matters: Dispose needs _endPointInfo to remove the map entry, and only
             // afterwards is the field cleared.
             Dispose();
-            Log.GetLibLog().Debug("Disconnecting from endpoint [" + typeof(SolneraMultiLinkEndPoint).ToString() + "]. EndPointInfo: " + _endPointInfo.ToString());
+            Log.GetLibLog().Debug("Disconnecting from endpoint [" + typeof(SolneraMultiLinkEndPoint).ToString() + "]. EndPointInfo: " + _endPointInfo);
             _endPointInfo = null;
         }
 
