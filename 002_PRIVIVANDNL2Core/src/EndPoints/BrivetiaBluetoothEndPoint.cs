@@ -154,6 +154,9 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
                 {
                     int count = ioStream.Read(buffer, 0, 512);
                     
+                    if( count == 0 )
+                        throw new IOException("Remote side closed the stream.");
+                    
                     base.WriteToDataBuffer(buffer, 0, count);
                     
                     // The queued handler runs later, after buffer may already be overwritten by
