@@ -88,10 +88,13 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
 				// Handlers come off before Close and before the field is cleared, because
 				// _serialPort_DataReceived reads through _serialPort.
 				_serialPort.ErrorReceived -= _serialPort_ErrorReceived;
-				//Close serialport
-				_serialPort.Close();
-				//Dispose of our serial port
-				_serialPort = null;
+				lock (_onDataReceivedLock)
+				{
+					//Close serialport
+					_serialPort.Close();
+					//Dispose of our serial port
+					_serialPort = null;
+				}
 			}
 
 			base.PostDisconnect();
@@ -200,6 +203,9 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
 			//Lock out multithreaded access
 			lock (_onDataReceivedLock)
 			{
+				if (_serialPort == null || !_serialPort.IsOpen)
+					return;
+
 				// Read all data as the event can sometimes fire late. (e.g. response bytes < message bytes)
 				byte[] data = new byte[_serialPort.BytesToRead];
 				// All bytes pending now are read at once, so one event may carry several messages
