@@ -144,10 +144,18 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
                         _readThreadAvailable.WaitOne();
                     }
                     else
+                    {
+                        _api.SI_Close(_devHandle);
+                        _devHandle = IntPtr.Zero;
                         throw new IOException("SI_SetLineControl failed with status: " + res.ToString() + ", LineControl: " + endPointSpecific.LineControl.ToString());
+                    }
                 }
                 else
+                {
+                    _api.SI_Close(_devHandle);
+                    _devHandle = IntPtr.Zero;
                     throw new IOException("SI_SetBaudRate failed with status: " + res.ToString() + ", BaudRate: " + endPointSpecific.BaudRate.ToString());
+                }
             }
             else
                 throw new IOException("SI_Open failed with status: " + res.ToString() + ", DeviceHandle: " + _devHandle.ToString());
@@ -161,7 +169,7 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
             _killDeviceThread = true;
             // The read thread blocks indefinitely on the first byte, so the kill flag alone may
             // never be seen; Abort is the fallback after one second.
-            if (!_recThread.Join(1000))
+            if (_recThread != null && !_recThread.Join(1000))
             {
                 Log.GetLibLog().Trace("USBExpress thread not responding to kill request. Thread will be aborted.");
                 _recThread.Abort();
@@ -376,6 +384,8 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
                     }
                     else if (res == USBExpressAPI.SI_Result.SI_SYSTEM_ERROR_CODE)
                         throw new Win32Exception(Marshal.GetLastWin32Error());
+                    else
+                        throw new IOException("SI_Read failed with status: " + res.ToString());
 
                 }
                 else
