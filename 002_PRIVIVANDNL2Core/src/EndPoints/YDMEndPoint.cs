@@ -88,7 +88,7 @@ namespace PRIVIVAN.DNL2.Core.EndPoints
             // Dispose uses _endPointInfo to drop the map entry, so this field is cleared only
             // after it.
             Dispose();
-            Log.GetLibLog().Debug("Disconnecting from endpoint [" + typeof(YDMEndPoint).ToString() + "]. EndPointInfo: " + _endPointInfo.ToString());
+            Log.GetLibLog().Debug("Disconnecting from endpoint [" + typeof(YDMEndPoint).ToString() + "]. EndPointInfo: " + _endPointInfo);
             _endPointInfo = null;
         }
 
