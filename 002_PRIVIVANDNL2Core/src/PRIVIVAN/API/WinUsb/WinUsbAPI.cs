@@ -242,8 +242,13 @@ namespace PRIVIVAN.API.WinUsb
         /// <summary>
         /// This out byte only fits one-byte policies, so ValueLength must be 1.
         /// </summary>
+        public static bool WinUsb_GetPipePolicy(IntPtr InterfaceHandle, byte PipeID, UInt32 PolicyType, UInt32 ValueLength, out Byte Value)
+        {
+            return WinUsb_GetPipePolicyNative(InterfaceHandle, PipeID, PolicyType, ref ValueLength, out Value);
+        }
+
         [DllImport("winusb.dll", EntryPoint = "WinUsb_GetPipePolicy", SetLastError = true)]
-        public static extern bool WinUsb_GetPipePolicy(IntPtr InterfaceHandle, byte PipeID, UInt32 PolicyType, UInt32 ValueLength, out Byte Value);
+        private static extern bool WinUsb_GetPipePolicyNative(IntPtr InterfaceHandle, byte PipeID, UInt32 PolicyType, ref UInt32 ValueLength, out Byte Value);
 
         /// <summary>
         /// Pick the overload matching the policy's value size: ValueLength 1 with a byte, 4 with a
