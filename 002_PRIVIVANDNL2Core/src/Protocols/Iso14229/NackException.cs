@@ -58,6 +58,7 @@ namespace PRIVIVAN.DNL2.Core.Protocols.Iso14229
                                 Iso14229Packet nackPacket, Iso14229Packet packetNacked)
             : base(message, innerException)
         {
+            InitializeException(nackPacket, packetNacked);
         }
         public NackException(
             System.Runtime.Serialization.SerializationInfo info,
