@@ -58,6 +58,7 @@ namespace PRIVIVAN.DNL2.Core.Protocols.Iso15765
                                 Iso15765Packet nackPacket, Iso15765Packet packetNacked)
             : base(message, innerException)
         {
+            InitializeException(nackPacket, packetNacked);
         }
         public NackException(
             System.Runtime.Serialization.SerializationInfo info,
