@@ -542,13 +542,16 @@ namespace PRIVIVAN.DNL2.Core.Protocols.J1939
         public void PgnListen(int pgn, PGNListenerDelegate del)
         {
             List<PGNListenerDelegate> listenerList;
-            if (!pgnListeners.TryGetValue(pgn, out listenerList))
+            lock (pgnListeners)
             {
-                listenerList = new List<PGNListenerDelegate>();
-                pgnListeners.Add(pgn, listenerList);
-            }
+                if (!pgnListeners.TryGetValue(pgn, out listenerList))
+                {
+                    listenerList = new List<PGNListenerDelegate>();
+                    pgnListeners.Add(pgn, listenerList);
+                }
 
-            listenerList.Add(del);
+                listenerList.Add(del);
+            }
             Log.GetJ1939Log().Log(LogLevel.Trace, () => "PgnListen " + pgn + " count " + listenerList.Count);
         }
 
@@ -558,10 +561,13 @@ namespace PRIVIVAN.DNL2.Core.Protocols.J1939
         public void PgnUnListen(int pgn, PGNListenerDelegate del)
         {
             List<PGNListenerDelegate> listenerList;
-            if (!pgnListeners.TryGetValue(pgn, out listenerList))
-                return;
+            lock (pgnListeners)
+            {
+                if (!pgnListeners.TryGetValue(pgn, out listenerList))
+                    return;
 
-            listenerList.Remove(del);
+                listenerList.Remove(del);
+            }
             Log.GetJ1939Log().Log(LogLevel.Trace, () => "PgnUnListen " + pgn + " count " + listenerList.Count);
         }
 
@@ -571,12 +577,16 @@ namespace PRIVIVAN.DNL2.Core.Protocols.J1939
         {
             if (pkt.SA == claimedAddress)
             {
-                for(int i = 0; i < pkt.Payload.Length; i++)
+                for(int i = pkt.Payload.Length - 1; i >= 0; i--)
                 {
-                    if (pkt.Payload[i] < savedName[i])
+                    if (pkt.Payload[i] != savedName[i])
                     {
-                        claimedAddress = 255;
-                        return;
+                        if (pkt.Payload[i] < savedName[i])
+                        {
+                            claimedAddress = 255;
+                            return;
+                        }
+                        break;
                     }
                 }
                 
@@ -596,7 +606,7 @@ namespace PRIVIVAN.DNL2.Core.Protocols.J1939
         /// A blocking method call for use with J1939Engine.PgnListen and J1939Engine.PgnUnListen.
         /// </summary>
         /// <param name="msTimeout">Milliseconds, sets maximum time for the call to block</param>
-        /// <param name="numRetries">Number of time to request/wait for a response</param>
+        /// <param name="numRetries">Number of further times to request/wait when no response arrives</param>
         /// <param name="reqPkt">The packet to send</param>
         /// <param name="listenPgn">The expected response packet's PGN</param>
         public J1939Packet SendAndWait(int msTimeout, int numRetries, J1939Packet reqPkt, int listenPgn)
@@ -604,10 +614,14 @@ namespace PRIVIVAN.DNL2.Core.Protocols.J1939
             waitPacket = null;
             waitData = new AutoResetEvent(false);
             PgnListen(listenPgn, Data_Received);
-            if (reqPkt != null) 
-                Send(reqPkt);
+            for (int attempt = 0; attempt < numRetries + 1; attempt++)
+            {
+                if (reqPkt != null) 
+                    Send(reqPkt);
 
-            waitData.WaitOne(msTimeout);
+                if (waitData.WaitOne(msTimeout))
+                    break;
+            }
             PgnUnListen(listenPgn, Data_Received);
 
             return waitPacket;
@@ -621,10 +635,10 @@ namespace PRIVIVAN.DNL2.Core.Protocols.J1939
             if (packet.ExtendedId > 0)
             {
                 // R bit is the MSB, then the DP, then the PF
-                if ((packet.ExtendedId & 0x03000000) == 0x00)
+                if ((packet.ExtendedId & 0x02000000) == 0x00)
                 {
 
-                    J1939Packet jPkt = new J1939Packet((byte)(packet.ExtendedId & 0xff), ((packet.ExtendedId & 0xffff00) >> 8), packet.Payload);
+                    J1939Packet jPkt = new J1939Packet((byte)(packet.ExtendedId & 0xff), ((packet.ExtendedId & 0x1ffff00) >> 8), packet.Payload);
 
                     Log.GetJ1939Log().Log(LogLevel.Trace, () => "Rx: [PGN]" + jPkt.PGN.ToString("X4") + " [PF]" + jPkt.PF.ToString("X2") + " [PS]" + jPkt.PS.ToString("X2") + " [SA]" + jPkt.SA.ToString("X2") + " [CAN]" + Utility.ToHexString(jPkt.Payload));
 
@@ -649,9 +663,13 @@ namespace PRIVIVAN.DNL2.Core.Protocols.J1939
                 }
 
                 List<PGNListenerDelegate> delList;
-                if (!pgnListeners.TryGetValue(jPkt.PGN, out delList))
-                    return;
-                List<PGNListenerDelegate> tempDelList = new List<PGNListenerDelegate>(delList);
+                List<PGNListenerDelegate> tempDelList;
+                lock (pgnListeners)
+                {
+                    if (!pgnListeners.TryGetValue(jPkt.PGN, out delList))
+                        return;
+                    tempDelList = new List<PGNListenerDelegate>(delList);
+                }
                 
                 foreach (PGNListenerDelegate del in tempDelList)
                     del(jPkt);
