@@ -37,14 +37,17 @@ namespace PRIVIVAN.DNL2.Core.Protocols.J1939
             // Call sendobj.Transmit
             int tidx = (pkt.SA << 8) | pkt.PS;
             // The key pairs SA and PS; for example SA 0x00 and PS 0x17 give 0x0017.
-            if (sessions.ContainsKey(tidx))
+            lock (sessions)
             {
-                throw new Exception("Session already in progress.");
+                if (sessions.ContainsKey(tidx))
+                {
+                    throw new Exception("Session already in progress.");
+                }
+                J1939TransportSend sendObj = new J1939TransportSend(prot, pkt);
+                sendObj.Address = tidx;
+                sessions.Add(tidx, sendObj);
+                sendObj.Transmit();
             }
-            J1939TransportSend sendObj = new J1939TransportSend(prot, pkt);
-            sendObj.Address = tidx;
-            sessions.Add(tidx, sendObj);
-            sendObj.Transmit();
         }
 
         /// <summary>
@@ -53,28 +56,36 @@ namespace PRIVIVAN.DNL2.Core.Protocols.J1939
         /// </summary>
         internal void RTS_Received(J1939Packet pkt)
         {
-            int tidx = (pkt.SA << 8) | pkt.PS;
-            if (sessions.ContainsKey(tidx))
+            if (pkt.Payload[0] != 16 && pkt.Payload[0] != 32)
             {
-                // An announcement sent to this node while a transfer with the same sender is open
-                // is answered with an abort rather than a second transaction.
-                if (pkt.PS == prot.ClaimedAddress)
-                {
-                    // We are already in a session with this joker
-                    // Abort!
-                    J1939TransportAbortPacket abortPkt = new J1939TransportAbortPacket(prot.ClaimedAddress, pkt.SA, 0, (byte)1);
-                    prot.Send(abortPkt);
-                }
+                // Not an announcement.
+                return;
             }
-            else
+            int tidx = (pkt.SA << 8) | pkt.PS;
+            lock (sessions)
             {
-                // Not in a session with this device.
-                J1939TransportReceive recvObj = new J1939TransportReceive(prot, pkt);
-                // The key is set before the transaction is added, because the transaction later
-                // uses it to remove itself.
-                recvObj.Address = tidx;
-                sessions.Add(tidx, recvObj);
-                recvObj.Receive();
+                if (sessions.ContainsKey(tidx))
+                {
+                    // An announcement sent to this node while a transfer with the same sender is open
+                    // is answered with an abort rather than a second transaction.
+                    if (pkt.PS == prot.ClaimedAddress)
+                    {
+                        // We are already in a session with this joker
+                        // Abort!
+                        J1939TransportAbortPacket abortPkt = new J1939TransportAbortPacket(prot.ClaimedAddress, pkt.SA, 0, (byte)1);
+                        prot.Send(abortPkt);
+                    }
+                }
+                else
+                {
+                    // Not in a session with this device.
+                    J1939TransportReceive recvObj = new J1939TransportReceive(prot, pkt);
+                    // The key is set before the transaction is added, because the transaction later
+                    // uses it to remove itself.
+                    recvObj.Address = tidx;
+                    sessions.Add(tidx, recvObj);
+                    recvObj.Receive();
+                }
             }
         }
 
@@ -83,13 +94,19 @@ namespace PRIVIVAN.DNL2.Core.Protocols.J1939
         {
             // Removing the transaction before handing the message upward lets the same sender
             // start a new transfer straight away.
-            sessions.Remove(sender.Address);
+            lock (sessions)
+            {
+                sessions.Remove(sender.Address);
+            }
             prot.J1939_PacketReceived(pkt);
         }
 
         internal void Transport_Completed(J1939TransportTransaction transObj)
         {
-            sessions.Remove(transObj.Address);
+            lock (sessions)
+            {
+                sessions.Remove(transObj.Address);
+            }
         }
     }
 
@@ -180,6 +197,12 @@ namespace PRIVIVAN.DNL2.Core.Protocols.J1939
                 // Only sends CTS requests AND if we are managing the connection.
                 sendAbort(3);
             }
+            else
+            {
+                protObj.PgnUnListen(0xEB00 | ctrlPkt.PS, delDT);
+                protObj.PgnUnListen(0xEC00 | ctrlPkt.PS, delCM);
+                protObj.transportMgr.Transport_Completed(this);
+            }
         }
 
         /// <summary>
@@ -209,16 +232,23 @@ namespace PRIVIVAN.DNL2.Core.Protocols.J1939
                 return;
             }
 
-            // After an out-of-sequence frame the abort is sent but the code still goes on and
-            // copies the frame.
+            // After an out-of-sequence frame the transfer is ended and the frame is dropped.
             if (pkt.Payload[0] != expectedPkt)
             {
+                timer.Enabled = false;
                 // Out of sequence packet
                 if (ctrlPkt.Payload[0] == 16)
                 {
                     // We're managing this transport
                     sendAbort(0xFE);
                 }
+                else
+                {
+                    protObj.PgnUnListen(0xEB00 | ctrlPkt.PS, delDT);
+                    protObj.PgnUnListen(0xEC00 | ctrlPkt.PS, delCM);
+                    protObj.transportMgr.Transport_Completed(this);
+                }
+                return;
             }
 
             timer.Enabled = false;
