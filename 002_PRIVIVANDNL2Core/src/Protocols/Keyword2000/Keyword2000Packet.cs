@@ -209,7 +209,7 @@ namespace PRIVIVAN.DNL2.Core.Protocols.Keyword2000
                 case MessageFormat.NoAddressInformation:
                     // A separate length byte is used when AlwaysSend is set or when the payload is
                     // too long for the 6-bit field. That byte limits the payload to 254 bytes.
-                    if (this.LengthByteMode == LengthByteMode.AlwaysSend || this.Payload.Length > 0x3F)
+                    if (this.LengthByteMode == LengthByteMode.AlwaysSend || this.Payload.Length >= 0x3F)
                     {
                         buff = new byte[this.Payload.Length + 3];
                         buff[0] = (byte)((byte)this.Format << 6);
@@ -230,7 +230,7 @@ namespace PRIVIVAN.DNL2.Core.Protocols.Keyword2000
                     break;
                 case MessageFormat.PhysicalAddressing:
                 case MessageFormat.FunctionalAddressing:
-                    if (this.LengthByteMode == LengthByteMode.AlwaysSend || this.Payload.Length > 0x3F)
+                    if (this.LengthByteMode == LengthByteMode.AlwaysSend || this.Payload.Length >= 0x3F)
                     {
                         buff = new byte[this.Payload.Length + 5];
                         buff[0] = (byte)((byte)this.Format << 6);
