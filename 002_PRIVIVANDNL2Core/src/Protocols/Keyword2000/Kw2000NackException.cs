@@ -55,6 +55,7 @@ namespace PRIVIVAN.DNL2.Core.Protocols.Keyword2000
         public Kw2000NackException(string message, Exception innerException, Keyword2000Packet nackPacket, Keyword2000Packet packetNacked)
             : base(message, innerException)
         {
+            InitializeException(nackPacket, packetNacked);
         }
 
         public Kw2000NackException(SerializationInfo info, StreamingContext context, Keyword2000Packet nackPacket, Keyword2000Packet packetNacked)

@@ -113,7 +113,7 @@ namespace PRIVIVAN.DNL2.Core.Protocols.MSE
         /// <param name="innerException">Inner exception object</param>
         /// <param name="nackPacket">NACK packet received</param>
         /// <param name="packetNacked">Packet that was NACKed (Negative Acknowledged)</param>
-        public Kw2000NackException(string message, Exception innerException, MSEPacket nackPacket, MSEPacket packetNacked) : base(message, innerException) { }
+        public Kw2000NackException(string message, Exception innerException, MSEPacket nackPacket, MSEPacket packetNacked) : base(message, innerException) { InitializeException(nackPacket, packetNacked); }
         
         /// <summary>
         /// Constructor
