@@ -216,12 +216,12 @@ namespace PRIVIVAN.Data
             string tcdetaildesc = null;
 
             string LNGTable = GetLanguageTableName();
-            String sql = "SELECT detail_description_tag FROM trouble_codes JOIN ecu_trouble_codes ON (trouble_codes.id = ecu_trouble_codes.trouble_code_id) WHERE trouble_codes.id=" + tcid.ToString() + " AND ecu_trouble_codes.ecu_id IN (SELECT ecu_id FROM vehicle_ecus WHERE vehicle_id=" + vehicleid.ToString() + ")";
+            String sql = "SELECT DISTINCT detail_description_tag FROM trouble_codes JOIN ecu_trouble_codes ON (trouble_codes.id = ecu_trouble_codes.trouble_code_id) WHERE trouble_codes.id=" + tcid.ToString() + " AND ecu_trouble_codes.ecu_id IN (SELECT ecu_id FROM vehicle_ecus WHERE vehicle_id=" + vehicleid.ToString() + ")";
             List<object[]> queryresult = Query(sql);
 
-            // Exactly one row is required. If the code is mapped to several ECUs of the vehicle,
-            // the rows multiply and the method falls through to the "information not available"
-            // text, just as it does when no row is found.
+            // Exactly one row is required. Rows for several ECUs of the vehicle collapse into one
+            // through DISTINCT; when no row is found, the method falls through to the
+            // "information not available" text.
             if (queryresult.Count == 1)
             {
                 String descriptiontag = queryresult[0][0].ToString();
@@ -1044,9 +1044,9 @@ namespace PRIVIVAN.Data
 
         public override String GetEcuIdFieldIndex(int ecu, String fieldnametag)
         {
-            // The ecu argument is not used. The first item with this tag across all ECUs supplies
-            // the value.
-            String sql = "SELECT ecu_id_items.field_index FROM ecu_id_items where ecu_id_items.field_name_tag = '"+Escape(fieldnametag)+"'";
+            // Only items mapped to the given ECU are considered. The first item with this tag
+            // supplies the value.
+            String sql = "SELECT ecu_id_items.field_index FROM ecu_id_items INNER JOIN ecu_ecu_id_items ON (ecu_id_items.id = ecu_ecu_id_items.ecu_id_item_id) where ecu_ecu_id_items.ecu_id = '" + ecu.ToString() + "' AND ecu_id_items.field_name_tag = '"+Escape(fieldnametag)+"'";
 
             List<object[]> resultset = Query(sql);
             if (resultset.Count > 0)
@@ -1059,7 +1059,7 @@ namespace PRIVIVAN.Data
         }
         public override int GetEcuIdDataLength(int ecu, String fieldnametag)
         {
-            String sql = "SELECT ecu_id_items.data_length FROM ecu_id_items where ecu_id_items.field_name_tag = '" + Escape(fieldnametag) + "'";
+            String sql = "SELECT ecu_id_items.data_length FROM ecu_id_items INNER JOIN ecu_ecu_id_items ON (ecu_id_items.id = ecu_ecu_id_items.ecu_id_item_id) where ecu_ecu_id_items.ecu_id = '" + ecu.ToString() + "' AND ecu_id_items.field_name_tag = '" + Escape(fieldnametag) + "'";
 
             List<object[]> resultset = Query(sql);
             if (resultset.Count > 0)
@@ -1081,7 +1081,7 @@ namespace PRIVIVAN.Data
         }
         public override String GetEcuIdDisplayAsFunction(int ecu, String fieldnametag)
         {
-            String sql = "SELECT ecu_id_items.display_as_function FROM ecu_id_items where ecu_id_items.field_name_tag = '" + Escape(fieldnametag) + "'";
+            String sql = "SELECT ecu_id_items.display_as_function FROM ecu_id_items INNER JOIN ecu_ecu_id_items ON (ecu_id_items.id = ecu_ecu_id_items.ecu_id_item_id) where ecu_ecu_id_items.ecu_id = '" + ecu.ToString() + "' AND ecu_id_items.field_name_tag = '" + Escape(fieldnametag) + "'";
 
             List<object[]> resultset = Query(sql);
             if (resultset.Count > 0)

@@ -1514,12 +1514,12 @@ namespace PRIVIVAN.Data
         }
 
         /// <summary>
-        /// The ecu argument is not part of the query. The first ECUIDItems row with the tag is
-        /// used. Returns an empty string when there is none.
+        /// Only items mapped to the given ECU are considered. The first ECUIDItems row with the
+        /// tag is used. Returns an empty string when there is none.
         /// </summary>
         public override String GetEcuIdFieldIndex(int ecu, String fieldnametag)
         {
-            string command = "SELECT ECUIDItems.FieldIndex FROM ECUIDItems where ECUIDItems.FieldNameTag = '" + EscapeSql(fieldnametag) + "'";
+            string command = "SELECT ECUIDItems.FieldIndex FROM ECUIDItems INNER JOIN ECUsMapToECUIDItems ON (ECUIDItems.Id = ECUsMapToECUIDItems.ECUIDItemsId) where ECUsMapToECUIDItems.ECUId = '" + ecu.ToString() + "' AND ECUIDItems.FieldNameTag = '" + EscapeSql(fieldnametag) + "'";
             var data = Query(command);
             if (data.Count > 0)
             {
@@ -1537,7 +1537,7 @@ namespace PRIVIVAN.Data
         /// </summary>
         public override int GetEcuIdDataLength(int ecu, String fieldnametag)
         {
-            string command = "SELECT ECUIDItems.DataLength FROM ECUIDItems where ECUIDItems.FieldNameTag = '" + EscapeSql(fieldnametag) + "'";
+            string command = "SELECT ECUIDItems.DataLength FROM ECUIDItems INNER JOIN ECUsMapToECUIDItems ON (ECUIDItems.Id = ECUsMapToECUIDItems.ECUIDItemsId) where ECUsMapToECUIDItems.ECUId = '" + ecu.ToString() + "' AND ECUIDItems.FieldNameTag = '" + EscapeSql(fieldnametag) + "'";
             var data = Query(command);
 
             if (data.Count > 0)
@@ -1561,12 +1561,12 @@ namespace PRIVIVAN.Data
         }
 
         /// <summary>
-        /// Matches on the tag alone, like GetEcuIdFieldIndex. Returns an empty string when nothing
-        /// matches.
+        /// Matches on the ECU and tag, like GetEcuIdFieldIndex. Returns an empty string when
+        /// nothing matches.
         /// </summary>
         public override string GetEcuIdDisplayAsFunction(int ecu, String fieldnametag)
         {
-            string command = "SELECT ECUIDItems.DisplayAsFunction FROM ECUIDItems where ECUIDItems.FieldNameTag = '" + EscapeSql(fieldnametag) + "'";
+            string command = "SELECT ECUIDItems.DisplayAsFunction FROM ECUIDItems INNER JOIN ECUsMapToECUIDItems ON (ECUIDItems.Id = ECUsMapToECUIDItems.ECUIDItemsId) where ECUsMapToECUIDItems.ECUId = '" + ecu.ToString() + "' AND ECUIDItems.FieldNameTag = '" + EscapeSql(fieldnametag) + "'";
             var data = Query(command);
 
             if (data.Count > 0)

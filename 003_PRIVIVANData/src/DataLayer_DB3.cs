@@ -1204,9 +1204,9 @@ namespace PRIVIVAN.Data
 
         public override string GetEcuIdFieldIndex(int ecu, string fieldnametag)
         {
-            // The lookup is by field tag only. When several ECUs define the same tag, the first
-            // row returned is used.
-            string sql = "SELECT ECUIDItems.FieldIndex FROM ECUIDItems where ECUIDItems.FieldNameTag = '" + EscapeSql(fieldnametag) + "'";
+            // Only items mapped to the given ECU are considered. The first item with this tag
+            // supplies the value.
+            string sql = "SELECT ECUIDItems.FieldIndex FROM ECUIDItems INNER JOIN ECUsMapToECUIDItems ON (ECUIDItems.Id = ECUsMapToECUIDItems.ECUIDItemsId) where ECUsMapToECUIDItems.ECUId = '" + ecu.ToString() + "' AND ECUIDItems.FieldNameTag = '" + EscapeSql(fieldnametag) + "'";
             List<Object[]> rows;
             rows = Query(sql);
             if (rows.Count > 0)
@@ -1220,7 +1220,7 @@ namespace PRIVIVAN.Data
         }
         public override int GetEcuIdDataLength(int ecu, string fieldnametag)
         {
-            string sql = "SELECT ECUIDItems.DataLength FROM ECUIDItems where ECUIDItems.FieldNameTag = '" + EscapeSql(fieldnametag) + "'";
+            string sql = "SELECT ECUIDItems.DataLength FROM ECUIDItems INNER JOIN ECUsMapToECUIDItems ON (ECUIDItems.Id = ECUsMapToECUIDItems.ECUIDItemsId) where ECUsMapToECUIDItems.ECUId = '" + ecu.ToString() + "' AND ECUIDItems.FieldNameTag = '" + EscapeSql(fieldnametag) + "'";
             List<Object[]> rows;
             rows = Query(sql);
             if (rows.Count > 0)
@@ -1244,8 +1244,8 @@ namespace PRIVIVAN.Data
         }
         public override string GetEcuIdDisplayAsFunction(int ecu, string fieldnametag)
         {
-            // Uses the same tag-only match as GetEcuIdFieldIndex.
-            string sql = "SELECT ECUIDItems.DisplayAsFunction FROM ECUIDItems where ECUIDItems.FieldNameTag = '" + EscapeSql(fieldnametag) + "'";
+            // Uses the same ECU and tag match as GetEcuIdFieldIndex.
+            string sql = "SELECT ECUIDItems.DisplayAsFunction FROM ECUIDItems INNER JOIN ECUsMapToECUIDItems ON (ECUIDItems.Id = ECUsMapToECUIDItems.ECUIDItemsId) where ECUsMapToECUIDItems.ECUId = '" + ecu.ToString() + "' AND ECUIDItems.FieldNameTag = '" + EscapeSql(fieldnametag) + "'";
             List<Object[]> rows;
             rows = Query(sql);
             if (rows.Count > 0)

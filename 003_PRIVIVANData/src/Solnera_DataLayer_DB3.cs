@@ -1372,12 +1372,12 @@ public class Solnera_DataLayer_DB3 : DataLayer
         #endregion
 
         /// <summary>
-        /// The ecu argument is not used in the query; the first ECUIDItems row with the tag is
-        /// returned from any ECU, or an empty string when none exists.
+        /// Only items mapped to the given ECU are considered; the first ECUIDItems row with the
+        /// tag is returned, or an empty string when none exists.
         /// </summary>
         public override string GetEcuIdFieldIndex(int ecu, string fieldnametag)
         {
-            string sqlStr = "SELECT ECUIDItems.FieldIndex FROM ECUIDItems where ECUIDItems.FieldNameTag = '" + EscapeSql(fieldnametag) + "'";
+            string sqlStr = "SELECT ECUIDItems.FieldIndex FROM ECUIDItems INNER JOIN ECUsMapToECUIDItems ON (ECUIDItems.Id = ECUsMapToECUIDItems.ECUIDItemsId) where ECUsMapToECUIDItems.ECUId = '" + ecu.ToString() + "' AND ECUIDItems.FieldNameTag = '" + EscapeSql(fieldnametag) + "'";
             List<object[]> results = Query(sqlStr);
 
             if (results.Count > 0)
@@ -1391,11 +1391,12 @@ public class Solnera_DataLayer_DB3 : DataLayer
         }
 
         /// <summary>
-        /// Like GetEcuIdFieldIndex, ignores ecu. A missing row or a non-decimal value returns 0.
+        /// Like GetEcuIdFieldIndex, matches on ecu and tag. A missing row or a non-decimal value
+        /// returns 0.
         /// </summary>
         public override int GetEcuIdDataLength(int ecu, string fieldnametag)
         {
-            string sqlStr = "SELECT ECUIDItems.DataLength FROM ECUIDItems where ECUIDItems.FieldNameTag = '" + EscapeSql(fieldnametag) + "'";
+            string sqlStr = "SELECT ECUIDItems.DataLength FROM ECUIDItems INNER JOIN ECUsMapToECUIDItems ON (ECUIDItems.Id = ECUsMapToECUIDItems.ECUIDItemsId) where ECUsMapToECUIDItems.ECUId = '" + ecu.ToString() + "' AND ECUIDItems.FieldNameTag = '" + EscapeSql(fieldnametag) + "'";
             List<object[]> results = Query(sqlStr);
 
             if (results.Count > 0)
@@ -1419,7 +1420,7 @@ public class Solnera_DataLayer_DB3 : DataLayer
 
         public override string GetEcuIdDisplayAsFunction(int ecu, string fieldnametag)
         {
-            string sqlStr = "SELECT ECUIDItems.DisplayAsFunction FROM ECUIDItems where ECUIDItems.FieldNameTag = '" + EscapeSql(fieldnametag) + "'";
+            string sqlStr = "SELECT ECUIDItems.DisplayAsFunction FROM ECUIDItems INNER JOIN ECUsMapToECUIDItems ON (ECUIDItems.Id = ECUsMapToECUIDItems.ECUIDItemsId) where ECUsMapToECUIDItems.ECUId = '" + ecu.ToString() + "' AND ECUIDItems.FieldNameTag = '" + EscapeSql(fieldnametag) + "'";
             List<object[]> results = Query(sqlStr);
 
             if (results.Count > 0)
