@@ -1046,9 +1046,9 @@ namespace PRIVIVAN.Data
         {
             // Only items mapped to the given ECU are considered. The first item with this tag
             // supplies the value.
-            String sql = "SELECT ecu_id_items.field_index FROM ecu_id_items INNER JOIN ecu_ecu_id_items ON (ecu_id_items.id = ecu_ecu_id_items.ecu_id_item_id) where ecu_ecu_id_items.ecu_id = '" + ecu.ToString() + "' AND ecu_id_items.field_name_tag = '"+Escape(fieldnametag)+"'";
+            String sql = "SELECT ecu_id_items.field_index FROM ecu_id_items INNER JOIN ecu_ecu_id_items ON (ecu_id_items.id = ecu_ecu_id_items.ecu_id_item_id) where ecu_ecu_id_items.ecu_id = ? AND ecu_id_items.field_name_tag = '"+Escape(fieldnametag)+"'";
 
-            List<object[]> resultset = Query(sql);
+            List<object[]> resultset = Query(sql, ecu);
             if (resultset.Count > 0)
             {
                 return resultset[0][0].ToString();
@@ -1059,9 +1059,9 @@ namespace PRIVIVAN.Data
         }
         public override int GetEcuIdDataLength(int ecu, String fieldnametag)
         {
-            String sql = "SELECT ecu_id_items.data_length FROM ecu_id_items INNER JOIN ecu_ecu_id_items ON (ecu_id_items.id = ecu_ecu_id_items.ecu_id_item_id) where ecu_ecu_id_items.ecu_id = '" + ecu.ToString() + "' AND ecu_id_items.field_name_tag = '" + Escape(fieldnametag) + "'";
+            String sql = "SELECT ecu_id_items.data_length FROM ecu_id_items INNER JOIN ecu_ecu_id_items ON (ecu_id_items.id = ecu_ecu_id_items.ecu_id_item_id) where ecu_ecu_id_items.ecu_id = ? AND ecu_id_items.field_name_tag = '" + Escape(fieldnametag) + "'";
 
-            List<object[]> resultset = Query(sql);
+            List<object[]> resultset = Query(sql, ecu);
             if (resultset.Count > 0)
             {
                 int x = 0;
@@ -1081,9 +1081,9 @@ namespace PRIVIVAN.Data
         }
         public override String GetEcuIdDisplayAsFunction(int ecu, String fieldnametag)
         {
-            String sql = "SELECT ecu_id_items.display_as_function FROM ecu_id_items INNER JOIN ecu_ecu_id_items ON (ecu_id_items.id = ecu_ecu_id_items.ecu_id_item_id) where ecu_ecu_id_items.ecu_id = '" + ecu.ToString() + "' AND ecu_id_items.field_name_tag = '" + Escape(fieldnametag) + "'";
+            String sql = "SELECT ecu_id_items.display_as_function FROM ecu_id_items INNER JOIN ecu_ecu_id_items ON (ecu_id_items.id = ecu_ecu_id_items.ecu_id_item_id) where ecu_ecu_id_items.ecu_id = ? AND ecu_id_items.field_name_tag = '" + Escape(fieldnametag) + "'";
 
-            List<object[]> resultset = Query(sql);
+            List<object[]> resultset = Query(sql, ecu);
             if (resultset.Count > 0)
             {
                 return resultset[0][0].ToString();

@@ -1519,8 +1519,8 @@ namespace PRIVIVAN.Data
         /// </summary>
         public override String GetEcuIdFieldIndex(int ecu, String fieldnametag)
         {
-            string command = "SELECT ECUIDItems.FieldIndex FROM ECUIDItems INNER JOIN ECUsMapToECUIDItems ON (ECUIDItems.Id = ECUsMapToECUIDItems.ECUIDItemsId) where ECUsMapToECUIDItems.ECUId = '" + ecu.ToString() + "' AND ECUIDItems.FieldNameTag = '" + EscapeSql(fieldnametag) + "'";
-            var data = Query(command);
+            string command = "SELECT ECUIDItems.FieldIndex FROM ECUIDItems INNER JOIN ECUsMapToECUIDItems ON (ECUIDItems.Id = ECUsMapToECUIDItems.ECUIDItemsId) where ECUsMapToECUIDItems.ECUId = ? AND ECUIDItems.FieldNameTag = '" + EscapeSql(fieldnametag) + "'";
+            var data = Query(command, ecu);
             if (data.Count > 0)
             {
                 return data[0][0].ToString();
@@ -1537,8 +1537,8 @@ namespace PRIVIVAN.Data
         /// </summary>
         public override int GetEcuIdDataLength(int ecu, String fieldnametag)
         {
-            string command = "SELECT ECUIDItems.DataLength FROM ECUIDItems INNER JOIN ECUsMapToECUIDItems ON (ECUIDItems.Id = ECUsMapToECUIDItems.ECUIDItemsId) where ECUsMapToECUIDItems.ECUId = '" + ecu.ToString() + "' AND ECUIDItems.FieldNameTag = '" + EscapeSql(fieldnametag) + "'";
-            var data = Query(command);
+            string command = "SELECT ECUIDItems.DataLength FROM ECUIDItems INNER JOIN ECUsMapToECUIDItems ON (ECUIDItems.Id = ECUsMapToECUIDItems.ECUIDItemsId) where ECUsMapToECUIDItems.ECUId = ? AND ECUIDItems.FieldNameTag = '" + EscapeSql(fieldnametag) + "'";
+            var data = Query(command, ecu);
 
             if (data.Count > 0)
             {
@@ -1566,8 +1566,8 @@ namespace PRIVIVAN.Data
         /// </summary>
         public override string GetEcuIdDisplayAsFunction(int ecu, String fieldnametag)
         {
-            string command = "SELECT ECUIDItems.DisplayAsFunction FROM ECUIDItems INNER JOIN ECUsMapToECUIDItems ON (ECUIDItems.Id = ECUsMapToECUIDItems.ECUIDItemsId) where ECUsMapToECUIDItems.ECUId = '" + ecu.ToString() + "' AND ECUIDItems.FieldNameTag = '" + EscapeSql(fieldnametag) + "'";
-            var data = Query(command);
+            string command = "SELECT ECUIDItems.DisplayAsFunction FROM ECUIDItems INNER JOIN ECUsMapToECUIDItems ON (ECUIDItems.Id = ECUsMapToECUIDItems.ECUIDItemsId) where ECUsMapToECUIDItems.ECUId = ? AND ECUIDItems.FieldNameTag = '" + EscapeSql(fieldnametag) + "'";
+            var data = Query(command, ecu);
 
             if (data.Count > 0)
             {

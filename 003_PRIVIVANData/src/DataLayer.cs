@@ -216,7 +216,7 @@ namespace PRIVIVAN.Data
 
         #region classmethods
         
-        public List<object[]> Query(string query)
+        public List<object[]> Query(string query, params object[] values)
         {
             // Locking on the instance lets only one query at a time use the shared connection and
             // reader. Any other code that also locks this instance will wait behind a running
@@ -233,20 +233,29 @@ namespace PRIVIVAN.Data
                     // a connection that is later closed stays in place and is not replaced here.
                     if ( _connection == null ) _connection = GetOpenConnection(ConnectionString);
 
-                    IDbCommand cmd = _connection.CreateCommand();
-                    cmd.CommandText = query;
-                    cmd.Connection = _connection;
-                    IDataReader reader = cmd.ExecuteReader();
-
-                    while ( reader.Read() )
+                    using ( IDbCommand cmd = _connection.CreateCommand() )
                     {
-                        // Each row gets its own array sized to the reader's column count, so rows
-                        // stay independent after the reader moves on. Values come back in the
-                        // SELECT's column order, and database NULLs appear as DBNull.Value rather
-                        // than null.
-                        object[] item = new object[reader.FieldCount];
-                        reader.GetValues(item);
-                        result.Add(item);
+                        cmd.CommandText = query;
+                        cmd.Connection = _connection;
+                        foreach ( object value in values )
+                        {
+                            IDbDataParameter parameter = cmd.CreateParameter();
+                            parameter.Value = value;
+                            cmd.Parameters.Add(parameter);
+                        }
+                        using ( IDataReader reader = cmd.ExecuteReader() )
+                        {
+                            while ( reader.Read() )
+                            {
+                                // Each row gets its own array sized to the reader's column count, so rows
+                                // stay independent after the reader moves on. Values come back in the
+                                // SELECT's column order, and database NULLs appear as DBNull.Value rather
+                                // than null.
+                                object[] item = new object[reader.FieldCount];
+                                reader.GetValues(item);
+                                result.Add(item);
+                            }
+                        }
                     }
 
                     return result;

@@ -1206,9 +1206,9 @@ namespace PRIVIVAN.Data
         {
             // Only items mapped to the given ECU are considered. The first item with this tag
             // supplies the value.
-            string sql = "SELECT ECUIDItems.FieldIndex FROM ECUIDItems INNER JOIN ECUsMapToECUIDItems ON (ECUIDItems.Id = ECUsMapToECUIDItems.ECUIDItemsId) where ECUsMapToECUIDItems.ECUId = '" + ecu.ToString() + "' AND ECUIDItems.FieldNameTag = '" + EscapeSql(fieldnametag) + "'";
+            string sql = "SELECT ECUIDItems.FieldIndex FROM ECUIDItems INNER JOIN ECUsMapToECUIDItems ON (ECUIDItems.Id = ECUsMapToECUIDItems.ECUIDItemsId) where ECUsMapToECUIDItems.ECUId = ? AND ECUIDItems.FieldNameTag = '" + EscapeSql(fieldnametag) + "'";
             List<Object[]> rows;
-            rows = Query(sql);
+            rows = Query(sql, ecu);
             if (rows.Count > 0)
             {
                 return rows[0][0].ToString();
@@ -1220,9 +1220,9 @@ namespace PRIVIVAN.Data
         }
         public override int GetEcuIdDataLength(int ecu, string fieldnametag)
         {
-            string sql = "SELECT ECUIDItems.DataLength FROM ECUIDItems INNER JOIN ECUsMapToECUIDItems ON (ECUIDItems.Id = ECUsMapToECUIDItems.ECUIDItemsId) where ECUsMapToECUIDItems.ECUId = '" + ecu.ToString() + "' AND ECUIDItems.FieldNameTag = '" + EscapeSql(fieldnametag) + "'";
+            string sql = "SELECT ECUIDItems.DataLength FROM ECUIDItems INNER JOIN ECUsMapToECUIDItems ON (ECUIDItems.Id = ECUsMapToECUIDItems.ECUIDItemsId) where ECUsMapToECUIDItems.ECUId = ? AND ECUIDItems.FieldNameTag = '" + EscapeSql(fieldnametag) + "'";
             List<Object[]> rows;
-            rows = Query(sql);
+            rows = Query(sql, ecu);
             if (rows.Count > 0)
             {
                 try
@@ -1245,9 +1245,9 @@ namespace PRIVIVAN.Data
         public override string GetEcuIdDisplayAsFunction(int ecu, string fieldnametag)
         {
             // Uses the same ECU and tag match as GetEcuIdFieldIndex.
-            string sql = "SELECT ECUIDItems.DisplayAsFunction FROM ECUIDItems INNER JOIN ECUsMapToECUIDItems ON (ECUIDItems.Id = ECUsMapToECUIDItems.ECUIDItemsId) where ECUsMapToECUIDItems.ECUId = '" + ecu.ToString() + "' AND ECUIDItems.FieldNameTag = '" + EscapeSql(fieldnametag) + "'";
+            string sql = "SELECT ECUIDItems.DisplayAsFunction FROM ECUIDItems INNER JOIN ECUsMapToECUIDItems ON (ECUIDItems.Id = ECUsMapToECUIDItems.ECUIDItemsId) where ECUsMapToECUIDItems.ECUId = ? AND ECUIDItems.FieldNameTag = '" + EscapeSql(fieldnametag) + "'";
             List<Object[]> rows;
-            rows = Query(sql);
+            rows = Query(sql, ecu);
             if (rows.Count > 0)
             {
                 return rows[0][0].ToString();

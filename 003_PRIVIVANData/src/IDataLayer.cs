@@ -153,7 +153,7 @@ namespace PRIVIVAN.Data {
         //
         // Testing 
         //
-        List<object[]> Query(string query);
+        List<object[]> Query(string query, params object[] values);
 
         //
         // Service Lamp

@@ -1377,8 +1377,8 @@ public class Solnera_DataLayer_DB3 : DataLayer
         /// </summary>
         public override string GetEcuIdFieldIndex(int ecu, string fieldnametag)
         {
-            string sqlStr = "SELECT ECUIDItems.FieldIndex FROM ECUIDItems INNER JOIN ECUsMapToECUIDItems ON (ECUIDItems.Id = ECUsMapToECUIDItems.ECUIDItemsId) where ECUsMapToECUIDItems.ECUId = '" + ecu.ToString() + "' AND ECUIDItems.FieldNameTag = '" + EscapeSql(fieldnametag) + "'";
-            List<object[]> results = Query(sqlStr);
+            string sqlStr = "SELECT ECUIDItems.FieldIndex FROM ECUIDItems INNER JOIN ECUsMapToECUIDItems ON (ECUIDItems.Id = ECUsMapToECUIDItems.ECUIDItemsId) where ECUsMapToECUIDItems.ECUId = ? AND ECUIDItems.FieldNameTag = '" + EscapeSql(fieldnametag) + "'";
+            List<object[]> results = Query(sqlStr, ecu);
 
             if (results.Count > 0)
             {
@@ -1396,8 +1396,8 @@ public class Solnera_DataLayer_DB3 : DataLayer
         /// </summary>
         public override int GetEcuIdDataLength(int ecu, string fieldnametag)
         {
-            string sqlStr = "SELECT ECUIDItems.DataLength FROM ECUIDItems INNER JOIN ECUsMapToECUIDItems ON (ECUIDItems.Id = ECUsMapToECUIDItems.ECUIDItemsId) where ECUsMapToECUIDItems.ECUId = '" + ecu.ToString() + "' AND ECUIDItems.FieldNameTag = '" + EscapeSql(fieldnametag) + "'";
-            List<object[]> results = Query(sqlStr);
+            string sqlStr = "SELECT ECUIDItems.DataLength FROM ECUIDItems INNER JOIN ECUsMapToECUIDItems ON (ECUIDItems.Id = ECUsMapToECUIDItems.ECUIDItemsId) where ECUsMapToECUIDItems.ECUId = ? AND ECUIDItems.FieldNameTag = '" + EscapeSql(fieldnametag) + "'";
+            List<object[]> results = Query(sqlStr, ecu);
 
             if (results.Count > 0)
             {
@@ -1420,8 +1420,8 @@ public class Solnera_DataLayer_DB3 : DataLayer
 
         public override string GetEcuIdDisplayAsFunction(int ecu, string fieldnametag)
         {
-            string sqlStr = "SELECT ECUIDItems.DisplayAsFunction FROM ECUIDItems INNER JOIN ECUsMapToECUIDItems ON (ECUIDItems.Id = ECUsMapToECUIDItems.ECUIDItemsId) where ECUsMapToECUIDItems.ECUId = '" + ecu.ToString() + "' AND ECUIDItems.FieldNameTag = '" + EscapeSql(fieldnametag) + "'";
-            List<object[]> results = Query(sqlStr);
+            string sqlStr = "SELECT ECUIDItems.DisplayAsFunction FROM ECUIDItems INNER JOIN ECUsMapToECUIDItems ON (ECUIDItems.Id = ECUsMapToECUIDItems.ECUIDItemsId) where ECUsMapToECUIDItems.ECUId = ? AND ECUIDItems.FieldNameTag = '" + EscapeSql(fieldnametag) + "'";
+            List<object[]> results = Query(sqlStr, ecu);
 
             if (results.Count > 0)
             {
