@@ -19,6 +19,21 @@ namespace Tests.Data
         }
 
         [Fact]
+        public void EcuIdFieldIsLookedUpForTheGivenEcu()
+        {
+            // The gauge ECU 3 has its own VIN item besides the engine ECU 2's.
+            using var db = new TestDatabase(TestDatabase.Sample + @"
+INSERT INTO ECUIDItems VALUES (8,'F1A0',20,'HEX','VIN',1,0,0,1,1);
+INSERT INTO ECUsMapToECUIDItems VALUES (3,8);");
+            var layer = db.Layer;
+
+            Assert.Equal("F190", layer.GetEcuIdFieldIndex(2, "VIN"));
+            Assert.Equal("F1A0", layer.GetEcuIdFieldIndex(3, "VIN"));
+            Assert.Equal(20, layer.GetEcuIdDataLength(3, "VIN"));
+            Assert.Equal("HEX", layer.GetEcuIdDisplayAsFunction(3, "VIN"));
+        }
+
+        [Fact]
         public void VehicleGroupsAndProcedureSupport()
         {
             using var db = new TestDatabase(TestDatabase.Sample);
