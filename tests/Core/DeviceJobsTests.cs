@@ -157,6 +157,21 @@ namespace Tests.Core
         }
 
         [Fact]
+        public void J1939ClaimedAddressIsKeptAgainstAClaimWithAHigherName()
+        {
+            WithDevice(device =>
+            {
+                var engine = device.GetProtocolEngine<J1939Engine>(new J1939Engine.EngineStartup(0xF9, BusNumber.CAN1));
+                engine.ClaimAddress(0xF9, new byte[] { 1, 0, 0, 0, 0, 0, 0, 0 });
+
+                // Another node claims F9 with NAME bytes 00 .. 00 01; the last byte is the most
+                // significant, so its NAME is higher than ours and we keep the address.
+                Assert.NotNull(engine.SendAndWait(1000, 0, J1939Engine.RequestPGN(0xF9, 0xFF, 0xEE00), 0xEEFF));
+                Assert.Equal(0xF9, engine.ClaimedAddress);
+            });
+        }
+
+        [Fact]
         public void Keyword2000PositiveNegativeAndPendingReplies()
         {
             WithDevice(device =>
