@@ -172,6 +172,22 @@ namespace Tests.Core
         }
 
         [Fact]
+        public void J1939BroadcastIsReceivedAfterAnUnfinishedOneFromTheSameEcu()
+        {
+            WithDevice(device =>
+            {
+                var engine = device.GetProtocolEngine<J1939Engine>(new J1939Engine.EngineStartup(0xF9, BusNumber.CAN1));
+
+                // The ECU announces FEE4 in 2 packets but sends only the first one.
+                Assert.Null(engine.SendAndWait(2000, 0, J1939Engine.RequestPGN(0xF9, 0x00, 0xFEE4), 0xFEE4));
+
+                J1939Packet reply = engine.SendAndWait(1000, 0, J1939Engine.RequestPGN(0xF9, 0x00, 0xFEE3), 0xFEE3);
+                Assert.NotNull(reply);
+                Assert.Equal(new byte[] { 0x21, 0x22, 0x23, 0x24, 0x25, 0x26, 0x27, 0x28, 0x29, 0x2A, 0x2B, 0x2C, 0x2D, 0x2E }, reply.Payload);
+            });
+        }
+
+        [Fact]
         public void Keyword2000PositiveNegativeAndPendingReplies()
         {
             WithDevice(device =>
