@@ -188,6 +188,14 @@ namespace Tests.Core
         }
 
         [Fact]
+        public void Keyword2000RequestWith63DataBytesHasALengthByte()
+        {
+            // Service plus 63 data bytes make 64, too many for the 6 length bits of the format byte.
+            byte[] frame = new Keyword2000Packet(Kwp.Service.ECUID, new byte[63]).Packet;
+            Assert.Equal(new byte[] { 0x00, 64, 0x1A }, frame.Take(3));
+        }
+
+        [Fact]
         public void Keyword2000PositiveNegativeAndPendingReplies()
         {
             WithDevice(device =>
