@@ -34,6 +34,19 @@ namespace Tests.Reflash
         }
 
         [Fact]
+        public void ABlankLineInIntelHexIsSkipped()
+        {
+            string file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "blank.hex");
+            File.WriteAllLines(file, new[] { ":0400100001020304E2", "", ":00000001FF" });
+            var image = new HexFile();
+            image.AddPage(new MemoryPage(0, 0x20, 0xFF));
+
+            image.LoadFile(file);
+
+            Assert.Equal(new byte[] { 1, 2, 3, 4 }, image.Pages[0].Data.Skip(0x10).Take(4).ToArray());
+        }
+
+        [Fact]
         public void ALineThatIsNoIntelRecordIsRejected()
         {
             string file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "bad.hex");
