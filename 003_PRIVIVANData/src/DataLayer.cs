@@ -200,17 +200,17 @@ namespace PRIVIVAN.Data
         public static IDataLayer Create<T>(Logger logger, string connectionString, ResourceManager rm, string uiculture, string units) where T : DataLayer,new()
         {
 	  
-                DataLayer rugiq = new T();
+                DataLayer dataLayer = new T();
 
-                rugiq.Logger = logger;
-                rugiq.ResourceManager = rm;
-                rugiq.UICulture = uiculture;
+                dataLayer.Logger = logger;
+                dataLayer.ResourceManager = rm;
+                dataLayer.UICulture = uiculture;
                 // The connection string is stored exactly as given. It is only used, and only
                 // fails if malformed, when the first query opens a connection.
-                rugiq.ConnectionString = connectionString;
-                rugiq.Units = units;
+                dataLayer.ConnectionString = connectionString;
+                dataLayer.Units = units;
 
-            return rugiq;
+            return dataLayer;
         }
         #endregion
 
