@@ -882,18 +882,18 @@ namespace PRIVIVAN.Data
             foreach (object[] o in ret)
             {
                 object[] ennnn = new object[2];
-                int ennnii;
-                string ennnss;
+                int enumValue;
+                string enumDescription;
                 try{
                     // TryParse never throws. A value that cannot be parsed becomes key 0, and a
                     // repeated key makes Add throw ArgumentException.
-                    int.TryParse(o[0].ToString(), out ennnii);
-                    ennnss =  o[1].ToString();
+                    int.TryParse(o[0].ToString(), out enumValue);
+                    enumDescription =  o[1].ToString();
                 }catch{
-                    ennnii = 0;
-                    ennnss = "";
+                    enumValue = 0;
+                    enumDescription = "";
                 }
-                enums.Add(ennnii, ennnss);
+                enums.Add(enumValue, enumDescription);
             }
             return enums;
         }
