@@ -881,7 +881,6 @@ namespace PRIVIVAN.Data
             List<object[]> ret = Query(sql);
             foreach (object[] o in ret)
             {
-                object[] ennnn = new object[2];
                 int enumValue;
                 string enumDescription;
                 try{
