@@ -384,7 +384,7 @@ namespace DealerDiagnosticSystem
             {
                 App.TheTool.SendAndWaitWithRetry(0, () =>
                 {
-                    resp = ecu.Iso15765SendAndWait(1000, 0, (Iso15765Service)0x10, new byte[] { type });
+                    resp = ecu.Iso15765SendAndWait(1000, 0, Iso15765Service.StartDiagnosticSession, new byte[] { type });
                 });
             }
             catch (NackException ne)
@@ -411,7 +411,7 @@ namespace DealerDiagnosticSystem
             {
                 App.TheTool.SendAndWaitWithRetry(0, () =>
                 {
-                    resp = ecu.Iso15765SendAndWait(1000, 0, (Iso15765Service)0x21, new byte[] { 0x60 });
+                    resp = ecu.Iso15765SendAndWait(1000, 0, Iso15765Service.ReadDataByLocalId, new byte[] { 0x60 });
                 });
             }
             catch (NackException)
@@ -442,7 +442,7 @@ namespace DealerDiagnosticSystem
             {
                 App.TheTool.SendAndWaitWithRetry(0, () =>
                 {
-                    resp = ecu.Iso15765SendAndWait(5000, 0, (Iso15765Service)0x31, new byte[] { 0x01 });
+                    resp = ecu.Iso15765SendAndWait(5000, 0, Iso15765Service.StartRoutineByLocalId, new byte[] { 0x01 });
                 });
             }
             catch (NackException ne)
@@ -489,7 +489,7 @@ namespace DealerDiagnosticSystem
                     {
                         // Day, month and two-digit year in BCD. The 5th of March 2024 is sent as
                         // 0x05, 0x03, 0x24.
-                        resp = ecu.Iso15765SendAndWait(1000, 0, (Iso15765Service)0x3B, new byte[] { 0xBB, 0x51, 0x00, 0x00, toBCD(DateTime.Now.Day), toBCD(DateTime.Now.Month), toBCD(DateTime.Now.Year % 100) });
+                        resp = ecu.Iso15765SendAndWait(1000, 0, Iso15765Service.WriteDataByLocalId, new byte[] { 0xBB, 0x51, 0x00, 0x00, toBCD(DateTime.Now.Day), toBCD(DateTime.Now.Month), toBCD(DateTime.Now.Year % 100) });
                     });
                 }
                 catch (NackException ne)
@@ -520,7 +520,7 @@ namespace DealerDiagnosticSystem
             {
                 App.TheTool.SendAndWaitWithRetry(0, () =>
                 {
-                    resp = ecu.Iso15765SendAndWait(1000, 0, (Iso15765Service)0x3B, new byte[] { 0xBC, 0x51, 0x00, 0x00, toBCD(DateTime.Now.Day), toBCD(DateTime.Now.Month), toBCD(DateTime.Now.Year % 100) });
+                    resp = ecu.Iso15765SendAndWait(1000, 0, Iso15765Service.WriteDataByLocalId, new byte[] { 0xBC, 0x51, 0x00, 0x00, toBCD(DateTime.Now.Day), toBCD(DateTime.Now.Month), toBCD(DateTime.Now.Year % 100) });
                 });
             }
             catch (NackException ne)
@@ -557,7 +557,7 @@ namespace DealerDiagnosticSystem
             {
                 App.TheTool.SendAndWaitWithRetry(0, () =>
                 {
-                    resp = ecu.Iso15765SendAndWait(500, 0, (Iso15765Service)0x3B, ba);
+                    resp = ecu.Iso15765SendAndWait(500, 0, Iso15765Service.WriteDataByLocalId, ba);
                 });
             }
             catch (NackException ne)
@@ -587,7 +587,7 @@ namespace DealerDiagnosticSystem
             {
                 App.TheTool.SendAndWaitWithRetry(0, () =>
                 {
-                    resp = ecu.Iso15765SendAndWait(500, 0, (Iso15765Service)0x3B, new byte[] { 0xBE, 0x00, 0x00, engineHourData[0], engineHourData[1] });
+                    resp = ecu.Iso15765SendAndWait(500, 0, Iso15765Service.WriteDataByLocalId, new byte[] { 0xBE, 0x00, 0x00, engineHourData[0], engineHourData[1] });
                 });
             }
             catch (NackException ne)
@@ -640,7 +640,7 @@ namespace DealerDiagnosticSystem
             {
                 App.TheTool.SendAndWaitWithRetry(0, () =>
                 {
-                    resp = ecu.Iso15765SendAndWait(4000, 0, (Iso15765Service)0x31, new byte[] { 0x01 });
+                    resp = ecu.Iso15765SendAndWait(4000, 0, Iso15765Service.StartRoutineByLocalId, new byte[] { 0x01 });
                 });
             }
             catch (NackException ne)
@@ -667,7 +667,7 @@ namespace DealerDiagnosticSystem
             {
                 App.TheTool.SendAndWaitWithRetry(0, () =>
                 {
-                    resp = ecu.Iso15765SendAndWait(4000, 0, (Iso15765Service)0x31, new byte[] { 0x02 });
+                    resp = ecu.Iso15765SendAndWait(4000, 0, Iso15765Service.StartRoutineByLocalId, new byte[] { 0x02 });
                 });
             }
             catch (NackException ne)
@@ -718,7 +718,7 @@ namespace DealerDiagnosticSystem
                 {
                     App.TheTool.SendAndWaitWithRetry(0, () =>
                     {
-                        resp = ecu.Iso15765SendAndWait(500, 0, (Iso15765Service)0x34, new byte[] { addrH, addrM, addrL, 0x00, lenH, lenM, lenL });
+                        resp = ecu.Iso15765SendAndWait(500, 0, Iso15765Service.RequestDownloadService, new byte[] { addrH, addrM, addrL, 0x00, lenH, lenM, lenL });
                     });
                 }
                 catch (NackException ne)
@@ -753,7 +753,7 @@ namespace DealerDiagnosticSystem
                     {
                         App.TheTool.SendAndWaitWithRetry(0, () =>
                         {
-                            resp = ecu.Iso15765SendAndWait(5000, 0, (Iso15765Service)0x36, ba);
+                            resp = ecu.Iso15765SendAndWait(5000, 0, Iso15765Service.TransferDataRequest, ba);
                         });
                     }
                     catch (NackException ne)
@@ -784,7 +784,7 @@ namespace DealerDiagnosticSystem
                 {
                     App.TheTool.SendAndWaitWithRetry(0, () =>
                     {
-                        resp = ecu.Iso15765SendAndWait(2000, 0, (Iso15765Service)0x37, new byte[0]);
+                        resp = ecu.Iso15765SendAndWait(2000, 0, Iso15765Service.RequestTransferExit, new byte[0]);
                     });
                 }
                 catch (NackException ne)
@@ -818,7 +818,7 @@ namespace DealerDiagnosticSystem
             {
                 App.TheTool.SendAndWaitWithRetry(0, () =>
                 {
-                    resp = ecu.Iso15765SendAndWait(3000, 0, (Iso15765Service)0x31, new byte[] { 0x04 });
+                    resp = ecu.Iso15765SendAndWait(3000, 0, Iso15765Service.StartRoutineByLocalId, new byte[] { 0x04 });
                 });
             }
             catch (NackException ne)
@@ -843,7 +843,7 @@ namespace DealerDiagnosticSystem
             {
                 App.TheTool.SendAndWaitWithRetry(0, () =>
                 {
-                    resp = ecu.Iso15765SendAndWait(200, 0, (Iso15765Service)0x31, new byte[] { 0x05 });
+                    resp = ecu.Iso15765SendAndWait(200, 0, Iso15765Service.StartRoutineByLocalId, new byte[] { 0x05 });
                 });
             }
             catch (NackException ne)
@@ -886,7 +886,7 @@ namespace DealerDiagnosticSystem
             {
                 App.TheTool.SendAndWaitWithRetry(0, () =>
                 {
-                    resp = ecu.Iso15765SendAndWait(500, 0, (Iso15765Service)0x11, new byte[] { 0x01 });
+                    resp = ecu.Iso15765SendAndWait(500, 0, Iso15765Service.ECUReset, new byte[] { 0x01 });
                 });
             }
             catch (Exception e)
