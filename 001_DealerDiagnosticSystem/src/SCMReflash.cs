@@ -245,7 +245,7 @@ namespace DealerDiagnosticSystem
                 // retries.
                 App.TheTool.SendAndWaitWithRetry(4, new Action(() =>
                 {
-                    respPkt = ecu.Iso14229SendAndWait(500, 0, (Iso14229Service)0x10, new byte[] { mode });
+                    respPkt = ecu.Iso14229SendAndWait(500, 0, Iso14229Service.DiagnosticSessionControl, new byte[] { mode });
                 }));                
             }
             catch (NackException ne)
@@ -272,7 +272,7 @@ namespace DealerDiagnosticSystem
             {
                 App.TheTool.SendAndWaitWithRetry(0, new Action(() =>
                 {
-                    respPkt = ecu.Iso14229SendAndWait(stdCmdTimeout, 0, (Iso14229Service)0x27, new byte[] { 0x01 });
+                    respPkt = ecu.Iso14229SendAndWait(stdCmdTimeout, 0, Iso14229Service.SecurityAccess, new byte[] { 0x01 });
                 }));
             }
             catch (NackException ne)
@@ -302,7 +302,7 @@ namespace DealerDiagnosticSystem
                 {
                     // The key goes back big-endian in the same byte order the seed was read in.
                     // Sub-function 0x02 answers the 0x01 seed request.
-                    respPkt = ecu.Iso14229SendAndWait(stdCmdTimeout, 0, (Iso14229Service)0x27, new byte[] { 0x02, (byte)((seedVal & 0xFF000000) >> 24), (byte)((seedVal & 0xFF0000) >> 16), (byte)((seedVal & 0xFF00) >> 8), (byte)(seedVal & 0xFF) });
+                    respPkt = ecu.Iso14229SendAndWait(stdCmdTimeout, 0, Iso14229Service.SecurityAccess, new byte[] { 0x02, (byte)((seedVal & 0xFF000000) >> 24), (byte)((seedVal & 0xFF0000) >> 16), (byte)((seedVal & 0xFF00) >> 8), (byte)(seedVal & 0xFF) });
                 }));             
             }
             catch (NackException ne)
@@ -334,7 +334,7 @@ namespace DealerDiagnosticSystem
                     // The routine identifier is sent big-endian, so 0xdf01 goes out as 0xdf, 0x01.
                     // Sub-function 0x01 starts the routine, and 0x03 in the status poll asks for
                     // its result.
-                    respPkt = ecu.Iso14229SendAndWait(stdCmdTimeout, 0, (Iso14229Service)0x31, new byte[] { 0x01, (byte)((type >> 8) & 0xFF), (byte)(type & 0xFF) }); ;
+                    respPkt = ecu.Iso14229SendAndWait(stdCmdTimeout, 0, Iso14229Service.RoutineControl, new byte[] { 0x01, (byte)((type >> 8) & 0xFF), (byte)(type & 0xFF) }); ;
                 }));
             }
             catch (NackException ne)
@@ -367,7 +367,7 @@ namespace DealerDiagnosticSystem
                 {
                     App.TheTool.SendAndWaitWithRetry(0, new Action(() =>
                     {
-                        respPkt = ecu.Iso14229SendAndWait(1500, 0, (Iso14229Service)0x31, new byte[] { 0x03, 0xff, 0x00 }); 
+                        respPkt = ecu.Iso14229SendAndWait(1500, 0, Iso14229Service.RoutineControl, new byte[] { 0x03, 0xff, 0x00 }); 
                     }));
                 }
                 catch (NackException ne)
@@ -417,7 +417,7 @@ namespace DealerDiagnosticSystem
                 {
                     // Format byte 0x44 declares a 4-byte address and a 4-byte length. Both follow
                     // big-endian, taken from the page's start address and length.
-                    respPkt = ecu.Iso14229SendAndWait(stdCmdTimeout, 0, (Iso14229Service)0x34, new byte[] { 0x00, 0x44, (byte)((pageStart & 0xFF000000) >> 24), (byte)((pageStart & 0xFF0000) >> 16), (byte)((pageStart & 0xFF00) >> 8), (byte)(pageStart & 0xFF), (byte)((pageLength & 0xFF000000) >> 24), (byte)((pageLength & 0xFF0000) >> 16), (byte)((pageLength & 0xFF00) >> 8), (byte)(pageLength & 0xFF) });
+                    respPkt = ecu.Iso14229SendAndWait(stdCmdTimeout, 0, Iso14229Service.RequestDownload, new byte[] { 0x00, 0x44, (byte)((pageStart & 0xFF000000) >> 24), (byte)((pageStart & 0xFF0000) >> 16), (byte)((pageStart & 0xFF00) >> 8), (byte)(pageStart & 0xFF), (byte)((pageLength & 0xFF000000) >> 24), (byte)((pageLength & 0xFF0000) >> 16), (byte)((pageLength & 0xFF00) >> 8), (byte)(pageLength & 0xFF) });
                 }));
             }
             catch (NackException ne)
@@ -468,7 +468,7 @@ namespace DealerDiagnosticSystem
                 {
                     App.TheTool.SendAndWaitWithRetry(0, new Action(() =>
                     {
-                        respPkt = ecu.Iso14229SendAndWait(3000, 0, (Iso14229Service)0x36, data);
+                        respPkt = ecu.Iso14229SendAndWait(3000, 0, Iso14229Service.TransferData, data);
                     }));
                 }
                 catch (NackException ne)
@@ -502,7 +502,7 @@ namespace DealerDiagnosticSystem
             {
                 App.TheTool.SendAndWaitWithRetry(0, new Action(() =>
                 {
-                    respPkt = ecu.Iso14229SendAndWait(stdCmdTimeout, 0, (Iso14229Service)0x37, new byte[] { });
+                    respPkt = ecu.Iso14229SendAndWait(stdCmdTimeout, 0, Iso14229Service.RequestTransferExit, new byte[] { });
                 }));   
             }
             catch (NackException ne)
@@ -537,7 +537,7 @@ namespace DealerDiagnosticSystem
                 {
                     // The verify routine gets the host-computed CRC as 4 big-endian bytes, and the
                     // module's pass or fail comes back from the 0x03 poll below.
-                    respPkt = ecu.Iso14229SendAndWait(stdCmdTimeout, 0, (Iso14229Service)0x31, new byte[] { 0x01, 0xff, 0x80, (byte)((crc32 & 0xFF000000) >> 24), (byte)((crc32 & 0xff0000) >> 16), (byte)((crc32 & 0xff00) >> 8), (byte)(crc32 & 0xff), });
+                    respPkt = ecu.Iso14229SendAndWait(stdCmdTimeout, 0, Iso14229Service.RoutineControl, new byte[] { 0x01, 0xff, 0x80, (byte)((crc32 & 0xFF000000) >> 24), (byte)((crc32 & 0xff0000) >> 16), (byte)((crc32 & 0xff00) >> 8), (byte)(crc32 & 0xff), });
                 }));
             }
             catch (NackException ne)
@@ -565,7 +565,7 @@ namespace DealerDiagnosticSystem
                 {
                     App.TheTool.SendAndWaitWithRetry(0, new Action(() =>
                     {
-                        respPkt = ecu.Iso14229SendAndWait(stdCmdTimeout, 0, (Iso14229Service)0x31, new byte[] { 0x03, 0xff, 0x80 });
+                        respPkt = ecu.Iso14229SendAndWait(stdCmdTimeout, 0, Iso14229Service.RoutineControl, new byte[] { 0x03, 0xff, 0x80 });
                     }));
                 }
                 catch (NackException ne)

@@ -292,9 +292,9 @@ namespace DealerDiagnosticSystem.Models.ECU
 
             // A negative response with reason 0x78 (response pending) is returned to the caller as
             // is. Any other negative response throws.
-            if (resp != null && resp.Service == (Iso14229Service)0x7F)
+            if (resp != null && resp.Service == Iso14229Service.NegativeAcknowlege)
             {
-                if (resp.Service != (Iso14229Service)0x7F || resp.Payload[1] != 0x78)
+                if (resp.Service != Iso14229Service.NegativeAcknowlege || resp.Payload[1] != 0x78)
                 {
                     string errString = "ReadDtcInformation was NAKed with code " + resp.Packet[1].ToString("X2");
                     Logging.Log.Error("Error in Iso14229Engine ReadDtcInformation(). " + errString);
@@ -320,9 +320,9 @@ namespace DealerDiagnosticSystem.Models.ECU
             }
 
             // Same negative-response rule as ReadDtcInformation: only reason 0x78 passes through.
-            if (resp != null && resp.Service == (Iso14229Service)0x7F)
+            if (resp != null && resp.Service == Iso14229Service.NegativeAcknowlege)
             {
-                if (resp.Service != (Iso14229Service)0x7F || resp.Payload[1] != 0x78)
+                if (resp.Service != Iso14229Service.NegativeAcknowlege || resp.Payload[1] != 0x78)
                 {
                     string errString = "ReadDtcInformation was NAKed with code " + resp.Packet[1].ToString("X2");
                     Logging.Log.Error("Error in Iso14229Packet ClearDiagnosticInformation " + errString);
