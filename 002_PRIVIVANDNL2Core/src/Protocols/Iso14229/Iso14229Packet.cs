@@ -23,7 +23,7 @@ namespace PRIVIVAN.DNL2.Core.Protocols.Iso14229
         /// </summary>
         static Iso14229Packet()
         {
-            _defaultAddressFormat = (AddressFormat)0x01;
+            _defaultAddressFormat = AddressFormat.Normal11bit;
             _defaultSource = 0x00;
             _defaultTarget = 0x00;
         }

@@ -24,7 +24,7 @@ namespace PRIVIVAN.DNL2.Core.Protocols.Iso15765
         /// </summary>
         static Iso15765Packet()
         {
-            _defaultAddressFormat = (AddressFormat)0x01;
+            _defaultAddressFormat = AddressFormat.Normal11bit;
             _defaultSource = 0x00;
             _defaultTarget = 0x00;
         }
