@@ -98,7 +98,7 @@ namespace PRIVIVAN.DNL2.Core
 
             _header = header;
 
-            byte[] headerBuff = (byte[])header.HeaderBytes;
+            byte[] headerBuff = header.HeaderBytes;
 
             _deviceData = new byte[headerBuff.Length + body.Length];
             Array.Copy(headerBuff, 0, _deviceData, 0, headerBuff.Length);
@@ -127,7 +127,7 @@ namespace PRIVIVAN.DNL2.Core
 
             // The header must have been parsed from bytes, because HeaderBytes is copied in front
             // of the body.
-            byte[] headerBuff = (byte[])header.HeaderBytes;
+            byte[] headerBuff = header.HeaderBytes;
 
             _deviceData = new byte[headerBuff.Length + body.Length];
             Array.Copy(headerBuff, 0, _deviceData, 0, headerBuff.Length);
