@@ -729,13 +729,13 @@ namespace PRIVIVAN.Data
                 int resultint;
                 Int32.TryParse(row[1].ToString(), out resultint);
                 obj[1] = resultint;
-                if (!obj[0].Equals((string)""))
+                if (!obj[0].Equals(""))
                     list.Add(obj);
             }
             // Zero matches and several matches both return 0, so 0 means "not uniquely found".
             if (list.Count == 1)
             {
-                string id = ((Object[])(list.ElementAt(0)))[1].ToString();
+                string id = list.ElementAt(0)[1].ToString();
                 int.TryParse(id, out retval);
                 return retval;
             }
@@ -769,7 +769,7 @@ namespace PRIVIVAN.Data
             // As in GetVehicleId, the item must be unique for the ECU; otherwise 0 is returned.
             if (list.Count == 1)
             {
-                string id = ((Object[])(list.ElementAt(0)))[0].ToString();
+                string id = list.ElementAt(0)[0].ToString();
                 int.TryParse(id, out retval);
                 return retval;
             }
