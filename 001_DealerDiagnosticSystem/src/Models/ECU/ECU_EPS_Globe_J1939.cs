@@ -376,7 +376,7 @@ namespace DealerDiagnosticSystem.Models.ECU
                 start = start > 0 ? start - 1 : 0; // start bytes are 1 based
 
                 // GetRawDataValue always gives the hex data
-                string result = ((ECUIDItemDisplayAs)new ECUIDItemDisplayAs()).Text(_ecuid, tableValues[1].ToString(), start, len, 2, 300);
+                string result = new ECUIDItemDisplayAs().Text(_ecuid, tableValues[1].ToString(), start, len, 2, 300);
 
                 Logging.Log.Debug("GetUniqueIdItem " + tableValues[1].ToString() + "=" + result);
                 return result;

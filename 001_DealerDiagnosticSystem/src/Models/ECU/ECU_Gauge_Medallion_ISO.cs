@@ -419,7 +419,7 @@ namespace DealerDiagnosticSystem.Models.ECU
                 start = start > 0 ? start - 1 : 0; // start bytes are 1 based
 
                 // GetRawDataValue always gives the hex data
-                return ((ECUIDItemDisplayAs)new ECUIDItemDisplayAs()).Text(_ecuid, tableValues[1].ToString(), start, len, 2, 300);
+                return new ECUIDItemDisplayAs().Text(_ecuid, tableValues[1].ToString(), start, len, 2, 300);
             }
             catch (Exception ex)
             {
