@@ -1308,7 +1308,7 @@ namespace DealerDiagnosticSystem
 
                 if (System.IO.File.Exists(fileFullPath))
                 {
-                    DataItemsStoredSet dataitemsstoredset = (DataItemsStoredSet)System.IO.File.ReadAllText(fileFullPath).Deserialize<DataItemsStoredSet>();
+                    DataItemsStoredSet dataitemsstoredset = System.IO.File.ReadAllText(fileFullPath).Deserialize<DataItemsStoredSet>();
                     List<int> ids = new List<int>();
 
 
