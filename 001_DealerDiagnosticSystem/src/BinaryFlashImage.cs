@@ -157,8 +157,8 @@ namespace DealerDiagnosticSystem
 
             local_DataOffset = reader.ReadUInt32();
             reader.Read(local_CalID, 0, local_CalID.Length);
-            local_DataCRC = (uint)reader.ReadUInt32();
-            local_DataLength = (uint)reader.ReadUInt32();
+            local_DataCRC = reader.ReadUInt32();
+            local_DataLength = reader.ReadUInt32();
             CheckDataLength(reader, local_DataLength);
 
             // A 1A file has no address field, so its page always starts at 131072 with fill 0xFF.
@@ -186,14 +186,14 @@ namespace DealerDiagnosticSystem
 
             local_DataOffset = reader.ReadUInt32();
             reader.Read(local_CalID, 0, local_CalID.Length);
-            local_DataCRC = (uint)reader.ReadUInt32();
-            local_DataSegments = (uint)reader.ReadUInt32();
+            local_DataCRC = reader.ReadUInt32();
+            local_DataSegments = reader.ReadUInt32();
             _pages = new List<MemoryPage>();
             for (int i = 0; i < local_DataSegments; i++)
             {
-                uint local_DataLength = (uint)reader.ReadUInt32();
-                uint local_StartAddress = (uint)reader.ReadUInt32();
-                byte local_FillByte = (byte)reader.ReadByte();
+                uint local_DataLength = reader.ReadUInt32();
+                uint local_StartAddress = reader.ReadUInt32();
+                byte local_FillByte = reader.ReadByte();
                 // The length is checked before any buffer is allocated, so a bad header cannot ask
                 // for more bytes than the stream holds.
                 CheckDataLength(reader, local_DataLength);
