@@ -224,18 +224,18 @@ namespace DealerDiagnosticSystem
       }
       if (item.Size == 2)
       {
-        return (Int16)BitConverter.ToInt16(local, 0);
+        return BitConverter.ToInt16(local, 0);
       }
       else if (item.Size == 1)
       {
         if (local[0] > 0x7f)
         {
           // Example: one byte 0xF0 gives 240 - 256 = -16.
-          return (Int16)BitConverter.ToInt16(local, 0) - 0x100;
+          return BitConverter.ToInt16(local, 0) - 0x100;
         }
         else
         {
-          return (Int16)BitConverter.ToInt16(local, 0);
+          return BitConverter.ToInt16(local, 0);
         }
       }
       else
