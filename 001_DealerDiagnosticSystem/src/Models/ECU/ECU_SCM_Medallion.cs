@@ -68,7 +68,7 @@ namespace DealerDiagnosticSystem.Models.ECU
                 // requests rely on these source and destination addresses.
                 Iso14229Packet.ConfigureDefault(AddressFormat.Normal11bit, SourceAddress, DestinationAddress);
 
-                _Reflash = new SCMReflash(this as IECU);
+                _Reflash = new SCMReflash(this);
              }
              catch (Exception ex)
              {
