@@ -197,14 +197,15 @@ namespace DealerDiagnosticSystem.Models.ECU
         }
 
         /// <summary>
-        /// The part number block read back is 8 bytes at 0x1400, and the write length follows the
-        /// string. Longer strings write past 0x1407, and 18 or more bytes reach the model number at
-        /// 0x1412.
+        /// The part number block read back is 8 bytes at 0x1400. The string is cut or padded with
+        /// spaces to that length before it is written.
         /// </summary>
         public override bool WritePartNumber(string gaugePartNumber)
         {
             //PT_partnum1
-            gaugeWriteEpromBlock(0x1400U, gaugePartNumber.StringToByteArray());
+            byte[] data = gaugePartNumber.PadRight(8).StringToByteArray();
+            Array.Resize(ref data, 8);
+            gaugeWriteEpromBlock(0x1400U, data);
             return true;
         }
 

@@ -166,7 +166,9 @@ namespace DealerDiagnosticSystem.Models.ECU
         }
         public override bool WritePartNumber(string gaugePartNumber)
         {
-            this.gaugeWriteEpromBlock(5120, gaugePartNumber.StringToByteArray());
+            byte[] data = gaugePartNumber.PadRight(8).StringToByteArray();
+            Array.Resize(ref data, 8);
+            this.gaugeWriteEpromBlock(5120, data);
             return true;
         }
 

@@ -153,9 +153,11 @@ namespace DealerDiagnosticSystem.Models.ECU
 
         public override bool WritePartNumber(String gaugePartNumber)
         {
-            // The part number starts at 0xAC and is read back as 8 bytes. If more than 8 bytes are
-            // written, they run into whatever follows at 0xB4.
-            gaugeWriteEpromBlock(0xAC, gaugePartNumber.StringToByteArray());
+            // The part number starts at 0xAC and is read back as 8 bytes. The data is cut or padded
+            // with spaces to exactly that length before it is written.
+            byte[] data = gaugePartNumber.PadRight(8).StringToByteArray();
+            Array.Resize(ref data, 8);
+            gaugeWriteEpromBlock(0xAC, data);
             return true;
         }
 

@@ -177,7 +177,9 @@ namespace DealerDiagnosticSystem.Models.ECU
       {
          // The part number lives at EPROM 0x1400 and is read back as 8 bytes. Any failed write or
          // readback throws, and the method never returns false.
-         gaugeWriteEpromBlock(0x1400, gaugePartNumber.StringToByteArray());
+         byte[] data = gaugePartNumber.PadRight(0x08).StringToByteArray();
+         Array.Resize(ref data, 0x08);
+         gaugeWriteEpromBlock(0x1400, data);
          return true;
       }
 
