@@ -94,41 +94,39 @@ namespace DealerDiagnosticSystem
             {
                 Logging.Log.Debug("PartReplacement web service failed no internet.");
             }
+            this.Dispatcher.Invoke(new Action(() =>
             {
-                this.Dispatcher.Invoke(new Action(() =>
+                try
                 {
-                    try
+                    // A null response changes no result text, but the overlay is still hidden
+                    // below.
+                    if (response != null)
                     {
-                        // A null response changes no result text, but the overlay is still hidden
-                        // below.
-                        if (response != null)
+                        if (response.Equals("OK"))
                         {
-                            if (response.Equals("OK"))
-                            {
-                                txtResult.Text = DealerDiagnosticSystem.Properties.Resources.InjectorReplacementSuccess;
-                            }
-                            else
-                            {
-                                txtResult.Text = DealerDiagnosticSystem.Properties.Resources.InjectorReplacementFailed;
-                                Logging.Log.Debug("PartReplacement web service failed with " + response + ", " + errmsg);
-                                UI.Windows.PRIVIVANMessageBox.Show(DealerDiagnosticSystem.Properties.Resources.PartReplacementWebServiceFailure, UI.Windows.PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok, false);
-                            }
+                            txtResult.Text = DealerDiagnosticSystem.Properties.Resources.InjectorReplacementSuccess;
+                        }
+                        else
+                        {
+                            txtResult.Text = DealerDiagnosticSystem.Properties.Resources.InjectorReplacementFailed;
+                            Logging.Log.Debug("PartReplacement web service failed with " + response + ", " + errmsg);
+                            UI.Windows.PRIVIVANMessageBox.Show(DealerDiagnosticSystem.Properties.Resources.PartReplacementWebServiceFailure, UI.Windows.PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok, false);
                         }
                     }
-                    catch(Exception ex)
-                    {
-                        Logging.Log.DebugException("PartReplacement web service failed.", ex);
-                        UI.Windows.PRIVIVANMessageBox.Show(DealerDiagnosticSystem.Properties.Resources.PartReplacementWebServiceFailure, UI.Windows.PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok, false);
-                    }
+                }
+                catch(Exception ex)
+                {
+                    Logging.Log.DebugException("PartReplacement web service failed.", ex);
+                    UI.Windows.PRIVIVANMessageBox.Show(DealerDiagnosticSystem.Properties.Resources.PartReplacementWebServiceFailure, UI.Windows.PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok, false);
+                }
 
-                    // The overlay is hidden after the try/catch so it clears whatever the response
-                    // was.
-                    spinner.Visibility = System.Windows.Visibility.Hidden;
-                    rectNoData.Visibility = System.Windows.Visibility.Hidden;
-                    lblNoData.Visibility = System.Windows.Visibility.Hidden;
+                // The overlay is hidden after the try/catch so it clears whatever the response
+                // was.
+                spinner.Visibility = System.Windows.Visibility.Hidden;
+                rectNoData.Visibility = System.Windows.Visibility.Hidden;
+                lblNoData.Visibility = System.Windows.Visibility.Hidden;
 
-                }));
-            }
+            }));
         }
 
         /// <summary>

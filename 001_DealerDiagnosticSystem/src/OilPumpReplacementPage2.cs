@@ -82,42 +82,40 @@ namespace DealerDiagnosticSystem
         private void OnPartReplacementResult(string response, string errmsg)
         {
 
+            Dispatcher.Invoke((Action)(() =>
             {
-                Dispatcher.Invoke((Action)(() =>
+                try
                 {
-                    try
+                    // A null response changes no text and shows no message; only the overlay
+                    // is hidden.
+                    if (response != null)
                     {
-                        // A null response changes no text and shows no message; only the overlay
-                        // is hidden.
-                        if (response != null)
+                        // The comparison is exact and case-sensitive, so only the literal "OK"
+                        // counts as success.
+                        if (response.Equals("OK"))
                         {
-                            // The comparison is exact and case-sensitive, so only the literal "OK"
-                            // counts as success.
-                            if (response.Equals("OK"))
-                            {
-                                txtResult.Text = Properties.Resources.OilPumpReplacementSuccess;
-                            }
-                            else
-                            {
-                                txtResult.Text = Properties.Resources.OilPumpReplacementFail;
-                                Logging.Log.Debug("PartReplacement web service failed with " + response + ", " + errmsg);
+                            txtResult.Text = Properties.Resources.OilPumpReplacementSuccess;
+                        }
+                        else
+                        {
+                            txtResult.Text = Properties.Resources.OilPumpReplacementFail;
+                            Logging.Log.Debug("PartReplacement web service failed with " + response + ", " + errmsg);
 
-                                PRIVIVANMessageBox.Show(Properties.Resources.PartReplacementWebServiceFailure, UI.Windows.PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok, false);
-                            }
+                            PRIVIVANMessageBox.Show(Properties.Resources.PartReplacementWebServiceFailure, UI.Windows.PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok, false);
                         }
                     }
-                    catch (Exception ex)
-                    {
-                        Logging.Log.DebugException("PartReplacement web service failed.", ex);
-                        PRIVIVANMessageBox.Show(Properties.Resources.PartReplacementWebServiceFailure, UI.Windows.PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok, false);
-                    }
+                }
+                catch (Exception ex)
+                {
+                    Logging.Log.DebugException("PartReplacement web service failed.", ex);
+                    PRIVIVANMessageBox.Show(Properties.Resources.PartReplacementWebServiceFailure, UI.Windows.PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok, false);
+                }
 
-                    spinner.Visibility = Visibility.Hidden;
+                spinner.Visibility = Visibility.Hidden;
 
-                    rectNoData.Visibility = Visibility.Hidden;
-                    lblNoData.Visibility = Visibility.Hidden;
-                }));
-            }
+                rectNoData.Visibility = Visibility.Hidden;
+                lblNoData.Visibility = Visibility.Hidden;
+            }));
 
         }
 
