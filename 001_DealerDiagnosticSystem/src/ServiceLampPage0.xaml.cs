@@ -55,6 +55,14 @@ namespace DealerDiagnosticSystem
             DataItemsObservedCollection = new ObservableCollection<DataItem>();
 
             // Thread stuff...
+            StartCaptureThread();
+        }
+
+        /// <summary>
+        /// Starts a fresh capture thread; any earlier one sees it is no longer current and ends.
+        /// </summary>
+        private void StartCaptureThread()
+        {
             _captureThread = new Thread(CaptureTestInfo); 
             _captureThread.Name = "PageTests CaptureTestInfo";
             _captureThread.IsBackground = true;
@@ -70,13 +78,7 @@ namespace DealerDiagnosticSystem
         {
             List<int> DataItemIdList = new List<int>();
 
-            // Start a fresh capture thread; any earlier one sees it is no longer current and ends.
-            Thread capturethread = new Thread(CaptureTestInfo);
-            capturethread.Name = "PageTests CaptureTestInfo";
-            capturethread.IsBackground = true;
-            _captureThread = capturethread;
-            _captureThreadShouldRun = true;
-            capturethread.Start();
+            StartCaptureThread();
 
             // Failures are only logged. The page then stays empty, and the capture thread keeps
             // polling with nothing to match.
