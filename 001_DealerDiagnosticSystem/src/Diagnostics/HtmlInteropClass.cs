@@ -110,11 +110,7 @@ namespace DealerDiagnosticSystem.Diagnostics
                     }
                     
                 }
-                else if (dtcstatus != null)
-                {
-                    dtcStatus = dtcstatus;
-                }
-                else
+                else if (dtcstatus == null)
                 {
                     dtcstatus = "DTCNOTSET";
                 }
