@@ -221,9 +221,9 @@ namespace DealerDiagnosticSystem
 					else
 					{
 						string modelnumber = App.TheDataLayer.GetModelNumberFromMfgNum(mfgnum);
+						// A blank model number is reported as invalid.
 						if (!string.IsNullOrEmpty(modelnumber))
 						{
-							// A blank model number is reported as invalid.
 							if (!modelnumber.Equals(""))
 							{
 								this.Dispatcher.Invoke(new System.Action(() =>
