@@ -994,22 +994,23 @@ namespace DealerDiagnosticSystem {
 
         private void tool_ECUConnectionStateChanged(IECU ecu, string reasontag, Exception e) 
         {
-            // While System Setup is showing, ECU state changes are ignored so that page's own ECU
-            // work leaves the indicators alone.
-            if (_pageSystemSetup != null)
-            {
-                if (mainContainer.Children.Contains(_pageSystemSetup))
-                {
-                    return;
-                }
-
-            }
             // The state is read here on the raising thread. The dispatched lambda uses this
             // snapshot rather than the later value of ecu.ECUState.
             ECUStateEnum newstate = ecu.ECUState;
             Logging.Log.Debug("ECU State Change: " + ecu.Description + " : state = " + newstate);
             Dispatcher.BeginInvoke(new Action(() => 
             {
+                // While System Setup is showing, ECU state changes are ignored so that page's own ECU
+                // work leaves the indicators alone. The page collection is read here, on the UI thread
+                // that owns it.
+                if (_pageSystemSetup != null)
+                {
+                    if (mainContainer.Children.Contains(_pageSystemSetup))
+                    {
+                        return;
+                    }
+
+                }
                 // Checked on the UI thread at run time, so setting the flag also drops changes
                 // that were queued before it was set.
                 if (_suppressECUConnectionMsgs)
