@@ -188,10 +188,8 @@ namespace DealerDiagnosticSystem
             /// Custom Exception that hold the type of Authentication 
             /// that failed.
             /// </summary>
-            public AuthenticationException(Authentication sender, string msg)
+            public AuthenticationException(Authentication sender, string msg) : base(msg)
             {
-                // The message is passed only to the event and the log. The exception's own Message
-                // stays at the default text.
                 Logging.Log.DebugException("New AuthenticationException. " + msg, this);
                 AuthenticationEventArgs args = new AuthenticationEventArgs(msg);
                 sender.OnUserLogin(this, args);

@@ -36,6 +36,19 @@ namespace Tests.Web
         }
 
         [Fact]
+        public void Login_EachRefusalIsReportedOnceWithItsMessage()
+        {
+            string refusal = DealerDiagnosticSystem.Properties.Resources.UsernameOrPasswordIncorrect;
+            Authentication auth = new Authentication();
+            List<string> reported = new List<string>();
+            auth.OnUserLogin += (s, e) => reported.Add(((AuthenticationEventArgs)e).ErrorMessage);
+
+            // A one-letter name is refused at once.
+            Assert.Equal(refusal, Assert.Throws<Authentication.AuthenticationException>(() => auth.Login("a", "secret")).Message);
+            Assert.Equal(new[] { refusal }, reported);
+        }
+
+        [Fact]
         public void VerifyDealerNumber_FillsTheDealerOrSaysNotFound()
         {
             var known = WebServiceStandInFixture.Await<(bool, Dictionary<string, string>)>((done, err) =>
