@@ -112,16 +112,15 @@ namespace DealerDiagnosticSystem
                     }
                     else
                     {
-                        // This exception is caught just below and wrapped again. Since the
-                        // constructor raises OnUserLogin, the handler fires twice.
-                        throw new AuthenticationException(this, Properties.Resources.UsernameOrPasswordIncorrect);
+                        // Reported once through OnUserLogin, as the error callback reports.
+                        OnUserLogin(this, new AuthenticationEventArgs(Properties.Resources.UsernameOrPasswordIncorrect));
                     }
                 }
             }
             catch(Exception ex)
             {
                 Logging.Log.DebugException("Could not get authorization from web service.", ex);
-                throw new AuthenticationException(this, ex.Message);
+                OnUserLogin(this, new AuthenticationEventArgs(ex.Message));
             }
         }
 

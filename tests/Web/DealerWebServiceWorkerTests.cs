@@ -43,9 +43,11 @@ namespace Tests.Web
             List<string> reported = new List<string>();
             auth.OnUserLogin += (s, e) => reported.Add(((AuthenticationEventArgs)e).ErrorMessage);
 
-            // A one-letter name is refused at once.
+            // A one-letter name is refused at once; then the server's non-OK reply, as the worker hands it over.
             Assert.Equal(refusal, Assert.Throws<Authentication.AuthenticationException>(() => auth.Login("a", "secret")).Message);
-            Assert.Equal(new[] { refusal }, reported);
+            typeof(Authentication).GetMethod("OnFeatureLockAuthorizationResult", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .Invoke(auth, new object[] { "ERROR", "Error response from message service", DateTime.Now });
+            Assert.Equal(new[] { refusal, refusal }, reported);
         }
 
         [Fact]
