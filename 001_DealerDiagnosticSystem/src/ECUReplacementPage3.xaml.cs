@@ -536,7 +536,8 @@ namespace DealerDiagnosticSystem
                     {
                         // Locked because other threads go through the same ECU list. Units 42 are
                         // told to stop broadcasting while unit 41 or 43 is flashed.
-                        // Reflash_Progress starts them again on Done or Error.
+                        // Reflash_Progress starts them again on Done or Error, the catch below when
+                        // the flash does not start.
                         lock (App.TheTool.ECUs)
                         {
                             foreach (DealerDiagnosticSystem.Models.ECU.IECU ecu in App.TheTool.ECUs)
@@ -565,6 +566,21 @@ namespace DealerDiagnosticSystem
                 }
                 catch (Exception ex)
                 {
+                    // No flash runs, so the handlers are detached and the TPC units broadcast again.
+                    _selectedECU.Reflash.Error -= new ErrorHandler(Reflash_Error);
+                    _selectedECU.Reflash.Progress -= new ProgressHandler(Reflash_Progress);
+                    if (_selectedECU.ECUDBIdentifier == 41 || _selectedECU.ECUDBIdentifier == 43) //EMS and ECM
+                    {
+                        lock (App.TheTool.ECUs)
+                        {
+                            foreach (DealerDiagnosticSystem.Models.ECU.IECU ecu in App.TheTool.ECUs)
+                            {
+                                if (ecu != null)
+                                    if (ecu.ECUDBIdentifier == 42)  // TPC
+                                        ecu.StartBroadcast();
+                            }
+                        }
+                    }
                     this.Dispatcher.Invoke(new Action(() =>
                     {
                         UI.Windows.PRIVIVANMessageBox.Show(Properties.Resources.ReflashCouldNotStart + " " + ex.Message, UI.Windows.PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok, false);
@@ -688,7 +704,8 @@ namespace DealerDiagnosticSystem
                 }));
                 _endReflash = new EndReflashDealerWebServiceWorker(parms, new OnErrorDel(this.OnEndReflashError), new OnResultDel(this.OnEndReflashResult));
             }
-            // On Done the handlers stay attached. Only Error and abort detach them.
+            // On Done the handlers stay attached. Only Error, abort and a flash that does not start
+            // detach them.
             if (state == flashState.Error && _selectedECU != null)
             {
                 _selectedECU.Reflash.Error -= new ErrorHandler(Reflash_Error);
