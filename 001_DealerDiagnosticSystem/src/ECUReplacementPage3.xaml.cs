@@ -537,7 +537,7 @@ namespace DealerDiagnosticSystem
                         // Locked because other threads go through the same ECU list. Units 42 are
                         // told to stop broadcasting while unit 41 or 43 is flashed.
                         // Reflash_Progress starts them again on Done or Error, the catch below when
-                        // the flash does not start.
+                        // the flash does not start, btnAbort_Click on abort.
                         lock (App.TheTool.ECUs)
                         {
                             foreach (DealerDiagnosticSystem.Models.ECU.IECU ecu in App.TheTool.ECUs)
@@ -715,7 +715,8 @@ namespace DealerDiagnosticSystem
 
         /// <summary>
         /// Sets _aborted but sends no end-reflash call itself. Because the handlers are detached
-        /// here, a later Done or Error event no longer reaches this page.
+        /// here, a later Done or Error event no longer reaches this page, so the comm checks and
+        /// the TPC broadcasts are resumed here.
         /// </summary>
         private void btnAbort_Click(object sender, RoutedEventArgs e)
         {
@@ -723,6 +724,18 @@ namespace DealerDiagnosticSystem
             _selectedECU.Reflash.AbortFlash();
             _selectedECU.Reflash.Error -= new ErrorHandler(Reflash_Error);
             _selectedECU.Reflash.Progress -= new ProgressHandler(Reflash_Progress);
+            if (_selectedECU.ECUDBIdentifier == 41 || _selectedECU.ECUDBIdentifier == 43) //EMS and ECM
+            {
+                lock (App.TheTool.ECUs)
+                {
+                    foreach (DealerDiagnosticSystem.Models.ECU.IECU ecu in App.TheTool.ECUs)
+                    {
+                        if (ecu != null)
+                            if (ecu.ECUDBIdentifier == 42)  // TPC
+                                ecu.StartBroadcast();
+                    }
+                }
+            }
             // Until OnEndReflashResult clears it, this flag also blocks the success path there and
             // skips every callback guarded by it.
             _aborted = true;
@@ -733,6 +746,7 @@ namespace DealerDiagnosticSystem
             lblOverallProgress.Content = "";
             prgReflash.Value = 0;
             _pageTests.EnablePage(true);
+            App.Instance.SuspendCommChecks = false;
         }
 
         private void OnEndReflashError(string msg, Exception e)
