@@ -17,7 +17,7 @@ namespace DealerDiagnosticSystem
     {
         /// <summary>
         /// Signature matches the reflash progress handler so one method can serve both the flash
-        /// library's events and the direct error report from Reflash_Error.
+        /// library's events and the error report from Reflash_Error.
         /// </summary>
         private delegate void SetProgressDel(flashState state, float stateProgress, float overallProgress);
         private ECUReplacementPage3.SetProgressDel SetProgress;
@@ -642,9 +642,10 @@ namespace DealerDiagnosticSystem
             this.Dispatcher.Invoke(new Action(() =>
             {
                 App.Instance.SuspendCommChecks = false;
-                // A value of 100/100 fills the bar, and the Error state makes ReflashProgress send
-                // the end-reflash call with "FAILED".
-                SetProgress(flashState.Error, 100f, 100f);
+                // A value of 100/100 fills the bar. Through Reflash_Progress the Error state starts
+                // the TPC broadcasts again and makes ReflashProgress send the end-reflash call with
+                // "FAILED".
+                Reflash_Progress(flashState.Error, 100f, 100f);
                 UI.Windows.PRIVIVANMessageBox.Show(ex.Message + " Reflash Failed", UI.Windows.PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok, false);
             }));
         }
@@ -657,8 +658,8 @@ namespace DealerDiagnosticSystem
         /// <param name="overallProgress"></param>
         private void ReflashProgress(flashState state, float stateProgress, float overallProgress)
         {
-            // Called from Reflash_Progress and Reflash_Error on the UI thread. On Done or Error it
-            // reports the final state to the web service.
+            // Called from Reflash_Progress, also for Reflash_Error, on the UI thread. On Done or
+            // Error it reports the final state to the web service.
             Logging.Log.Debug(state.ToString() + ": " + stateProgress.ToString("F0") + "%  Overall: " + overallProgress.ToString("F0") + "%");
 
             this.Dispatcher.Invoke(new Action(() =>
