@@ -311,6 +311,18 @@ namespace DealerDiagnosticSystem
 			_selectedECU.Reflash.AbortFlash();
 			_selectedECU.Reflash.Error -= Reflash_Error;
 			_selectedECU.Reflash.Progress -= Reflash_Progress;
+			if (_selectedECU.ECUDBIdentifier == (int) ECUDBIdentifiers.EngineM3D ||
+				_selectedECU.ECUDBIdentifier == (int) ECUDBIdentifiers.Gauge)
+			{
+				lock (App.TheTool.ECUs)
+				{
+					foreach (IECU ecu in App.TheTool.ECUs)
+					{
+						if (ecu != null && ecu.ECUDBIdentifier == (int) ECUDBIdentifiers.EPS)
+							ecu.StartBroadcast();
+					}
+				}
+			}
 			stkProgress.Visibility = Visibility.Hidden;			
 			txtStep.Text = Properties.Resources.Abort;
 			lblReflashStatus.Content = "";
@@ -923,6 +935,18 @@ namespace DealerDiagnosticSystem
 				{
 					_selectedECU.Reflash.Error -= Reflash_Error;
 					_selectedECU.Reflash.Progress -= Reflash_Progress;
+					if (_selectedECU.ECUDBIdentifier == (int) ECUDBIdentifiers.EngineM3D ||
+						_selectedECU.ECUDBIdentifier == (int) ECUDBIdentifiers.Gauge)
+					{
+						lock (App.TheTool.ECUs)
+						{
+							foreach (IECU ecu in App.TheTool.ECUs)
+							{
+								if (ecu != null && ecu.ECUDBIdentifier == (int) ECUDBIdentifiers.EPS)
+									ecu.StartBroadcast();
+							}
+						}
+					}
 					this.Dispatcher.Invoke(new Action
 				       (
 				        	delegate
