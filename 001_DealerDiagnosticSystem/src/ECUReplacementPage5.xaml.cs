@@ -160,7 +160,7 @@ namespace DealerDiagnosticSystem
                         }
                         else
                         {
-                            lblTurnKeyOff.Text = Properties.Resources.TurnKeyOff;
+                            lblTurnKeyOff.Text = Properties.Resources.TurnKeyOn;
                         }
                     }), null);
                     
