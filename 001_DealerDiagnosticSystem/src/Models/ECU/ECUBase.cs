@@ -317,8 +317,10 @@ namespace DealerDiagnosticSystem.Models.ECU
         {
             try
             {
-                // Stopping only clears the run flag. The old thread may still be inside a read, so
-                // a fixed 1 s pause gives it time to leave its loop before a new thread starts.
+                // Stopping clears the run flag and the thread field. A loop also ends once the field
+                // holds another thread, so setting the flag again here does not keep the old one
+                // running. It may still be inside a read, so a fixed 1 s pause gives it time to
+                // leave its loop before a new thread starts.
                 if (_dataItemUpdateThread != null)
                 {
                     // First, stop the thread.
@@ -401,8 +403,8 @@ namespace DealerDiagnosticSystem.Models.ECU
         }
 
         /// <summary>
-        /// Does not wait for the thread. The loop ends at its next check of the flag, after at most
-        /// one more read and one throttle wait.
+        /// Does not wait for the thread. The loop ends at its next check of the flag and the thread
+        /// field, after at most one more read and one throttle wait.
         /// </summary>
         public void StopUpdatingDataItems()
         {
@@ -1031,7 +1033,7 @@ namespace DealerDiagnosticSystem.Models.ECU
 
         private void DataItemsUpdateLoop()
         {
-            while (_dataItemUpdateThreadShouldRun)
+            while (_dataItemUpdateThreadShouldRun && _dataItemUpdateThread == Thread.CurrentThread)
             {
                 try
                 {
@@ -1062,7 +1064,7 @@ namespace DealerDiagnosticSystem.Models.ECU
 
         private void HistoricalDataItemsUpdateLoop()
         {
-            while (_historicalDataItemUpdateThreadShouldRun)
+            while (_historicalDataItemUpdateThreadShouldRun && _historicalDataItemUpdateThread == Thread.CurrentThread)
             {
                 try
                 {
@@ -1091,7 +1093,7 @@ namespace DealerDiagnosticSystem.Models.ECU
 
         private void TestInfoUpdateLoop()
         {
-            while (_TestInfoUpdateThreadShouldRun)
+            while (_TestInfoUpdateThreadShouldRun && _TestInfoUpdateThread == Thread.CurrentThread)
             {
                 try
                 {
@@ -1117,7 +1119,7 @@ namespace DealerDiagnosticSystem.Models.ECU
 
         private void TroubleCodesUpdateLoop()
         {
-            while (_TroubleCodesUpdateThreadShouldRun)
+            while (_TroubleCodesUpdateThreadShouldRun && _TroubleCodesUpdateThread == Thread.CurrentThread)
             {
                 try
                 {
