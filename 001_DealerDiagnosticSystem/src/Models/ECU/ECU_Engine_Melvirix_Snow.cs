@@ -905,10 +905,10 @@ namespace DealerDiagnosticSystem.Models.ECU
                         if (code.CodeNumber != "U3FFF")
                         {
                             int recordNumber = resp.Payload[index + 3];
-                            // Dictionary.Add throws on a repeated record number. That exception,
-                            // like a null response, reaches the catch below and makes the whole
-                            // list null.
-                            retVal.Add(recordNumber, code);
+                            // A repeated record number keeps the later code under that key. A
+                            // null response reaches the catch below and makes the whole list
+                            // null.
+                            retVal[recordNumber] = code;
                         }
                     }
                 });

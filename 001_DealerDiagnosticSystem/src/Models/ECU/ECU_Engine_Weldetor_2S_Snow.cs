@@ -2134,9 +2134,8 @@ namespace DealerDiagnosticSystem.Models.ECU
                             if (dtc.CodeNumber != "U3FFF")
                             {
                                 int SRNumber = resp.Payload[i + 3] & 0xff;
-                                // A repeated record number makes Add throw, which discards the
-                                // whole list and returns null.
-                                retVal.Add(SRNumber, dtc);
+                                // A repeated record number keeps the later code under that key.
+                                retVal[SRNumber] = dtc;
                             }
                         }
                     }

@@ -411,8 +411,8 @@ namespace DealerDiagnosticSystem.Models.ECU
 
                     // Records here start at index 1 and step by 4, so byte i+3 of each record is
                     // used as the snapshot record number and becomes the dictionary key. A
-                    // duplicate record number makes Add throw, which lands in the catch and
-                    // returns null for the whole list.
+                    // repeated record number keeps the later code under that key, so the rest of
+                    // the list is kept.
                     for (int i = 1; i < resp.Payload.Length; i += 4)
                     {
                         TroubleCode tempDTC = new TroubleCode(i, resp.Payload, this);
@@ -421,7 +421,7 @@ namespace DealerDiagnosticSystem.Models.ECU
                         {
                             int ffr = resp.Payload[i + 3];
 
-                            retVal.Add(ffr, tempDTC);
+                            retVal[ffr] = tempDTC;
                         }
                     }
                 });

@@ -351,10 +351,10 @@ namespace DealerDiagnosticSystem.Models.ECU
                         if (trc.CodeNumber != "U3FFF" )
                         {
                             int index = resp.Payload[i + 3];
-                            // Dictionary.Add throws on a repeated record number. That exception,
-                            // or one from a short final record, lands in the catch below, so the
-                            // whole list comes back null.
-                            retVal.Add(index, trc);
+                            // A repeated record number keeps the later code under that key. A
+                            // short final record throws into the catch below, so the whole list
+                            // comes back null.
+                            retVal[index] = trc;
                         }
                     }
                 });
