@@ -23,5 +23,20 @@ namespace Tests.Core
             Assert.True(reader.Wait(5000));
             Assert.Equal(expected, reader.Result);
         }
+
+        [Fact]
+        public void ReadSpanningThreeBuffersTakesEveryByte()
+        {
+            var buffer = new BufferedData();
+            buffer.Write(new byte[1000]);
+            buffer.Read(1000);
+
+            byte[] expected = new byte[2100];
+            for (int i = 0; i < expected.Length; i++) expected[i] = (byte)(i % 251);
+            for (int at = 0; at < expected.Length; at += 1000)
+                buffer.Write(expected.Skip(at).Take(1000).ToArray());
+
+            Assert.Equal(expected, buffer.Read(2100));
+        }
     }
 }

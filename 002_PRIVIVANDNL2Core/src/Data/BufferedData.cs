@@ -134,8 +134,9 @@ namespace PRIVIVAN.DNL2.Core.Data
                             //How many bytes are left after we drain our first buffer
                             bytesAvailable -= firstBuffAvail;
                             int secondOffset = offset + firstBuffAvail;
-                            //How many bytes do we have in our second buffer
-                            firstBuffAvail = (GetNumBytesAvailable() > bytesAvailable) ? bytesAvailable : GetNumBytesAvailable();
+                            //How many bytes do we have in our second buffer; at most all of it,
+                            // and the loop takes what lies beyond it
+                            firstBuffAvail = Math.Min(_inBufferSize, (GetNumBytesAvailable() > bytesAvailable) ? bytesAvailable : GetNumBytesAvailable());
                             Array.Copy(_inBuffers[_inBuffersIndexR], _inBuffersOffsetR, data, secondOffset, firstBuffAvail);
                             _inBuffersOffsetR += firstBuffAvail;
                             bytesAvailable -= firstBuffAvail;
