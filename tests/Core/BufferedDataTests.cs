@@ -38,5 +38,21 @@ namespace Tests.Core
 
             Assert.Equal(expected, buffer.Read(2100));
         }
+
+        [Fact]
+        public void WriterMoreThanTheRingAheadOfTheReaderLosesNoBytes()
+        {
+            var buffer = new BufferedData();
+            buffer.Write(new byte[1000]);
+            buffer.Read(1000);
+
+            byte[] expected = new byte[4000];
+            for (int i = 0; i < expected.Length; i++) expected[i] = (byte)(i % 251);
+            for (int at = 0; at < expected.Length; at += 1000)
+                buffer.Write(expected.Skip(at).Take(1000).ToArray());
+
+            Assert.Equal(4000, buffer.BytesAvailable);
+            Assert.Equal(expected, buffer.Read(4000));
+        }
     }
 }

@@ -4,7 +4,7 @@ using System.Threading;
 namespace PRIVIVAN.DNL2.Core.Data
 {
     /// <summary>
-    /// Byte queue over three fixed 1024-byte buffers used as a ring: Write appends at the write
+    /// Byte queue over 1024-byte buffers used as a ring, three at first: Write appends at the write
     /// cursor and Read blocks until it has taken the requested count.
     /// </summary>
     public class BufferedData
@@ -13,8 +13,8 @@ namespace PRIVIVAN.DNL2.Core.Data
         private const int INBUFFER_SIZE = 1024;
 
         /// <summary>
-        /// The ring holds at most 3 * 1024 = 3072 bytes; a writer that gets a full ring ahead of
-        /// the reader lands on unread bytes, because Write never checks free space.
+        /// The ring starts at 3 * 1024 = 3072 bytes; a write that would reach unread bytes first
+        /// doubles it, so the writer never lands on unread bytes.
         /// </summary>
         private byte[][] _inBuffers;
 
@@ -67,7 +67,7 @@ namespace PRIVIVAN.DNL2.Core.Data
             // After a wrap the write index is numerically behind the read index, so the buffers
             // from the read index to the end are added to it.
             if(_bufferWrap == 1)
-                numBuffers = INBUFFER_COUNT - _inBuffersIndexR + _inBuffersIndex;
+                numBuffers = _inBuffers.Length - _inBuffersIndexR + _inBuffersIndex;
             else
                 numBuffers = _inBuffersIndex - _inBuffersIndexR;
                
@@ -165,12 +165,27 @@ namespace PRIVIVAN.DNL2.Core.Data
         /// </summary>
         public void Write(byte[] data)
         {
-            // Example: offset 1000 with 50 bytes gives 24, so the chunk is split, 24 bytes in this
-            // buffer and 26 in the next. A chunk that exactly fills the buffer also takes the
-            // split branch.
-            int testBuffAvail = _inBufferOffset + data.Length < _inBufferSize ? data.Length : _inBufferSize - _inBufferOffset;
             lock (_lock)
             {
+                // A chunk that would fill the ring or run onto unread bytes first doubles it, with
+                // the unread bytes moved to its start. A full ring would read as empty.
+                int unread = GetNumBytesAvailable();
+                if (unread + data.Length >= _inBuffers.Length * INBUFFER_SIZE)
+                {
+                    byte[] pending = Read(unread);
+                    _inBuffers = new byte[_inBuffers.Length * 2][];
+                    for (int index = 0; index < _inBuffers.Length; index++)
+                        _inBuffers[index] = new byte[INBUFFER_SIZE];
+                    for (int index = 0; index < pending.Length; index++)
+                        _inBuffers[index / INBUFFER_SIZE][index % INBUFFER_SIZE] = pending[index];
+                    _inBuffersIndex = pending.Length / INBUFFER_SIZE;
+                    _inBufferOffset = pending.Length % INBUFFER_SIZE;
+                    _inBuffersIndexR = _inBuffersOffsetR = _bufferWrap = 0;
+                }
+                // Example: offset 1000 with 50 bytes gives 24, so the chunk is split, 24 bytes in this
+                // buffer and 26 in the next. A chunk that exactly fills the buffer also takes the
+                // split branch.
+                int testBuffAvail = _inBufferOffset + data.Length < _inBufferSize ? data.Length : _inBufferSize - _inBufferOffset;
                 if (testBuffAvail == data.Length)
                 {
                     Array.Copy(data, 0, _inBuffers[_inBuffersIndex], _inBufferOffset, data.Length);
