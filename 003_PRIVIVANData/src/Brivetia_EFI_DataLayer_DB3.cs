@@ -423,10 +423,10 @@ namespace PRIVIVAN.Data
         {
             double ret = 0;
             // Linear interpolation between two rows of the named conversion table. The first query
-            // takes a row whose data is above rawdata, choosing the one with the largest value.
+            // takes a row whose data is above rawdata, choosing the one with the nearest data.
             // The comparison is against a quoted string, so SQLite applies its type affinity rules
             // to the data column.
-            List<object[]> resultitems = Query("SELECT data, value FROM data_item_conversion WHERE table_name='" + Escape(table_name) + "' AND data>'" + rawdata + "' ORDER BY value DESC LIMIT 1");
+            List<object[]> resultitems = Query("SELECT data, value FROM data_item_conversion WHERE table_name='" + Escape(table_name) + "' AND data>'" + rawdata + "' ORDER BY data ASC LIMIT 1");
             foreach (object[] o in resultitems)
             {
                 // double.Parse throws when a stored data or value cannot be parsed in the current
@@ -436,9 +436,9 @@ namespace PRIVIVAN.Data
                 double data = 0;
                 double value = 0;
                 // The lower row is a row whose data is below rawdata, choosing the one with the
-                // smallest value. If no such row exists, data and value stay 0, so interpolation
+                // nearest data. If no such row exists, data and value stay 0, so interpolation
                 // runs from the origin.
-                List<object[]> resultitems2 = Query("SELECT data, value FROM data_item_conversion WHERE table_name='" + Escape(table_name) + "' AND data<'" + rawdata + "' ORDER BY value ASC LIMIT 1");
+                List<object[]> resultitems2 = Query("SELECT data, value FROM data_item_conversion WHERE table_name='" + Escape(table_name) + "' AND data<'" + rawdata + "' ORDER BY data DESC LIMIT 1");
                 foreach (object[] o2 in resultitems2)
                 {
                     data = double.Parse(o2[0].ToString());

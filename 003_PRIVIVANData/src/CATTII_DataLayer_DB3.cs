@@ -612,8 +612,8 @@ namespace PRIVIVAN.Data
             double dataitemvalue = 0;
 
             // data is compared against rawdata as a quoted literal. Of the candidates above
-            // rawdata, the one with the highest value is taken.
-            var upperdata = Query("SELECT data, value FROM data_item_conversion WHERE table_name='" + EscapeSql(table_name) + "' AND data>'" + rawdata + "' ORDER BY value DESC LIMIT 1");
+            // rawdata, the one with the nearest data is taken.
+            var upperdata = Query("SELECT data, value FROM data_item_conversion WHERE table_name='" + EscapeSql(table_name) + "' AND data>'" + rawdata + "' ORDER BY data ASC LIMIT 1");
 
             foreach (object[] upperrow in upperdata)
             {
@@ -622,8 +622,8 @@ namespace PRIVIVAN.Data
                 double lowerd = 0;
                 double lowerv = 0;
 
-                // Of the candidates below rawdata, the one with the lowest value is taken.
-                var lowerdata = Query("SELECT data, value FROM data_item_conversion WHERE table_name='" + EscapeSql(table_name) + "' AND data<'" + rawdata + "' ORDER BY value ASC LIMIT 1");
+                // Of the candidates below rawdata, the one with the nearest data is taken.
+                var lowerdata = Query("SELECT data, value FROM data_item_conversion WHERE table_name='" + EscapeSql(table_name) + "' AND data<'" + rawdata + "' ORDER BY data DESC LIMIT 1");
 
                 foreach (object[] lowerrow in lowerdata)
                 {

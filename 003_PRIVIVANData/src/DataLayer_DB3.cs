@@ -498,12 +498,12 @@ namespace PRIVIVAN.Data
         public override double GetDataItemTableLookupValue(string table_name, int rawdata)
         {
             double res = 0;
-            // Linear interpolation in a lookup table. The upper point is the row with data above
-            // rawdata and the highest value. The lower point is the row with data below rawdata
-            // and the lowest value. Example: upper (data 100, value 50), lower (data 0, value 0)
-            // and rawdata 40 give slope 0.4 and a result of 20. If no upper row exists, the loop
-            // body never runs and 0 is returned.
-            List<Object[]> rows = Query("SELECT data, value FROM data_item_conversion WHERE table_name='" + EscapeSql(table_name) + "' AND data>'" + rawdata + "' ORDER BY value DESC LIMIT 1");
+            // Linear interpolation in a lookup table. The upper point is the row with the nearest
+            // data above rawdata. The lower point is the row with the nearest data below rawdata.
+            // Example: upper (data 100, value 50), lower (data 0, value 0) and rawdata 40 give
+            // slope 0.4 and a result of 20. If no upper row exists, the loop body never runs and 0
+            // is returned.
+            List<Object[]> rows = Query("SELECT data, value FROM data_item_conversion WHERE table_name='" + EscapeSql(table_name) + "' AND data>'" + rawdata + "' ORDER BY data ASC LIMIT 1");
             foreach (Object[] row in rows)
             {
                 double data1 = double.Parse(row[0].ToString());
@@ -513,7 +513,7 @@ namespace PRIVIVAN.Data
                 // Both comparisons are strict, so a rawdata equal to a table point is matched by
                 // neither bound. If no lower row exists, data0 and value0 stay 0, and the line is
                 // drawn from the origin to the upper point.
-                List<Object[]> rows2 = Query("SELECT data, value FROM data_item_conversion WHERE table_name='" + EscapeSql(table_name) + "' AND data<'" + rawdata + "' ORDER BY value ASC LIMIT 1");
+                List<Object[]> rows2 = Query("SELECT data, value FROM data_item_conversion WHERE table_name='" + EscapeSql(table_name) + "' AND data<'" + rawdata + "' ORDER BY data DESC LIMIT 1");
                 foreach (Object[] row2 in rows2)
                 {
                     data0 = double.Parse(row2[0].ToString());

@@ -581,7 +581,7 @@ public class Solnera_DataLayer_DB3 : DataLayer
             double converted_value = 0;
 
             //try to get something greater than the rawdata value
-            List<object[]> results = Query("SELECT data, value FROM data_item_conversion WHERE table_name='" + EscapeSql(table_name) + "' AND data>'" + rawdata + "' ORDER BY value DESC LIMIT 1");
+            List<object[]> results = Query("SELECT data, value FROM data_item_conversion WHERE table_name='" + EscapeSql(table_name) + "' AND data>'" + rawdata + "' ORDER BY data ASC LIMIT 1");
             foreach (object[] row in results)
             {
                 // double.Parse uses the current culture, and GetLanguageTableName can change the
@@ -595,7 +595,7 @@ public class Solnera_DataLayer_DB3 : DataLayer
                 double d2 = 0;
                 double v2 = 0;
                 //try to get something less than the rawdata value
-                List<object[]> results2 = Query("SELECT data, value FROM data_item_conversion WHERE table_name='" + EscapeSql(table_name) + "' AND data<'" + rawdata + "' ORDER BY value ASC LIMIT 1");
+                List<object[]> results2 = Query("SELECT data, value FROM data_item_conversion WHERE table_name='" + EscapeSql(table_name) + "' AND data<'" + rawdata + "' ORDER BY data DESC LIMIT 1");
                 foreach (object[] row2 in results2)
                 {
                     d2 = double.Parse(row2[0].ToString());

@@ -1,4 +1,5 @@
 using System.Collections;
+using PRIVIVAN.Data;
 using Xunit;
 
 namespace Tests.Data
@@ -63,6 +64,14 @@ namespace Tests.Data
             Assert.Equal(new[] { "kPa", "psi" }, new[] { units[1], units[2] });
             Assert.Equal(212m, layer.UnitConvert(100m, "c", "F"));
             Assert.Equal(0m, layer.UnitConvert(1m, "C", "K"));
+        }
+
+        [Fact]
+        public void TableLookupInterpolatesBetweenTheNeighbouringRows()
+        {
+            using var db = new TestDatabase("INSERT INTO data_item_conversion VALUES ('T',0,0), ('T',10,100), ('T',20,150), ('T',30,300);");
+            foreach (var layer in new[] { db.Layer, db.Open<Solnera_DataLayer_DB3>(), db.Open<CATTII_DataLayer_DB3>(), db.Open<Brivetia_EFI_DataLayer_DB3>() })
+                Assert.Equal(125, layer.GetDataItemTableLookupValue("T", 15));
         }
 
         [Fact]
