@@ -435,10 +435,10 @@ namespace PRIVIVAN.Data
                 double value_plus = double.Parse(o[1].ToString());
                 double data = 0;
                 double value = 0;
-                // The lower row is a row whose data is below rawdata, choosing the one with the
-                // nearest data. If no such row exists, data and value stay 0, so interpolation
+                // The lower row is a row whose data is at or below rawdata, choosing the one with
+                // the nearest data. If no such row exists, data and value stay 0, so interpolation
                 // runs from the origin.
-                List<object[]> resultitems2 = Query("SELECT data, value FROM data_item_conversion WHERE table_name='" + Escape(table_name) + "' AND data<'" + rawdata + "' ORDER BY data DESC LIMIT 1");
+                List<object[]> resultitems2 = Query("SELECT data, value FROM data_item_conversion WHERE table_name='" + Escape(table_name) + "' AND data<='" + rawdata + "' ORDER BY data DESC LIMIT 1");
                 foreach (object[] o2 in resultitems2)
                 {
                     data = double.Parse(o2[0].ToString());

@@ -622,8 +622,8 @@ namespace PRIVIVAN.Data
                 double lowerd = 0;
                 double lowerv = 0;
 
-                // Of the candidates below rawdata, the one with the nearest data is taken.
-                var lowerdata = Query("SELECT data, value FROM data_item_conversion WHERE table_name='" + EscapeSql(table_name) + "' AND data<'" + rawdata + "' ORDER BY data DESC LIMIT 1");
+                // Of the candidates at or below rawdata, the one with the nearest data is taken.
+                var lowerdata = Query("SELECT data, value FROM data_item_conversion WHERE table_name='" + EscapeSql(table_name) + "' AND data<='" + rawdata + "' ORDER BY data DESC LIMIT 1");
 
                 foreach (object[] lowerrow in lowerdata)
                 {

@@ -510,10 +510,10 @@ namespace PRIVIVAN.Data
                 double value1 = double.Parse(row[1].ToString());
                 double data0 = 0;
                 double value0 = 0;
-                // Both comparisons are strict, so a rawdata equal to a table point is matched by
-                // neither bound. If no lower row exists, data0 and value0 stay 0, and the line is
+                // A rawdata equal to a table point takes that point as the lower bound, which gives
+                // its value. If no lower row exists, data0 and value0 stay 0, and the line is
                 // drawn from the origin to the upper point.
-                List<Object[]> rows2 = Query("SELECT data, value FROM data_item_conversion WHERE table_name='" + EscapeSql(table_name) + "' AND data<'" + rawdata + "' ORDER BY data DESC LIMIT 1");
+                List<Object[]> rows2 = Query("SELECT data, value FROM data_item_conversion WHERE table_name='" + EscapeSql(table_name) + "' AND data<='" + rawdata + "' ORDER BY data DESC LIMIT 1");
                 foreach (Object[] row2 in rows2)
                 {
                     data0 = double.Parse(row2[0].ToString());

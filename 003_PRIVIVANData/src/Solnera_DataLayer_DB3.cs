@@ -571,10 +571,10 @@ public class Solnera_DataLayer_DB3 : DataLayer
 
         /// <summary>
         /// Linear interpolation between two rows of data_item_conversion for the named table. The
-        /// first query picks a row whose data is above rawdata, the second one whose data is below
-        /// it, and the result is v2 + (v - v2) * (rawdata - d2) / (d - d2). Example: below row (10,
-        /// 100), above row (20, 200), rawdata 15 gives scale 0.5 and a result of 150. If no row
-        /// lies above rawdata the loop never runs and 0 is returned.
+        /// first query picks a row whose data is above rawdata, the second one whose data is at or
+        /// below it, and the result is v2 + (v - v2) * (rawdata - d2) / (d - d2). Example: below
+        /// row (10, 100), above row (20, 200), rawdata 15 gives scale 0.5 and a result of 150. If
+        /// no row lies above rawdata the loop never runs and 0 is returned.
         /// </summary>
         public override double GetDataItemTableLookupValue(string table_name, int rawdata)
         {
@@ -594,8 +594,8 @@ public class Solnera_DataLayer_DB3 : DataLayer
                 // point (0, 0) up to the row above.
                 double d2 = 0;
                 double v2 = 0;
-                //try to get something less than the rawdata value
-                List<object[]> results2 = Query("SELECT data, value FROM data_item_conversion WHERE table_name='" + EscapeSql(table_name) + "' AND data<'" + rawdata + "' ORDER BY data DESC LIMIT 1");
+                //try to get something less than or equal to the rawdata value
+                List<object[]> results2 = Query("SELECT data, value FROM data_item_conversion WHERE table_name='" + EscapeSql(table_name) + "' AND data<='" + rawdata + "' ORDER BY data DESC LIMIT 1");
                 foreach (object[] row2 in results2)
                 {
                     d2 = double.Parse(row2[0].ToString());

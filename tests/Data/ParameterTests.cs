@@ -71,7 +71,10 @@ namespace Tests.Data
         {
             using var db = new TestDatabase("INSERT INTO data_item_conversion VALUES ('T',0,0), ('T',10,100), ('T',20,150), ('T',30,300);");
             foreach (var layer in new[] { db.Layer, db.Open<Solnera_DataLayer_DB3>(), db.Open<CATTII_DataLayer_DB3>(), db.Open<Brivetia_EFI_DataLayer_DB3>() })
+            {
                 Assert.Equal(125, layer.GetDataItemTableLookupValue("T", 15));
+                Assert.Equal(150, layer.GetDataItemTableLookupValue("T", 20));   // a table point gives its value
+            }
         }
 
         [Fact]
