@@ -569,18 +569,7 @@ namespace DealerDiagnosticSystem
                     // No flash runs, so the handlers are detached and the TPC units broadcast again.
                     _selectedECU.Reflash.Error -= new ErrorHandler(Reflash_Error);
                     _selectedECU.Reflash.Progress -= new ProgressHandler(Reflash_Progress);
-                    if (_selectedECU.ECUDBIdentifier == 41 || _selectedECU.ECUDBIdentifier == 43) //EMS and ECM
-                    {
-                        lock (App.TheTool.ECUs)
-                        {
-                            foreach (DealerDiagnosticSystem.Models.ECU.IECU ecu in App.TheTool.ECUs)
-                            {
-                                if (ecu != null)
-                                    if (ecu.ECUDBIdentifier == 42)  // TPC
-                                        ecu.StartBroadcast();
-                            }
-                        }
-                    }
+                    StartTPCBroadcasts();
                     this.Dispatcher.Invoke(new Action(() =>
                     {
                         UI.Windows.PRIVIVANMessageBox.Show(Properties.Resources.ReflashCouldNotStart + " " + ex.Message, UI.Windows.PRIVIVANMessageBox.PRIVIVANMessageBoxButton.Ok, false);
@@ -604,26 +593,35 @@ namespace DealerDiagnosticSystem
             }
         }
 
+        /// <summary>
+        /// Starts the TPC units (42) broadcasting again after unit 41 or 43 was flashed, or when its
+        /// flash ends without a Done or Error event.
+        /// </summary>
+        private void StartTPCBroadcasts()
+        {
+            // 11 April 2012
+            // This if block is needed since the ECM EMS need to stop broadcasting when reflashing TPC
+            if (_selectedECU.ECUDBIdentifier == 41 || _selectedECU.ECUDBIdentifier == 43) //EMS and ECM
+            {
+                lock (App.TheTool.ECUs)
+                {
+                    foreach (DealerDiagnosticSystem.Models.ECU.IECU ecu in App.TheTool.ECUs)
+                    {
+                        if (ecu != null)
+                            if (ecu.ECUDBIdentifier == 42)  // TPC
+                                ecu.StartBroadcast();
+                    }
+                }
+            }
+        }
+
         private void Reflash_Progress(flashState state, float stateProgress, float overallProgress)
         {
             // Done and Error are the two end states. Broadcasting resumes and the cycle is counted
             // only on these.
             if (state == flashState.Done || state == flashState.Error)
             {
-                // 11 April 2012
-                // This if block is needed since the ECM EMS need to stop broadcasting when reflashing TPC
-                if (_selectedECU.ECUDBIdentifier == 41 || _selectedECU.ECUDBIdentifier == 43) //EMS and ECM
-                {
-                    lock (App.TheTool.ECUs)
-                    {
-                        foreach (DealerDiagnosticSystem.Models.ECU.IECU ecu in App.TheTool.ECUs)
-                        {
-                            if (ecu != null)
-                                if (ecu.ECUDBIdentifier == 42)  // TPC
-                                    ecu.StartBroadcast();
-                        }
-                    }
-                }
+                StartTPCBroadcasts();
                     
                 Logging.Log.Debug("Flash took " + Math.Abs(Environment.TickCount - _reflashStartTime) + "ms");
                 _cycleCount++;
@@ -725,18 +723,7 @@ namespace DealerDiagnosticSystem
             _selectedECU.Reflash.AbortFlash();
             _selectedECU.Reflash.Error -= new ErrorHandler(Reflash_Error);
             _selectedECU.Reflash.Progress -= new ProgressHandler(Reflash_Progress);
-            if (_selectedECU.ECUDBIdentifier == 41 || _selectedECU.ECUDBIdentifier == 43) //EMS and ECM
-            {
-                lock (App.TheTool.ECUs)
-                {
-                    foreach (DealerDiagnosticSystem.Models.ECU.IECU ecu in App.TheTool.ECUs)
-                    {
-                        if (ecu != null)
-                            if (ecu.ECUDBIdentifier == 42)  // TPC
-                                ecu.StartBroadcast();
-                    }
-                }
-            }
+            StartTPCBroadcasts();
             // Until OnEndReflashResult clears it, this flag also blocks the success path there and
             // skips every callback guarded by it.
             _aborted = true;

@@ -305,24 +305,40 @@ namespace DealerDiagnosticSystem
 			DoUpdateCheck();			
 		}
 		
+		/// <summary>
+		/// Starts the EPS units broadcasting again after an engine (M3D) or gauge flash, or when that
+		/// flash ends without a Done or Error event.
+		/// </summary>
+		private void StartEPSBroadcasts()
+		{
+			if (_selectedECU.ECUDBIdentifier == (int) ECUDBIdentifiers.EngineM3D ||
+				_selectedECU.ECUDBIdentifier == (int) ECUDBIdentifiers.Gauge)
+			{
+				ArrayList ecus = App.TheTool.ECUs;
+
+				lock (ecus)
+				{
+					foreach (IECU ecu in ecus)
+					{
+						if (ecu != null)
+						{
+							if(ecu.ECUDBIdentifier == (int) ECUDBIdentifiers.EPS)
+							{
+								ecu.StartBroadcast();
+							}
+						}
+					}
+				}						
+			}	
+		}
+
 		private void btnAbort_Click(object sender, RoutedEventArgs e)
 		{
 			_aborted = true;
 			_selectedECU.Reflash.AbortFlash();
 			_selectedECU.Reflash.Error -= Reflash_Error;
 			_selectedECU.Reflash.Progress -= Reflash_Progress;
-			if (_selectedECU.ECUDBIdentifier == (int) ECUDBIdentifiers.EngineM3D ||
-				_selectedECU.ECUDBIdentifier == (int) ECUDBIdentifiers.Gauge)
-			{
-				lock (App.TheTool.ECUs)
-				{
-					foreach (IECU ecu in App.TheTool.ECUs)
-					{
-						if (ecu != null && ecu.ECUDBIdentifier == (int) ECUDBIdentifiers.EPS)
-							ecu.StartBroadcast();
-					}
-				}
-			}
+			StartEPSBroadcasts();
 			stkProgress.Visibility = Visibility.Hidden;			
 			txtStep.Text = Properties.Resources.Abort;
 			lblReflashStatus.Content = "";
@@ -935,18 +951,7 @@ namespace DealerDiagnosticSystem
 				{
 					_selectedECU.Reflash.Error -= Reflash_Error;
 					_selectedECU.Reflash.Progress -= Reflash_Progress;
-					if (_selectedECU.ECUDBIdentifier == (int) ECUDBIdentifiers.EngineM3D ||
-						_selectedECU.ECUDBIdentifier == (int) ECUDBIdentifiers.Gauge)
-					{
-						lock (App.TheTool.ECUs)
-						{
-							foreach (IECU ecu in App.TheTool.ECUs)
-							{
-								if (ecu != null && ecu.ECUDBIdentifier == (int) ECUDBIdentifiers.EPS)
-									ecu.StartBroadcast();
-							}
-						}
-					}
+					StartEPSBroadcasts();
 					this.Dispatcher.Invoke(new Action
 				       (
 				        	delegate
@@ -1053,25 +1058,7 @@ namespace DealerDiagnosticSystem
 					_selectedECU.Reflash.Progress -= Reflash_Progress;
 				}
 
-				if (_selectedECU.ECUDBIdentifier == (int) ECUDBIdentifiers.EngineM3D ||
-					_selectedECU.ECUDBIdentifier == (int) ECUDBIdentifiers.Gauge)
-				{
-					ArrayList ecus = App.TheTool.ECUs;
-
-					lock (ecus)
-					{
-						foreach (IECU ecu in ecus)
-						{
-							if (ecu != null)
-							{
-								if(ecu.ECUDBIdentifier == (int) ECUDBIdentifiers.EPS)
-								{
-									ecu.StartBroadcast();
-								}
-							}
-						}
-					}						
-				}	
+				StartEPSBroadcasts();
 				Dictionary<string, string> dictionary = new Dictionary<string, string>();
 				string vin = App.TheLastCase["VIN"];
 				if (vin == null)
