@@ -24,35 +24,22 @@ namespace Tests.Core
             Assert.Equal(expected, reader.Result);
         }
 
-        [Fact]
-        public void ReadSpanningThreeBuffersTakesEveryByte()
+        [Theory]
+        [InlineData(2100)]   // one read spans three buffers
+        [InlineData(4000)]   // the writer gets more than the 3072-byte ring ahead of the reader
+        public void LongReadsAndAWriterAheadOfTheReaderLoseNoBytes(int count)
         {
             var buffer = new BufferedData();
             buffer.Write(new byte[1000]);
             buffer.Read(1000);
 
-            byte[] expected = new byte[2100];
+            byte[] expected = new byte[count];
             for (int i = 0; i < expected.Length; i++) expected[i] = (byte)(i % 251);
             for (int at = 0; at < expected.Length; at += 1000)
                 buffer.Write(expected.Skip(at).Take(1000).ToArray());
 
-            Assert.Equal(expected, buffer.Read(2100));
-        }
-
-        [Fact]
-        public void WriterMoreThanTheRingAheadOfTheReaderLosesNoBytes()
-        {
-            var buffer = new BufferedData();
-            buffer.Write(new byte[1000]);
-            buffer.Read(1000);
-
-            byte[] expected = new byte[4000];
-            for (int i = 0; i < expected.Length; i++) expected[i] = (byte)(i % 251);
-            for (int at = 0; at < expected.Length; at += 1000)
-                buffer.Write(expected.Skip(at).Take(1000).ToArray());
-
-            Assert.Equal(4000, buffer.BytesAvailable);
-            Assert.Equal(expected, buffer.Read(4000));
+            Assert.Equal(count, buffer.BytesAvailable);
+            Assert.Equal(expected, buffer.Read(count));
         }
     }
 }
