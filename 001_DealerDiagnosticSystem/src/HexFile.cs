@@ -327,7 +327,7 @@ namespace DealerDiagnosticSystem
         }
 
         /// <summary>
-        /// Writes pages back to back, so address gaps between pages vanish. Any error is swallowed.
+        /// Writes pages back to back, so address gaps between pages vanish. A failed write throws.
         /// </summary>
         public void SaveBin(string filename)
         {
@@ -340,7 +340,8 @@ namespace DealerDiagnosticSystem
 
                 sw.Close();
             }
-            catch { }
+            catch (Exception ex)
+            { throw new Exception("File write failed: " + ex.Message, ex); }
         }
 
         /// <summary>

@@ -57,5 +57,17 @@ namespace Tests.Reflash
             var e = Assert.Throws<Exception>(() => image.LoadFile(file));
             Assert.Contains("Not a valid Intel Hex record line", e.Message);
         }
+
+        [Fact]
+        public void SavingABinaryToAFolderThatIsNotThereFails()
+        {
+            string file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "missing", "image.bin");
+            var image = new HexFile();
+            image.AddPage(new MemoryPage(0, 0x10, 0xFF));
+
+            var e = Assert.Throws<Exception>(() => image.SaveBin(file));
+            Assert.StartsWith("File write failed", e.Message);
+            Assert.False(File.Exists(file));
+        }
     }
 }
