@@ -208,10 +208,10 @@ namespace DealerDiagnosticSystem
                 }
                 Dispatcher.BeginInvoke(new Action(() =>
                 {
-                    // When the body is empty or deserializes to null, the list stays as it was
-                    // cleared in StartUpdateTroubleCodes. Guided diagnostics and wiring diagrams
-                    // then stay disabled for every code.
-                    if (ctypes != null)
+                    // When the body is empty, deserializes to null or has no chart list, the list
+                    // stays as it was cleared in StartUpdateTroubleCodes. Guided diagnostics and
+                    // wiring diagrams then stay disabled for every code.
+                    if (ctypes != null && ctypes.charttypes != null)
                     {
                         ObservableCollection<Charttype> lchartlist = new ObservableCollection<Charttype>(ctypes.charttypes);
                         this._availableCharts.Clear();
