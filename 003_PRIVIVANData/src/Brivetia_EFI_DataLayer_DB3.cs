@@ -373,8 +373,9 @@ namespace PRIVIVAN.Data
                 if (ecuid > 0) {
                     String sql2 = "SELECT ecu_applications.icon_file FROM ecu_applications JOIN ECUs ON (ecus.ecu_application_id = ecu_applications.id) WHERE ecus.id = '"+ecuid+"'";
                     List<object[]> items2 = Query(sql2);
-                    // If the ECU has no application row, indexing the empty result throws.
-                    return items2[0][0].ToString();
+                    // An ECU without an application row gives null.
+                    if (items2.Count > 0)
+                        return items2[0][0].ToString();
                 }
 
             }   

@@ -518,8 +518,9 @@ namespace PRIVIVAN.Data
                 {
                     string filenamecommand = "SELECT ECUApplications.IconFilename FROM ECUApplications JOIN ECUs ON (ECUs.ECUApplicationId = ECUApplications.Id) WHERE ECUs.Id = '" + ecuid + "'";
                     var filenamedata = Query(filenamecommand);
-                    // Indexing row 0 throws if the ECU has no application row.
-                    return filenamedata[0][0].ToString();
+                    // An ECU without an application row gives null.
+                    if (filenamedata.Count > 0)
+                        return filenamedata[0][0].ToString();
                 }
             }
 

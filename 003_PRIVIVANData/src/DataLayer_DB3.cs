@@ -431,9 +431,9 @@ namespace PRIVIVAN.Data
                     sql = "SELECT ECUApplications.IconFilename FROM ECUApplications JOIN ECUs ON (ECUs.ECUApplicationId = ECUApplications.Id) WHERE ECUs.Id = '" + ecuid + "'";
                     List<Object[]> rows2;
                     rows2 = Query(sql);
-                    // This assumes the ECU has an application row. An ECU without one makes
-                    // rows2[0] throw.
-                    return rows2[0][0].ToString();
+                    // An ECU without an application row gives null.
+                    if (rows2.Count > 0)
+                        return rows2[0][0].ToString();
                 }
 
             }

@@ -508,8 +508,9 @@ public class Solnera_DataLayer_DB3 : DataLayer
                 {
                     string query_str2 = "SELECT ECUApplications.IconFilename FROM ECUApplications JOIN ECUs ON (ECUs.ECUApplicationId = ECUApplications.Id) WHERE ECUs.Id = '" + ecuid + "'";
                     List<object[]> results2 = Query(query_str2);
-                    // Indexing results2[0] throws when the ECU has no application row.
-                    return results2[0][0].ToString();
+                    // An ECU without an application row gives null.
+                    if (results2.Count > 0)
+                        return results2[0][0].ToString();
                 }
             }
             return iconname;

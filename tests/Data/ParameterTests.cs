@@ -44,13 +44,16 @@ namespace Tests.Data
         [Fact]
         public void FieldsServiceLampAndIconOfADataItem()
         {
-            using var db = new TestDatabase(TestDatabase.Sample);
+            using var db = new TestDatabase(TestDatabase.Sample +
+                "INSERT INTO ECUs VALUES (5,'NOAPP',9,'J1939',0,0,'7E5',0); INSERT INTO ECUsMapToDataItems VALUES (5,13,0);");
             var layer = db.Layer;
 
             Assert.Equal("8", layer.GetFieldForDataItem("GaugeDivisions", 10));
             Assert.Equal("", layer.GetFieldForDataItem("Id FROM Vehicles --", 10));
             Assert.Equal(11, layer.GetServiceLampDataItemId(3));
             Assert.Equal("gauge.png", layer.GetECUIconFromDataItemId(11));
+            foreach (var other in new[] { layer, db.Open<Solnera_DataLayer_DB3>(), db.Open<CATTII_DataLayer_DB3>() })
+                Assert.Null(other.GetECUIconFromDataItemId(13));   // its ECU has no application row
         }
 
         [Fact]
