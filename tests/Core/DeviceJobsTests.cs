@@ -71,6 +71,21 @@ namespace Tests.Core
         }
 
         [Fact]
+        public void CanWaitWithNoPacketReceivedSubscriberHearsTheReply()
+        {
+            WithDevice(device =>
+            {
+                var engine = device.GetProtocolEngine<CANEngine>(null);
+                engine.bus = BusNumber.CAN2;
+
+                CANPacket reply = engine.SendAndWait(1000, 0, new CANPacket(BusNumber.CAN2, (short)0x123, new byte[] { 1, 2 }), 0x321);
+
+                Assert.NotNull(reply);
+                Assert.Equal(new byte[] { 0xA1, 0xA2 }, reply.Payload.Take(2));
+            });
+        }
+
+        [Fact]
         public void Iso15765RequestGetsMultiFrameReplyAndLongRequestsAreSegmented()
         {
             WithDevice(device =>
@@ -188,6 +203,19 @@ namespace Tests.Core
         }
 
         [Fact]
+        public void J1939BroadcastOfALongMessageAnnouncesItsWholePgn()
+        {
+            WithDevice(device =>
+            {
+                var engine = device.GetProtocolEngine<J1939Engine>(new J1939Engine.EngineStartup(0xF9, BusNumber.CAN1));
+                var message = new J1939Packet(0xF9, 0xFEFF, Enumerable.Range(1, 14).Select(i => (byte)i).ToArray()) { Priority = 7 };
+
+                // The ECU answers with FEE2 only to the announcement naming PGN FEFF.
+                Assert.NotNull(engine.SendAndWait(1000, 0, message, 0xFEE2));
+            });
+        }
+
+        [Fact]
         public void Keyword2000RequestWith63DataBytesHasALengthByte()
         {
             // Service plus 63 data bytes make 64, too many for the 6 length bits of the format byte.
@@ -202,9 +230,12 @@ namespace Tests.Core
             {
                 var engine = device.GetProtocolEngine<Keyword2000Engine>(
                     new Keyword2000Engine.EngineStartup(0xF1, 0x10, Kwp.MessageFormat.NoAddressInformation));
+                var sent = new List<IPacket>();
+                engine.PacketSent += (s, e) => sent.Add(e.Data);
 
                 Keyword2000Packet id = engine.SendAndWait(1000, 0, Kwp.Service.ECUID, 0x90);
                 Assert.Equal((Kwp.Service)0x5A, id.Service);
+                Assert.Equal(Kwp.Service.ECUID, ((Keyword2000Packet)Assert.Single(sent)).Service);
                 Assert.Equal(new byte[] { 0x90, 0x4B, 0x57, 0x50 }, id.Payload);
 
                 var nack = Assert.Throws<Kwp.Kw2000NackException>(() => engine.SendAndWait(1000, 0, Kwp.Service.RequestSecuritySeed, 0x01));
@@ -222,9 +253,12 @@ namespace Tests.Core
             {
                 var engine = device.GetProtocolEngine<MSEEngine>(
                     new MSEEngine.EngineStartup(0xF1, 0x10, Mse.MessageFormat.NoAddressInformation));
+                var sent = new List<IPacket>();
+                engine.PacketSent += (s, e) => sent.Add(e.Data);
 
                 MSEPacket reply = engine.SendAndWait(1000, 0, Mse.Service.ReadDataByLocalId, 0x01);
                 Assert.Equal(Mse.Service.ReadDataByLocalIdResponse, reply.Service);
+                Assert.Equal(Mse.Service.ReadDataByLocalId, ((MSEPacket)Assert.Single(sent)).Service);
 
                 var nack = Assert.Throws<Mse.Kw2000NackException>(() => engine.SendAndWait(1000, 0, Mse.Service.RequestSecuritySeed, 0x05));
                 Assert.Equal((Mse.Kw2000NackException.NackReason)0x35, nack.Reason);

@@ -40,15 +40,14 @@ namespace PRIVIVAN.DNL2.Core.Protocols
 
         private void _link_DataReceived(object sender, PacketReceivedEventArgs e)
         {
-            // Decoding and listener dispatch only happen while PacketReceived has a subscriber.
-            // Without one, SendAndWait listeners are never called.
-            if (PacketReceived != null)
+            // Decoding and listener dispatch happen whether or not PacketReceived has a subscriber.
             {
                 CANPacket packet = new CANPacket(e.Data);
                 if (packet.Payload != null)
                 {
                     Log.GetCANLog().Log(LogLevel.Trace, () => "Rx: [ID]" + packet.ExtendedId.ToString("X8") + " [dlc]" + packet.DLC.ToString("X2") + " [Data]" + Utility.ToHexString(packet.Payload));
-                    PacketReceived(this, new CANPackeReceivedEventArgs(packet));
+                    if (PacketReceived != null)
+                        PacketReceived(this, new CANPackeReceivedEventArgs(packet));
 
                     List<CANAddressListenerDelegate> delList;
                     lock (this)

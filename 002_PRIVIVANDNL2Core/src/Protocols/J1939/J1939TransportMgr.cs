@@ -359,8 +359,8 @@ namespace PRIVIVAN.DNL2.Core.Protocols.J1939
             ctrlPkt.Payload[3] = (byte)(Math.Ceiling((double)PayloadSize / 7)); // Number of packets to send
             // Byte 4 is filled with the packet count.
             ctrlPkt.Payload[4] = ctrlPkt.Payload[3]; // Should be max packets... but does not apply to our app.
-            // Byte 5 is always written as 0.
-            ctrlPkt.Payload[5] = 0; // PGN Number in Intel (LSB) format (byte 0)
+            // In a PDU1 PGN the low byte is the destination address, which the announced PGN leaves 0.
+            ctrlPkt.Payload[5] = (byte)(outPkt.PF > 239 ? outPkt.PS : 0); // PGN Number in Intel (LSB) format (byte 0)
             ctrlPkt.Payload[6] = (byte)((outPkt.PGN & 0xFF00) >> 8); // PGN Number in Intel (LSB) format (byte 1)
             ctrlPkt.Payload[7] = (byte)((outPkt.PGN & 0xFF0000) >> 16); // PGN Number in Intel (LSB) format (byte 2)
 

@@ -212,7 +212,7 @@ namespace PRIVIVAN.DNL2.Core.Protocols.Keyword2000
 
             packet = this._packetMaker(service, data);
 
-            this.Send(packet);
+            this.Send((IPacket)packet);
             return packet;
         }
 

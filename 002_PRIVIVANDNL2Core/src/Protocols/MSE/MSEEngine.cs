@@ -227,7 +227,7 @@ namespace PRIVIVAN.DNL2.Core.Protocols.MSE
         public MSEPacket Send(Service service, params byte[] data)
         {
             MSEPacket packet = _packetMaker.Invoke(service, data);
-            Send(packet);
+            Send((IPacket)packet);
             return packet;
         }
 
